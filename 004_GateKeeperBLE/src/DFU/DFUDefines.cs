@@ -1,0 +1,9 @@
+namespace GateKeeper.BLE.DFU
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class DFUDefines
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace GateKeeper.BLE.DFU
+{
+    /// <summary>
+    /// Holds no members; construction does nothing.
+    /// </summary>
+    public class DFUDefines
+    {
+        public DFUDefines()
+        {
+        }
+    }
+}

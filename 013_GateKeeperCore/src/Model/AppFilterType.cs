@@ -1,0 +1,9 @@
+namespace GateKeeper.Core.Model
+{
+    public enum AppFilterType
+    {
+        Blacklist = 0,
+        BlacklistFolder = 1,
+        Whitelist = 2
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace GateKeeper.Core.Model
+{
+    public class GKEvent
+    {
+        [Key]
+        public Guid ID { get; set; } = Guid.NewGuid();
+        public DateTime Time { get; set; } = DateTime.Now;
+        public EventType EventType { get; set; }
+        public Guid? UserID { get; set; }
+        public Guid? DeviceID { get; set; }
+        public Guid? CredentialID { get; set; }
+        public string Data { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace GateKeeper.NativeMessaging.Windows
+{
+    public class ExportCredentialsInBulkDto
+    {
+        public string Pin { get; set; }
+    }
+}

@@ -1,0 +1,2 @@
+using System.Text;using Microsoft.AspNetCore.SignalR.Client;using GateKeeper.RemoteManagement.Windows.Services;using GateKeeperHub.RPC.Contracts;
+namespace GateKeeper.RemoteManagement.Windows.Handlers{public interface IRequestResponseProcessor{Task<ClientResponse> ProcessHubRequestResponseAsync(HubRequest hubRequest);Task ProcessInstallationAsync(HubRequest hubRequest, HubConnection hubConnection);}}

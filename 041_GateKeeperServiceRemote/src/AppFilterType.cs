@@ -1,0 +1,9 @@
+namespace GateKeeper.Service.Remote
+{
+    public enum AppFilterType
+    {
+        Blacklist,
+        BlacklistFolder,
+        Whitelist
+    }
+}

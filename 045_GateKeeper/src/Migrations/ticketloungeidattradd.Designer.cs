@@ -1,0 +1,28 @@
+using System.CodeDom.Compiler;
+using System.Data.Entity.Migrations;
+using System.Data.Entity.Migrations.Infrastructure;
+using System.Resources;
+
+namespace GateKeeper.Migrations
+{
+    [GeneratedCode("EntityFramework.Migrations", "6.5.1")]
+    public sealed partial class ticketloungeidattradd : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(ticketloungeidattradd));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "202410050620534_ticket loungeid attr add"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}

@@ -1,0 +1,28 @@
+using System.CodeDom.Compiler;
+using System.Data.Entity.Migrations;
+using System.Data.Entity.Migrations.Infrastructure;
+using System.Resources;
+
+namespace GateKeeper.Migrations
+{
+    [GeneratedCode("EntityFramework.Migrations", "6.5.1")]
+    public sealed partial class ticketloungeidattrremove : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(ticketloungeidattrremove));
+        
+        string IMigrationMetadata.Id
+        {
+            get { return "202410050611457_ticket loungeid attr remove"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}
