@@ -1,11 +1,11 @@
 using System;
 
-namespace GateKeeper.Common
+namespace GateKeeper.Common.ServerDto
 {
     /// <summary>
     /// Group identified by Guid. Name may be null.
     /// </summary>
-    public class Group
+    public class GroupDto
     {
         public Guid Id { get; set; }
         public string? Name { get; set; }

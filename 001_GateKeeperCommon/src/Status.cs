@@ -91,7 +91,9 @@ namespace GateKeeper.Common
     {
         Never,
         Always,
-        AtLogin
+        AtLogin,
+        NoPasswordRequired = Never,
+        ScreenLocked = Always
     }
 
     /// <summary>

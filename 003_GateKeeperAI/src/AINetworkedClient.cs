@@ -53,7 +53,7 @@ namespace GateKeeper.AI
                     BinaryWriter writer = new BinaryWriter(stream);
                     BinaryReader reader = new BinaryReader(stream);
 
-                    writer.Write((byte)RequestType.NewClient);
+                    writer.Write((byte)RequestType.ConnectClient);
                     writer.Write(Name);
                     writer.Flush();
 

@@ -101,7 +101,7 @@ namespace GateKeeper.AI
 
                     req = (RequestType)reader.ReadByte();
 
-                    if (req == RequestType.NewClient)
+                    if (req == RequestType.ConnectClient)
                     {
                         name = reader.ReadString();
                         id = group.AddComputer(name);

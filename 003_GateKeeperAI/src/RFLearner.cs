@@ -320,12 +320,12 @@ namespace GateKeeper.AI
 			}
 		}
 
-		// returns false if the computer is unknown or the decision is NOT_ALLOWED
+		// returns false if the computer is unknown or the decision is None (no action)
 		public bool DepositTraining(int computerID, string key, DecisionType decision)
 		{
 			lock (this)
 			{
-				if (training.ContainsKey(computerID) && decision != DecisionType.NOT_ALLOWED)
+				if (training.ContainsKey(computerID) && decision != DecisionType.None)
 				{
 					ComputerSampleData csd = new ComputerSampleData();
 					csd.ComputerSamples = new SortedDictionary<int, List<double>>();
@@ -334,7 +334,7 @@ namespace GateKeeper.AI
 						csd.ComputerSamples.Add(kv.Key, kv.Value.GetSamplesList(key));
 					}
 					int tid = 0;   // Not allowed
-					if (decision == DecisionType.ALLOWED)
+					if (decision == DecisionType.Unlock)
 					{
 						tid = computerID;  // Allowed
 					}

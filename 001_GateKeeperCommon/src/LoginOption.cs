@@ -1,4 +1,4 @@
-namespace GateKeeper.Retail.Service
+namespace GateKeeper.Common
 {
     public enum LoginOption
     {

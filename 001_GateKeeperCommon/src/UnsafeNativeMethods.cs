@@ -7,7 +7,7 @@ using Serilog;
 
 // https://www.codeproject.com/Articles/35773/Subsystem-for-Unix-based-Applications-SUA-Session
 // https://stackoverflow.com/questions/8876191/how-to-start-applications-as-the-logged-in-user-from-a-windows-service
-namespace GateKeeper.Service.Remote.Native
+namespace GateKeeper.Common
 {
     /// <summary>
     /// Token and process-creation P/Invoke used to run a program in another session from a service.

@@ -1,0 +1,17 @@
+using System;
+
+namespace GateKeeper.Common
+{
+    /// <summary>
+    /// The authenticators a computer accepts, as flags. Token is the GateKeeper token.
+    /// </summary>
+    [Flags]
+    public enum AuthenticatorType
+    {
+        GateKeeper = 0x01,
+        Fingerprint = 0x02,
+        OTP = 0x04,
+        SmartCard = 0x08,
+        Token = GateKeeper
+    }
+}

@@ -1,0 +1,39 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace GateKeeper.Common
+{
+    /// <summary>
+    /// What a stored credential is for. Values are stored and synced, so members are appended.
+    /// </summary>
+    public enum CredentialType
+    {
+        [Display(Name = "Web")]
+        Web = 0x01,
+        [Display(Name = "OTP")]
+        Otp = 0x02,
+        [Display(Name = "Physical")]
+        Physical = 0x03,
+        [Display(Name = "WinLocal")]
+        WindowsLocal = 0x04,
+        [Display(Name = "MacLocal")]
+        MacLocal = 0x05,
+        [Display(Name = "Domain")]
+        Domain = 0x06,
+        [Display(Name = "Application")]
+        Application = 0x07,
+        [Display(Name = "AzureAD")]
+        AzureAD = 0x08,
+        [Display(Name = "SecureNotes")]
+        SecureNotes = 0x09,
+        [Display(Name = "BankAccount")]
+        BankAccount = 0x0A,
+        [Display(Name = "CreditCard")]
+        CreditCard = 0x0B,
+        [Display(Name = "Address")]
+        Address = 0x0C,
+        [Display(Name = "Form")]
+        Form = 0x0D,
+        [Display(Name = "RDP")]
+        RDP = 0x0E
+    }
+}
