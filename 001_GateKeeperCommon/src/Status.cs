@@ -34,7 +34,11 @@ namespace GateKeeper.Common
         /// <summary>
         /// The server is in a transitional state on its way back to the <see cref="Started"/> state from the <see cref="Suspended"/> state
         /// </summary>
-        Resuming
+        Resuming,
+        /// <summary>
+        /// The name 026's NFCController gives to <see cref="Started"/>
+        /// </summary>
+        Running = Started
     }
 
     /// <summary>
@@ -80,7 +84,13 @@ namespace GateKeeper.Common
         /// <summary>
         /// The card reader is connected and a card is inserted
         /// </summary>
-        CardReady
+        CardReady,
+        /// <summary>
+        /// 026's names for the same states: a reader not yet polled, no card, a card present
+        /// </summary>
+        Unknown = Unavailable,
+        Inactive = NoCard,
+        Active = CardReady
     }
 
     /// <summary>

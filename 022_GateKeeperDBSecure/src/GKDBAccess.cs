@@ -76,7 +76,7 @@ namespace GateKeeper.DBSecure
         public GKDBAccess(string password)
         {
             string commonAppData           = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            string gateKeeperSqliteDbFile  = (Path.Combine(commonAppData, @"GateKeeper\Secure\gkdb.db"));
+            string gateKeeperSqliteDbFile  = (Path.Combine(commonAppData, "GateKeeper", "Secure", "gkdb.db"));
 
             _database = new LiteDatabaseAsync($"Filename={gateKeeperSqliteDbFile};Password={password};");
             AsyncHelper.RunSync(() => Initialize());

@@ -53,7 +53,17 @@ namespace GateKeeper.NFC
                 LogHelper.Info("Excluding Reader::" + reader);
 
             // Establish persistent context
-            IntializeHContext();
+            try
+            {
+                IntializeHContext();
+            }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                // No PC/SC library here (winscard.dll is Windows-only): stay stopped, with no readers.
+                LogHelper.Warn("NFCController::Start - PC/SC not available: " + e.Message);
+                Stop("PC/SC not available");
+                return;
+            }
 
             // Start monitoring task
             Task.Run(() => MonitorReadersLoop(monitorTokenSource.Token), monitorTokenSource.Token);

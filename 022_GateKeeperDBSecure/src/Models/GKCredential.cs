@@ -4,7 +4,7 @@ using System;
 
 namespace GateKeeper.DBSecure.Models
 {
-    public class GKCredential
+    public class GKCredential : IGKEntity
     {
         [BsonId]
         public Guid ID { get; set; } = Guid.NewGuid();

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace GateKeeper.DBSecure.Models
 {
-    public class GKDevice
+    public class GKDevice : IGKEntity
     {
         [BsonId]
         public Guid ID { get; set; } = Guid.NewGuid();
