@@ -12,6 +12,8 @@ namespace GateKeeper.Common
         Fingerprint = 0x02,
         OTP = 0x04,
         SmartCard = 0x08,
-        Token = GateKeeper
+        Token = GateKeeper,
+        Bluetooth = GateKeeper,
+        BluetoothLowEnergy = GateKeeper
     }
 }

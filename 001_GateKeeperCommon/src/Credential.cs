@@ -12,5 +12,11 @@ namespace GateKeeper.Common
         public string Username { get; set; }
         public string Domain { get; set; }
         public string Password { get; set; }
+        public byte[] PasswordBytes { get; set; }
+        public byte[] Secret { get; set; }
+        public string Data { get; set; }
+        public string OTP { get; set; }
+        public string Meta { get; set; }
+        public Guid? ParentCredentialId { get; set; }
     }
 }

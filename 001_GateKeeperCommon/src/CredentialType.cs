@@ -34,6 +34,17 @@ namespace GateKeeper.Common
         [Display(Name = "Form")]
         Form = 0x0D,
         [Display(Name = "RDP")]
-        RDP = 0x0E
+        RDP = 0x0E,
+        [Display(Name = "ThirdPartyToken")]
+        ThirdPartyToken = 0x0F,
+        [Display(Name = "ADSmartcard")]
+        ADSmartcard = 0x10,
+        // Other names the folders use for the same kinds.
+        Azure = AzureAD,
+        AD = Domain,
+        Windows = WindowsLocal,
+        WinLocal = WindowsLocal,
+        Local = WindowsLocal,
+        ADLocal = WindowsLocal
     }
 }

@@ -8,6 +8,8 @@ namespace GateKeeper.Common
     {
         Steady=0,
         Moving,
+        NoMotion = Steady,
+        Motion = Moving,
         
     }
     public class DecisionEngine

@@ -58,5 +58,23 @@ namespace GateKeeper.Common
 		LaunchedRDPLauncher = 103,
 		ComputerAccessLocked = 104,
 		ComputerAccessUnlocked = 105,
+		OTPAccessUnlockConfirm = 106,
+		LocalCredentialAccessed = 107,
+		// Other names the service uses for the events above.
+		UserRegister = UserRegistered,
+		MFADeviceAdded = DeviceRegistered,
+		MFADeviceRemoved = DeviceDeleted,
+		MFADevicePinChanged = DevicePinReset,
+		CredentialAdded = CredentialRegistered,
+		PinLoginFailed = LoginFailed,
+		Lock = GateKeeperLock,
+		OTPAccessUnlock = OTPUnlock,
+		LocalAppCredentialUsed = AppCredentialUsed,
+		RecoveryCodeLogin = RecoveryCodeUsed,
+		SystemLocked = SessionLock,
+		SystemUnlocked = SessionUnlock,
+		AddOnAppLaunch = LaunchedAddOnApp,
+		OktaAppLaunch = LaunchedOktaPlugin,
+		RdpAppLaunch = LaunchedRDPLauncher,
 	}
 }

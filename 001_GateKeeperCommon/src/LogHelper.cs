@@ -26,7 +26,7 @@ namespace GateKeeper.Common
             For(memberName, filePath).Debug(msg, args ?? new object[0]);
         }
 
-        public static void Error(Exception ex, string msg, object[] args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "")
+        public static void Error(this Exception ex, string msg, object[] args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "")
         {
             For(memberName, filePath).Error(ex, msg, args ?? new object[0]);
         }

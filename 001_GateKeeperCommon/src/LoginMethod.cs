@@ -10,6 +10,12 @@ namespace GateKeeper.Common
         Auto,            // Automatically sends username/password input to logon
         Touch,           //  Single touch ( and RFID tap) for login
         Quick,
-        PIN = Pin
+        None,
+        Badge,
+        NFC,
+        PIN = Pin,
+        Manual = Default,
+        TouchLogin = Touch,
+        QuickReturn = Quick
     }
 }

@@ -65,7 +65,18 @@ namespace GateKeeper.Common
         /// The client needs to reset its pairing to a new server certificate
         /// </summary>
         [Display(Name = "AWAITING RESET")]
-        ResetRequired
+        ResetRequired,
+        [Display(Name = "INITIALIZING")]
+        Initializing,
+        [Display(Name = "UNPROVISIONED")]
+        Unprovisioned,
+        [Display(Name = "REMOVED")]
+        Removed,
+        [Display(Name = "DISCONNECTED")]
+        Disconnected,
+        Online = Connected,
+        Ready = Connected,
+        Running = Connected
     }
 
     /// <summary>

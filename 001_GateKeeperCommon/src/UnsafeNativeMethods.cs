@@ -120,6 +120,12 @@ namespace GateKeeper.Common
         [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern Boolean CloseHandle(IntPtr hObject);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern UInt32 WaitForSingleObject(IntPtr hHandle, UInt32 dwMilliseconds);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern Boolean GetExitCodeProcess(IntPtr hProcess, out UInt32 lpExitCode);
+
         [DllImport("kernel32.dll", ExactSpelling = true)]
         internal static extern IntPtr GetCurrentProcess();
 

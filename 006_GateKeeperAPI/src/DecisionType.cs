@@ -11,14 +11,14 @@ namespace GateKeeper.API
         /// <summary>
         /// Clients should lock the users's desktop immediately
         /// </summary>
-        Lock,
+        Lock = 1,
         /// <summary>
         /// Do nothing
         /// </summary>
-        None,
+        None = 0,
         /// <summary>
         /// Clients should unlock the user's dekstop immediately
         /// </summary>
-        Unlock,
+        Unlock = 2,
     }
 }

@@ -1840,7 +1840,7 @@ namespace GateKeeper.Core
 
                 LogHelper.Info("Attempting secure key exchange...");
 
-                var user = AsyncHelper.RunSync(() => DBAccessSecure.GetUserAsync(x => x.ID == userId, isBroadcastedDevices: true));
+                var user = AsyncHelper.RunSync(() => DBAccessSecure.GetUserAsync(x => x.ID == userId, includeDevices: true));
 
                 if (user == null)
                 {
@@ -1873,7 +1873,7 @@ namespace GateKeeper.Core
 
                     // As in UpdatePIN, the hub update must succeed before the key is saved
                     // locally.
-                    if (!AsyncHelper.RunSync(() => Server.PutDevice(userId, device: device, isBroadcasted: true)))
+                    if (!AsyncHelper.RunSync(() => Server.PutDevice(userId, device, true)))
                     {
                         return new GateKeeper.Common.UpdateResponse() { Message = "Failed to update device on HUB", Success = false };
                     }
@@ -1978,7 +1978,7 @@ namespace GateKeeper.Core
 
                     if (!AsyncHelper.RunSync(() =>
                     {
-                        return Server.PutCredential(userId: cred.UserID, credential: cred, isBroadcasted: true);
+                        return Server.PutCredential(cred.UserID, cred, true);
                     }))
                     {
                         LogHelper.Error("Failed to update credential, no server connection");

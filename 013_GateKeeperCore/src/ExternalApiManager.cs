@@ -135,7 +135,7 @@ namespace GateKeeper.Core
             {
                 Time = DateTime.Now,
                 DeviceAddress = deviceAddress,
-                NewDecision = decision,
+                NewDecision = (API.DecisionType)decision,
             };
             DecisionChangedEvents.Push(decisionChanged);
         }
@@ -144,7 +144,7 @@ namespace GateKeeper.Core
             DecisionArrivedArgs decisionConnected = new DecisionArrivedArgs()
             {
                 Time = DateTime.Now,
-                Decision = decision,
+                Decision = (API.DecisionType)decision,
             };
             ConnectedDecisionEvents.Push(decisionConnected);
         }
@@ -177,7 +177,7 @@ namespace GateKeeper.Core
                     {
                         Time = e.Time,
                         DeviceAddress = e.DeviceAddress,
-                        NewDecision = e.NewDecision,
+                        NewDecision = (Common.DecisionType)e.NewDecision,
                     });
                 }
 
@@ -213,7 +213,7 @@ namespace GateKeeper.Core
                     data.Add(new Common.DecisionArrivedEvents()
                     {
                         Time = e.Time,
-                        Decision = e.Decision,
+                        Decision = (Common.DecisionType)e.Decision,
                     });
                 }
 

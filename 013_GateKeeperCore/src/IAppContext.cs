@@ -1,7 +1,6 @@
 using GateKeeper.Common;
 using GateKeeper.Core.Communication;
 using GateKeeper.Core.HubAccess;
-using GateKeeper.Core.Managers;
 using GateKeeper.Core.NPServer;
 using GateKeeper.Core.Remote;
 using GateKeeper.DBSecure;

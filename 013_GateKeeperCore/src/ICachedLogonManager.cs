@@ -1,8 +1,6 @@
 using GateKeeper.Common;
-using GateKeeper.Common.Extensions;
 using GateKeeper.DBSecure;
 using GateKeeper.DBSecure.Models;
-using GateKeeper.DBSecure.Queries;
 using System.Data.Common;
 using System.Security.Cryptography;
 using System.Threading.Tasks;

@@ -78,7 +78,7 @@ namespace GateKeeper.Core
             nfcDiscardTimer = null;
             tmp?.Stop();
             tmp?.Dispose();
-            NFC?.Stop();
+            NFC?.Stop("NFCManager");
             NFC = null;
         }
 

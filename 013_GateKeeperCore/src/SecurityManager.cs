@@ -3,6 +3,7 @@ using GateKeeper.BLE;
 using GateKeeper.Common;
 using GateKeeper.DBSecure;
 using GateKeeper.DBSecure.Models;
+using LockMethod = GateKeeper.Common.LockMethod;
 using GateKeeper.Native.Windows;
 using System;
 using System.Threading.Tasks;

@@ -2,7 +2,6 @@ using GateKeeper.BLE;
 using GateKeeper.Common;
 using GateKeeper.DBSecure;
 using GateKeeper.DBSecure.Models;
-using GateKeeper.Registry.Native;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +29,7 @@ namespace GateKeeper.Core
         private SecurityManager SecurityManager => _context.SecurityManager;
         private HubAccess.ServerSync Server => _context.Server;
         private BLEManager BLEManager => _context.BLEManager;
-        private NFC.NFCManager NFCManager => _context.NFCManager;
+        private NFCManager NFCManager => _context.NFCManager;
 
 
         internal async Task<Result<List<Device>>> ReqHandler_GetAllDevices()
@@ -227,7 +226,7 @@ namespace GateKeeper.Core
                 }
                 user.Devices.Add(dev);
                 await DBAccessSecure.UpdateUserAsync(user);
-                DepositEventManager.DepositEvent(EventType.MFADeviceAdded, currentUser?.UserID, dev.ID);
+                DepositEventManager.DepositEvent(EventType.MFADeviceAdded, currentUser?.UserID, dev.ID, null);
                 return Result.Success();
             }
             catch (Exception ex)
@@ -427,7 +426,7 @@ namespace GateKeeper.Core
                 }
                 user.Devices.Add(dev);
                 await DBAccessSecure.UpdateUserAsync(user);
-                DepositEventManager.DepositEvent(EventType.MFADeviceAdded, userId, dev.ID);
+                DepositEventManager.DepositEvent(EventType.MFADeviceAdded, userId, dev.ID, null);
 
                 return Result.Success();
             }
@@ -530,7 +529,7 @@ namespace GateKeeper.Core
                     }
                 }
                 await DBAccessSecure.UpdateDeviceAsync(device);
-                DepositEventManager.DepositEvent(EventType.MFADevicePinChanged, userId, device.ID);
+                DepositEventManager.DepositEvent(EventType.MFADevicePinChanged, userId, device.ID, null);
 
                 return Result.Success();
             }

@@ -21,6 +21,9 @@ namespace GateKeeper.Core
     using Registry;
     using Cryptography;
     using API;
+    using GKSettings = DBSecure.Models.GKSettings;
+    using DecisionType = Common.DecisionType;
+    using FindCredentialsInfo = Common.FindCredentialsInfo;
     using Util;
 
     public class UserManager
@@ -457,7 +460,7 @@ namespace GateKeeper.Core
 
         internal void ADPasswordExpiryCheck(Guid id)
         {
-            if (CurrentSettings.AdPasswordExpiryDays != 0 && Server?.HubInfo?.Status == ServerStatus.hubOnline)
+            if (CurrentSettings.AdPasswordExpiryDays != 0 && Server?.HubInfo?.Status == ServerStatus.Online)
             {
                 SafeTask.Run(async () =>
                 {
@@ -557,7 +560,7 @@ namespace GateKeeper.Core
             if (!CommonUtilities.IsValidEmail(dto.Email))
                 return Result.Fail("Invalid email format", HttpStatusCode.BadRequest);
 
-            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.hubOnline)
+            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.Online)
                 return Result.Fail("Hub not connected", HttpStatusCode.ServiceUnavailable);
 
             // DB read with DB Lock
@@ -750,7 +753,7 @@ namespace GateKeeper.Core
             if (string.IsNullOrEmpty(email))
                 return Result<LocalServerDto.OTPSetupDto>.Fail("Email is required", HttpStatusCode.BadRequest);
 
-            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.hubOnline)
+            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.Online)
                 return Result<LocalServerDto.OTPSetupDto>.Fail("Hub is not connected", HttpStatusCode.ServiceUnavailable);
 
             var user = await DBAccessSecure.GetUserAsync(x => x.ID == u.UserID);
@@ -784,7 +787,7 @@ namespace GateKeeper.Core
             if (u.UserID != dto.UserId)
                 return Result.Fail("Unauthorized", HttpStatusCode.Unauthorized);
 
-            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.hubOnline)
+            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.Online)
                 return Result.Fail("Hub is not connected", HttpStatusCode.ServiceUnavailable);
 
             var user = await DBAccessSecure.GetUserAsync(x => x.ID == dto.UserId);
@@ -834,7 +837,7 @@ namespace GateKeeper.Core
             if (u == null)
                 return Result.Fail("No user connected", HttpStatusCode.NotFound);
 
-            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.hubOnline)
+            if (CurrentSettings.IsEnterprise && Server!.HubInfo.Status != ServerStatus.Online)
                 return Result.Fail("Hub is not connected", HttpStatusCode.ServiceUnavailable);
 
             var sesId = u.HubIdpSessionId;

@@ -77,6 +77,7 @@ namespace GateKeeper.DBSecure
         {
             string commonAppData           = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             string gateKeeperSqliteDbFile  = (Path.Combine(commonAppData, "GateKeeper", "Secure", "gkdb.db"));
+            Directory.CreateDirectory(Path.GetDirectoryName(gateKeeperSqliteDbFile));
 
             _database = new LiteDatabaseAsync($"Filename={gateKeeperSqliteDbFile};Password={password};");
             AsyncHelper.RunSync(() => Initialize());

@@ -1,3 +1,4 @@
+using GateKeeper.Common;
 using System;
 using System.IO;
 using System.Reflection;

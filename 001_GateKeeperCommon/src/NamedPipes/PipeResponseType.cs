@@ -10,5 +10,10 @@ namespace GateKeeper.Common.NamedPipes
         Event = 1,
 
         Init = 2,
+
+        /// <summary>
+        /// First message on the event pipe; Data carries the ClientId the server assigned.
+        /// </summary>
+        Handshake = 3,
     }
 }

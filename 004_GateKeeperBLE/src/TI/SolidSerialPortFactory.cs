@@ -5,11 +5,12 @@ namespace GateKeeper.BLE.TI
     internal static class SolidSerialPortFactory
     {
         /// <summary>
-        /// Any OS other than macOS, Linux included, gets the Windows implementation.
+        /// macOS and Linux get the port that reads on its own thread, since Mono never raises
+        /// SerialPort.DataReceived; any other OS gets the Windows implementation.
         /// </summary>
         public static SolidSerialPort CreatePort()
         {
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 return new MacSolidSerialPort();
             }
@@ -25,7 +26,7 @@ namespace GateKeeper.BLE.TI
         /// </summary>
         public static SolidSerialPort CreatePort(SerialPortConfig config)
         {
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
             {
                 return new MacSolidSerialPort(config);
             }

@@ -49,12 +49,12 @@ namespace GateKeeper.BLE.DFU
 			return version >= TARGET_DEVICE_FIRMWARE_VERSION_MIN && version < TARGET_DEVICE_FIRMWARE_VERSION_MAX;
 		}
         
-		private IBTAdapter adapter;
+		private IBLEAdapter adapter;
 
-		public void Update (IBTAdapter bt, BTAddress targetAddress, DFUPackage package)
+		public void Update (IBLEAdapter bt, BTAddress targetAddress, DFUPackage package)
 		{
 			adapter = bt;
-			IBTDevice connection = null;
+			IBLEDevice connection = null;
 
 			OnReport(new FirmwareUpdaterProgressReport()
 			{
@@ -65,7 +65,7 @@ namespace GateKeeper.BLE.DFU
             Update (bt, connection, package);
 		}
 
-        public void Update(IBTAdapter bt, IBTDevice connection, DFUPackage package)
+        public void Update(IBLEAdapter bt, IBLEDevice connection, DFUPackage package)
         {
             adapter = bt;
             // Dereferences connection before the null check below, so a null connection throws
@@ -326,7 +326,7 @@ namespace GateKeeper.BLE.DFU
 			}
 		}
 
-		static Version GetFirmwareVersion (IBTDevice connection)
+		static Version GetFirmwareVersion (IBLEDevice connection)
 		{
 			// Reads Firmware Revision String (0x2A26) and parses it as a dotted version;
 			// non-numeric text throws FormatException.
@@ -336,7 +336,7 @@ namespace GateKeeper.BLE.DFU
             return version;
 		}
 
-		static string GetDeviceNameInDFUMode (IBTDevice connection)
+		static string GetDeviceNameInDFUMode (IBLEDevice connection)
 		{
 			// TIDevice adds one, so this reads attribute 3, taken as the Device Name value on the
 			// bootloader.
@@ -344,13 +344,13 @@ namespace GateKeeper.BLE.DFU
 			return Encoding.UTF8.GetString(val);
 		}
 
-		static bool WriteStartDFU(IBTDevice connection, UInt16 dfuCPHandle)
+		static bool WriteStartDFU(IBLEDevice connection, UInt16 dfuCPHandle)
 		{
             // 01 04 starts DFU for an application image.
             return connection.WriteCharacteristicValue(dfuCPHandle, new byte[] { 0x01, 0x04 });
 		}
 
-		static bool WriteStartDFU(IBTDevice connection, byte [] uuid)
+		static bool WriteStartDFU(IBLEDevice connection, byte [] uuid)
 		{
             return connection.WriteCharacteristicValue(uuid, new byte[] { 0x01, 0x04 });
 		}
@@ -358,7 +358,7 @@ namespace GateKeeper.BLE.DFU
 		/// <summary>
 		/// Up to 5 tries, 100 ms apart, sleeping even after success.
 		/// </summary>
-		static bool EnableCPNotifications(IBTDevice connection, byte [] dfuCPHandle)
+		static bool EnableCPNotifications(IBLEDevice connection, byte [] dfuCPHandle)
 		{
 			bool notifyok = false;
 			int attempts = 0;
@@ -371,7 +371,7 @@ namespace GateKeeper.BLE.DFU
 			return notifyok;
 		}
 
-		static bool EnableCPNotifications(IBTDevice connection, UInt16 dfuCPHandle)
+		static bool EnableCPNotifications(IBLEDevice connection, UInt16 dfuCPHandle)
 		{
 			bool notifyok = false;
 			int attempts = 0;

@@ -62,6 +62,8 @@ namespace GateKeeper.BLE.TI
 		PrivateNonResolve,
 		/**< Resolvable Private Address     */
 		PrivateResolve,
+		/**< Identity address of a phone that advertises with a resolvable private address (Connect's iPhone flag) */
+		Identity = PrivateResolve,
 	}
 
 }

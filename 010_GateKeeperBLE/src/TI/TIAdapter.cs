@@ -14,12 +14,23 @@ namespace GateKeeper.BLE.TI
 	/// handles the details of the HCI on the device and will work with any device running their BLE HCI
 	/// firmware.
 	/// </summary>
-	public class TIAdapter : IBTAdapter, IDisposable
+	public class TIAdapter : IBLEAdapter, IDisposable
 	{
+		/// <summary>
+		/// Every adapter made, so DisposeAll can release their ports and Open can skip a port
+		/// another adapter holds.
+		/// </summary>
+		static readonly List<TIAdapter> instances = new List<TIAdapter>();
+
 		/// <summary>
 		/// This adapter's serial port to commuicate with the CC2540 device
 		/// </summary>
-		SolidSerialPort serial = new SolidSerialPort();
+		SolidSerialPort serial = SolidSerialPortFactory.CreatePort();
+
+		/// <summary>
+		/// The port of the dongle this adapter opened last.
+		/// </summary>
+		public string PortName { get; private set; }
 
 		/// <summary>
 		/// This class is used to parse the messages that comeback from the HCI port to determine
@@ -52,7 +63,7 @@ namespace GateKeeper.BLE.TI
 		/// <summary>
 		/// This event is fired whenever a scan result comes in from the CC2540
 		/// </summary>
-		public EventHandler<BTScanResult> ScanReceived{ get; set; }
+		public EventHandler<BLEScanData> ScanReceived{ get; set; }
 
 		/// <summary>
 		/// This lock prevents mulitple simultaneous scan/connect commands from clashing on the HCI UART port.
@@ -86,6 +97,11 @@ namespace GateKeeper.BLE.TI
 		public bool IsOpen { get { return serial.IsOpen; } }
 
 		/// <summary>
+		/// Open state as last seen by the controller, which reports the changes.
+		/// </summary>
+		public bool LastIsOpen { get; set; }
+
+		/// <summary>
 		/// Determines if the dongle is currently scaning for devices or not.
 		/// </summary>
 		public bool IsScanning { get; private set; }
@@ -104,13 +120,32 @@ namespace GateKeeper.BLE.TI
 		/// <summary>
 		/// Returns a list of all connected devices
 		/// </summary>
-		public IEnumerable<IBTDevice> ConnectedDevices { get { lock (connected) return new List<IBTDevice>(connected.Values); } }
+		public IEnumerable<IBLEDevice> ConnectedDevices { get { lock (connected) return new List<IBLEDevice>(connected.Values); } }
 
 		/// <summary>
 		/// Default Constructor for the TIAdapter class
 		/// </summary>
 		public TIAdapter()
-		{}
+		{
+			lock (instances)
+				instances.Add(this);
+		}
+
+		/// <summary>
+		/// Closes every adapter made so far and forgets them, so a new set can take the ports.
+		/// </summary>
+		public static void DisposeAll()
+		{
+			List<TIAdapter> all;
+			lock (instances)
+			{
+				all = new List<TIAdapter>(instances);
+				instances.Clear();
+			}
+
+			foreach (var a in all)
+				a.Dispose();
+		}
 
 		public void Dispose()
 		{
@@ -152,17 +187,15 @@ namespace GateKeeper.BLE.TI
 		}
 
 		/// <summary>
-		/// Tries to find a dongle connected to the system and begin communication with it.
-		/// Obviously this will only attempt to open communication with the appropriate dongle.
+		/// Tries the candidate ports (PortDetector's list) in turn and begins communication with
+		/// the first dongle that answers. Ports held by another open adapter are skipped.
 		/// </summary>
-		public bool Open()
+		public bool Open(List<string> ports)
 		{
 			try
 			{
 				if(serial.IsOpen)
 					return false;
-
-				List<string> ports = PortDetector.DetectCandidatePorts (PortDetector.VID_PID_Selector.TI_CC2540);
 
 				if(ports != null && ports.Count > 0)
 				{
@@ -191,15 +224,19 @@ namespace GateKeeper.BLE.TI
 
 					foreach (var v in ports)
 					{
+						lock (instances)
+						{
+							if(instances.Any(a => a != this && a.IsOpen && a.PortName == v))
+								continue;
+						}
+
 						try
 						{
 							// Each candidate port is tried in turn. The first one that answers
 							// GAP_DeviceInit is kept, and the others are unhooked and disposed.
-							serial = new SolidSerialPort(new SerialPortConfig(v, 57600, 8, StopBits.One, Parity.None, false, false))
-							{
-								ReadTimeout = 6000,
-								WriteTimeout = 1500
-							};
+							serial = SolidSerialPortFactory.CreatePort(new SerialPortConfig(v, 57600, 8, StopBits.One, Parity.None, false, false));
+							serial.ReadTimeout = 6000;
+							serial.WriteTimeout = 1500;
 						}
 						catch(System.IO.IOException e)
 						{
@@ -213,6 +250,7 @@ namespace GateKeeper.BLE.TI
 
 						if (InitDongle())
 						{
+							PortName = v;
 							Log.Debug(string.Format("TIAdapter.Open() - found port: {0}", v));
 							return true;
 						}
@@ -257,7 +295,7 @@ namespace GateKeeper.BLE.TI
 		/// <summary>
 		/// Connects to a BLE peripheral and returns a device that can be used to interact with the device
 		/// </summary>
-		public IBTDevice Connect(BTAddress address, int timeout = -1, bool iPhone = false)
+		public IBLEDevice Connect(BTAddress address, int timeout = -1, bool iPhone = false)
 		{
 			if (!serial.IsOpen)
 				return null;
@@ -421,7 +459,7 @@ namespace GateKeeper.BLE.TI
 		/// Performs a single BLE scan at a go, it returns all devices found in the scan as well as indicating
 		/// when it has completed the scan
 		/// </summary>
-		private IEnumerable<BTScanResult> Scan()
+		private IEnumerable<BLEScanData> Scan()
 		{ 
 			if (!serial.IsOpen)
 				yield break;
@@ -476,15 +514,12 @@ namespace GateKeeper.BLE.TI
 								device.ManuSpecificData = device.ManuSpecificData.Skip(2).ToArray();
 							}
 					
-							var s = new BTScanResult
+							var s = new BLEScanData
 								{
 									Time = DateTime.Now,
 									Address = new BTAddress(device.DevAddr),
 									RSSI = device.Rssi,
-									Data = device.Data,
-									TxPower = device.TxPower,
 									Name = device.Name,
-									ManufacturerID = manuID,
 									ManufacturerData = device.ManuSpecificData,
 									ServiceUUID = device.ServiceUUIDData
 								};						
@@ -542,7 +577,7 @@ namespace GateKeeper.BLE.TI
 				// replacement, so the adapter reads as closed afterwards.
 				Log.Error(e, "TIAdapter.SendCommand()");
 				serial.Dispose();	
-				serial = new SolidSerialPort();
+				serial = SolidSerialPortFactory.CreatePort();
 				return false;
 			}
 		}
@@ -564,8 +599,10 @@ namespace GateKeeper.BLE.TI
 				// Each signal may cover several queued events, so the queue is drained after every
 				// wake. Events that do not match this command are dequeued and dropped, not put
 				// back. A null return means no matching status arrived within timeout milliseconds
-				// of the last signal; the timeout restarts with every wake.
-				while(inboundResetEvent.WaitOne(timeout))
+				// of the last signal; the timeout restarts with every wake. Events already queued
+				// are read before waiting: a reply queued behind the one that ended the previous
+				// wait has no signal left of its own.
+				while(!inboundEvents.IsEmpty || inboundResetEvent.WaitOne(timeout))
 				{
 					HCIEvent evt;
 
@@ -596,7 +633,7 @@ namespace GateKeeper.BLE.TI
 				// early until Open is called again.
 				Log.Error(e, "TIAdapter.SendGAPCommand()");
 				serial.Dispose();	
-				serial = new SolidSerialPort();
+				serial = SolidSerialPortFactory.CreatePort();
 			}
 
 			return null;
@@ -609,7 +646,7 @@ namespace GateKeeper.BLE.TI
 			
 			try
 			{
-				while(inboundResetEvent.WaitOne(timeout))
+				while(!inboundEvents.IsEmpty || inboundResetEvent.WaitOne(timeout))
 				{
 					HCIEvent evt;
 
@@ -644,7 +681,7 @@ namespace GateKeeper.BLE.TI
 			
 			try
 			{
-				while(inboundResetEvent.WaitOne(timeout))
+				while(!inboundEvents.IsEmpty || inboundResetEvent.WaitOne(timeout))
 				{
 					HCIEvent evt;
 
@@ -731,6 +768,22 @@ namespace GateKeeper.BLE.TI
 				// Under the supervision timeout's 10 ms unit, 250 gives 2.5 seconds.
 				if(v == null || v.Status != HCI_StatusCodes.bleSuccess)
 					Log.Debug("TIAdapter.InitDongle() - GAP_SetParam failed");
+
+				// The dongle's own address and HCI version go to the log; neither decides whether
+				// the port is kept.
+				if(SendCommand(new HCI_ReadBDADDRRequest()))
+				{
+					var r = WaitResponse(500, HCIEvtCode.HCI_CommandCompleteEvent);
+					if(r != null)
+						Log.Debug("TIAdapter.InitDongle() - " + new HCI_ReadBDADDR(r.Data));
+				}
+
+				if(SendCommand(new HCI_ReadLocalVersionInfoRequest()))
+				{
+					var r = WaitResponse(500, HCIEvtCode.HCI_CommandCompleteEvent);
+					if(r != null)
+						Log.Debug("TIAdapter.InitDongle() - " + new HCI_ReadLocalVersionInfo(r.Data));
+				}
 
 				return true;
 			}
@@ -1085,7 +1138,7 @@ namespace GateKeeper.BLE.TI
 		/// typically this will be the handle + 2 where handle is the offset to the service (characteristic declaration)
 		/// and the + 2 byte offset is the opcode reservation and attribute count information for the service attribute
 		/// </summary>
-		public bool WriteCharacteristicValue(ushort handle, ushort charHandle, byte[] data, bool command)
+		public bool WriteCharacteristicValue(ushort handle, ushort charHandle, byte[] data, bool command = false)
 		{
 			if(!serial.IsOpen)
 			{

@@ -7,14 +7,14 @@ namespace GateKeeper.BLE.TI
 	/// Device wrapper that forwards every operation to the owning TIAdapter, passing the connection
 	/// handle it was created with.
 	/// </summary>
-	class TIDevice : IBTDevice
+	class TIDevice : IBLEDevice
 	{
 		TIAdapter TI
 		{
 			get { return Adapter as TIAdapter; }
 		}
 
-		public IBTAdapter Adapter
+		public IBLEAdapter Adapter
 		{
 			get;
 			private set;

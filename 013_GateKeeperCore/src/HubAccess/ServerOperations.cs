@@ -1,17 +1,8 @@
 using System.Net.NetworkInformation;
-using GateKeeper.Core.HubAccess.WSModels;
-using GateKeeper.Core.Managers;
 using GateKeeper.DBSecure.Models;
-using GateKeeper.DBSecure.Utils;
 using Newtonsoft.Json;
 using System.Data.SqlTypes;
 using GateKeeper.Common;
-using GateKeeper.Core.Events;
-using DidiSoft.Pgp;
-using Org.BouncyCastle.Bcpg;
-using GateKeeper.Core.Helpers;
-using GateKeeper.Core.Splashtop.Utils;
-using static GateKeeper.Core.HubProvider;
 using GateKeeper.Core.Util;
 
 namespace GateKeeper.Core.HubAccess

@@ -118,7 +118,7 @@ namespace GateKeeper.Core.HubAccess
             // Every restart forces a fresh token, and reserved serials are reset so the first
             // round does a full user fetch.
             _requestNewToken = true;
-            this.DBManager.ResetDatabaseSerials(reservedOnly: true);
+            this.DBManager.ResetDatabaseSerials(resetUsers: true);
             // An async lambda on a Thread returns at its first await, so the thread ends early and
             // the loop runs on pool threads; Join in Stop does not wait for it.
             _mainThread = new System.Threading.Thread(async () =>

@@ -55,6 +55,8 @@ namespace GateKeeper.Core.NPServer
         /// </summary>
         static NamedPipeClientTrustValidator()
         {
+            // Reading the signing identity also records the service's own PID, which is always trusted.
+            _ = ServiceSigningIdentity.PublicKeyHash;
             // Load additional trusted auth hosts from registry at startup
             ReadExtraTrustedAuthsFromRegistry();
 
@@ -98,6 +100,9 @@ namespace GateKeeper.Core.NPServer
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool GetNamedPipeClientProcessId(IntPtr Pipe, out uint ClientProcessId);
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int getsockopt(IntPtr socket, int level, int option, int[] value, ref int length);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool QueryFullProcessImageName(
@@ -240,6 +245,17 @@ namespace GateKeeper.Core.NPServer
 
                 // The PID comes from the kernel for the connected handle, not from anything the
                 // client sends.
+                // Mono's pipe is a Unix socket: its peer's PID comes from SO_PEERCRED.
+                if (Type.GetType("Mono.Runtime") != null)
+                {
+                    var socket = (System.Net.Sockets.Socket)pipe.SafePipeHandle.GetType()
+                        .GetProperty("NamedPipeSocket", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .GetValue(pipe.SafePipeHandle);
+                    var ucred = new int[3];
+                    int length = 12;
+                    return getsockopt(socket.Handle, 1 /* SOL_SOCKET */, 17 /* SO_PEERCRED */, ucred, ref length) == 0 ? (uint)ucred[0] : 0;
+                }
+
                 return GetNamedPipeClientProcessId(
                     pipe.SafePipeHandle.DangerousGetHandle(), out var pid)
                     ? pid : 0;
@@ -254,6 +270,9 @@ namespace GateKeeper.Core.NPServer
         {
             // Paths longer than 1024 characters make the native call fail, and that leads to
             // rejection.
+            if (Type.GetType("Mono.Runtime") != null)
+                return proc.MainModule.FileName;
+
             var sb = new StringBuilder(1024);
             var size = sb.Capacity;
 

@@ -3,13 +3,7 @@ using GateKeeper.Common.NamedPipes;
 using GateKeeper.Core;
 using GateKeeper.Core.Util;
 using GateKeeper.Core.Remote;
-using GateKeeper.Core.Remote.RequestHandlers;
-using GateKeeper.Core.Remote.RequestHandlers.Auth;
-using GateKeeper.Core.Remote.RequestHandlers.Preferences;
-using GateKeeper.Core.Remote.RequestHandlers.Settings;
-using GateKeeper.Core.Remote.RequestHandlers.User;
 using GateKeeper.DBSecure.Models;
-using GateKeeper.Native.Windows.ServiceSession;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -187,6 +181,9 @@ namespace GateKeeper.Core.NPServer
         /// </summary>
         private PipeSecurity BuildPipeSecurity()
         {
+            // Mono's pipes are Unix sockets and take no ACL.
+            if (Type.GetType("Mono.Runtime") != null)
+                return null;
             var ps = new PipeSecurity();
             ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
             ps.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
@@ -214,8 +211,10 @@ namespace GateKeeper.Core.NPServer
                         );
 
                         // The token lets Stop break a loop that is blocked waiting for a client;
-                        // that surfaces as OperationCanceledException and ends the loop.
-                        await pipe.WaitForConnectionAsync(token);
+                        // that surfaces as OperationCanceledException and ends the loop. Mono
+                        // ignores the token, so cancelling also closes the waiting pipe.
+                        using (token.Register(pipe.Dispose))
+                            await pipe.WaitForConnectionAsync(token);
 
                         // Untrusted clients are disconnected before registration, so they never
                         // get a ClientId or receive events.
@@ -313,7 +312,8 @@ namespace GateKeeper.Core.NPServer
                             BuildPipeSecurity()
                         );
 
-                        await pipe.WaitForConnectionAsync(token);
+                        using (token.Register(pipe.Dispose))
+                            await pipe.WaitForConnectionAsync(token);
 
                         if (!NamedPipeClientTrustValidator.IsTrusted(pipe))
                         {

@@ -1,10 +1,9 @@
 using GateKeeper.Common;
 using GateKeeper.Common.NamedPipes;
 using GateKeeper.Core.Util;
-using GateKeeper.Interfaces;
 using System;
 using System.Threading.Tasks;
-using static GateKeeper.Common.LocalServerDto;
+using GateKeeper.Common.LocalServerDto;
 
 namespace GateKeeper.Core.Communication.Controllers
 {

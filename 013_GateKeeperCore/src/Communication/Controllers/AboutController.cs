@@ -1,3 +1,4 @@
+using GateKeeper.Common;
 using GateKeeper.Common.NamedPipes;
 using GateKeeper.Core.Util;
 using System;

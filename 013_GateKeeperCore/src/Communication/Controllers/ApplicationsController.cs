@@ -3,7 +3,6 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using GateKeeper.Common;
 using GateKeeper.Common.NamedPipes;
-using GateKeeper.Core.Data;
 using GateKeeper.Core.Util;
 
 namespace GateKeeper.Core.Communication.Controllers

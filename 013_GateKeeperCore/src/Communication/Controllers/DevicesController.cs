@@ -1,6 +1,5 @@
 using GateKeeper.Common;
 using GateKeeper.Common.NamedPipes;
-using GateKeeper.Core.Auth;
 using GateKeeper.Core.Util;
 using System.Threading.Tasks;
 

@@ -4,7 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using GateKeeper.Common.NamedPipes;
 using GateKeeper.Core.Util;
 using GateKeeper.Common;
-using GateKeeper.Common.ExtensionMethods;
 using GateKeeper.Common.LocalServerDto;
 using System.Web.Http;
 

@@ -53,8 +53,8 @@ namespace GateKeeper.Transport
             string token = null,
             string overrideMethod = null,
             string fallbackErrorMessage = null,
-            int timeoutMs = 2000,
-            CancellationToken ct = default,
+            int timeoutMilliseconds = 2000,
+            CancellationToken cancellationToken = default,
             [CallerMemberName] string callerMethod = "")
         {
             // Without an override, the caller's member name becomes the request method, so
@@ -66,13 +66,13 @@ namespace GateKeeper.Transport
                 var req = PipeHandler.BuildRequest(payload, query, token, methodName);
 
                 using (var linkedCts =
-                    CancellationTokenSource.CreateLinkedTokenSource(ct))
+                    CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                 {
                     // Covers connect, write and read together. For example, 2000 ms in total, not
                     // 2000 ms for each step.
-                    linkedCts.CancelAfter(timeoutMs);
+                    linkedCts.CancelAfter(timeoutMilliseconds);
 
-                    var response = await SendRequestAsync(req, timeoutMs, linkedCts.Token);
+                    var response = await SendRequestAsync(req, timeoutMilliseconds, linkedCts.Token);
 
                     return PipeHandler.BuildResultFromResponse<T>(response, fallbackErrorMessage);
                 }
@@ -144,7 +144,7 @@ namespace GateKeeper.Transport
         /// </summary>
         public static async Task<Result> Ping()
         {
-            return await SendRequestAndBuildResultFromResponse<Result>(overrideMethod: "Ping", fallbackErrorMessage: "Failed to ping", timeoutMs: 1000);
+            return await SendRequestAndBuildResultFromResponse<Result>(overrideMethod: "Ping", fallbackErrorMessage: "Failed to ping", timeoutMilliseconds: 1000);
         }
     }
 }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace GateKeeper.DataService.Windows.Models
+namespace GateKeeper.Common
 {
     /// <summary>
     /// Response from Find Credentials sent to CP dll
@@ -16,5 +16,9 @@ namespace GateKeeper.DataService.Windows.Models
         /// </summary>
         public List<CPFindCredentialsResponseCredential> Credentials { get; set; } = new List<CPFindCredentialsResponseCredential>();
         public bool SuperUser { get; set; } = false;
+    }
+
+    public class CPFindCredentialsResponseCredential : FindCredentialsResponseCredentialBase
+    {
     }
 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace GateKeeper.Core.HTTPServer.Controllers
+namespace GateKeeper.Common.LocalServerDto
 {
     /// <summary>
     /// Login request; which fields are used depends on the sign-in method, so unused ones stay at

@@ -1,6 +1,6 @@
 using System;
 
-namespace GateKeeper.Core.HTTPServer.Controllers
+namespace GateKeeper.Common.LocalServerDto
 {
     /// <summary>
     /// Carries a one-time-password setup between the service and the client; every property may be

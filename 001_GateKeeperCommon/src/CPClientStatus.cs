@@ -1,4 +1,6 @@
-namespace GateKeeper.DataService.Windows.Models
+using System;
+
+namespace GateKeeper.Common
 {
     /// <summary>
     /// Message passed between CP dll and DataService
@@ -9,14 +11,25 @@ namespace GateKeeper.DataService.Windows.Models
         public int FPCount { get; set; }
         public int SCCount { get; set; }
         public bool UserRegistrationEnabled { get; set; }
-        public Enums.ServerStatus ServerStatus { get; set; }
-        public Enums.AuthenticatorType AuthenticatorTypes { get; set; }
-        public Enums.LoginMethod ActiveLoginMethod { get; set; }
-        public Enums.CPLoginType DefaultLogin { get; set; }
+        public ServerStatus ServerStatus { get; set; }
+        public AuthenticatorType AuthenticatorTypes { get; set; }
+        public LoginMethod ActiveLoginMethod { get; set; }
+        public CPLoginType DefaultLogin { get; set; }
         public bool UserConnected { get; set; }
         public string UserName { get; set; }
-        public Enums.DeviceType DeviceType { get; set; }
+        public DeviceType DeviceType { get; set; }
         public bool IsOtp { get; set; }
+        public int GKBLE { get; set; }
+        public int WinBLE { get; set; }
+        public bool DeviceRegistrationEnabled { get; set; }
+        public bool AccessLockState { get; set; }
+        public int AccessLockCountsLeft { get; set; }
+        public DateTime AccessLockStartTime { get; set; }
+        public DateTime AccessLockEndTime { get; set; }
+        public bool AllowKioskPasswordUpdateFromClient { get; set; }
+        public bool IsKiosk { get; set; }
+        public string ClientVersion { get; set; }
+        public bool AllowSecureKeyExchange { get; set; }
 
         public override string ToString()
         {

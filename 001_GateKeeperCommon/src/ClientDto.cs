@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 
-namespace GateKeeper.Core.HTTPServer.Controllers
+namespace GateKeeper.Common
 {
     /// <summary>
     /// Credential is a System.Net.NetworkCredential; CredUI defaults to false when omitted.
@@ -32,6 +32,8 @@ namespace GateKeeper.Core.HTTPServer.Controllers
         public bool CredUI { get; set; } = false;
         public bool Background { get; set; } = false;
         public string Pin { get; set; }
+        public string TouchedDeviceId { get; set; }
+        public string QuickUnlockDeviceId { get; set; }
     }
 
     public class CPSmartCardLoginDto
@@ -39,6 +41,8 @@ namespace GateKeeper.Core.HTTPServer.Controllers
         public bool CredUI { get; set; } = false;
         public bool Background { get; set; } = false;
         public string Pin { get; set; }
+        public string DeviceID { get; set; }
+        public DateTime LastScanned { get; set; }
     }
 
     /// <summary>
@@ -54,5 +58,42 @@ namespace GateKeeper.Core.HTTPServer.Controllers
     public class CPAdminOrRecoveryCodeAccessDto
     {
         public string Password { get; set; }
+    }
+
+    public class CPLsaValidatePasswordDto
+    {
+        public string Username { get; set; }
+        public string Domain { get; set; }
+        public string Password { get; set; }
+    }
+
+    public class CPLsaChangePasswordDto : CPLsaValidatePasswordDto
+    {
+        public string NewPassword { get; set; }
+    }
+
+    public class CPResetPinDto
+    {
+        public Guid UserID { get; set; }
+        public Guid DeviceID { get; set; }
+        public string NewPin { get; set; }
+    }
+
+    public class CPSecureKeyExchangeDto
+    {
+        public Guid UserID { get; set; }
+        public Guid DeviceID { get; set; }
+    }
+
+    public class CPTokenOwnershipDto
+    {
+        public Guid UserID { get; set; }
+        public string DeviceIdentifier { get; set; }
+    }
+
+    public class CPRequestOtpViaHubDto
+    {
+        public Guid UserID { get; set; }
+        public int Method { get; set; }
     }
 }

@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 
-namespace GateKeeper.Setup.Windows
+namespace GateKeeper.Common.LocalServerDto
 {
   /// <summary>
   /// Body for a single setting change; Value travels as a string whatever the setting's type.

@@ -4,13 +4,13 @@ using System.Reflection;
 using GateKeeper.Native.Windows;
 using Serilog;
 
-namespace GateKeeper.Service.Windows
+namespace GateKeeper.Core
 {
     /// <summary>
     /// Starts the companion desktop tools in a user session. Every launcher catches its own
     /// exceptions and reports failure as false, so callers never see a throw.
     /// </summary>
-    public sealed class LaunchApplications
+    public sealed class GateKeeperApps
     {
         private static readonly string    SWITCHUSER_FILENAME  = "GateKeeper.SwitchUser.Windows.exe";
         private static readonly string    CONNECTUSER_FILENAME = "GateKeeper.ConnectUser.Windows.exe";
@@ -20,9 +20,9 @@ namespace GateKeeper.Service.Windows
         private static readonly string    PREVENT_TIMEOUT_FILENAME = "GateKeeper.PreventTimeout.Windows.exe";
         private static readonly string    ISACTIVE_FILENAME = "GateKeeper.IsActive.Windows.exe";
         /// <summary>
-        /// Folder holding the service assembly.
+        /// Folder holding the service assembly (GateKeeper.Core sits beside it).
         /// </summary>
-        private static readonly string    GKFOLDER = Path.GetDirectoryName(Assembly.GetAssembly(typeof(GKService)).Location);
+        private static readonly string    GKFOLDER = Path.GetDirectoryName(Assembly.GetAssembly(typeof(GateKeeperApps)).Location);
 
         private static readonly string    SCREENLOCK_FILENAME = "GateKeeper.ScreenLock.Windows.exe";
         
@@ -33,7 +33,7 @@ namespace GateKeeper.Service.Windows
         /// True when the active console session has a signed-in user name. When it is true, every
         /// launcher uses the active session and ignores any session id it was given.
         /// </summary>
-        private static bool IsSessionActive => !String.IsNullOrEmpty(NativeMethods.GetUsername((int)NativeMethods.WTSGetActiveConsoleSessionId()));
+        public static bool IsSessionActive => !String.IsNullOrEmpty(NativeMethods.GetUsername((int)NativeMethods.WTSGetActiveConsoleSessionId()));
 
         /// <summary>
         /// UInt32.MaxValue means no session was given. If nobody is signed in at the console and no
@@ -270,21 +270,23 @@ namespace GateKeeper.Service.Windows
         }
 
         /// <summary>
-        /// The id is passed to the tool as its argument string, in the default Guid "D" format.
+        /// The credential id and the days left before the password expires are passed to the tool
+        /// as its two arguments; with neither, it looks for the credential itself.
         /// </summary>
-        public static bool LaunchADUpdate(System.Guid id, uint sessionID = UInt32.MaxValue)
+        public static bool LaunchADUpdate(string id = "", string expiryDays = "", uint sessionID = UInt32.MaxValue)
         {
             bool success = false;
+            string args = (id + " " + expiryDays).Trim();
 
             try
             {
                 if (IsSessionActive)
                 {
-                    success = NativeMethods.LaunchAsCurrentUser(ADUPDATE_FILENAME, id.ToString(), UInt32.MaxValue);
+                    success = NativeMethods.LaunchAsCurrentUser(ADUPDATE_FILENAME, args, UInt32.MaxValue);
                 }
                 else if (sessionID != UInt32.MaxValue)
                 {
-                    success = NativeMethods.LaunchAsCurrentUser(ADUPDATE_FILENAME, id.ToString(), sessionID);
+                    success = NativeMethods.LaunchAsCurrentUser(ADUPDATE_FILENAME, args, sessionID);
                 }
             }
             catch (Exception)

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Win32;
 
-namespace GateKeeper.Service.Windows
+namespace GateKeeper.Core
 {
     /// <summary>
     /// A utility class to determine a Windows version
@@ -152,6 +152,11 @@ namespace GateKeeper.Service.Windows
         }
 
         /// <summary>
+        /// Windows 10 or later, on a client (not server) installation.
+        /// </summary>
+        public static bool IsWindows10OrAboveAndNotServer => WinMajorVersion >= 10 && !IsServer;
+
+        /// <summary>
         /// Reads the 32-bit registry view. A missing key, or a read error, leaves the value as
         /// "False".
         /// </summary>
@@ -200,7 +205,7 @@ namespace GateKeeper.Service.Windows
             value = null;
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
+                RegistryKey rk = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
                 if (rk == null)
                 {
                     return false;

@@ -1,0 +1,58 @@
+namespace GateKeeper.Core
+{
+    /// <summary>
+    /// The service's user-facing messages; each name is a key of Resources/Messages.resx.
+    /// </summary>
+    public enum MessageCodes
+    {
+        BLENotScanning,
+        BLEStartScanning,
+        BluetoothNotReady,
+        CantUpdateCredentials,
+        CoincidentDetection,
+        ConnectionFailed,
+        CouldNotConnectToServer,
+        CouldNotReachServer,
+        DeviceNotInRange,
+        FirmwareUpdateFailed,
+        FirmwareUpdateSuccessful,
+        IncorrectPIN,
+        InserTokenOrConnectToNetwork,
+        InvalidPIN,
+        InvalidUserOneID,
+        MatchingDeviceNotFound,
+        NewPINCannotMatchOld,
+        NewPinSameAsOldPin,
+        NoCredentialsFound,
+        NoServerConnection,
+        NoTokensInRange,
+        NoTokensOrKeysMatch,
+        NoUserConnected,
+        NoValidCredentialsFound,
+        NotConnectedToUserOnePIN,
+        NotInRangeWithComputer,
+        PINDoesNotMatchRequirements,
+        PINSet,
+        PinAlreadyUsed,
+        PinCanBeFixed,
+        PinIncorrect,
+        PinMismatch,
+        PinNotSpecified,
+        PinUpdated,
+        PleaseCheckServerConnection,
+        PleaseCheckYourPINandRetry,
+        PleaseEnableTheBluetoothFeature,
+        PleaseMoveCloser,
+        PleaseMoveCloserAndRetry,
+        PleaseMoveYourDeviceCloserAndRetry,
+        PleaseTouchYourCard,
+        PoorSignalQuality,
+        PresenceSignalTooWeak,
+        RecordNotFound,
+        RemoveAllKeysAndContactAdmin,
+        SecuredAccessToServer,
+        ServerUnavailable,
+        UnsecuredPin,
+        UserConnectedSuccessfully
+    }
+}
