@@ -17,7 +17,8 @@ namespace GateKeeper.Common
         Visible = 0x10,
         ButtonPress = 0x20,
         NoChange = 0x40,
-        Match = 0x80
+        // A key whose decision is Unlock matches its user (the Core reads nearby users as Match).
+        Match = Unlock
     }
 
     /// <summary>

@@ -436,6 +436,11 @@ namespace GateKeeper.API
                 try
                 {
                     var result = _httpClient.GetAsync(_baseURL + "/UserSettings/GetCurrentUser").Result;
+                    // The current service answers 404 rather than a null body when no user is connected.
+                    if (result.StatusCode == System.Net.HttpStatusCode.NotFound)
+                    {
+                        return null;
+                    }
                     if (result.IsSuccessStatusCode)
                     {
                         // Deserialized dynamically because the service's field names differ from

@@ -1325,7 +1325,7 @@ namespace GateKeeper.Core
             List<DBSecure.Models.GKDevice> nearbyDevicesInDatabase = new List<DBSecure.Models.GKDevice>();
 
             foreach (string deviceId in devicesToRead) {
-                var device = AsyncHelper.RunSync(() => DBAccessSecure.GetDeviceAsync(x => x.DeviceID == deviceId));
+                var device = AsyncHelper.RunSync(() => DBAccessSecure.GetDeviceAsync(x => x.DeviceID == deviceId, true));
 
                 // Devices that are missing from the store, or that have no owning user, are
                 // dropped here. This guarantees that GKUser is never null in the grouping that

@@ -60,8 +60,8 @@ namespace GateKeeper.Core
                 return;
             }
 
-            // Check if the session is active
-            if (!GateKeeperApps.IsSessionActive)
+            // Check if the session is active (Mono has no WTS sessions to ask: the lock goes on to its method)
+            if (Type.GetType("Mono.Runtime") == null && !GateKeeperApps.IsSessionActive)
             {
                 return;
             }

@@ -41,7 +41,7 @@ namespace GateKeeper.Core
                 {
                     return Result<List<Device>>.Fail("User not connected", HttpStatusCode.NotFound);
                 }
-                var user = await DBAccessSecure.GetUserAsync(x => x.ID == connectedUser.UserID);
+                var user = await DBAccessSecure.GetUserAsync(x => x.ID == connectedUser.UserID, includeDevices: true);
                 if (user == null)
                 {
                     return Result<List<Device>>.Fail("User not found", HttpStatusCode.NotFound);

@@ -141,7 +141,8 @@ namespace GateKeeper.Core
                 ConnectNewUser(user, device, credID, false);
             }
 
-            if (device.Type == DeviceType.Watch || device.Type == DeviceType.Band || device.Type == DeviceType.Pendrop || device.Type == DeviceType.TOTP)
+            // The GateKeeper tokens (BLE_DEVICE_TYPES) are set up too: BLEManager tracks them for the proximity lock.
+            if (device.Type == DeviceType.Watch || device.Type == DeviceType.Band || device.Type == DeviceType.Pendrop || device.Type == DeviceType.TOTP || BLEManager!.BLE_DEVICE_TYPES.Contains(device.Type))
             {
                 BLEManager!.PostConnectNewUserDeviceSetup(device);
             }

@@ -8,14 +8,14 @@ using System.Runtime.ConstrainedExecution;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using GateKeeper.DataService.Windows.Models;
-using GateKeeper.DataService.Windows.Models.Enums;
+using GateKeeper.Common;
+using GateKeeper.Common.LocalServerDto;
 using Newtonsoft.Json;
 using Serilog;
 
 namespace GateKeeper.DataService.Windows
 {
-    public static class APICalls
+    public static class APICallsHttp
     {
         /// <summary>
         /// Resolved once, when the class is first used. Every URL built below uses this base, so
@@ -292,9 +292,9 @@ namespace GateKeeper.DataService.Windows
         /// <summary>
         /// Any failure, including a network exception, is reported as an incorrect email.
         /// </summary>
-        public static async Task<Result<GKUser>> FindUserByEmail(String email)
+        public static async Task<Result<GateKeeperUser>> FindUserByEmail(String email)
         {
-            var result = new Result<GKUser>();
+            var result = new Result<GateKeeperUser>();
 
             try
             {
@@ -304,7 +304,7 @@ namespace GateKeeper.DataService.Windows
                 {
                     var response = await request.Content.ReadAsStringAsync();
 
-                    result.Data = JsonConvert.DeserializeObject<GKUser>(response);
+                    result.Data = JsonConvert.DeserializeObject<GateKeeperUser>(response);
                     result.Succeeded = true;
                     result.ErrorMessage = "";
                 }
@@ -743,7 +743,7 @@ namespace GateKeeper.DataService.Windows
         /// Unlike the other methods, this one rethrows on failure, wrapped with a fixed message, so
         /// callers must catch.
         /// </summary>
-        public static async Task<Result> ConnectCredential(CredentialInfo credential)
+        public static async Task<Result> ConnectCredential(FindCredentialInfo credential)
         {
             var result = new Result();
             try

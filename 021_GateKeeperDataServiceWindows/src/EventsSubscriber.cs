@@ -27,7 +27,7 @@ namespace GateKeeper.DataService.Windows {
             Task.Run(PeriodicResubscribeLoop);
         }
 
-        public static async Task<Result> SubscribeAsync(string[] topics)
+        public static async Task<Result> SubscribeAsync(params string[] topics)
         {
             if (topics != null)
             {
@@ -48,7 +48,7 @@ namespace GateKeeper.DataService.Windows {
             return await NamedPipeClient.SubscribeAsync(_topics.ToArray());
         }
 
-        public static async Task<Result> UnsubscribeAsync(string[] topics)
+        public static async Task<Result> UnsubscribeAsync(params string[] topics)
         {
             if (topics == null || topics.Length == 0)
                 return Result.Success();

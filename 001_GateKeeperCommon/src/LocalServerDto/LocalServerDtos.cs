@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-namespace GateKeeper.Common.LocalServerDto
+namespace GateKeeper.Common
 {
+    // The clients name these two as GateKeeper.Common types.
     /// <summary>
     /// A credential created or updated by a client.
     /// </summary>
@@ -18,15 +19,18 @@ namespace GateKeeper.Common.LocalServerDto
         public string Meta { get; set; }
     }
 
-    public class GuidListDto
-    {
-        public List<Guid> Ids;
-    }
-
     public class CredentialFeature
     {
         public string Key { get; set; }
         public string Value { get; set; }
+    }
+}
+
+namespace GateKeeper.Common.LocalServerDto
+{
+    public class GuidListDto
+    {
+        public List<Guid> Ids;
     }
 
     public class FeedbackDto

@@ -1,7 +1,8 @@
 using GateKeeper.Common;
 using GateKeeper.Common.NamedPipes;
-using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
+using System.Dynamic;
 using System.Net;
 using System.Threading.Tasks;
 
@@ -65,11 +66,25 @@ namespace GateKeeper.Core.Util
         }
 
         /// <summary>
-        /// The query is a JSON object; members are read dynamically (query?.id). Null when absent.
+        /// The query is a JSON object; members are read dynamically (query?.id), ignoring case as the
+        /// clients send them capitalised (PIN, ID). Null when absent.
         /// </summary>
         public static dynamic ParseQuery(string query)
         {
-            return string.IsNullOrEmpty(query) ? null : JsonConvert.DeserializeObject(query);
+            return string.IsNullOrEmpty(query) ? null : new Query(JObject.Parse(query));
+        }
+
+        private sealed class Query : DynamicObject
+        {
+            private readonly JObject _members;
+
+            public Query(JObject members) => _members = members;
+
+            public override bool TryGetMember(GetMemberBinder binder, out object result)
+            {
+                result = _members.GetValue(binder.Name, StringComparison.OrdinalIgnoreCase);
+                return true;
+            }
         }
 
         public static T ParsePayload<T>(string payload)
