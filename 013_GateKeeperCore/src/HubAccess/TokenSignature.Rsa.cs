@@ -1,13 +1,12 @@
 using System;
-using System.Security.Cryptography;
-using System.Text;
 using GateKeeper.Common;
+using GateKeeper.Cryptography;
 
 namespace GateKeeper.Core.HubAccess
 {
     /// <summary>
     /// RSA half of TokenSignature. The registry key is an RSA key pair in XML form; signatures are
-    /// RSA PKCS#1 v1.5 over SHA-256 of the UTF-8 text, carried as Base64. The hub holds the same
+    /// GateKeeper.Cryptography's TokenSigning (shared with 035's TokenRequest). The hub holds the same
     /// pair: it checks request signatures with it and signs each JWT it issues with it.
     /// </summary>
     internal partial class TokenSignature
@@ -26,12 +25,7 @@ namespace GateKeeper.Core.HubAccess
 
             try
             {
-                using (var rsa = RSA.Create())
-                {
-                    rsa.FromXmlString(key);
-                    var signature = rsa.SignData(Encoding.UTF8.GetBytes(data), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                    return Convert.ToBase64String(signature);
-                }
+                return TokenSigning.Sign(key, data);
             }
             catch (Exception ex)
             {
@@ -53,11 +47,7 @@ namespace GateKeeper.Core.HubAccess
 
             try
             {
-                using (var rsa = RSA.Create())
-                {
-                    rsa.FromXmlString(key);
-                    return rsa.VerifyData(Encoding.UTF8.GetBytes(jwt), Convert.FromBase64String(signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                }
+                return TokenSigning.Verify(key, jwt, signature);
             }
             catch (Exception ex)
             {

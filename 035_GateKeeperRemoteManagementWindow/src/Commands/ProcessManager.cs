@@ -15,6 +15,17 @@ public class ProcessManager
     public IEnumerable<Process> GetProcesses()
     {
         List<Process> processes = new List<Process>();
+        if (!OperatingSystem.IsWindows())
+        {
+            // No WMI here: the same list from the process table.
+            foreach (var process in System.Diagnostics.Process.GetProcesses())
+            {
+                processes.Add(new Process { Name = process.ProcessName, ProcessId = (uint)process.Id, SessionId = (uint)process.SessionId, Id = Guid.NewGuid() });
+            }
+
+            return processes;
+        }
+
         ConnectionOptions conopt = new();
         ManagementScope scope = new ManagementScope(@"root\CIMV2", conopt);
         ObjectQuery q = new ObjectQuery("SELECT * FROM Win32_Process" + "");
@@ -47,6 +58,22 @@ public class ProcessManager
     public bool TerminateProcess(string processName, string processId)
     {
         bool outcome = false;
+        if (!OperatingSystem.IsWindows())
+        {
+            // No WMI here: the same name and ID rule on the process table.
+            try
+            {
+                using var process = System.Diagnostics.Process.GetProcessById(int.Parse(processId));
+                if (process.ProcessName != processName) return false;
+                process.Kill();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         ConnectionOptions conopt = new();
         ManagementScope scope = new ManagementScope(@"root\CIMV2", conopt);
 

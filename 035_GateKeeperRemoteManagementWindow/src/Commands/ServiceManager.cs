@@ -1,6 +1,5 @@
 using GateKeeper.RemoteManagement.Windows.Helpers;
 using GateKeeperHub.RPC.Models;
-using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Collections.Generic;
 using System.Linq;

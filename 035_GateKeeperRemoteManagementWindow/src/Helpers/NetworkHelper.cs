@@ -6,7 +6,11 @@ namespace GateKeeper.RemoteManagement.Windows.Helpers;
 
 public class NetworkHelper
 {
-	public static string GetLocalIpAddress()
+	/// <summary>
+	/// routeProbeAddress (the setting Network:RouteProbeAddress) is the address whose route is
+	/// looked up; without it, 8.8.8.8.
+	/// </summary>
+	public static string GetLocalIpAddress(string? routeProbeAddress = null)
 	{
 		var ipAddress = string.Empty;
 		try
@@ -15,7 +19,7 @@ public class NetworkHelper
 			{
 				// Connecting a UDP socket sends no packet; it only picks the outbound interface,
 				// whose address becomes the local endpoint.
-				socket.Connect("8.8.8.8", 65530);
+				socket.Connect(routeProbeAddress ?? "8.8.8.8", 65530);
 				IPEndPoint endPoint = socket.LocalEndPoint as IPEndPoint;
 				ipAddress = endPoint.Address.ToString();
 			}
