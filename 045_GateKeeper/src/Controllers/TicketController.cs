@@ -149,6 +149,7 @@ namespace GateKeeper.Controllers
                         UpdatedDate = now,
                         IsDeleted = false,
                         AccesibleLoungeId = model.AccesibleLoungeId,
+                        ExpireLimitInHours = model.ExpireLimitInHours,
                         FlightNumber = model.FlightNumber
                     };
 
