@@ -10,6 +10,10 @@ namespace GateKeeper.Common
         Moving,
         NoMotion = Steady,
         Motion = Moving,
+        // The retail line's names (036, 038).
+        Still = Steady,
+        STILL = Steady,
+        MOVING = Moving,
         
     }
     public class DecisionEngine

@@ -18,7 +18,23 @@ namespace GateKeeper.Common
         ButtonPress = 0x20,
         NoChange = 0x40,
         // A key whose decision is Unlock matches its user (the Core reads nearby users as Match).
-        Match = Unlock
+        Match = Unlock,
+
+        // The retail line's names for the same roles (a value prints under any one of its names).
+        // None takes no second name: a [Flags] enum prints every further zero name in each value.
+        // 036's Program (over this library's DecisionEngine):
+        LOCK = Lock, UNLOCK = Unlock,
+        // 036's UserWindow: a lock waiting while the key is near, a lock, an unlock.
+        LockNear = AwaitingLock, LockFar = Lock, UnlockNear = Unlock,
+        // 036's own chi-square engine names its unlock branch Far and its two lock branches
+        // NearAndStill (lock) and NearAndMoving (lock still waiting).
+        Far = Unlock, NearAndStill = Lock, NearAndMoving = AwaitingLock,
+        // 037's service; a click of the key, near or not, is its button decision.
+        GKDC_DECISION_TO_LOCK = Lock, GKDC_DECISION_TO_UNLOCK = Unlock,
+        GKDC_DECISION_TO_LOCK_BUTTON = ButtonPress, GKDC_DECISION_TO_UNLOCK_BUTTON = ButtonPress,
+        // 038's Dashboard and UserWindow.
+        Locked = Lock, HardLocked = Lock, Unlocked = Unlock,
+        INRANGE = Unlock, OUTOFRANGE = Lock, TOUCHING = Touching, MOVED = AwaitingLock
     }
 
     /// <summary>

@@ -6,6 +6,9 @@ namespace GateKeeper.Common
     public enum GateKeeperKeyType
     {
         Address,
-        PairID
+        PairID,
+        // 037's names: a key fob is known by its address, a phone by its pairing ID.
+        KEYFOB = Address,
+        MOBILE = PairID
     }
 }

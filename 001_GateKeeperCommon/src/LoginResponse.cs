@@ -9,6 +9,11 @@ namespace GateKeeper.Common
     public class LoginResponse
     {
         public Guid UserID { get; set; }
+        /// <summary>
+        /// The retail service (037) names UserID ID: the login's id, which the credential provider
+        /// hands back when it updates that login's password.
+        /// </summary>
+        public Guid ID { get { return UserID; } set { UserID = value; } }
         public NetworkCredential Credential { get; set; }
         public string Message { get; set; }
     }

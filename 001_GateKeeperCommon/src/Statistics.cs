@@ -51,14 +51,14 @@ namespace GateKeeper.Common {
       TotalSecureTime += screensaverTimeout;
     }
 
-    public void Unlock(int keys) {
+    public void Unlock(int keys = 0) {
       Today.Unlocks++;
       TotalUnlocks++;
       Today.Keystrokes += keys;
       TotalKeystrokes += keys;
     }
 
-    public bool SendStats(Uri url, bool enterprise) {
+    public bool SendStats(Uri url, bool enterprise = false) {
       try {
         WebClient client = new WebClient();
         client.Headers.Add("Accept", "plain/text");

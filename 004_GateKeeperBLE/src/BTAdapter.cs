@@ -5,7 +5,7 @@ using System.IO.Ports;
 using System.Linq;
 using GateKeeper.BLE.Serial;
 using GateKeeper.BLE.BLEHci;
-using GateKeeper.BLE.BLEHci.GAPCmds;
+using static GateKeeper.BLE.BLEHci.GAPCmds;
 using GateKeeper.BLE.BLEHci.GAPEvents;
 
 namespace GateKeeper.BLE
@@ -24,6 +24,7 @@ namespace GateKeeper.BLE
         public event EventHandler DongleConnected;
         public event EventHandler DongleDisconnected;
         public event EventHandler<Exception> Error;
+        public event EventHandler<BTDevice> DeviceConnected;
         public event EventHandler<string> Debug;
         public bool IsStarted {
             get;
@@ -120,7 +121,7 @@ namespace GateKeeper.BLE
                         var cmd = new GAP_EstablishLinkRequest()
                         {
                             addrTypePeer = GAP_AddrType.Static,
-                            peerAddr = address.Address,
+                            peerAddr = address.AddressBytes,
                             whiteList = GAP_EnableDisable.Disable,
                         };
                         var responses = default(List<HCIEvent>);
@@ -137,7 +138,11 @@ namespace GateKeeper.BLE
                                    select new GAP_EstablishLink(n._data);
                         foreach (GAP_EstablishLink res in conn)
                             if (res.Status == 0x00)
-                                return new BTDevice(this, address, res.ConnHandle);
+                            {
+                                var device = new BTDevice(this, address, res.ConnHandle);
+                                DeviceConnected?.Invoke(this, device);
+                                return device;
+                            }
                     }
                     catch (IOException e)
                     {
@@ -227,6 +232,17 @@ namespace GateKeeper.BLE
                 HandleError(e);
             }
 
+            return ret;
+        }
+
+        /// <summary>
+        /// Runs the given number of scans one after another and returns all their results.
+        /// </summary>
+        public List<BTScanResult> Scan(uint iterations)
+        {
+            var ret = new List<BTScanResult>();
+            for (uint i = 0; i < iterations; i++)
+                ret.AddRange(Scan());
             return ret;
         }
 

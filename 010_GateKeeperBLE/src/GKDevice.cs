@@ -83,10 +83,12 @@ namespace GateKeeper.BLE
             return Device.ReadRSSI();
         }
 
+#if !BLE_GEN2 // 004's older IBTDevice (037's build) has no such member.
         public Dictionary<ushort, byte[]> DiscoverAllCharacteristics(ushort handle)
         {
             return Device.DiscoverAllCharacteristics(handle);
         }
+#endif
 
         public ushort[] FindCharacteristicHandle(byte[] uuid)
         {

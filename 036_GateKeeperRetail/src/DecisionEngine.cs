@@ -425,7 +425,7 @@ namespace GateKeeper.Retail
             //this is to fixed decision never change for undecided zone.
             else if (lnresult > LN_UNLOCK && lnresult < LN_LOCK)
             {
-                Decision = DecisionType.Undecided;
+                Decision = DecisionType.None;
             }
             //lock
             //logs of slopes are all greater than 10, AND

@@ -17,12 +17,6 @@ using log4net;
 
 namespace GateKeeper.Retail
 {
-    /// <summary>
-    /// Windows turns off GateKeeper login: cp_Login refuses it and cp_Ping hides the prompt.
-    /// AutoUnlock logs in on an empty PIN, and PIN requires one.
-    /// </summary>
-    public enum LoginOption { AutoUnlock, Windows, PIN }
-
     class Program
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
@@ -146,7 +140,7 @@ namespace GateKeeper.Retail
                         if (e.Mode == PowerModes.Suspend && Program.state.IsDeviceConnected)
                         {
                             // Going into standby - pause BT thread
-                            Program.state.Engine.Decision = DecisionType.NONE;
+                            Program.state.Engine.Decision = DecisionType.None;
                             Program.state.BT.Stop();
                         }
                         else if (e.Mode == PowerModes.Resume)

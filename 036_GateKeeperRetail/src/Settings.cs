@@ -6,6 +6,7 @@ using System.Security.Principal;
 using System.Text;
 using Newtonsoft.Json;
 using System.Net;
+using GateKeeper.Common;
 
 namespace GateKeeper.Retail
 {
@@ -50,6 +51,9 @@ namespace GateKeeper.Retail
 
             var json = JsonConvert.SerializeObject(this);
             File.WriteAllText(SETTINGS_PATH, json);
+
+            // Mono keeps no Windows ACLs (the file's Unix mode stands).
+            if (Type.GetType("Mono.Runtime") != null) return;
 
             // Automatically give users access to settings folder
             var di = new DirectoryInfo(SETTINGS_PATH);

@@ -17,7 +17,7 @@ namespace GateKeeper.Retail
         public BTAdapter BT { get; private set; }
         public CredentialProvider CP { get; private set; }
         public BTDevice Device { get; set; }
-        public DecisionEngine Engine { get; set; }
+        public Common.DecisionEngine Engine { get; set; }
         public bool IsKeyRegistered { get { return Settings.Address != null; } }
         public bool IsDeviceConnected { get { return Device != null && Device.IsConnected; } }
 
@@ -29,7 +29,7 @@ namespace GateKeeper.Retail
             BT = new BTAdapter();
             CP = new CredentialProvider();
             Device = null;
-            Engine = new DecisionEngine();
+            Engine = new Common.DecisionEngine();
             Engine.Reset(30, 100, 65, 74, 1.5);
             Engine.rssiDecision.ResetDistributionPreset(Settings.LockDistance);
 

@@ -279,7 +279,7 @@ namespace GateKeeper.Retail
                         case DecisionType.LockFar:
                             this.signalBar.Foreground = Brushes.OrangeRed;
                             break;
-                        case DecisionType.UnlockFar:
+                        case DecisionType.None:
                             this.signalBar.Foreground = Brushes.OrangeRed;
                             break;
                         case DecisionType.UnlockNear:

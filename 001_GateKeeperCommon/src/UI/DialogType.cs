@@ -6,7 +6,16 @@ namespace GateKeeper.Common.UI {
     Error,
     Info,
     Success,
-    Warning
+    Warning,
+    // The retail line's names (036, 038); the oldest named the plain dialog after its buttons.
+    ERROR = Error,
+    INFO = Info,
+    INFORMATION = Info,
+    SUCCESS = Success,
+    WARNING = Warning,
+    Ok = Info,
+    OkCancel = Info,
+    Single = Info
   }
 
   /// <summary>
@@ -15,6 +24,9 @@ namespace GateKeeper.Common.UI {
   public enum DialogButtons {
     OKCancel,
     SkipOK,
-    YesNo
+    YesNo,
+    // The retail line's names (036, 038).
+    OKSkip = SkipOK,
+    YESNO = YesNo
   }
 }

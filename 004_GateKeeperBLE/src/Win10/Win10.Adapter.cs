@@ -1,4 +1,3 @@
-using GateKeeper.Common.Extension;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
