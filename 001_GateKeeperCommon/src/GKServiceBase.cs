@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.ServiceProcess;
 
@@ -27,6 +28,45 @@ namespace GateKeeper.Common
         public void ManualContinue()
         {
             this.OnContinue();
+        }
+
+        /// <summary>
+        /// A service's Main: runs it under the service manager, or from a console with a key loop.
+        /// </summary>
+        public void Run(string[] args)
+        {
+            // Mono reports UserInteractive as false even in a terminal; there a console on stdin counts.
+            if (Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null && !Console.IsInputRedirected))
+            {
+                Console.WriteLine("1: Send stop command");
+                Console.WriteLine("2: Send start command");
+                Console.WriteLine("ENTER: Send stop command and quit");
+
+                ManualStart(args);
+
+                while (true)
+                {
+                    var key = Console.ReadKey(true).Key;
+                    if (key == ConsoleKey.Enter)
+                    {
+                        break;
+                    }
+                    else if (key == ConsoleKey.D1)
+                    {
+                        ManualStop();
+                    }
+                    else if (key == ConsoleKey.D2)
+                    {
+                        ManualStart(args);
+                    }
+                }
+
+                ManualStop();
+            }
+            else
+            {
+                ServiceBase.Run(new ServiceBase[] { this });
+            }
         }
     }
 }

@@ -10,6 +10,8 @@ using log4net;
 using System.Diagnostics;
 using System.ServiceModel;
 using System.Text;
+// Shapes has a Path too; the file paths here are System.IO's.
+using Path = System.IO.Path;
 
 namespace GateKeeper.Retail.UI
 {

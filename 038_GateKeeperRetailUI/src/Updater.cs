@@ -74,6 +74,20 @@ namespace GateKeeper.Retail.UI
         }
 
 
+        /// <summary>
+        /// Where the (older) HelpWindow sends the user for an update.
+        /// </summary>
+        public static readonly string SOFTWARE_URL = "https://downloads.example/software/retail/stable/";
+
+        /// <summary>
+        /// The HelpWindow's form: whether there is an update, without its notes.
+        /// </summary>
+        public static bool CheckForUpdates(Assembly assemblyToCheck)
+        {
+            string notes = "";
+            return CheckForUpdates(assemblyToCheck, ref notes);
+        }
+
         public static string GetAssemblyVersion(Assembly assembly, int fieldCount)
         {
             return assembly.GetName().Version.ToString(fieldCount);

@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
 using Common = GateKeeper.Common;
+using GateKeeper.Common;
 
 namespace GateKeeper.Retail.UI
 {

@@ -110,16 +110,21 @@ namespace GateKeeper.DRAROTIX
 
 		private void Run()
 		{
+			NamedPipeServerStream pipe = null;
 			while (!stopping && pipeThread == Thread.CurrentThread)
 			{
 				try
 				{
-					using (var pipe = CreatePipe())
+					pipe = pipe ?? CreatePipe();
+					pipe.WaitForConnection();
+					if (stopping)
+						break;
+					// The next instance waits before this one closes, so a caller that comes
+					// meanwhile is taken (on Mono it would be dropped with the closing socket).
+					using (var served = pipe)
 					{
-						pipe.WaitForConnection();
-						if (stopping)
-							break;
-						Serve(pipe);
+						pipe = CreatePipe();
+						Serve(served);
 					}
 				}
 				catch (Exception e)
@@ -127,18 +132,19 @@ namespace GateKeeper.DRAROTIX
 					Error?.Invoke(this, e);
 				}
 			}
+			pipe?.Dispose();
 		}
 
 		private static NamedPipeServerStream CreatePipe()
 		{
 			// Mono's pipes are Unix sockets: byte mode, and no ACL.
 			if (Type.GetType("Mono.Runtime") != null)
-				return new NamedPipeServerStream(NAMED_PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Byte);
+				return new NamedPipeServerStream(NAMED_PIPE_NAME, PipeDirection.InOut, 2, PipeTransmissionMode.Byte);
 
 			PipeSecurity pipeSecurity = new PipeSecurity();
 			pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
 				PipeAccessRights.ReadWrite, AccessControlType.Allow));
-			return new NamedPipeServerStream(NAMED_PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.None, 4096, 4096, pipeSecurity);
+			return new NamedPipeServerStream(NAMED_PIPE_NAME, PipeDirection.InOut, 2, PipeTransmissionMode.Message, PipeOptions.None, 4096, 4096, pipeSecurity);
 		}
 
 		private void Serve(Stream pipe)
