@@ -1,0 +1,9 @@
+// Compile-only stand-in for HandyControl (not served): only the members that the clients call; it does nothing.
+using System.Windows;
+
+namespace HandyControl.Controls
+{
+    public class MessageBox : Window
+    {
+    }
+}
