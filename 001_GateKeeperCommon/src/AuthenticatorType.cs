@@ -14,6 +14,7 @@ namespace GateKeeper.Common
         SmartCard = 0x08,
         Token = GateKeeper,
         Bluetooth = GateKeeper,
-        BluetoothLowEnergy = GateKeeper
+        BluetoothLowEnergy = GateKeeper,
+        OTPCode = OTP
     }
 }

@@ -45,6 +45,14 @@ namespace GateKeeper.Common
         Windows = WindowsLocal,
         WinLocal = WindowsLocal,
         Local = WindowsLocal,
-        ADLocal = WindowsLocal
+        ADLocal = WindowsLocal,
+        // The client's names (011): a domain, an Entra ID domain, a website, a Windows computer (local or remote
+        // desktop) and a website with its OTP secret.
+        LocalDomain = Domain,
+        AzureADDomain = AzureAD,
+        Website = Web,
+        RemoteLocalWindows = WindowsLocal,
+        RemoteWindows = RDP,
+        Password_With_OTP = Otp
     }
 }

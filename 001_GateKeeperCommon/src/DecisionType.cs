@@ -18,7 +18,10 @@ namespace GateKeeper.Common
         ButtonPress = 0x20,
         NoChange = 0x40,
         // A key whose decision is Unlock matches its user (the Core reads nearby users as Match).
-        Match = Unlock
+        Match = Unlock,
+        // The client's names (011): a user let in, and no decision yet.
+        Accepted = Unlock,
+        Undecided = None
     }
 
     /// <summary>

@@ -72,6 +72,20 @@ namespace GateKeeper.Common
         VBandwidthTag = 30,
         [Display(Name = "MOBILEPHONE")]
         MobilePhone = 31,
-        Smartcard = SmartCard
+        [Display(Name = "THERMOMETER")]
+        Thermometer = 32,
+        Smartcard = SmartCard,
+        // The client's names (011) for the same kinds: phones, the Bluetooth tokens, the smart card, the MIFARE
+        // chain, beacons, the watch and the phone app.
+        iPhone = IPhone,
+        iOS = IPhone,
+        GKBT = GKChain,
+        GKBTPlus = Halberd,
+        GKSmartCard = SmartCard,
+        miGKChain = BluetoothMIFARE,
+        GateKeeperBeacon = BluetoothBeacon,
+        GateKeeperBeaconPro = BluetoothBeacon,
+        GateKeeperWatch = Watch,
+        NativeApp = MobilePhone
     }
 }

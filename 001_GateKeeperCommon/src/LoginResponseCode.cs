@@ -30,6 +30,16 @@ namespace GateKeeper.Common
         LockComputerDisabled,
         BluetoothNotReady,
         BLENotScanningAndWiFiNotConnected,
-        NotInUse
+        NotInUse,
+        NeedsMfa,
+        MfaTimeout,
+        MfaCancelled,
+        // The client's names (011) for the answers it explains to the user.
+        NoDevicesInRange = BLENotScanningAndWiFiNotConnected,
+        Denied = InvalidPIN,
+        DeviceNotInProximity = InsufficientUnlockProbability,
+        DeviceNotSeen = UnknownDevice,
+        NoCredentials = UnknownUser,
+        OptDenied = InvalidOTP
     }
 }

@@ -1,5 +1,6 @@
 using GateKeeper.Client.Windows.Helpers;
 using GateKeeper.Client.Windows.Properties;
+using Settings = GateKeeper.Client.Windows.Properties.Settings;
 using GateKeeper.Client.Windows.Views;
 using GateKeeper.Common;
 using HandyControl.Themes;

@@ -8,5 +8,15 @@ namespace GateKeeper.Client.Windows
         Unknown = 0,
         Running = 1,
         Stopped = 2,
+        // The names the screens use, by role: the service answers, or it doesn't.
+        Connected = Running,
+        Available = Running,
+        Initialized = Running,
+        Disconnected = Stopped,
+        NotAvailable = Stopped,
+        // Before the first status answer.
+        Loading = 3,
+        Error = 4,
+        Shutdown = 5,
     }
 }

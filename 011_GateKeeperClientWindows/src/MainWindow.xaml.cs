@@ -1,4 +1,3 @@
-using GateKeeper.Client.Windows.Configurations;
 using GateKeeper.Client.Windows.Helpers;
 using GateKeeper.Client.Windows.ViewModels;
 using GateKeeper.Common;
@@ -30,16 +29,15 @@ using GateKeeper.Client.Windows.Extensions;
 using Button = System.Windows.Controls.Button;
 using GateKeeper.Client.Windows.Views.UserControls;
 using GateKeeper.Client.Windows.Properties;
+using Settings = GateKeeper.Client.Windows.Properties.Settings;
 using GateKeeper.Native.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
-using GateKeeper.Client.Windows.Entities;
 using System.Windows.Forms;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Globalization;
 using System.Threading;
-using NotificationType = GateKeeper.Common.NotificationType;
 using HandyControl.Tools;
 
 namespace GateKeeper.Client.Windows

@@ -1,4 +1,6 @@
+using GateKeeper.Client.Windows.Commands;
 using GateKeeper.Client.Windows.Extensions;
+using GateKeeper.Common;
 using System.Diagnostics;
 using System.Threading.Tasks;
 

@@ -1,3 +1,4 @@
+using GateKeeper.Client.Windows.Commands;
 using GateKeeper.Client.Windows.Extensions;
 using GateKeeper.Common;
 using System;

@@ -1,3 +1,4 @@
+using GateKeeper.Client.Windows.Commands;
 using GateKeeper.Client.Windows.ViewModels;
 using GateKeeper.Common;
 using GateKeeper.DataService.Windows;
@@ -70,7 +71,7 @@ namespace GateKeeper.Client.Windows.ViewModels
             },
                 err => { });
 
-            GateKeeper.DataService.Windows.DataProvider.Instance.OnSessionLockEventReceived += Instance_OnSessionLockEventRecevied;
+            GateKeeper.Client.Windows.DataProvider.Instance.OnSessionLockEventReceived += Instance_OnSessionLockEventRecevied;
         }
 
 
@@ -122,7 +123,7 @@ namespace GateKeeper.Client.Windows.ViewModels
         public void Dispose()
         {
             ClearData();
-            GateKeeper.DataService.Windows.DataProvider.Instance.OnSessionLockEventReceived -= Instance_OnSessionLockEventRecevied;
+            GateKeeper.Client.Windows.DataProvider.Instance.OnSessionLockEventReceived -= Instance_OnSessionLockEventRecevied;
         }
     }
 }

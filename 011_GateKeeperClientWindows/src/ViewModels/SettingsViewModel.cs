@@ -1,3 +1,4 @@
+using GateKeeper.Client.Windows.Commands;
 #pragma warning disable CA1416
 using GateKeeper.Client.Windows.Extensions;
 using GateKeeper.Client.Windows.Models;

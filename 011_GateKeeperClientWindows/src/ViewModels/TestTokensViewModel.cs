@@ -1,4 +1,5 @@
 using GateKeeper.Common;
+using GateKeeper.Common.LocalServerDto;
 using System.Collections.ObjectModel;
 
 namespace GateKeeper.Client.Windows.ViewModels

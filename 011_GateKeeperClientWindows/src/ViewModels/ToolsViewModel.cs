@@ -1,3 +1,4 @@
+using GateKeeper.Client.Windows.Commands;
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;

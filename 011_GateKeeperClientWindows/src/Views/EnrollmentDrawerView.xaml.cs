@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using GateKeeper.DataService.Windows;
 using System.Threading;
 using GateKeeper.Client.Windows.Properties;
+using Settings = GateKeeper.Client.Windows.Properties.Settings;
 
 namespace GateKeeper.Client.Windows.Views
 {

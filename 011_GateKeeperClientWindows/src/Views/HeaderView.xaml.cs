@@ -1,5 +1,3 @@
-using GateKeeper.Client.Windows.Configurations;
-using GateKeeper.Client.Windows.Entities;
 using GateKeeper.Client.Windows.ViewModels;
 using GateKeeper.Common;
 using HandyControl.Themes;

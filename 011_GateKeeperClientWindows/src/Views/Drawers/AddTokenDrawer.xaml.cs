@@ -2,6 +2,7 @@ using GateKeeper.Client.Windows.Helpers;
 using GateKeeper.Client.Windows.Models;
 using GateKeeper.Client.Windows.ViewModels;
 using GateKeeper.Common;
+using GateKeeper.Common.LocalServerDto;
 using GateKeeper.DataService.Windows;
 using HandyControl.Controls;
 using System;

@@ -1,6 +1,7 @@
 using GateKeeper.Client.Windows.Extensions;
 using GateKeeper.Client.Windows.Models;
 using GateKeeper.Client.Windows.Properties;
+using Settings = GateKeeper.Client.Windows.Properties.Settings;
 using GateKeeper.Client.Windows.ViewModels;
 using GateKeeper.Common;
 using GateKeeper.DataService.Windows;

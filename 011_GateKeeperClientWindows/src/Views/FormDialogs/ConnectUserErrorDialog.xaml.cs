@@ -1,4 +1,5 @@
 using GateKeeper.Client.Windows.Properties;
+using Settings = GateKeeper.Client.Windows.Properties.Settings;
 using GateKeeper.Common;
 using System.Globalization;
 using System.Resources;

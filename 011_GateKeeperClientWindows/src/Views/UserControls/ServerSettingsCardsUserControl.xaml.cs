@@ -1,4 +1,3 @@
-using GateKeeper.Client.Windows.Services;
 using System.Windows;
 using System.Windows.Controls;
 

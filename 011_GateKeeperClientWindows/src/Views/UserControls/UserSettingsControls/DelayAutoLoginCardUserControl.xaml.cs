@@ -1,5 +1,4 @@
 using GateKeeper.Client.Windows.Extensions;
-using GateKeeper.Client.Windows.Services;
 using GateKeeper.DataService.Windows;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using GateKeeper.Client.Windows.Shared.Utilities;
 using System.Windows;
 using System.Windows.Controls;
 
