@@ -21,7 +21,6 @@ namespace GateKeeper.Common
         Match = Unlock,
 
         // The retail line's names for the same roles (a value prints under any one of its names).
-        // None takes no second name: a [Flags] enum prints every further zero name in each value.
         // 036's Program (over this library's DecisionEngine):
         LOCK = Lock, UNLOCK = Unlock,
         // 036's UserWindow: a lock waiting while the key is near, a lock, an unlock.
@@ -34,7 +33,10 @@ namespace GateKeeper.Common
         GKDC_DECISION_TO_LOCK_BUTTON = ButtonPress, GKDC_DECISION_TO_UNLOCK_BUTTON = ButtonPress,
         // 038's Dashboard and UserWindow.
         Locked = Lock, HardLocked = Lock, Unlocked = Unlock,
-        INRANGE = Unlock, OUTOFRANGE = Lock, TOUCHING = Touching, MOVED = AwaitingLock
+        INRANGE = Unlock, OUTOFRANGE = Lock, TOUCHING = Touching, MOVED = AwaitingLock,
+        // The client's names (011): a user let in, and no decision yet.
+        Accepted = Unlock,
+        Undecided = None
     }
 
     /// <summary>
