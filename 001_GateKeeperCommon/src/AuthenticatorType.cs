@@ -14,6 +14,15 @@ namespace GateKeeper.Common
         SmartCard = 0x08,
         Token = GateKeeper,
         Bluetooth = GateKeeper,
-        BluetoothLowEnergy = GateKeeper
+        BluetoothLowEnergy = GateKeeper,
+        // The names the logon-screen clients (015, 016, 018, 020) give the login options.
+        Claims = GateKeeper,
+        TrustedDevice = GateKeeper,
+        User = GateKeeper,
+        Smartcard = SmartCard,
+        TracerSmartcard = SmartCard,
+        Email = OTP,
+        OneTimePasscode = OTP,
+        Otp = OTP
     }
 }

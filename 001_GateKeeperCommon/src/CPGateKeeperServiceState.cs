@@ -12,7 +12,15 @@ namespace GateKeeper.Common {
         Running = 1,
 
         [System.ComponentModel.DataAnnotations.Display(Name = "Stopped")]
-        Stopped = 2
+        Stopped = 2,
+
+        // The names the remote provider (015) and the older logon provider use, by role.
+        UNKNOWN = Unknown,
+        RUNNING = Running,
+        AWAKE = Running,
+        OK = Running,
+        NOT_RUNNING = Stopped,
+        NOT_FOUND = Stopped
 
     }
 }

@@ -58,6 +58,7 @@ namespace GateKeeper.Common
     public class CPAdminOrRecoveryCodeAccessDto
     {
         public string Password { get; set; }
+        public bool CredUI { get; set; } = false;
     }
 
     public class CPLsaValidatePasswordDto

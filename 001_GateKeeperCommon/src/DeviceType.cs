@@ -72,6 +72,28 @@ namespace GateKeeper.Common
         VBandwidthTag = 30,
         [Display(Name = "MOBILEPHONE")]
         MobilePhone = 31,
-        Smartcard = SmartCard
+        Smartcard = SmartCard,
+
+        // The names the logon-screen clients (015, 018, 020) give these types: Bluetooth tokens,
+        // phones and tablets, the smart card read by this computer.
+        BT_JINJIANG = BluetoothToken,
+        BT_FEITIAN_AB32 = BluetoothMIFARE,
+        BT_FEITIAN_AB48 = BluetoothBeacon,
+        BT_FEITIAN_AB65 = SmartToken,
+        AndroidMobile = Android,
+        Mobile = Android,
+        iOSMobile = IPhone,
+        VirtualMobile = IPhone,
+        IOS = IPhone,
+        AndroidTablet = COD,
+        Wearable = COD,
+        iOSTablet = IPad,
+        Tablet = IPad,
+        GateKeeperApp = MobilePhone,
+        PIV = SmartCard,
+        CAC = SmartCardCSP,
+        Windows = SmartCardCSP,
+        ClientComputer = SmartCardCSP,
+        WindowsLocalMachine = SmartCardCSP
     }
 }

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Linq;
 
 namespace GateKeeper.Core
 {
@@ -44,7 +45,7 @@ namespace GateKeeper.Core
                 var findMotionClient = new Dictionary<string, AISoloClient>();
                 foreach (var adapter in btAdapters)
                 {
-                    foreach (DeviceType type in Enum.GetValues(typeof(DeviceType)))
+                    foreach (DeviceType type in Enum.GetValues(typeof(DeviceType)).Cast<DeviceType>().Distinct())
                     {
 
                         // A type-specific file such as "{type}_ai.dat" beside the entry assembly

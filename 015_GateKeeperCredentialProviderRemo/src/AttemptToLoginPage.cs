@@ -2,7 +2,6 @@ using CredProvider.NET.Interop2;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security;
-using static CredProvider.NET.Interop2.NativeMethods;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

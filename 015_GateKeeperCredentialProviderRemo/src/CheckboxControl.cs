@@ -1,4 +1,3 @@
-using CredProvider.NET.Interop;
 using CredProvider.NET.Interop2;
 using System;
 

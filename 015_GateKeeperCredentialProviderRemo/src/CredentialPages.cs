@@ -6,7 +6,6 @@ using System.Net;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
 using GateKeeper.DataService.Windows;
-using CredProvider.NET.Packing;
 using GateKeeper.DataService.Windows.Models;
 using GateKeeper.DataService.Windows.Models.Enums;
 

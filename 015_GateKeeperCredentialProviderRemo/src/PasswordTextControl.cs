@@ -1,6 +1,5 @@
 using System;
 using CredProvider.NET.Interop2;
-using CredProvider.NET.Packing;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

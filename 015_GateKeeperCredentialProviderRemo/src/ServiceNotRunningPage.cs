@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using static CredProvider.NET.Interop2.NativeMethods;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
-using static CredProvider.NET.Interop2.NativeMethods;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

@@ -1,6 +1,5 @@
 using System.Drawing;
 using CredProvider.NET.Interop2;
-using CredProvider.NET.Packing;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

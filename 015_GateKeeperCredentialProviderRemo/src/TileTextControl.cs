@@ -1,5 +1,4 @@
 using CredProvider.NET.Interop2;
-using CredProvider.NET.Packing;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

@@ -4,7 +4,6 @@ using GateKeeper.DataService.Windows.Models;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security;
-using static CredProvider.NET.Interop2.NativeMethods;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

@@ -3,7 +3,6 @@ using GateKeeper.DataService.Windows.Models;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using static CredProvider.NET.Interop2.NativeMethods;
 
 namespace GateKeeper.CredentialProvider.Remote
 {

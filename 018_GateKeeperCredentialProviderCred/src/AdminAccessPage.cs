@@ -25,7 +25,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 
 		public override IEnumerable<CredentialControl> GetControls()
 		{
-			adminAccessControl = new(this, "", "ADMIN ACCESS PASSWORD", passwordRequired: true);
+			adminAccessControl = new(this, "", "ADMIN ACCESS PASSWORD", focused: true);
 			return new List<CredentialControl> { IconControl, TitleControl, new SmallTextControl(this, "ADMIN ACCESS LOGIN"), 
 			new SmallTextControl(this, "Enter the admin access password to continue."), adminAccessControl,
 			new SmallTextControl(this, "You have " + TimeoutSeconds.ToString() + " seconds to enter the password."), 

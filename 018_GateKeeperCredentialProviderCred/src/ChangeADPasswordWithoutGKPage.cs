@@ -1,4 +1,3 @@
-using CredProvider.NET.Nan0;
 
 using GateKeeper.CredentialProviderCommon.Windows.Helpers;
 
@@ -7,7 +6,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
     using GateKeeper.CredentialProviderCommon.Windows.Enums;
     using GateKeeper.CredentialProviderCommon.Windows.Models;
     using System.Collections.Generic;
-    using static global::CredProvider.NET.Interop2;
+    using global::CredProvider.NET.Interop2;
 
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
     public sealed class ChangeADPasswordWithoutGKPage : CredentialPage

@@ -662,7 +662,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
                     IntPtr credBuffer = IntPtr.Zero;
                     // concatenatedCredLength starts at 0 and the packer fills it in; it becomes
                     // cbSerialization.
-                    if (CredentialPackingHelper.TryPackCredentials(loginStruct.Credential.Domain, loginStruct.Credential.UserName, loginStruct.Credential.Password, ref credBuffer, ref concatenatedCredLength))
+                    if (CredentialPackingHelper.TryPackCredentials(loginStruct.Credential.Domain, loginStruct.Credential.UserName, loginStruct.Credential.Password, out credBuffer, out concatenatedCredLength))
                     {
                         CPLogHelper.Info($"CredPack standard succeeded");
                         FillSerializationStruct(credBuffer, concatenatedCredLength, out pcpcs, out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);

@@ -280,7 +280,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
                 case LoginPages.SmartCardPin:
                     return new SmartCardPINPage(this);
                 case LoginPages.OTP:
-                    return new OTPPage(this);
+                    return new OTPPage(this, null);
                 case LoginPages.UserNotConnected:
                     return new UserNotConnectedPage(this);
                 default:
@@ -332,7 +332,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
                 if (ClientStatus.IsOtp)
                 {
                     DefaultLoginPage = LoginPages.OTP;
-                    _credentialPage = new OTPPage(this);
+                    _credentialPage = new OTPPage(this, null);
                     return;
                 }
                 DefaultLoginPage = LoginPages.GateKeeper;
@@ -368,20 +368,20 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
                 // returns false, the call falls through to the next label and returns E_NOTIMPL.
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI when GenericHelper.GetIsCredUI():
                     Initialize();
-                    return HRESULTConstants.S_OK;
+                    return HResultValues.S_OK;
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI:
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_INVALID:
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON:
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION:
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CHANGE_PASSWORD:
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_PLAP:
-                    return HRESULTConstants.E_NOTIMPL;
+                    return HResultValues.E_NOTIMPL;
                 default:
-                    return HRESULTConstants.E_INVALIDARG;
+                    return HResultValues.E_INVALIDARG;
             }
         }
 
-        public int SetSerialization(ref _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs) => HRESULTConstants.E_NOTIMPL;
+        public int SetSerialization(ref _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs) => HResultValues.E_NOTIMPL;
 
         public int Advise(ICredentialProviderEvents pcpe, ulong upAdviseContext)
         {
@@ -395,7 +395,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
             }
             // This runs even when pcpe is null.
             InitiateDataProvider();
-            return HRESULTConstants.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int UnAdvise()
@@ -409,20 +409,20 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
             }
             FinishDataProvider();
             CPLogHelper.Info("==================================================", null, "");
-            return HRESULTConstants.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetFieldDescriptorCount(out uint pdwCount)
         {
             // The count follows the current page, so it changes whenever the page changes.
             pdwCount = (uint)_credentialPage.Controls.Count;
-            return HRESULTConstants.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetFieldDescriptorAt(uint dwIndex, [Out] IntPtr ppcpfd)
         {
             if (dwIndex >= _credentialPage.Controls.Count)
-                return HRESULTConstants.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
 
             var item = _credentialPage.Controls[(int)dwIndex];
             // The field ID is the index itself, so field IDs always match positions in the current
@@ -440,7 +440,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
             Marshal.StructureToPtr(temp, structurePointer, false);
             Marshal.StructureToPtr(structurePointer, ppcpfd, false);
 
-            return HRESULTConstants.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetCredentialCount(out uint pdwCount, out uint pdwDefault, out int pbAutoLogonWithDefault)
@@ -452,13 +452,13 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
             pbAutoLogonWithDefault = 0;
             tryLogin = false;
 
-            return HRESULTConstants.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetCredentialAt(uint dwIndex, out ICredentialProviderCredential ppcpc)
         {
             ppcpc = _credentialPage;
-            return HRESULTConstants.S_OK;
+            return HResultValues.S_OK;
         }
 
         #endregion

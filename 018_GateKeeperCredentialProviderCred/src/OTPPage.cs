@@ -35,7 +35,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 		public override IEnumerable<CredentialControl> GetControls()
 		{
 			loginMethodControl = new(this, "OTP LOGIN");
-			otpControl = new(this, "", "OTP CODE", passwordRequired: true);
+			otpControl = new(this, "", "OTP CODE", focused: true);
 			lockoutTextControl = new(this, LockoutText);
 			messageControl = new(this, "Enter OTP from your Authenticator app.");
 			return new List<CredentialControl> { IconControl, TitleControl, loginMethodControl, messageControl, otpControl,

@@ -6,7 +6,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
     using GateKeeper.Common;
     using GateKeeper.DataService.Windows;
     using System.Collections.Generic;
-    using static global::CredProvider.NET.Interop2;
+    using global::CredProvider.NET.Interop2;
 
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
     public sealed class SmartCardPINPage : CredentialPage

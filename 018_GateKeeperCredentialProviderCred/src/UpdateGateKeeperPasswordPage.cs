@@ -32,7 +32,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 
 		public override IEnumerable<CredentialControl> GetControls()
 		{
-			passwordControl = new(this, "", "WINDOWS PASSWORD", passwordRequired: true);
+			passwordControl = new(this, "", "WINDOWS PASSWORD", focused: true);
 			usernameControl = new(this, Context.ChosenCredential.Credential.UserName, "USERNAME", true);
 			domainControl = new(this, Context.ChosenCredential.Credential.Domain, "DOMAIN", true);
 

@@ -26,7 +26,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 
 		public override IEnumerable<CredentialControl> GetControls()
 		{
-			passwordControl = new(this, "", "WINDOWS PASSWORD", passwordRequired: true);
+			passwordControl = new(this, "", "WINDOWS PASSWORD", focused: true);
 			
 			var credentialDisplayName = $"{Context.ChosenCredential.Credential.Domain}\\{Context.ChosenCredential.Credential.UserName}";
 			return new List<CredentialControl> {

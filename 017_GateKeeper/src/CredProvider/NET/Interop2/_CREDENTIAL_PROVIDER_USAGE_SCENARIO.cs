@@ -3,11 +3,9 @@ using System.Runtime.InteropServices;
 namespace CredProvider.NET.Interop2
 {
     /// <summary>
-    /// TypeIdentifier ties this enum to the COM type by GUID and name, so values are ordinal and
-    /// must match the native CREDENTIAL_PROVIDER_USAGE_SCENARIO order; never insert or reorder
+    /// Values are ordinal and must match the native CREDENTIAL_PROVIDER_USAGE_SCENARIO order; never insert or reorder
     /// members.
     /// </summary>
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_USAGE_SCENARIO")]
     public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO
     {
         /// <summary>

@@ -3,9 +3,8 @@ using System;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
 using CredProvider.NET.Interop2;
-using CredProvider.NET.Enums;
 
-using static GateKeeper.CredentialProviderCommon.Windows.PInvoke;
+using static GateKeeper.CredentialProviderCommon.Windows.CPHelpers.PInvoke;
 
 
 

@@ -1,10 +1,8 @@
-using CredProvider.NET.Enums;
 using CredProvider.NET.Interop2;
-using CredProvider.NET.Utilities;
 using System;
 using System.Runtime.InteropServices;
 using System.Security;
-using static GateKeeper.CredentialProviderCommon.Windows.PInvoke;
+using static GateKeeper.CredentialProviderCommon.Windows.CPHelpers.PInvoke;
 
 namespace GateKeeper.CredentialProviderCommon.Windows.CPHelpers
 {

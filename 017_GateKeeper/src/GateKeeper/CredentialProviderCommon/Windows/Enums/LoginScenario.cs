@@ -10,6 +10,16 @@ namespace GateKeeper.CredentialProviderCommon.Windows.Enums
         UnlockWorkstation,
         ChangePassword,
         CredUI,
-        PLAP
+        PLAP,
+
+        // The names the logon provider (019) and its UI (020) use.
+        None = Invalid,
+        Unlock = UnlockWorkstation,
+        UnlockWorksation = UnlockWorkstation,
+        PasswordChange = ChangePassword,
+        Plap = PLAP,
+        CPResetPin = CredUI,
+        Recovery = CredUI,
+        ChangeCredentials = CredUI
     }
 }

@@ -47,7 +47,7 @@ namespace GateKeeper.CredentialProviderCommon.Windows.Helpers
 
         #region Logging Methods (Matching LogHelper.cs)
 
-        public static void Info(string message, object[] args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "")
+        public static void Info(string message = "", object[] args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "")
         {
             // Every public method goes through SafeLog so a logging failure never escapes to the
             // caller.

@@ -14,7 +14,6 @@ using System.Security.Cryptography;
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     [Guid("FA6FA76B-66B7-4B11-95F1-86171118E816")]
-	[TypeIdentifier]
 	public interface ICredentialProviderCredentialEvents
     {
 		/// <summary>
@@ -49,7 +48,6 @@ using System.Security.Cryptography;
     [ComImport]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	[Guid("34201E5A-A787-41A3-A5A4-BD6DCF2A854E")]
-	[TypeIdentifier]
 	public interface ICredentialProviderEvents
 	{
 		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
@@ -62,7 +60,6 @@ using System.Security.Cryptography;
     /// changing the packing shifts every later offset.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION")]
     public struct _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION
     {
         public uint ulAuthenticationPackage;
@@ -75,7 +72,6 @@ using System.Security.Cryptography;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
-    [TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR")]
     public struct _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR
 	{
 		public uint dwFieldID;
@@ -88,7 +84,6 @@ using System.Security.Cryptography;
 		public Guid guidFieldType;
 	}
 
-	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE")]
 	public enum _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE
 	{
 		/// <summary>
@@ -101,7 +96,6 @@ using System.Security.Cryptography;
 		CPFIS_FOCUSED
 	}
 
-	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_FIELD_STATE")]
 	public enum _CREDENTIAL_PROVIDER_FIELD_STATE
 	{
 		/// <summary>
@@ -114,7 +108,6 @@ using System.Security.Cryptography;
 		CPFS_DISPLAY_IN_BOTH
 	}
 
-	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_FIELD_TYPE")]
 	public enum _CREDENTIAL_PROVIDER_FIELD_TYPE
 	{
 		/// <summary>
@@ -133,7 +126,6 @@ using System.Security.Cryptography;
 		CPFT_SUBMIT_BUTTON
 	}
 
-	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE")]
 	public enum _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE
 	{
 		/// <summary>
@@ -144,30 +136,4 @@ using System.Security.Cryptography;
 		CPGSR_RETURN_CREDENTIAL_FINISHED,
 		CPGSR_RETURN_NO_CREDENTIAL_FINISHED
 	}
-
-	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_STATUS_ICON")]
-	public enum _CREDENTIAL_PROVIDER_STATUS_ICON
-	{
-		/// <summary>
-		/// These are numbered from 0 in declaration order to mirror the native icon values.
-		/// </summary>
-		CPSI_NONE,
-		CPSI_ERROR,
-		CPSI_WARNING,
-		CPSI_SUCCESS
-	}
-
-	[TypeIdentifier("D545DB01-E522-4A63-AF83-D8DDF954004F", "CredProvider.NET.Interop2._CREDENTIAL_PROVIDER_USAGE_SCENARIO")]
-	public enum _CREDENTIAL_PROVIDER_USAGE_SCENARIO
-	{
-		/// <summary>
-		/// CPUS_INVALID is 0, so an unset scenario reads as invalid.
-		/// </summary>
-		CPUS_INVALID,
-		CPUS_LOGON,
-		CPUS_UNLOCK_WORKSTATION,
-		CPUS_CHANGE_PASSWORD,
-		CPUS_CREDUI,
-        CPUS_PLAP
-    }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using CredProvider.NET.Debug;
-using CredProvider.NET.Utilities;
 
 using CredProvider.NET.Interop2;
 
