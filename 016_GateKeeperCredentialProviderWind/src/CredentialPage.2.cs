@@ -95,7 +95,7 @@ namespace GateKeeper.CredentialProvider.Windows
                 Marshal.AddRef(Marshal.GetIUnknownForObject(pcpce));
             }
             OnAdvise();
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int UnAdvise()
@@ -108,7 +108,7 @@ namespace GateKeeper.CredentialProvider.Windows
                 Events = default;
             }
             OnUnadvise();
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -118,24 +118,24 @@ namespace GateKeeper.CredentialProvider.Windows
         {
             OnSelected();
             pbAutoLogon = tryLogin ? 1 : 0;
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int SetDeselected()
         {
             OnDeselected();
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
         /// The field id indexes _controls directly. An id outside the list throws, and it is not
-        /// turned into an HRESULT.
+        /// turned into an HResultValues.
         /// </summary>
         public int GetFieldState(uint dwFieldID, out _CREDENTIAL_PROVIDER_FIELD_STATE pcpfs, out _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE pcpfis)
         {
             pcpfis = _controls[(int)dwFieldID].FieldInteractiveState;
             pcpfs = _controls[(int)dwFieldID].FieldState;
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -172,9 +172,9 @@ namespace GateKeeper.CredentialProvider.Windows
             else
             {
                 ppsz = string.Empty;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetBitmapValue(uint dwFieldID, out IntPtr phbmp)
@@ -186,12 +186,12 @@ namespace GateKeeper.CredentialProvider.Windows
                 // A new HBITMAP is created on every call, and a null image returns S_OK with a
                 // zero handle.
                 phbmp = image == null ? IntPtr.Zero : image.GetHbitmap();
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
                 phbmp = IntPtr.Zero;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -202,13 +202,13 @@ namespace GateKeeper.CredentialProvider.Windows
             {
                 ppszLabel = (control as CheckboxControl).Text;
                 pbChecked = (control as CheckboxControl).Checked ? 1 : 0;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
                 ppszLabel = string.Empty;
                 pbChecked = 0;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -220,12 +220,12 @@ namespace GateKeeper.CredentialProvider.Windows
                 // The adjacent field id is looked up from the control's Adjacent reference each
                 // time it is requested.
                 pdwAdjacentTo = IndexOf((control as SubmitButtonControl).Adjacent);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
                 pdwAdjacentTo = 0;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -236,13 +236,13 @@ namespace GateKeeper.CredentialProvider.Windows
             {
                 pcItems = (uint)(control as ComboBoxControl).Count;
                 pdwSelectedItem = (uint)(control as ComboBoxControl).SelectedIndex;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
                 pcItems = 0;
                 pdwSelectedItem = 0;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -252,12 +252,12 @@ namespace GateKeeper.CredentialProvider.Windows
             if (control is ComboBoxControl)
             {
                 ppszItem = (control as ComboBoxControl).Get((int)dwItem);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
                 ppszItem = string.Empty;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -271,16 +271,16 @@ namespace GateKeeper.CredentialProvider.Windows
             if (control is EditTextControl)
             {
                 (control as EditTextControl).internal_TextUpdated(psz);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else if (control is PasswordTextControl)
             {
                 (control as PasswordTextControl).internal_TextUpdated(psz);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -290,11 +290,11 @@ namespace GateKeeper.CredentialProvider.Windows
             if (control is CheckboxControl)
             {
                 (control as CheckboxControl).internal_CheckedUpdated(bChecked != 0);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -304,11 +304,11 @@ namespace GateKeeper.CredentialProvider.Windows
             if (control is ComboBoxControl)
             {
                 (control as ComboBoxControl).internal_SelectedIndexUpdated((int)dwSelectedItem);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -318,11 +318,11 @@ namespace GateKeeper.CredentialProvider.Windows
             if (control is CommandLinkControl)
             {
                 (control as CommandLinkControl).internal_Clicked();
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else
             {
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
         }
 
@@ -349,7 +349,7 @@ namespace GateKeeper.CredentialProvider.Windows
                         pcpcs = default;
                         ppszOptionalStatusText = loginResult.StatusInfo.Text;
                         pcpsiOptionalStatusIcon = loginResult.StatusInfo.Icon;
-                        return HRESULT.S_OK;
+                        return HResultValues.S_OK;
                     }
                     else if (!string.IsNullOrEmpty(loginResult.UpdatedPassword))
                     {
@@ -432,7 +432,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
                         ppszOptionalStatusText = string.Empty;
                         pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
-                        return HRESULT.S_OK;
+                        return HResultValues.S_OK;
                     }
                     else if (Usage == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION)
                     {
@@ -467,13 +467,13 @@ namespace GateKeeper.CredentialProvider.Windows
                                 pcpcs.clsidCredentialProvider = Guid.Parse("b84ca702-35a8-4e67-8d2a-6c2807b297d3");
                                 pcpcs.rgbSerialization = packedCredential;
                                 pcpcs.cbSerialization = (uint)packedCredentialLength;
-                                return HRESULT.S_OK;
+                                return HResultValues.S_OK;
                             }
                             else
                             {
                                 ppszOptionalStatusText = "Failed to pack credentials";
                                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                                return HRESULT.E_FAIL;
+                                return HResultValues.E_FAIL;
                             }
                         }
                     }
@@ -508,13 +508,13 @@ namespace GateKeeper.CredentialProvider.Windows
                                 pcpcs.clsidCredentialProvider = Guid.Parse("b84ca702-35a8-4e67-8d2a-6c2807b297d3");
                                 pcpcs.rgbSerialization = packedCredential;
                                 pcpcs.cbSerialization = (uint)packedCredentialLength;
-                                return HRESULT.S_OK;
+                                return HResultValues.S_OK;
                             }
                             else
                             {
                                 ppszOptionalStatusText = "Failed to pack credentials";
                                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                                return HRESULT.E_FAIL;
+                                return HResultValues.E_FAIL;
                             }
                         }
                     }
@@ -533,7 +533,7 @@ namespace GateKeeper.CredentialProvider.Windows
             pcpcs = default;
             ppszOptionalStatusText = string.Empty;
             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int ReportResult(int ntsStatus, int ntsSubstatus, out string ppszOptionalStatusText, out _CREDENTIAL_PROVIDER_STATUS_ICON pcpsiOptionalStatusIcon)
@@ -543,15 +543,15 @@ namespace GateKeeper.CredentialProvider.Windows
             LoginResult result = LoginResult.Unknown;
 
             // Success needs both the status and the substatus to be zero.
-            if (ntsStatus == HRESULT.S_OK && ntsSubstatus == HRESULT.S_OK)
+            if (ntsStatus == HResultValues.S_OK && ntsSubstatus == HResultValues.S_OK)
             {
                 result = LoginResult.Success;
             }
-            else if (ntsStatus == STATUS_LOGON_FAILURE && ntsSubstatus == HRESULT.S_OK)
+            else if (ntsStatus == STATUS_LOGON_FAILURE && ntsSubstatus == HResultValues.S_OK)
             {
                 result = LoginResult.InvalidCredential;
             }
-            else if ((ntsStatus == STATUS_PASSWORD_MUST_CHANGE && ntsSubstatus == HRESULT.S_OK)
+            else if ((ntsStatus == STATUS_PASSWORD_MUST_CHANGE && ntsSubstatus == HResultValues.S_OK)
                 || (ntsStatus == STATUS_ACCOUNT_RESTRICTION && ntsSubstatus == STATUS_PASSWORD_EXPIRED))
             {
                 result = LoginResult.PasswordExpired;
@@ -635,7 +635,7 @@ namespace GateKeeper.CredentialProvider.Windows
             ppszOptionalStatusText = statusInfo.Text;
             pcpsiOptionalStatusIcon = statusInfo.Icon;
             Log.Information(LogMethodCall.MethodCall($"Finished"));
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -781,9 +781,9 @@ namespace GateKeeper.CredentialProvider.Windows
             }
         }
 
-        public int Connect(IQueryContinueWithStatus pqcws) => HRESULT.S_OK;
+        public int Connect(IQueryContinueWithStatus pqcws) => HResultValues.S_OK;
 
-        public int Disconnect() => HRESULT.S_OK;
+        public int Disconnect() => HResultValues.S_OK;
 
         public async Task<bool> ConnectUser() =>
             await Provider.ConnectUser();

@@ -1,5 +1,6 @@
 using CredProvider.NET.Interop2;
 using GateKeeper.Common;
+using GateKeeper.CredentialProviderCommon.Windows;
 using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 using GateKeeper.CredentialProviderCommon.Windows.Enums;
 using GateKeeper.CredentialProviderCommon.Windows.Helpers;
@@ -34,7 +35,7 @@ namespace GateKeeper.CredentialProvider.Windows
         public GateKeeperServiceState ServiceState => Context.ServiceState;
         public Architecture Architecture => Context.Architecture;
         public bool IsCredSSPCandidateSet => Context.IsCredSSPCandidateSet;
-        public CredSSPCandiate CredSSPCandidate => Context.CredSSPCandidate;
+        public CredSSPCandidate CredSSPCandidate => Context.CredSSPCandidate;
         public int SessionId => Context.SessionId;
         public _CREDENTIAL_PROVIDER_USAGE_SCENARIO Usage => Context.Usage;
 
@@ -79,7 +80,7 @@ namespace GateKeeper.CredentialProvider.Windows
         #region Fields
 
         /// <summary>
-        /// The standard COM "not implemented" HRESULT. It is returned for field IDs whose control
+        /// The standard COM "not implemented" HResultValues. It is returned for field IDs whose control
         /// type does not support the call.
         /// </summary>
         private const int E_NOTIMPL = unchecked((int)0x80004001);
@@ -133,12 +134,12 @@ namespace GateKeeper.CredentialProvider.Windows
 
         public int Connect(IQueryContinueWithStatus pqcws)
         {
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int Disconnect()
         {
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -163,7 +164,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
             OnAdvise();
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int UnAdvise()
@@ -177,7 +178,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
             OnUnadvise();
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -188,20 +189,20 @@ namespace GateKeeper.CredentialProvider.Windows
         {
             OnSelected();
             pbAutoLogon = tryLogin ? 1 : 0;
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int SetDeselected()
         {
             OnDeselected();
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetFieldState(uint dwFieldID, out _CREDENTIAL_PROVIDER_FIELD_STATE pcpfs, out _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE pcpfis)
         {
             pcpfis = _controls[(int)dwFieldID].FieldInteractiveState;
             pcpfs = _controls[(int)dwFieldID].FieldState;
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -241,7 +242,7 @@ namespace GateKeeper.CredentialProvider.Windows
                 return E_NOTIMPL;
             }
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetBitmapValue(uint dwFieldID, out IntPtr phbmp)
@@ -252,7 +253,7 @@ namespace GateKeeper.CredentialProvider.Windows
                 var img = (c as TileImageControl).Image;
                 // A null Image gives a zero handle while still returning S_OK.
                 phbmp = img?.GetHbitmap() ?? IntPtr.Zero;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             phbmp = IntPtr.Zero;
@@ -266,7 +267,7 @@ namespace GateKeeper.CredentialProvider.Windows
             {
                 ppszLabel = (c as CheckboxControl).Text;
                 pbChecked = (c as CheckboxControl).Checked ? 1 : 0;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             ppszLabel = string.Empty;
@@ -282,7 +283,7 @@ namespace GateKeeper.CredentialProvider.Windows
                 // Reports the list position of the control the button sits next to. If that
                 // control is not in the list, this is 4294967295.
                 pdwAdjacentTo = IndexOf((c as SubmitButtonControl).Adjacent);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             pdwAdjacentTo = 0;
@@ -297,7 +298,7 @@ namespace GateKeeper.CredentialProvider.Windows
                 pcItems = (uint)(c as ComboBoxControl).Count;
                 // A SelectedIndex of -1 becomes 4294967295 after the cast.
                 pdwSelectedItem = (uint)(c as ComboBoxControl).SelectedIndex;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             pcItems = 0;
@@ -311,7 +312,7 @@ namespace GateKeeper.CredentialProvider.Windows
             if (c is ComboBoxControl)
             {
                 ppszItem = (c as ComboBoxControl).Get((int)dwItem);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             ppszItem = string.Empty;
@@ -324,13 +325,13 @@ namespace GateKeeper.CredentialProvider.Windows
             if (c is EditTextControl)
             {
                 (c as EditTextControl).internal_TextUpdated(psz);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             if (c is PasswordTextControl)
             {
                 (c as PasswordTextControl).internal_TextUpdated(psz);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             return E_NOTIMPL;
@@ -342,7 +343,7 @@ namespace GateKeeper.CredentialProvider.Windows
             if (c is CheckboxControl)
             {
                 (c as CheckboxControl).internal_CheckedUpdated(bChecked != 0);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             return E_NOTIMPL;
@@ -354,7 +355,7 @@ namespace GateKeeper.CredentialProvider.Windows
             if (c is ComboBoxControl)
             {
                 (c as ComboBoxControl).internal_SelectedIndexUpdated((int)dwSelectedItem);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             return E_NOTIMPL;
@@ -366,7 +367,7 @@ namespace GateKeeper.CredentialProvider.Windows
             if (c is CommandLinkControl)
             {
                 (c as CommandLinkControl).internal_Clicked();
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             return E_NOTIMPL;
@@ -407,7 +408,7 @@ namespace GateKeeper.CredentialProvider.Windows
                     // the catch below.
                     ppszOptionalStatusText = ret.StatusInfo.Text;
                     pcpsiOptionalStatusIcon = ret.StatusInfo.Icon;
-                    return HRESULT.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 // password change request
@@ -423,7 +424,7 @@ namespace GateKeeper.CredentialProvider.Windows
                     if (KerberosChangePasswordHelper.TryPackChangePasswordRequest(ret.Credential.Domain, ret.Credential.UserName, ret.Credential.Password, ret.UpdatedPassword, out var outputBuffer, out outCredSize))
                     {
                         FillSerializationStruct(outputBuffer, outCredSize, out pcpcs, out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);
-                        return HRESULT.S_OK;
+                        return HResultValues.S_OK;
                     }
 
                     // clean up
@@ -434,7 +435,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
                     ppszOptionalStatusText = "Failed to pack password change credentials";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                    return HRESULT.E_FAIL;
+                    return HResultValues.E_FAIL;
                 }
 
                 // Unlock packing also takes the usage and the context architecture. Every other
@@ -449,12 +450,12 @@ namespace GateKeeper.CredentialProvider.Windows
                     IntPtr outputBuffer = IntPtr.Zero;
                     // outputBuffer starts at zero, so the cleanup below frees only a buffer the
                     // helper actually allocated.
-                    if (KerberosPackingHelper.TryPackUnlockWorkstationCredentials(ret.Credential.Domain, ret.Credential.UserName, ret.Credential.Password, Usage, Context.Architecture, ref outputBuffer, ref outCredSize))
+                    if (KerberosPackingHelper.TryPackUnlockWorkstationCredentials(ret.Credential.Domain, ret.Credential.UserName, ret.Credential.Password, Usage, Context.Architecture, out outputBuffer, out outCredSize))
                     {
                         CPLogHelper.Info($"Kerberos packing for unlock workstation succeeded");
 
                         FillSerializationStruct(outputBuffer, outCredSize, out pcpcs, out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);
-                        return HRESULT.S_OK;
+                        return HResultValues.S_OK;
                     }
 
                     // clean up
@@ -465,7 +466,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
                     ppszOptionalStatusText = "Failed to pack credentials";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                    return HRESULT.E_FAIL;
+                    return HResultValues.E_FAIL;
                 }
                 else
                 {
@@ -475,12 +476,12 @@ namespace GateKeeper.CredentialProvider.Windows
                     pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
 
                     IntPtr outputBuffer = IntPtr.Zero;
-                    if (CredentialPackingHelper.TryPackCredentials(ret.Credential.Domain, ret.Credential.UserName, ret.Credential.Password, ref outputBuffer, ref outCredSize))
+                    if (CredentialPackingHelper.TryPackCredentials(ret.Credential.Domain, ret.Credential.UserName, ret.Credential.Password, out outputBuffer, out outCredSize))
                     {
                         CPLogHelper.Info("CredPack standard succeeded");
 
                         FillSerializationStruct(outputBuffer, outCredSize, out pcpcs, out ppszOptionalStatusText, out pcpsiOptionalStatusIcon);
-                        return HRESULT.S_OK;
+                        return HResultValues.S_OK;
                     }
 
                     // clean up
@@ -491,7 +492,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
                     ppszOptionalStatusText = "Failed to pack credentials";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                    return HRESULT.E_FAIL;
+                    return HResultValues.E_FAIL;
                 }
             }
             catch (Exception ex)
@@ -529,7 +530,7 @@ namespace GateKeeper.CredentialProvider.Windows
             pcpsiOptionalStatusIcon = output.Icon;
 
             CPLogHelper.Info("Finished");
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -545,7 +546,7 @@ namespace GateKeeper.CredentialProvider.Windows
             authPackage = 0;
             using (var nameString = new PInvoke.LsaStringWrapper("Negotiate"))
             {
-                returnValue = PInvoke.LsaLookupAuthenticationPackage(lsaHandle, ref nameString._string, ref authPackage);
+                returnValue = PInvoke.LsaLookupAuthenticationPackage(lsaHandle, ref nameString._string, out authPackage);
             }
 
             PInvoke.LsaDeregisterLogonProcess(lsaHandle);

@@ -3,8 +3,6 @@ using GateKeeper.Common;
 using GateKeeper.CredentialProviderCommon.Windows;
 using GateKeeper.CredentialProviderCommon.Windows.Enums;
 using GateKeeper.CredentialProviderCommon.Windows.Helpers;
-using GateKeeper.CredentialProviderCommon.Windows.Interfaces;
-using GateKeeper.CredentialProviderCommon.Windows.Structures;
 using GateKeeper.DataService.Windows;
 using System;
 using System.Collections.Generic;

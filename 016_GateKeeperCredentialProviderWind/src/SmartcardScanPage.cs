@@ -53,6 +53,8 @@ namespace GateKeeper.CredentialProvider.Windows
             return LoginPages.SmartCard;
         }
 
+        public override LoginStructure OnLogin() => null;
+
         public override void OnSelected()
         {
             base.OnSelected();

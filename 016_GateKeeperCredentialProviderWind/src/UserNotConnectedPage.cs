@@ -52,6 +52,8 @@ namespace GateKeeper.CredentialProvider.Windows
             return LoginPages.UserNotConnected;
         }
 
+        public override LoginStructure OnLogin() => null;
+
         /// <summary>
         /// This does not fetch anything. It rechecks the most recent status the poller stored.
         /// </summary>

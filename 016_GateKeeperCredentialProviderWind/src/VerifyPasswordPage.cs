@@ -29,7 +29,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
         public override IEnumerable<CredentialControl> GetControls()
         {
-            passwordControl = new PasswordTextControl(page: this, label: "", placeholderText: "WINDOWS PASSWORD", true);
+            passwordControl = new PasswordTextControl(owner: this, text: "", hint: "WINDOWS PASSWORD", true);
 
             // Sets who the credential will be updated for
             var user = Context.ChosenCredential.Credential.Domain + "\\" + Context.ChosenCredential.Credential.UserName;
