@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Runtime.InteropServices;
 using System.Threading;
 using CredProvider.NET.Interop2;
@@ -25,6 +26,8 @@ namespace GateKeeper.Stubs.LogonUI
         private readonly List<_CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR> _fields = new List<_CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR>();
         private readonly List<string> _values = new List<string>();
         private ICredentialProviderCredential _credential;
+        private string _shown;
+        private volatile bool _reselect;
 
         public LogonUI(ICredentialProvider provider, TextWriter output)
         {
@@ -181,24 +184,34 @@ namespace GateKeeper.Stubs.LogonUI
 
             _provider.GetCredentialCount(out uint credentials, out uint selected, out int autoLogon);
             _provider.GetCredentialAt(selected, out var credential);
-            int autoSubmit = 0;
             if (!ReferenceEquals(credential, _credential))
             {
                 _credential?.UnAdvise();
                 _credential = credential;
                 _credential.Advise(this);
+                _reselect = true;
+            }
+            // The tile stays selected: after CredentialsChanged the host selects it again, and the
+            // credential answers whether to log on at once.
+            int autoSubmit = 0;
+            if (_reselect)
+            {
+                _reselect = false;
                 _credential.SetSelected(out autoSubmit);
             }
 
             _values.Clear();
-            _out.WriteLine($"page {credential.GetType().Name}: {count} fields, credential {selected + 1} of {credentials}, auto-logon {autoLogon}");
+            var page = new StringBuilder($"page {credential.GetType().Name}: {count} fields, credential {selected + 1} of {credentials}, auto-logon {autoLogon}");
             for (uint i = 0; i < count; i++)
             {
                 _credential.GetFieldState(i, out var state, out var interactive);
                 string value = Value(i, _fields[(int)i].cpft);
                 _values.Add(value);
-                _out.WriteLine($"  [{i}] {_fields[(int)i].cpft.ToString().Substring(5)} \"{_fields[(int)i].pszLabel}\"{(value.Length > 0 ? " = \"" + value + "\"" : "")}{(state == _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN ? " (hidden)" : "")}{(interactive == _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE.CPFIS_FOCUSED ? " (focused)" : "")}");
+                page.Append($"\n  [{i}] {_fields[(int)i].cpft.ToString().Substring(5)} \"{_fields[(int)i].pszLabel}\"{(value.Length > 0 ? " = \"" + value + "\"" : "")}{(state == _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN ? " (hidden)" : "")}{(interactive == _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE.CPFIS_FOCUSED ? " (focused)" : "")}");
             }
+            // A page is printed when it first shows and when a field of it changes.
+            if (page.ToString() != _shown)
+                _out.WriteLine(_shown = page.ToString());
             if (autoSubmit != 0 || autoLogon != 0)
                 Command("submit");
         }
@@ -227,6 +240,7 @@ namespace GateKeeper.Stubs.LogonUI
 
         public int CredentialsChanged(ulong upAdviseContext)
         {
+            _reselect = true;
             _changed.Set();
             return 0;
         }
@@ -250,7 +264,8 @@ namespace GateKeeper.Stubs.LogonUI
         public void Emit(LogEvent logEvent)
         {
             string message = logEvent.RenderMessage();
-            _out.WriteLine("  log: " + message.Split('\n')[0].TrimEnd() + (logEvent.Exception != null ? " (" + logEvent.Exception.GetType().Name + ")" : ""));
+            if (message.Trim().Length > 0)
+                _out.WriteLine("  log: " + message.Split('\n')[0].TrimEnd() + (logEvent.Exception != null ? " (" + logEvent.Exception.GetType().Name + ")" : ""));
         }
     }
 

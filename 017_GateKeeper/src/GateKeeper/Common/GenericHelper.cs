@@ -52,11 +52,12 @@ namespace GateKeeper.Common
         public static Bitmap GetLogo() => new Bitmap(128, 128);
 
         /// <summary>
-        /// A CredUI prompt is hosted by the CredUI broker or consent, not by LogonUI, which hosts
-        /// the logon and unlock screens.
+        /// A CredUI prompt runs as the signed-in user, in the CredUI broker or consent; LogonUI,
+        /// which hosts the logon and unlock screens, runs as LocalSystem. Mono has no Windows
+        /// accounts: there every host counts as a CredUI one.
         /// </summary>
         public static bool GetIsCredUI() =>
-            !string.Equals(Process.GetCurrentProcess().ProcessName, "LogonUI", StringComparison.OrdinalIgnoreCase);
+            Environment.OSVersion.Platform != PlatformID.Win32NT || !System.Security.Principal.WindowsIdentity.GetCurrent().IsSystem;
 
         /// <summary>
         /// Whether two domain names name the same domain: case aside, a NetBIOS name matches the

@@ -13,6 +13,9 @@ namespace GateKeeper.CredentialProviderCommon.Windows.Helpers
 
         private static bool IsSystemSession()
         {
+            // Mono has no Windows account SIDs; there the log is the user one.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return false;
             return WindowsIdentity.GetCurrent().User?.IsWellKnown(WellKnownSidType.LocalSystemSid) ?? false;
         }
 
