@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     [ClassInterface(ClassInterfaceType.None)]

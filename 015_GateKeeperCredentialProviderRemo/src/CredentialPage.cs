@@ -1,5 +1,5 @@
 using CredProvider.NET.Interop2;
-using GateKeeper.DataService.Windows.Models;
+using GateKeeper.Common;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -9,6 +9,8 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     /// <summary>
@@ -89,7 +91,7 @@ namespace GateKeeper.CredentialProvider.Remote
 
             OnAdvise();
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -108,7 +110,7 @@ namespace GateKeeper.CredentialProvider.Remote
 
             OnUnadvise();
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -123,7 +125,7 @@ namespace GateKeeper.CredentialProvider.Remote
             // auto-submit.
             pbAutoLogon = tryLogin ? 1 : 0;
             Log.Information(LogMethodCall.MethodCall($"{this.PageInfo}"));
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -133,17 +135,17 @@ namespace GateKeeper.CredentialProvider.Remote
         {
             OnDeselected();
             Log.Information(LogMethodCall.MethodCall($"{this.PageInfo}"));
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetFieldState(uint dwFieldID, out _CREDENTIAL_PROVIDER_FIELD_STATE pcpfs, out _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE pcpfis)
         {
             // Field IDs index _controls directly, so an ID outside the list throws instead of
-            // returning an HRESULT.
+            // returning an HResultValues.
             pcpfis = _controls[(int)dwFieldID].FieldInteractiveState;
             pcpfs = _controls[(int)dwFieldID].FieldState;
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int GetStringValue(uint dwFieldID, out string ppsz)
@@ -179,10 +181,10 @@ namespace GateKeeper.CredentialProvider.Remote
             else
             {
                 ppsz = string.Empty;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -198,11 +200,11 @@ namespace GateKeeper.CredentialProvider.Remote
                 // Each call creates a new GDI bitmap handle for the caller. A missing image gives
                 // a null handle but still S_OK.
                 phbmp = bm != null ? bm.GetHbitmap() : IntPtr.Zero;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             phbmp = IntPtr.Zero;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetCheckboxValue(uint dwFieldID, out int pbChecked, out string ppszLabel)
@@ -213,12 +215,12 @@ namespace GateKeeper.CredentialProvider.Remote
             {
                 ppszLabel = chk.Text;
                 pbChecked = chk.Checked ? 1 : 0;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             ppszLabel = string.Empty;
             pbChecked = 0;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetSubmitButtonValue(uint dwFieldID, out uint pdwAdjacentTo)
@@ -230,11 +232,11 @@ namespace GateKeeper.CredentialProvider.Remote
                 // The adjacent control's index is its field ID. If that control is not on this
                 // page, the value is uint.MaxValue.
                 pdwAdjacentTo = IndexOf(btn.Adjacent);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             pdwAdjacentTo = 0;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetComboBoxValueCount(uint dwFieldID, out uint pcItems, out uint pdwSelectedItem)
@@ -245,12 +247,12 @@ namespace GateKeeper.CredentialProvider.Remote
             {
                 pcItems = (uint)combo.Count;
                 pdwSelectedItem = (uint)combo.SelectedIndex;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             pcItems = 0;
             pdwSelectedItem = 0;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetComboBoxValueAt(uint dwFieldID, uint dwItem, out string ppszItem)
@@ -260,10 +262,10 @@ namespace GateKeeper.CredentialProvider.Remote
             if (control is ComboBoxControl combo)
             {
                 ppszItem = combo.Get((int)dwItem);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             ppszItem = string.Empty;
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int SetStringValue(uint dwFieldID, string psz)
@@ -274,15 +276,15 @@ namespace GateKeeper.CredentialProvider.Remote
             if (control is EditTextControl editControl)
             {
                 editControl.internal_TextUpdated(psz);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             else if (control is PasswordTextControl passControl)
             {
                 passControl.internal_TextUpdated(psz);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int SetCheckboxValue(uint dwFieldID, int bChecked)
@@ -293,10 +295,10 @@ namespace GateKeeper.CredentialProvider.Remote
             {
                 // Any nonzero value counts as checked.
                 chk.internal_CheckedUpdated(bChecked == 0 ? false : true);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int SetComboBoxSelectedValue(uint dwFieldID, uint dwSelectedItem)
@@ -306,9 +308,9 @@ namespace GateKeeper.CredentialProvider.Remote
             if (control is ComboBoxControl combo)
             {
                 combo.internal_SelectedIndexUpdated((int)dwSelectedItem);
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int CommandLinkClicked(uint dwFieldID)
@@ -319,10 +321,10 @@ namespace GateKeeper.CredentialProvider.Remote
             {
                 link.internal_Clicked();
 
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
-            return HRESULT.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         /// <summary>
@@ -356,7 +358,7 @@ namespace GateKeeper.CredentialProvider.Remote
                     // unless a page sets it to null.
                     ppszOptionalStatusText = result.StatusInfo.Text;
                     pcpsiOptionalStatusIcon = result.StatusInfo.Icon;
-                    return HRESULT.S_OK;
+                    return HResultValues.S_OK;
                 }
                 else if (!string.IsNullOrEmpty(result.UpdatedPassword))
                 {
@@ -440,7 +442,7 @@ namespace GateKeeper.CredentialProvider.Remote
                     ppszOptionalStatusText = string.Empty;
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
 
-                    return HRESULT.S_OK;
+                    return HResultValues.S_OK;
                 }
                 else if (Usage == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION)
                 {
@@ -449,7 +451,7 @@ namespace GateKeeper.CredentialProvider.Remote
                     var protectedPassword = string.Empty;
                     // If protection fails, no return runs here, and the method ends with the
                     // not-finished response.
-                    if (PInvoke.ProtectIfNecessaryAndCopyPassword(result.Credential.Password, Usage, ref protectedPassword))
+                    if (PInvoke.ProtectIfNecessaryAndCopyPassword(result.Credential.Password, Usage, ref protectedPassword, GenericHelper.GetOSArchitecture()))
                     {
                         Log.Information("ProtectIfNecessaryAndCopyPassword::Success");
                         var cb = 0;
@@ -460,7 +462,7 @@ namespace GateKeeper.CredentialProvider.Remote
                         Marshal.FreeCoTaskMem(rgb);
                         rgb = Marshal.AllocCoTaskMem(cb);
 
-                        if (PInvoke.KerbInteractiveUnlockLogonInitAndPack(result.Credential.Domain, result.Credential.UserName, protectedPassword, Usage, ref rgb, ref cb))
+                        if (PInvoke.KerbInteractiveUnlockLogonInitAndPack(result.Credential.Domain, result.Credential.UserName, protectedPassword, Usage, ref rgb, ref cb, GenericHelper.GetOSArchitecture()))
                         {
                             Log.Information("KerbInteractiveUnlockLogonInitAndPack::Success");
                             ppszOptionalStatusText = string.Empty;
@@ -473,7 +475,7 @@ namespace GateKeeper.CredentialProvider.Remote
                             pcpcs.rgbSerialization = rgb;
                             pcpcs.cbSerialization = (uint)cb;
 
-                            return HRESULT.S_OK;
+                            return HResultValues.S_OK;
                         }
                         else
                         {
@@ -519,7 +521,7 @@ namespace GateKeeper.CredentialProvider.Remote
                             pcpcs.rgbSerialization = authPackage;
                             pcpcs.cbSerialization = (uint)authPackageSize;
 
-                            return HRESULT.S_OK;
+                            return HResultValues.S_OK;
                         }
                         else
                         {
@@ -598,7 +600,7 @@ namespace GateKeeper.CredentialProvider.Remote
             ppszOptionalStatusText = statusInfo.Text;
             pcpsiOptionalStatusIcon = statusInfo.Icon;
             Log.Information(LogMethodCall.MethodCall("Finished"));
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -749,12 +751,12 @@ namespace GateKeeper.CredentialProvider.Remote
         /// </summary>
         public int Connect(IQueryContinueWithStatus pqcws)
         {
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int Disconnect()
         {
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
         #endregion
 

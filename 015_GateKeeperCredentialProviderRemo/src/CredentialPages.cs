@@ -6,9 +6,10 @@ using System.Net;
 using System.Security.Principal;
 using System.Runtime.InteropServices;
 using GateKeeper.DataService.Windows;
-using GateKeeper.DataService.Windows.Models;
-using GateKeeper.DataService.Windows.Models.Enums;
+using GateKeeper.Common;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     #region Recovery Code Page

@@ -1,10 +1,10 @@
 using GateKeeper.DataService.Windows;
-using GateKeeper.DataService.Windows.Models;
-using GateKeeper.DataService.Windows.Models.Enums;
+using GateKeeper.Common;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Serilog = Serilog.Log;
+using Serilog;
+using GateKeeper.CredentialProvider.Windows;
 
 namespace GateKeeper.CredentialProvider.Remote
 {
@@ -91,7 +91,7 @@ namespace GateKeeper.CredentialProvider.Remote
                     {
                         // The exception is logged and the loop continues. The delay below still
                         // applies.
-                        Serilog.Error("ClientStatus Listener exception: {Message}", e.Message);
+                        Log.Error("ClientStatus Listener exception: {Message}", e.Message);
                     }
 
                     // With the default 2000 ms, polls run about every 2 s plus the call's own

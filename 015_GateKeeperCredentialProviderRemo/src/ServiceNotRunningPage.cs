@@ -1,11 +1,13 @@
 using CredProvider.NET.Interop2;
-using GateKeeper.DataService.Windows.Models.Enums;
+using GateKeeper.Common;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     [ClassInterface(ClassInterfaceType.None)]

@@ -1,12 +1,13 @@
 using CredProvider.NET.Interop2;
 using GateKeeper.DataService.Windows;
-using GateKeeper.DataService.Windows.Models;
-using GateKeeper.DataService.Windows.Models.Enums;
+using GateKeeper.Common;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     /// <summary>

@@ -1,10 +1,12 @@
 using CredProvider.NET.Interop2;
 using GateKeeper.DataService.Windows;
-using GateKeeper.DataService.Windows.Models;
+using GateKeeper.Common;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     /// <summary>

@@ -1,11 +1,13 @@
 using CredProvider.NET.Interop2;
-using GateKeeper.DataService.Windows.Models;
+using GateKeeper.Common;
 using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Runtime.InteropServices;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     /// <summary>

@@ -1,9 +1,12 @@
 using CredProvider.NET.Interop2;
-using GateKeeper.DataService.Windows.Models;
+using GateKeeper.Common;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
+using GateKeeper.CredentialProvider.Windows;
 namespace GateKeeper.CredentialProvider.Remote
 {
     [ClassInterface(ClassInterfaceType.None)]

@@ -4,6 +4,8 @@ using System.Net;
 using System.Runtime.InteropServices;
 using Serilog;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     /// <summary>

@@ -61,7 +61,8 @@ namespace GateKeeper.Stubs.LogonUI
             if (hr != 0)
                 return false;
             // The provider's log goes to its file; its lines are shown here too.
-            Serilog.Log.Logger = new Serilog.LoggerConfiguration().MinimumLevel.Information().WriteTo.Logger(Serilog.Log.Logger).WriteTo.Sink(this).CreateLogger();
+            var providerLog = Serilog.Log.Logger;
+            Serilog.Log.Logger = new Serilog.LoggerConfiguration().MinimumLevel.Information().WriteTo.Logger(providerLog).WriteTo.Sink(this).CreateLogger();
             _out.WriteLine($"Advise = {Hr(_provider.Advise(this, 1))}");
             bool ok = true;
             try
@@ -83,6 +84,7 @@ namespace GateKeeper.Stubs.LogonUI
             {
                 _credential?.UnAdvise();
                 _provider.UnAdvise();
+                Serilog.Log.Logger = providerLog;
             }
             return ok;
         }
