@@ -15,6 +15,15 @@ namespace GateKeeper.Common
         Token = GateKeeper,
         Bluetooth = GateKeeper,
         BluetoothLowEnergy = GateKeeper,
-        OTPCode = OTP
+        OTPCode = OTP,
+        // The names the logon-screen clients (015, 016, 018, 020) give the login options.
+        Claims = GateKeeper,
+        TrustedDevice = GateKeeper,
+        User = GateKeeper,
+        Smartcard = SmartCard,
+        TracerSmartcard = SmartCard,
+        Email = OTP,
+        OneTimePasscode = OTP,
+        Otp = OTP
     }
 }

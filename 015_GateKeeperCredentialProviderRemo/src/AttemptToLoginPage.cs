@@ -2,8 +2,9 @@ using CredProvider.NET.Interop2;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security;
-using static CredProvider.NET.Interop2.NativeMethods;
 
+using GateKeeper.CredentialProviderCommon.Windows.Enums;
+using GateKeeper.CredentialProviderCommon.Windows.CPHelpers;
 namespace GateKeeper.CredentialProvider.Remote
 {
     [ClassInterface(ClassInterfaceType.None)]

@@ -13,6 +13,9 @@ namespace GateKeeper.CredentialProviderCommon.Windows.Helpers
 
         private static bool IsSystemSession()
         {
+            // Mono has no Windows account SIDs; there the log is the user one.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return false;
             return WindowsIdentity.GetCurrent().User?.IsWellKnown(WellKnownSidType.LocalSystemSid) ?? false;
         }
 
@@ -47,7 +50,7 @@ namespace GateKeeper.CredentialProviderCommon.Windows.Helpers
 
         #region Logging Methods (Matching LogHelper.cs)
 
-        public static void Info(string message, object[] args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "")
+        public static void Info(string message = "", object[] args = null, [CallerMemberName] string memberName = "", [CallerFilePath] string filePath = "")
         {
             // Every public method goes through SafeLog so a logging failure never escapes to the
             // caller.
