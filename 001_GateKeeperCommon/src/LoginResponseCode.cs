@@ -34,6 +34,10 @@ namespace GateKeeper.Common
         NeedsMfa,
         MfaTimeout,
         MfaCancelled,
+        // Answers that the logon-screen clients name and the service does not send.
+        AutoLoginNotAllowed,
+        LockedOut,
+        TimedOut,
         // The client's names (011) for the answers it explains to the user.
         NoDevicesInRange = BLENotScanningAndWiFiNotConnected,
         Denied = InvalidPIN,
@@ -41,11 +45,6 @@ namespace GateKeeper.Common
         DeviceNotSeen = UnknownDevice,
         NoCredentials = UnknownUser,
         OptDenied = InvalidOTP,
-        // Answers that the logon-screen clients name and the service does not send.
-        AutoLoginNotAllowed,
-        LockedOut,
-        TimedOut,
-
         // The names the logon-screen clients (015, 016, 018, 020) give the service's answers, by role.
         LoginAllowed = Success,
         GateKeeperTOTPResponseFailed = InvalidOTP,
