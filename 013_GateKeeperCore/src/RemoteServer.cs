@@ -569,20 +569,5 @@ namespace GateKeeper.Core
             stream.Flush();
         }
 
-
-        public class CustomHttpResponseMessage
-        {
-            public System.Net.HttpStatusCode StatusCode { get; set; }
-            public string ReasonPhrase { get; set; }
-            public bool IsSuccessStatusCode { get; set; }
-            public string HttpStringContent { get; set; }
-        }
-
-        private class RemoteHandshakeRequest
-        {
-            public string MachineName { get; set; }
-            public int Version { get; set; }
-            public Guid SessionToken { get; set; }
-        }
     }
 }
