@@ -3,7 +3,7 @@ using System.Web;
 using System.Web.Http;
 using GateKeeper.API;
 using GateKeeper.DataService.Windows;
-using GateKeeper.DataService.Windows.Models;
+using GateKeeper.Common;
 using GateKeeper.Native.Windows;
 using Newtonsoft.Json;
 

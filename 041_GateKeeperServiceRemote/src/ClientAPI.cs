@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using GateKeeper.Common.RemoteDto;
 using GateKeeper.Native.Windows;
 using Newtonsoft.Json;
 using Serilog;
@@ -12,11 +13,16 @@ namespace GateKeeper.Service.Remote
 {
     internal static class ClientAPI
     {
-        internal static HandshakeDto Handshake(IPAddress ip)
+        /// <summary>
+        /// The v2 handshake: this host's name and the session's token, which the client's service
+        /// then requires on the session's API calls.
+        /// </summary>
+        internal static HandshakeDto Handshake(IPAddress ip, Guid sessionToken)
         {
             try
             {
-                return JsonConvert.DeserializeObject<HandshakeDto>(Send(ip, 17234, Environment.MachineName).Result);
+                var request = new RemoteHandshakeRequest { MachineName = Environment.MachineName, Version = 2, SessionToken = sessionToken };
+                return JsonConvert.DeserializeObject<HandshakeDto>(Send(ip, 17234, JsonConvert.SerializeObject(request)).Result);
             }
             catch (Exception ex)
             {
@@ -31,7 +37,7 @@ namespace GateKeeper.Service.Remote
             {
                 return new HttpResponseMessage(HttpStatusCode.Unauthorized);
             }
-            return ExecuteAPI(controllerName, functionName, info.ClientAddress, Guid.Empty, arg0);
+            return ExecuteAPI(controllerName, functionName, info.ClientAddress, Guid.Empty, arg0, info.SessionToken);
         }
 
         internal static HttpResponseMessage ExecuteAPI(string controllerName, string functionName, Guid token, object arg0 = null)
@@ -41,12 +47,12 @@ namespace GateKeeper.Service.Remote
             {
                 return new HttpResponseMessage(HttpStatusCode.Unauthorized);
             }
-            return ExecuteAPI(controllerName, functionName, info.ClientAddress, token, arg0);
+            return ExecuteAPI(controllerName, functionName, info.ClientAddress, token, arg0, info.SessionToken);
         }
 
-        internal static HttpResponseMessage ExecuteAPI(string controllerName, string functionName, IPAddress ip, Guid token, object arg0)
+        internal static HttpResponseMessage ExecuteAPI(string controllerName, string functionName, IPAddress ip, Guid token, object arg0, Guid sessionToken)
         {
-            var postObject = JsonConvert.SerializeObject(new ExecuteAPIDto { ComputerName = Environment.MachineName, ControllerName = controllerName, FunctionName = functionName, Arg0 = arg0 == null ? null : JsonConvert.SerializeObject(arg0), Token = token });
+            var postObject = JsonConvert.SerializeObject(new ExecuteAPIDto { ComputerName = Environment.MachineName, ControllerName = controllerName, FunctionName = functionName, Arg0 = arg0 == null ? null : JsonConvert.SerializeObject(arg0), Token = token, SessionToken = sessionToken });
             try
             {
                 var responseString = ClientAPI.Send(ip, 17233, postObject).Result;
@@ -101,28 +107,28 @@ namespace GateKeeper.Service.Remote
                     nwStream.Flush();
 
                     int recvSize = BitConverter.ToInt32(bytesToRead, 0);
-                    var recvCount = recvSize;
                     bytesToRead = new byte[recvSize];
-                    StringBuilder completeMessage = new StringBuilder();
+
                     bytesRead = 0;
-                    int totalBytesRead = 0;
-                    do
+                    while (bytesRead < recvSize)
                     {
-                        bytesRead = await nwStream.ReadAsync(bytesToRead, 0, bytesToRead.Length);
-                        totalBytesRead += bytesRead;
+                        int read = await nwStream.ReadAsync(bytesToRead, bytesRead, recvSize - bytesRead);
+                        if (read == 0)
+                        {
+                            break;
+                        }
+                        bytesRead += read;
+                    }
 
-                        completeMessage.Append(ASCIIEncoding.ASCII.GetString(bytesToRead, 0, bytesRead));
-                    } while (nwStream.DataAvailable);
-
-                    if (recvCount != totalBytesRead)
+                    if (recvSize != bytesRead)
                     {
-                        Log.Error($"Total Bytes read: {totalBytesRead}/{recvCount}");
+                        Log.Error($"Byte read: {bytesRead}/{recvSize}");
                         nwStream.Flush();
                         throw new TimeoutException();
                     }
 
                     nwStream.Flush();
-                    return completeMessage.ToString();
+                    return Encoding.ASCII.GetString(bytesToRead);
                 }
                 catch (Exception ex)
                 {

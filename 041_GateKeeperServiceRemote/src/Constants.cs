@@ -7,6 +7,7 @@ namespace GateKeeper.Service.Remote
         public const int API_PORT = 17233;
         public const int TOKEN_PORT = 17234;
         public const int MAX_USER_SESSION_EVENTS = 128;
+        public const int HANDSHAKE_INTERVAL = 60000;
     }
 
     public enum EventType

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using System.Web.Http;
-using GateKeeper.DataService.Windows.Models;
+using GateKeeper.Common;
 using GateKeeper.Native.Windows;
 
 namespace GateKeeper.Service.Remote

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Reflection;
 using System.Threading.Tasks;
 using GateKeeper.Native.Windows;
@@ -9,8 +10,9 @@ namespace GateKeeper.Service.Remote
 {
     internal class HTTPServer
     {
-        private const int HTTP_PORT = 12190;
-        private const int HTTPS_PORT = 12199;
+        // The local service's ports, unless the settings name others (to run beside that service on one machine).
+        private static readonly int HTTP_PORT = int.Parse(ConfigurationManager.AppSettings["HttpPort"] ?? "12190");
+        private static readonly int HTTPS_PORT = int.Parse(ConfigurationManager.AppSettings["HttpsPort"] ?? "12199");
         private const int ResetServerMillisecondsDelay = 30000;
 
         private IDisposable serverDisposable;

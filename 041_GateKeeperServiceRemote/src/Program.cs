@@ -12,7 +12,8 @@ namespace GateKeeper.Service.Remote
         {
             GKRemoteService remoteService = new GKRemoteService();
 
-            if (Environment.UserInteractive)
+            // Mono reports UserInteractive as false even in a terminal; there a console on stdin counts.
+            if (Environment.UserInteractive || (Type.GetType("Mono.Runtime") != null && !Console.IsInputRedirected))
             {
                 Console.WriteLine("1: Send stop command");
                 Console.WriteLine("2: Send start command");

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Web.Http;
 using GateKeeper.Native.Windows;
+using Newtonsoft.Json;
 
 namespace GateKeeper.Service.Remote
 {
@@ -28,6 +29,8 @@ namespace GateKeeper.Service.Remote
                 var result = ClientAPI.ExecuteAPI("UserSettingsController", "VerifyPin", nativeSessionInfo.Key, pin);
                 if (result.StatusCode == System.Net.HttpStatusCode.OK)
                 {
+                    // The v2 handshake hands out no user token: the client's service answers the right PIN with it.
+                    nativeSessionInfo.Value.UserToken = JsonConvert.DeserializeObject<Guid>(result.Content.ReadAsStringAsync().Result);
                     return Ok(nativeSessionInfo.Value.UserToken);
                 }
                 return Unauthorized();

@@ -242,6 +242,15 @@ namespace GateKeeper.Service.Remote
         /// </summary>
         public static IEnumerable<SessionInfo> EnumerateActiveSessions()
         {
+            // Mono has no Remote Desktop Services: this process's own session stands for the one
+            // session, its client at the address that the settings give (none without it).
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                if (GKRemoteService.Instance.ClientIPFromAppSettings != null)
+                    yield return new SessionInfo(System.Diagnostics.Process.GetCurrentProcess().SessionId, GKRemoteService.Instance.ClientIPFromAppSettings,
+                        Environment.UserName, Environment.UserDomainName, Environment.MachineName);
+                yield break;
+            }
             IntPtr wtsServer = IntPtr.Zero;
             WTS_CLIENT_ADDRESS oClientAddres = new WTS_CLIENT_ADDRESS();
             IntPtr ppSessionInfo = IntPtr.Zero;

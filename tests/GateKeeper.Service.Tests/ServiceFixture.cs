@@ -42,9 +42,12 @@ namespace GateKeeper.Service.Tests
 
         public ServiceFixture()
         {
-            // No hub answers here unless a test sets one.
+            // No hub answers here unless a test sets one; the remote relay (041) reaches the service through its listeners.
             using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(ConfigKey))
+            {
                 key.SetValue("ServerAddress", HubAddress ?? "https://127.0.0.1:9");
+                key.SetValue("RemoteListenEnabled", "true");
+            }
 
             string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GateKeeper", "Secure");
             if (Directory.Exists(store))

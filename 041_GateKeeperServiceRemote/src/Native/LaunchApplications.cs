@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.IO;
+using GateKeeper.Common;
 using Serilog;
 
 // https://www.codeproject.com/Articles/35773/Subsystem-for-Unix-based-Applications-SUA-Session

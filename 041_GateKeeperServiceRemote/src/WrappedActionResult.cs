@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 
-namespace GateKeeper.Service.Remote.API
+namespace GateKeeper.Service.Remote
 {
     class WrappedActionResult : IHttpActionResult
     {

@@ -1,0 +1,45 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using GateKeeper.Common;
+using GateKeeper.Service.Remote.Tests;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace GateKeeper.Service.Tests
+{
+    /// <summary>
+    /// The remote host's service (041) beside this service, which plays the RDP client machine's: each HTTP call to
+    /// 041 is relayed to it after the handshake.
+    /// </summary>
+    [Collection("service")]
+    public class RemoteRelayTests
+    {
+        public RemoteRelayTests(ServiceFixture service)
+        {
+        }
+
+        [Fact]
+        public void CallsToTheRemoteHost_AreAnsweredByTheClientMachinesService()
+        {
+            var alice = Users.Connect();
+            using (var remote = new RemoteHost("127.0.0.1", 12195))
+            {
+                // The session's user proves the PIN to the client's service and gets its user token back.
+                HttpResponseMessage answer = null;
+                ServiceFixture.Wait(() => (answer = remote.GetUserToken(Users.Pin)).StatusCode == HttpStatusCode.OK, 10000);
+                var token = JsonConvert.DeserializeObject<Guid>(answer.Content.ReadAsStringAsync().Result);
+                Assert.Equal(alice.Token, token);
+
+                var user = JsonConvert.DeserializeObject<ConnectedUser>(RemoteHost.Http.GetStringAsync($"{remote.Api}/UserSettings/GetCurrentUser?token={token}").Result);
+                Assert.Equal((alice.UserID, "Alice"), (user.UserID, user.UserName));
+                Assert.Equal(HttpStatusCode.Unauthorized, RemoteHost.Http.GetAsync($"{remote.Api}/UserSettings/GetCurrentUser?token={Guid.NewGuid()}").Result.StatusCode);
+
+                var found = JsonConvert.DeserializeObject<CPFindCredentialsResponse>(remote.FindCredentials(Users.Pin).Content.ReadAsStringAsync().Result);
+                var credential = found.Credentials.Single();
+                Assert.Equal(("Alice", "alice", "Alice-pw"), (credential.DisplayName, credential.Credential.UserName, credential.Credential.Password));
+            }
+        }
+    }
+}
