@@ -182,8 +182,10 @@ namespace GateKeeper.DRAROTIX.Windows
 					if (pipe != null)
 						pipe.Dispose();
 					pipe = null;
-					using (NamedPipeClientStream stream = new NamedPipeClientStream(NAMED_PIPE_NAME))
-						stream.Connect(10000);
+					// Mono: the interrupt ends the wait for a client, and no client could reach it any more
+					if (Type.GetType("Mono.Runtime") == null)
+						using (NamedPipeClientStream stream = new NamedPipeClientStream(NAMED_PIPE_NAME))
+							stream.Connect(10000);
 					pipeThread.Join();
 					pipeThread = null;
 				}
@@ -201,7 +203,12 @@ namespace GateKeeper.DRAROTIX.Windows
 				try
 				{
 					// Create pipe if needed
-					if (pipe == null)
+					if (pipe == null && Type.GetType("Mono.Runtime") != null)
+					{
+						// Mono's pipes are Unix sockets: byte mode only, and no ACL
+						pipe = new NamedPipeServerStream(NAMED_PIPE_NAME, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None, 4096, 4096);
+					}
+					else if (pipe == null)
 					{
 						PipeSecurity pipeSecurity = new PipeSecurity();
 						PipeAccessRule pipeAccessRule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
@@ -552,9 +559,26 @@ namespace GateKeeper.DRAROTIX.Windows
 				}
 				finally
 				{
-					if (pipe != null)
-						pipe.Dispose();
-					pipe = null;
+					bool kept = false;
+					try
+					{
+						// Mono keeps its one instance for the next client, which would be dropped if it
+						// connected while a new instance is made (unless Stop closed it meanwhile)
+						if (pipe != null && pipe.IsConnected && Type.GetType("Mono.Runtime") != null)
+						{
+							pipe.Disconnect();
+							kept = true;
+						}
+					}
+					catch (Exception)
+					{
+					}
+					if (!kept)
+					{
+						if (pipe != null)
+							pipe.Dispose();
+						pipe = null;
+					}
 				}
 			}
 		}
