@@ -72,6 +72,5 @@ namespace GateKeeper.Common
         VBandwidthTag = 30,
         [Display(Name = "MOBILEPHONE")]
         MobilePhone = 31,
-        Smartcard = SmartCard
     }
 }

@@ -1544,8 +1544,8 @@ namespace GateKeeper.Core
                 return true;
             }
 
-            //by default return the password if no user is logged in
-            return !NativeMethods.IsUserLoggedIn(username);
+            //by default return the password if no user is logged in (Mono has no WTS sessions to ask: no user counts as logged in)
+            return Type.GetType("Mono.Runtime") != null || !NativeMethods.IsUserLoggedIn(username);
         }
 
         /// <summary>

@@ -1519,8 +1519,8 @@ namespace GateKeeper.Core
             {
                 return true;
             }
-            // otherwise the password is required only if the user is not logged in
-            return !Manager.Instance.Native.IsUserLoggedIn(username);
+            // otherwise the password is required only if the user is not logged in (Mono has no WTS sessions to ask: no user counts as logged in)
+            return Type.GetType("Mono.Runtime") != null || !Manager.Instance.Native.IsUserLoggedIn(username);
         }
 
         internal UpdateResponse ValidateAdminAccess(string password)

@@ -175,7 +175,7 @@ namespace GateKeeper.Core
                 };
 
                 // Step 1: If 16-byte device exists, return it
-                if (await DBAccessSecure.AnyDeviceAsync(x => x.DeviceID == cardId && x.Type == DeviceType.Smartcard))
+                if (await DBAccessSecure.AnyDeviceAsync(x => x.DeviceID == cardId && x.Type == DeviceType.SmartCard))
                 {
                     LogHelper.Info("DeviceExists::true");
                     return resultDevice;
@@ -185,7 +185,7 @@ namespace GateKeeper.Core
 
                 // Step 2: Check if 4-byte UUID exists
                 var fourByteUUID = string.Join(":", cardId.Split(':').Take(4));
-                var existingDevice = await DBAccessSecure.GetDeviceAsync(x => x.DeviceID == fourByteUUID && x.Type == DeviceType.Smartcard, false);
+                var existingDevice = await DBAccessSecure.GetDeviceAsync(x => x.DeviceID == fourByteUUID && x.Type == DeviceType.SmartCard, false);
 
                 if (existingDevice == null)
                 {

@@ -54,8 +54,19 @@ namespace GateKeeper.Service.Tests
             _ = Users.Alice;
             var found = FindCredentials(Users.Pin).Data;
             var credential = found.Credentials.Single();
-            Assert.Equal(("Alice", "alice", "Alice-pw"), (credential.DisplayName, credential.Credential.UserName, credential.Credential.Password));
+            Assert.Equal(("Alice", "alice", "Alice-pw", false), (credential.DisplayName, credential.Credential.UserName, credential.Credential.Password, credential.RequirePassword));
             Assert.Equal(LoginResponseCode.InvalidPIN, FindCredentials("1111").Data.ResponseCode);
+
+            // At login the password is asked for a user with no session; Mono has no sessions to ask.
+            Assert.True(Users.Call("SetUserSetting", null, new SetUserSettingDto { Name = "RequirePassword", Value = ((int)RequirePassword.AtLogin).ToString() }).Succeeded);
+            try
+            {
+                Assert.True(FindCredentials(Users.Pin).Data.Credentials.Single().RequirePassword);
+            }
+            finally
+            {
+                Users.Call("SetUserSetting", null, new SetUserSettingDto { Name = "RequirePassword", Value = "0" });
+            }
 
             // After the allowed tries the computer refuses every PIN, the right one too, until the lock is cleared.
             Assert.True(Users.Call("SetUserSetting", null, new SetUserSettingDto { Name = "AccessLockThreshold", Value = "2" }).Succeeded);

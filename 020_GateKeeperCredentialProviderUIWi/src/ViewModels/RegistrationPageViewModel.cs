@@ -283,7 +283,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                     _tokenType = value;
                     TokenTypeDisplayName =
                         _tokenType == ((int)DeviceType.Halberd).ToString() ? "HALBERD" :
-                        _tokenType == ((int)DeviceType.Smartcard).ToString() ? "SMARTCARD" :
+                        _tokenType == ((int)DeviceType.SmartCard).ToString() ? "SMARTCARD" :
                         _tokenType == ((int)DeviceType.Android).ToString() ? "ANDROID" :
                         _tokenType == ((int)DeviceType.IOS).ToString() ? "IOS" : "HALBERD";
                     // With DeviceID empty again, the token step will not pass until the token is
