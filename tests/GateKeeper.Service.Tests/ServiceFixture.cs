@@ -53,10 +53,26 @@ namespace GateKeeper.Service.Tests
 
             SetRssi(Chain, -45);
             Dongle = new Dongle(Path.Combine(Dir, "tokens.txt"));
-            TrainModel();
+            InstallModel();
             Environment.SetEnvironmentVariable("GATEKEEPER_BLE_PORT", Dongle.PortName);
 
+            LogStart = File.Exists(Log) ? new FileInfo(Log).Length : 0;
             Service.ManualStart(new string[0]);
+        }
+
+        public static readonly string Log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GateKeeper", "gkservice.txt");
+        public static long LogStart;
+
+        /// <summary>
+        /// What the service has logged since this run started it, or since the given length of the log.
+        /// </summary>
+        public static string LogSince(long start)
+        {
+            using (var reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                reader.BaseStream.Seek(start, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
         }
 
         /// <summary>
@@ -68,9 +84,13 @@ namespace GateKeeper.Service.Tests
 
         private static readonly Dictionary<string, int> Tokens = new Dictionary<string, int>();
 
+        // The name and data of the first token in the stand-in's sample file, which the README's start advertises.
+        private static readonly string[] Sample = File.ReadLines(Path.Combine(Path.GetDirectoryName(typeof(Dongle).Assembly.Location), "tokens.txt"))
+            .First(line => line.StartsWith(Chain)).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+
         /// <summary>
-        /// Advertises a stand-in token at this signal (near -45, far -90); the dongle reads the file again when it
-        /// changes. Its button is not pressed: a pressed button locks a connected user and hides the token from PIN logins.
+        /// Advertises a stand-in token, as the sample's first one, at this signal (near -45, far -90); the dongle reads
+        /// the file again when it changes.
         /// </summary>
         public static void SetRssi(string token, int rssi)
         {
@@ -78,7 +98,7 @@ namespace GateKeeper.Service.Tests
             {
                 Tokens[token] = rssi;
                 File.WriteAllText(Path.Combine(Dir, "tokens.txt"), string.Concat(Tokens.Select(t =>
-                    t.Key + " GKChain " + t.Value + " 0D0000FB000058000102A1B2C3D4 serial=GK-00" + t.Key.Substring(15) + " firmware=1.5.1 battery=88\n")));
+                    t.Key + " " + Sample[1] + " " + t.Value + " " + Sample[3] + " serial=GK-00" + t.Key.Substring(15) + " firmware=1.5.1 battery=88\n")));
             }
         }
 
@@ -86,28 +106,13 @@ namespace GateKeeper.Service.Tests
         private static readonly string ModelFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location);
 
         /// <summary>
-        /// The service loads its proximity model (ai.dat, aim.dat) from beside the entry program, here the test host,
-        /// where the installer would put it. None is in the tree: one is trained through GateKeeper.AI, a token at
-        /// about -45 dBm near (unlock) and one at about -90 dBm far (lock), and removed at the end.
+        /// The service loads its proximity model (ai.dat, aim.dat) from beside the entry program, here the test host:
+        /// the model shipped beside the service's exe is put there, as the installer would, and removed at the end.
         /// </summary>
-        private static void TrainModel()
+        private static void InstallModel()
         {
-            using (var ai = new GateKeeper.AI.AISoloClient())
-            {
-                ai.AddSensor("self");
-                var jitter = new Random(7);
-                for (int round = 0; round < 6; round++)
-                {
-                    foreach (var (key, rssi) in new[] { ("near", -45), ("far", -90) })
-                        for (int i = 0; i < 17; i++)
-                            ai.DepositSample("self", key, DateTime.Now.AddMilliseconds(100 * (i - 16)), rssi + jitter.Next(-3, 4), 0, 0);
-                    ai.DepositTraining("near", GateKeeper.AI.DecisionType.Unlock);
-                    ai.DepositTraining("far", GateKeeper.AI.DecisionType.Lock);
-                }
-                ai.Train();
-                foreach (var file in ModelFiles)
-                    ai.Save(Path.Combine(ModelFolder, file));
-            }
+            foreach (var file in ModelFiles)
+                File.Copy(Path.Combine(Path.GetDirectoryName(typeof(GKService).Assembly.Location), file), Path.Combine(ModelFolder, file), true);
         }
 
         public static Result<T> Call<T>(string method, object query = null, object payload = null, string token = null)
