@@ -1393,7 +1393,7 @@ namespace GateKeeper.Core
         {
             // ECOBurn is not in this list, so that type is never tracked even though it is in
             // BLE_DEVICE_TYPES.
-            if (device.Type == GateKeeper.Common.DeviceType.GateKeeper || device.Type == GateKeeper.Common.DeviceType.CliqUEBurn || device.Type == GateKeeper.Common.DeviceType.CliqUE || device.Type == GateKeeper.Common.DeviceType.ECO)
+            if (device.Type == GateKeeper.Common.DeviceType.GateKeeper || device.Type == GateKeeper.Common.DeviceType.CliqUEBurn || device.Type == GateKeeper.Common.DeviceType.CliqUE || device.Type == GateKeeper.Common.DeviceType.ECO || device.Type == GateKeeper.Common.DeviceType.BluetoothToken)
             {
                 this.BLE.TrackedDevice = device.DeviceID;
             }

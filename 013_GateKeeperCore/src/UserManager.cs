@@ -141,8 +141,8 @@ namespace GateKeeper.Core
                 ConnectNewUser(user, device, credID, false);
             }
 
-            // The GateKeeper tokens (BLE_DEVICE_TYPES) are set up too: BLEManager tracks them for the proximity lock.
-            if (device.Type == DeviceType.Watch || device.Type == DeviceType.Band || device.Type == DeviceType.Pendrop || device.Type == DeviceType.TOTP || BLEManager!.BLE_DEVICE_TYPES.Contains(device.Type))
+            // The GateKeeper tokens (BLE_DEVICE_TYPES) and the Bluetooth token of PIN logins are set up too: BLEManager tracks them for the proximity lock.
+            if (device.Type == DeviceType.Watch || device.Type == DeviceType.Band || device.Type == DeviceType.Pendrop || device.Type == DeviceType.TOTP || BLEManager!.BLE_DEVICE_TYPES.Contains(device.Type) || device.Type == DeviceType.BluetoothToken)
             {
                 BLEManager!.PostConnectNewUserDeviceSetup(device);
             }

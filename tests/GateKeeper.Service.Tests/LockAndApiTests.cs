@@ -62,8 +62,7 @@ namespace GateKeeper.Service.Tests
         [Fact]
         public void TokenWalkingAway_LocksWithTheConfiguredMethod()
         {
-            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GateKeeper", "gkservice.txt");
-            long logStart = new FileInfo(log).Length;
+            long logStart = new FileInfo(ServiceFixture.Log).Length;
             var bob = Users.Seed("Bob", Fob, DeviceType.GateKeeper, "1593");
             ServiceFixture.SetRssi(Fob, -45);
             Assert.True(Users.Call("SetUserSetting", null, new SetUserSettingDto { Name = "LockDelay", Value = "0" }).Succeeded);
@@ -87,12 +86,28 @@ namespace GateKeeper.Service.Tests
             Assert.Single(Manager.Instance.DBAccessSecure.GetManyAsync<GKEvent>(e => e.EventType == EventType.Lock && e.UserID == bob.ID).Result);
             var locked = new APIChannel().LockEvents.Single(e => e.User.ID == bob.ID);
             Assert.Equal((Fob, "Bob"), (locked.User.DeviceAddress, locked.User.DisplayName));
-            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            string lines = ServiceFixture.LogSince(logStart);
+            Assert.Contains("Locking via Proximity Lock, LockMethod: " + Common.LockMethod.Windows + ", Button/Forced: False", lines);
+            Assert.Contains("LaunchApplications::LaunchLockWorkstation", lines);
+        }
+
+        [Fact]
+        public void ShippedModel_LoadsAtStart_DecidesUnlockForTheNearBluetoothToken_LockWhenItIsFar()
+        {
+            Assert.DoesNotContain("Failed to load ai data", ServiceFixture.LogSince(ServiceFixture.LogStart));
+
+            // Alice's Bluetooth token, connected with her PIN, is the tracked one (no lock in the first 30 s).
+            Users.Call("CPDisconnectUser");
+            Users.Connect();
+            ServiceFixture.Wait(() => ServiceFixture.Call<ConnectedUser>("GetUser").Data?.Decision == Common.DecisionType.Unlock, 10000);
+            try
             {
-                reader.BaseStream.Seek(logStart, SeekOrigin.Begin);
-                string lines = reader.ReadToEnd();
-                Assert.Contains("Locking via Proximity Lock, LockMethod: " + Common.LockMethod.Windows + ", Button/Forced: False", lines);
-                Assert.Contains("LaunchApplications::LaunchLockWorkstation", lines);
+                ServiceFixture.SetRssi(ServiceFixture.Chain, -90);
+                ServiceFixture.Wait(() => ServiceFixture.Call<ConnectedUser>("GetUser").Data?.Decision == Common.DecisionType.Lock, 20000);
+            }
+            finally
+            {
+                ServiceFixture.SetRssi(ServiceFixture.Chain, -45);
             }
         }
 
