@@ -74,7 +74,6 @@ namespace GateKeeper.Common
         MobilePhone = 31,
         [Display(Name = "THERMOMETER")]
         Thermometer = 32,
-        Smartcard = SmartCard,
         // The client's names (011) for the same kinds: phones, the Bluetooth tokens, the smart card, the MIFARE
         // chain, beacons, the watch and the phone app.
         iPhone = IPhone,
