@@ -75,6 +75,7 @@ namespace GateKeeper.Common
 
     public class CPResetPinDto
     {
+        public bool CredUI { get; set; } = false;
         public Guid UserID { get; set; }
         public Guid DeviceID { get; set; }
         public string NewPin { get; set; }
@@ -82,12 +83,14 @@ namespace GateKeeper.Common
 
     public class CPSecureKeyExchangeDto
     {
+        public bool CredUI { get; set; } = false;
         public Guid UserID { get; set; }
         public Guid DeviceID { get; set; }
     }
 
     public class CPTokenOwnershipDto
     {
+        public bool CredUI { get; set; } = false;
         public Guid UserID { get; set; }
         public string DeviceIdentifier { get; set; }
     }

@@ -1,5 +1,6 @@
 using GateKeeper.Common;
 using GateKeeper.CredentialProviderCommon.Windows.Helpers;
+using GateKeeper.CredentialProviderUI.Windows.Helpers;
 using System;
 using System.Threading.Tasks;
 

@@ -369,7 +369,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 CPLogHelper.Info($"Usage: {_root.Usage}, PinLength={cPBluetoothLoginDto.Pin?.Length ?? 0}");
 
                 // 🟢 Call Bluetooth API
-                var cpFindCredentialsResponseResult = await APICalls.CPFindCredentialsBluetooth(cPBluetoothLoginDto, timeOut: -1);
+                var cpFindCredentialsResponseResult = await APICalls.CPFindCredentialsBluetooth(cPBluetoothLoginDto, sessionId: -1);
 
                 if (cpFindCredentialsResponseResult != null && cpFindCredentialsResponseResult.Succeeded &&
                     cpFindCredentialsResponseResult.Data != null)

@@ -4,6 +4,7 @@ using GateKeeper.CredentialProviderUI.Windows.Handlers;
 using GateKeeper.CredentialProviderCommon.Windows.Enums;
 using GateKeeper.CredentialProviderCommon.Windows.Helpers;
 using GateKeeper.CredentialProviderUI.Windows.Helpers;
+using GateKeeper.CredentialProviderUI.Windows.Interfaces;
 using GateKeeper.CredentialProviderCommon.Windows.Models;
 
 namespace GateKeeper.CredentialProviderUI.Windows.ViewModels

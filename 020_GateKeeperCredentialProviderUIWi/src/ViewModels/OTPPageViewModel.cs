@@ -25,7 +25,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
         protected override async void OnTimeout()
         {
 
-            _root.ShowHomePage(toast:new ToastMessage("Timed out. Returning to home screen.", ToastType.Info, duration: 2));            
+            _root.ShowHomePage(toast:new ToastMessage("Timed out. Returning to home screen.", ToastType.Info, timeout: 2));            
             await Task.CompletedTask;
         }               
 
@@ -199,7 +199,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 // and restarts the timer.
                 if (response != null && response.Succeeded && response.Data != null)
                 {
-                    await _root.RespondToFindCredentialsResponse(response.Data, causedLockout: false);
+                    await _root.RespondToFindCredentialsResponse(response.Data, isBLEBackground: false);
                 }
                 else
                 {

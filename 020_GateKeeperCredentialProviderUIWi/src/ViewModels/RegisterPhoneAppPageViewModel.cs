@@ -1,6 +1,5 @@
 using GateKeeper.CredentialProviderCommon.Windows.Helpers;
 using GateKeeper.CredentialProviderUI.Windows.Helpers;
-using GateKeeper.CredentialProviderUI.Windows.Properties;
 using GateKeeper.CredentialProviderUI.Windows.ViewModels;
 using GateKeeper.Common;
 using GateKeeper.DataService.Windows;

@@ -1,6 +1,5 @@
 using GateKeeper.CredentialProviderCommon.Windows.Helpers;
 using GateKeeper.CredentialProviderUI.Windows.Helpers;
-using GateKeeper.CredentialProviderUI.Windows.Properties;
 using GateKeeper.CredentialProviderUI.Windows.ViewModels;
 using GateKeeper.Common;
 using GateKeeper.DataService.Windows;
@@ -464,7 +463,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             // Types "0" and "1" use the hardware serial format; any other type is checked as a
             // phone identifier. The serial is upper-cased only for the check, and a null serial is
             // passed on as null.
-            if (TokenType == "1" || TokenType == "0" ? !RegistrationHelper.IsValidSerialNumber(SerialNumber?.ToUpper()) : !RegistrationHelper.IsValidAndroidOrIphone(SerialNumber?.ToUpper()))
+            if (TokenType == "1" || TokenType == "0" ? !GateKeeperDeviceHelper.IsValidSerialNumber(SerialNumber?.ToUpper()) : !GateKeeperDeviceHelper.IsValidAndroidOrIphone(SerialNumber?.ToUpper()))
             {
                 // Clearing DeviceID keeps VerifyTokenStepInputs from accepting a stale device
                 // after an invalid serial.
@@ -537,8 +536,8 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
 
                 // Phone types send the decoded form of the serial and device values; other types
                 // send them as typed or scanned.
-                string serial = type == (int)TokenTypes.ANDROID || type == (int)TokenTypes.IOS ? RegistrationHelper.DecodePhoneAddress(SerialNumber).ToString() : SerialNumber;
-                string deviceId = type == (int)TokenTypes.ANDROID || type == (int)TokenTypes.IOS ? RegistrationHelper.DecodePhoneAddress(DeviceID).ToString() : DeviceID;
+                string serial = type == (int)TokenTypes.ANDROID || type == (int)TokenTypes.IOS ? GateKeeperDeviceHelper.DecodePhoneAddress(SerialNumber).ToString() : SerialNumber;
+                string deviceId = type == (int)TokenTypes.ANDROID || type == (int)TokenTypes.IOS ? GateKeeperDeviceHelper.DecodePhoneAddress(DeviceID).ToString() : DeviceID;
 
                 var result = await APICalls.RegisterToken(new RegisterTokenDto
                 {

@@ -1,4 +1,5 @@
 using GateKeeper.Common;
+using GateKeeper.Common.LocalServerDto;
 using GateKeeper.CredentialProviderUI.Windows.Helpers;
 using GateKeeper.DataService.Windows;
 using HandyControl.Controls;
@@ -283,7 +284,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                     _tokenType = value;
                     TokenTypeDisplayName =
                         _tokenType == ((int)DeviceType.Halberd).ToString() ? "HALBERD" :
-                        _tokenType == ((int)DeviceType.Smartcard).ToString() ? "SMARTCARD" :
+                        _tokenType == ((int)DeviceType.SmartCard).ToString() ? "SMARTCARD" :
                         _tokenType == ((int)DeviceType.Android).ToString() ? "ANDROID" :
                         _tokenType == ((int)DeviceType.IOS).ToString() ? "IOS" : "HALBERD";
                     // With DeviceID empty again, the token step will not pass until the token is
@@ -649,7 +650,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             // Types other than Halberd and "0" are checked with the phone rule; Halberd and "0"
             // use the serial-number rule. Both checks run on the upper-cased serial.
             if (this.TokenType != ((int)DeviceType.Halberd).ToString() && this.TokenType != "0"
-                && !RegistrationHelper.IsValidAndroidOrIphone(this.SerialNumber?.ToUpper()))
+                && !GateKeeperDeviceHelper.IsValidAndroidOrIphone(this.SerialNumber?.ToUpper()))
             {
                 // DeviceID is cleared on failure so the token step cannot pass with a stale device
                 // ID.
@@ -657,7 +658,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 this._root.ShowToastMessage(new ToastMessage("Invalid serial number", ToastType.Error));
             }
             else if ((this.TokenType == ((int)DeviceType.Halberd).ToString() || this.TokenType == "0")
-                && !RegistrationHelper.IsValidSerialNumber(this.SerialNumber?.ToUpper()))
+                && !GateKeeperDeviceHelper.IsValidSerialNumber(this.SerialNumber?.ToUpper()))
             {
                 this.DeviceID = string.Empty;
                 this._root.ShowToastMessage(new ToastMessage("Invalid serial number", ToastType.Error));
@@ -690,10 +691,10 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 // For Android and iOS tokens, the serial number and device ID are sent after
                 // DecodePhoneAddress; other types send them as entered.
                 string serialNumber = (tokenType == (int)DeviceType.Android || tokenType == (int)DeviceType.IOS)
-                    ? RegistrationHelper.DecodePhoneAddress(this.SerialNumber).ToString()
+                    ? GateKeeperDeviceHelper.DecodePhoneAddress(this.SerialNumber).ToString()
                     : this.SerialNumber;
                 string deviceID = (tokenType == (int)DeviceType.Android || tokenType == (int)DeviceType.IOS)
-                    ? RegistrationHelper.DecodePhoneAddress(this.DeviceID).ToString()
+                    ? GateKeeperDeviceHelper.DecodePhoneAddress(this.DeviceID).ToString()
                     : this.DeviceID;
                 Result result = await APICalls.Register(new RegisterDto
                 {

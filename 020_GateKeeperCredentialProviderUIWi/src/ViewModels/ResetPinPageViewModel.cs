@@ -524,7 +524,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                     // shows the converted form.
                     if (token.DeviceType == DeviceType.PIV || token.DeviceType == DeviceType.CAC)
                     {
-                        token.SerialNumber = RegistrationHelper.GetHumanReadibleDeviceMac(token.SerialNumber);
+                        token.SerialNumber = GateKeeperDeviceHelper.GetHumanReadibleDeviceMac(token.SerialNumber);
                     }
                     // The UserToken setter also copies SerialNumber and DeviceID into their bound
                     // properties. Setting null clears both.

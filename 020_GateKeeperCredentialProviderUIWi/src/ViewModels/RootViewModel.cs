@@ -681,7 +681,7 @@ public class RootViewModel : NavigationViewModelBase
             CPLogHelper.Error(ex, "Exception in APICalls.CPLsaValidatePassword");
         }
 
-        loginResult = GenericHelper.MapLsaStatusToLoginResult(NtStatus, SubStatus);
+        loginResult = GenericHelper.MapCPStatusToLoginResult(NtStatus, SubStatus);
 
         LoginResultResponse loginResultResponse = new LoginResultResponse
         {
@@ -749,7 +749,7 @@ public class RootViewModel : NavigationViewModelBase
             CPLogHelper.Error(ex, "Exception in APICalls.CPLsaChangePassword");
         }
 
-        loginResult = GenericHelper.MapLsaStatusToLoginResult(NtStatus, SubStatus);
+        loginResult = GenericHelper.MapCPStatusToLoginResult(NtStatus, SubStatus);
 
         LoginResultResponse loginResultResponse = new LoginResultResponse
         {

@@ -8,7 +8,7 @@ namespace HandyControl.Controls
     /// A password box that can show its text and bind it (UnsafePassword). WPF's PasswordBox is sealed, so this is a
     /// Control standing for one.
     /// </summary>
-    public class PasswordBox : Control
+    public partial class PasswordBox : Control
     {
         public static readonly DependencyProperty IsErrorProperty = DependencyProperty.Register(nameof(IsError), typeof(bool), typeof(PasswordBox));
         public static readonly DependencyProperty ErrorStrProperty = DependencyProperty.Register(nameof(ErrorStr), typeof(string), typeof(PasswordBox));
