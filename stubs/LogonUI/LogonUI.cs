@@ -46,8 +46,23 @@ namespace GateKeeper.Stubs.LogonUI
                 string file = Path.Combine(folder, new AssemblyName(e.Name).Name + ".dll");
                 return File.Exists(file) ? Assembly.LoadFrom(file) : null;
             };
-            var type = Assembly.LoadFrom(assemblyPath).GetExportedTypes().Single(t => typeof(ICredentialProvider).IsAssignableFrom(t) && !t.IsAbstract);
+            var type = Assembly.LoadFrom(assemblyPath).GetExportedTypes().Single(t => IsProvider(t) && !t.IsAbstract);
             return (ICredentialProvider)Activator.CreateInstance(type);
+        }
+
+        /// <summary>
+        /// A type that this host cannot load (one built on a library that is not here, such as WPF) is no provider.
+        /// </summary>
+        private static bool IsProvider(Type type)
+        {
+            try
+            {
+                return typeof(ICredentialProvider).IsAssignableFrom(type);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
@@ -119,6 +134,24 @@ namespace GateKeeper.Stubs.LogonUI
                         _out.WriteLine($"ReportResult({status:X8}, {substatus:X8}) = {Hr(hr)}: status {icon} \"{text}\"");
                         return true;
                     }
+                case "serialize":
+                    {
+                        // serialize CLSID [TEXT]: a credential handed on from outside (Remote Desktop's, CredSSP) for
+                        // the provider with that CLSID, TEXT as its buffer.
+                        string[] parts = rest.Split(new[] { ' ' }, 2);
+                        byte[] data = parts.Length > 1 ? Encoding.Unicode.GetBytes(parts[1]) : new byte[0];
+                        var serialization = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION
+                        {
+                            clsidCredentialProvider = new Guid(parts[0]),
+                            cbSerialization = (uint)data.Length,
+                            rgbSerialization = data.Length == 0 ? IntPtr.Zero : Marshal.AllocCoTaskMem(data.Length)
+                        };
+                        if (data.Length > 0)
+                            Marshal.Copy(data, 0, serialization.rgbSerialization, data.Length);
+                        _out.WriteLine($"SetSerialization = {Hr(_provider.SetSerialization(ref serialization))}");
+                        Marshal.FreeCoTaskMem(serialization.rgbSerialization);
+                        return true;
+                    }
                 case "wait":
                     {
                         // wait TEXT: until a field of the page shows TEXT (30 s at most).
@@ -140,7 +173,7 @@ namespace GateKeeper.Stubs.LogonUI
                     Thread.Sleep(int.Parse(rest));
                     return true;
                 default:
-                    _out.WriteLine("commands: show, set FIELD=TEXT, click FIELD, submit, result NTSTATUS [SUBSTATUS], wait TEXT, sleep MS");
+                    _out.WriteLine("commands: show, set FIELD=TEXT, click FIELD, submit, result NTSTATUS [SUBSTATUS], serialize CLSID [TEXT], wait TEXT, sleep MS");
                     return false;
             }
         }

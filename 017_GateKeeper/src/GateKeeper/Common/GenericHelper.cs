@@ -41,6 +41,14 @@ namespace GateKeeper.Common
 
         public static Architecture GetOSArchitecture() => RuntimeInformation.OSArchitecture;
 
+        public static string GetOSVersion() => RuntimeInformation.OSDescription;
+
+        /// <summary>
+        /// The domain that this computer's logons go to: the joined domain, "AzureAD" on an Entra ID join, or,
+        /// in a workgroup, the computer itself.
+        /// </summary>
+        public static string GetDomainOrWorkgroup() => MachineDomainUtilities.GetEnrollmentDomain();
+
         /// <summary>
         /// The Windows session of the host process (LogonUI or the CredUI broker).
         /// </summary>

@@ -23,7 +23,12 @@ namespace GateKeeper.CredentialProviderLogon.Windows
         /// </summary>
         private bool _isActuallySelected;
         private readonly CredentialProviderBridge _bridge;
-        private GKCPWindow? _window;
+        /// <summary>
+        /// The window is held as an object so that this page's type loads where WPF is missing (Mono resolves the
+        /// types of fields when it loads a class); the window's own type is resolved only where it is used.
+        /// </summary>
+        private object _windowObject;
+        private GKCPWindow? _window { get => (GKCPWindow)_windowObject; set => _windowObject = value; }
         private readonly object _windowLock = new object();
 
         public CredentialPage(CredentialProviderBridge bridge)
@@ -46,19 +51,19 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 CPLogHelper.Info("Called");
                 OnShowWindow("Advise");
 
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"Advise error: {ex}");
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
         }
 
         public int UnAdvise()
         {
             CPLogHelper.Info("Called");
-            return HRESULTS.S_OK;
+            return HResultValues.S_OK;
         }
 
         public int SetSelected(out int pbAutoLogon)
@@ -70,13 +75,13 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 // for the window.
                 pbAutoLogon = 0;
                 OnShowWindow("SetSelected");
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"SetSelected error: {ex}");
                 pbAutoLogon = 0;
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
         }
 
@@ -86,12 +91,12 @@ namespace GateKeeper.CredentialProviderLogon.Windows
             {
                 CPLogHelper.Info("Called");
                 OnHideWindow("SetDeselected");
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"SetDeselected error: {ex}");
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
         }
 
@@ -108,7 +113,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     //HeaderField
                     pcpfs = _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_DISPLAY_IN_SELECTED_TILE;
                     pcpfis = _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE.CPFIS_NONE;
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 if (dwFieldID == 1)
@@ -116,19 +121,19 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     //RecoveryLink
                     pcpfs = _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_DISPLAY_IN_SELECTED_TILE;
                     pcpfis = _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE.CPFIS_NONE;
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 pcpfs = _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN;
                 pcpfis = _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE.CPFIS_NONE;
-                return HRESULTS.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"GetFieldState error: {ex}");
                 pcpfs = _CREDENTIAL_PROVIDER_FIELD_STATE.CPFS_HIDDEN;
                 pcpfis = _CREDENTIAL_PROVIDER_FIELD_INTERACTIVE_STATE.CPFIS_NONE;
-                return HRESULTS.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
             }
         }
 
@@ -140,26 +145,26 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 {
                     //HeaderField
                     ppsz = "GATEKEEPER LOGIN";
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 if (dwFieldID == 1)
                 {
                     //RecoveryLink
                     ppsz = "Launch GateKeeper Login";
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 // An unknown ID yields E_INVALIDARG with null, while an exception yields S_OK with
                 // an empty string.
                 ppsz = null!;
-                return HRESULTS.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"GetStringValue error: {ex}");
                 ppsz = string.Empty;
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
         }
 
@@ -171,17 +176,17 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 {
                     //Icon
                     phbmp = _bridge?.GKCPData?.Logo?.GetHbitmap() ?? IntPtr.Zero;
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 phbmp = IntPtr.Zero;
-                return HRESULTS.E_INVALIDARG;
+                return HResultValues.E_INVALIDARG;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"GetBitmapValue error: {ex}");
                 phbmp = IntPtr.Zero;
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
         }
 
@@ -193,41 +198,41 @@ namespace GateKeeper.CredentialProviderLogon.Windows
         {
             pbChecked = 0;
             ppszLabel = string.Empty;
-            return HRESULTS.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetSubmitButtonValue(uint dwFieldID, out uint pdwAdjacentTo)
         {
             pdwAdjacentTo = 0;
-            return HRESULTS.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetComboBoxValueCount(uint dwFieldID, out uint pcItems, out uint pdwSelectedItem)
         {
             pcItems = 0;
             pdwSelectedItem = 0;
-            return HRESULTS.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int GetComboBoxValueAt(uint dwFieldID, uint dwItem, out string ppszItem)
         {
             ppszItem = string.Empty;
-            return HRESULTS.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int SetStringValue(uint dwFieldID, string psz)
         {
-            return HRESULTS.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int SetCheckboxValue(uint dwFieldID, int bChecked)
         {
-            return HRESULTS.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int SetComboBoxSelectedValue(uint dwFieldID, uint dwSelectedItem)
         {
-            return HRESULTS.E_NOTIMPL;
+            return HResultValues.E_NOTIMPL;
         }
 
         public int CommandLinkClicked(uint dwFieldID)
@@ -237,7 +242,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 // Only field 1 is a command link.
                 if (dwFieldID != 1)
                 {
-                    return HRESULTS.E_INVALIDARG;
+                    return HResultValues.E_INVALIDARG;
                 }
                 
                 CPLogHelper.Info("Recovery command link clicked.");
@@ -257,12 +262,12 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     }
                 });
 
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"CommandLinkClicked error: {ex}");
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
         }
 
@@ -283,7 +288,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 pcpcs = default;
                 ppszOptionalStatusText = string.Empty;
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
 
             var userName = _bridge.LoginCredential.UserName;
@@ -309,7 +314,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     pcpcs = default;
                     ppszOptionalStatusText = string.Empty;
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 // Only the unlock scenario packs through the Kerberos helper, which also takes the
@@ -339,7 +344,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                         // The window yields after success so that system UI shown during the logon
                         // can appear above it.
                         HideWindowForSystemDialog("GetSerialization success::CP_UNLOCK_WORKSTATION");
-                        return HRESULTS.S_OK;
+                        return HResultValues.S_OK;
                     }
 
                     // Pack failed — free any allocated memory!
@@ -359,7 +364,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_FINISHED;
                     ppszOptionalStatusText = "Failed to pack credentials";
                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 CPLogHelper.Info($"Attempt to login with CRED_UI and CPUS_LOGON");
@@ -379,7 +384,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     // The window yields after success so that system UI shown during the logon can
                     // appear above it.
                     HideWindowForSystemDialog("GetSerialization success::CP_LOGON");
-                    return HRESULTS.S_OK;
+                    return HResultValues.S_OK;
                 }
 
                 // Pack failed — free any allocated memory!
@@ -399,7 +404,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_FINISHED;
                 ppszOptionalStatusText = "Failed to pack credentials";
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
@@ -419,7 +424,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
             pcpcs = default;
             ppszOptionalStatusText = string.Empty;
             pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
-            return HRESULTS.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
@@ -438,7 +443,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 // 0xFFFFFFFF.
                 OnLoginResult((uint)ntsStatus, (uint)ntsSubstatus);
 
-                return HRESULTS.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
@@ -450,7 +455,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_NONE;
             }
 
-            return HRESULTS.S_OK;
+            return HResultValues.S_OK;
         }
 
         private void OnLoginResult(uint ntStatus, uint subStatus)

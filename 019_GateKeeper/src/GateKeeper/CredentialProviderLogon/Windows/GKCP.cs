@@ -118,7 +118,10 @@ namespace GateKeeper.CredentialProviderLogon.Windows
 
                 // Must be set before appData is built, because IsRemote is copied into it and
                 // ShouldInterceptCredSSP reads _isRemote.
-                _isRemote = GetSystemMetrics(SM_REMOTESESSION) != 0;
+                // Mono has no user32: there a remote session is an SSH login's.
+                _isRemote = Environment.OSVersion.Platform == PlatformID.Win32NT
+                    ? GetSystemMetrics(SM_REMOTESESSION) != 0
+                    : !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SSH_CONNECTION"));
                 CPLogHelper.Info($"Is Remote Session: {_isRemote}");
 
                 Bitmap logo = GenericHelper.GetLogo();
@@ -195,11 +198,11 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI:
                 // we dont support PLAP, return not impl
                 case _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_PLAP:
-                    return HRESULT.E_NOTIMPL;
+                    return HResultValues.E_NOTIMPL;
 
                 // break for unsupported scenarios
                 default:
-                    return HRESULT.E_INVALIDARG;
+                    return HResultValues.E_INVALIDARG;
             }
         }
 
@@ -214,7 +217,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 CPLogHelper.Info("Not intercepting incoming credentials.");
                 _bridge.SetCredSSPCandidateFromCP(null);
                 _bridge.GKCPData.RdpHandlingMode = RdpHandlingMode.Blocked;
-                return HRESULT.E_NOTIMPL;
+                return HResultValues.E_NOTIMPL;
             }
 
             CPLogHelper.Info("Intercepting incoming credentials.");
@@ -236,14 +239,14 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     // Paired with the Release in UnAdvise.
                     Marshal.AddRef(Marshal.GetIUnknownForObject(pcpe));
                 }
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"GKCP Advise error: {ex}");
                 // Failure is only logged; the OS still sees success, and the tile works without
                 // change notifications.
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
         }
 
@@ -267,14 +270,14 @@ namespace GateKeeper.CredentialProviderLogon.Windows
             }
 
             CPLogHelper.Info("==================================================");
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public Int32 GetFieldDescriptorCount(out UInt32 pdwCount)
         {
             // Exactly 2 fields: tile image and recovery link.
             pdwCount = 2;
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public Int32 GetFieldDescriptorAt(UInt32 dwIndex, [Out] IntPtr ppcpfd)
@@ -306,7 +309,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                         break;
 
                     default:
-                        return HRESULT.E_INVALIDARG;
+                        return HResultValues.E_INVALIDARG;
                 }
 
                 // Marshal to unmanaged memory and write the pointer to the struct into ppcpfd.
@@ -316,12 +319,12 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 // there, not the struct itself.
                 Marshal.StructureToPtr(structPtr, ppcpfd, false);
 
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
             catch (Exception ex)
             {
                 CPLogHelper.Error($"GetFieldDescriptorAt error: {ex}");
-                return HRESULT.E_FAIL;
+                return HResultValues.E_FAIL;
             }
         }
 
@@ -334,7 +337,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 pdwCount = 0;
                 pdwDefault = 0;
                 pbAutoLogonWithDefault = 0;
-                return HRESULT.S_OK;
+                return HResultValues.S_OK;
             }
 
             pdwCount = 1;
@@ -343,7 +346,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
             // serialization straight away instead of waiting for a click.
             pbAutoLogonWithDefault = 1;
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         public Int32 GetCredentialAt(UInt32 dwIndex, out ICredentialProviderCredential ppcpc)
@@ -357,7 +360,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
             // Every index returns the single page; given a count of 1, only index 0 is expected.
             ppcpc = _credentialPage;
 
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         #endregion
@@ -400,7 +403,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
         /// We intercept only if this is a remote session, the usage scenario is
         /// logon or unlock, and the incoming serialization names our own provider CLSID.
         ///
-        /// All other serializations are rejected with HRESULT.E_NOTIMPL.
+        /// All other serializations are rejected with HResultValues.E_NOTIMPL.
         /// </summary>
         private bool ShouldInterceptCredSSP(_CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION pcpcs)
         {
@@ -445,7 +448,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                     {
                         _bridge.SetCredSSPCandidateFromCP(null);
                     }
-                    return HRESULT.S_OK;
+                    return HResultValues.S_OK;
                 }
                 else
                 {
@@ -463,16 +466,16 @@ namespace GateKeeper.CredentialProviderLogon.Windows
 
                     if (!success)
                     {
-                        // The fallback receives the first attempt's outputs by ref, plus the
+                        // The fallback writes the user, domain and blob afresh and takes the
                         // architecture, because the packed Kerberos logon structure holds
                         // pointer-sized fields.
                         success =
                             KerberosPackingHelper.TryUnpackKerbInteractive(
                                 serialized,
                                 _architecture,
-                                ref userName,
-                                ref domain,
-                                ref originalBlob);
+                                out userName,
+                                out domain,
+                                out originalBlob);
                     }
 
                     // Only a successful unpack yields a candidate; a failure clears any earlier
@@ -500,7 +503,7 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 CPLogHelper.Error(ex, "Error in SetSerialization");
             }
             // Exceptions are logged and S_OK is still returned, so the tile stays available.
-            return HRESULT.S_OK;
+            return HResultValues.S_OK;
         }
 
         /// <summary>
