@@ -53,6 +53,8 @@ namespace GateKeeper.Common
         Website = Web,
         RemoteLocalWindows = WindowsLocal,
         RemoteWindows = RDP,
-        Password_With_OTP = Otp
+        Password_With_OTP = Otp,
+        // 007's name for the domain (Active Directory) password credential whose password it changes.
+        AD_S = Domain
     }
 }

@@ -1,10 +1,12 @@
 using GateKeeper.Setup.Windows.Extensions;
 using System.Windows;
 using System.Windows.Controls;
-using DataService = GateKeeper.DataService.Windows.APICalls;
 
 namespace GateKeeper.Setup.Windows
 {
+    // Inside the namespace, so that the alias is found before the namespace GateKeeper.DataService.
+    using DataService = GateKeeper.DataService.Windows.APICalls;
+
     /// <summary>
     /// Interaction logic for FinishPage.xaml
     /// </summary>
@@ -20,8 +22,8 @@ namespace GateKeeper.Setup.Windows
 
             // Compute the recommendation from the answers first, then adjust it for policy-fixed
             // settings. Settings must not be null here.
-            RangeValues = CalculateLockAndUnlockRange();
-            RangeValues = ValidateRangeConditions(SetupInformation.Settings, RangeValues);
+            RangeValues = SetupInformation.CalculateLockAndUnlockRange();
+            RangeValues = SetupInformation.ValidateRangeConditions(SetupInformation.Settings, RangeValues);
 
             TokenLocation.Content = "Token Location: " + SetupInformation.TokenLocation.GetDisplayName()
                                     + ", " + SetupInformation.TokenOrientation.GetDisplayName();
@@ -58,107 +60,6 @@ namespace GateKeeper.Setup.Windows
         {
             // Returns to ComputerPage, the page that leads here.
             NavigationService.Navigate(new ComputerPage());
-        }
-
-        /// <summary>
-        /// Maps token and sensor placement to one Range, then to equal lock and unlock values: Near
-        /// 0, Mid 1, Far 2. For example, Belt with BelowDesk gives Near, so Lock 0 and Unlock 0.
-        /// This also overwrites SetupInformation.Range.
-        /// </summary>
-        private RangeValues CalculateLockAndUnlockRange()
-        {
-            int lockValue = 1;
-            int unlockValue = 1;
-
-            switch (SetupInformation.TokenLocation)
-            {
-                case GateKeeper.Setup.Windows.TokenLocation.Pocket:
-                    SetupInformation.Range = GateKeeper.Setup.Windows.Range.Far;
-                    break;
-
-                case GateKeeper.Setup.Windows.TokenLocation.Lanyard:
-                case GateKeeper.Setup.Windows.TokenLocation.Badge:
-                    switch (SetupInformation.SensorLocation)
-                    {
-                        case GateKeeper.Setup.Windows.SensorLocation.Monitor:
-                        case GateKeeper.Setup.Windows.SensorLocation.AboveDesk:
-                            SetupInformation.Range = GateKeeper.Setup.Windows.Range.Near;
-                            break;
-                        case GateKeeper.Setup.Windows.SensorLocation.BelowDesk:
-                            SetupInformation.Range = GateKeeper.Setup.Windows.Range.Mid;
-                            break;
-                        case GateKeeper.Setup.Windows.SensorLocation.Obstructed:
-                            SetupInformation.Range = GateKeeper.Setup.Windows.Range.Far;
-                            break;
-                    }
-                    break;
-
-                case GateKeeper.Setup.Windows.TokenLocation.Belt:
-                    switch (SetupInformation.SensorLocation)
-                    {
-                        case GateKeeper.Setup.Windows.SensorLocation.Monitor:
-                        case GateKeeper.Setup.Windows.SensorLocation.AboveDesk:
-                            SetupInformation.Range = GateKeeper.Setup.Windows.Range.Mid;
-                            break;
-                        case GateKeeper.Setup.Windows.SensorLocation.BelowDesk:
-                            SetupInformation.Range = GateKeeper.Setup.Windows.Range.Near;
-                            break;
-                        case GateKeeper.Setup.Windows.SensorLocation.Obstructed:
-                            SetupInformation.Range = GateKeeper.Setup.Windows.Range.Far;
-                            break;
-                    }
-                    break;
-            }
-
-            switch (SetupInformation.Range)
-            {
-                case GateKeeper.Setup.Windows.Range.Near:
-                    lockValue = 0;
-                    unlockValue = 0;
-                    break;
-                case GateKeeper.Setup.Windows.Range.Mid:
-                    lockValue = 1;
-                    unlockValue = 1;
-                    break;
-                case GateKeeper.Setup.Windows.Range.Far:
-                    lockValue = 2;
-                    unlockValue = 2;
-                    break;
-            }
-
-            // A pocket token or an obstructed sensor always ends at Far (2) for both values,
-            // whatever the switches set.
-            if (SetupInformation.TokenLocation == GateKeeper.Setup.Windows.TokenLocation.Pocket || SetupInformation.SensorLocation == GateKeeper.Setup.Windows.SensorLocation.Obstructed)
-            {
-                lockValue = 2; //far
-                unlockValue = 2; //far
-            }
-
-            return new RangeValues()
-            {
-                Lock = lockValue,
-                Unlock = unlockValue,
-            };
-        }
-
-        /// <summary>
-        /// Changes the passed object and returns it. A Close (0) lock fixed by policy lowers a Far
-        /// (2) unlock to Normal (1). A Far (2) unlock fixed by policy raises a Close (0) lock to
-        /// Normal (1).
-        /// </summary>
-        private RangeValues ValidateRangeConditions(Common.Settings settings, RangeValues range)
-        {
-            if (settings.LockRange == 0 && settings.LockRangePolicy == true && range.Unlock == 2)
-            {
-                range.Unlock = 1;
-            }
-
-            if (settings.UnlockRangePolicy == true && settings.UnlockRange == 2 && range.Lock == 0)
-            {
-                range.Lock = 1;
-            }
-
-            return range;
         }
     }
 }

@@ -1,9 +1,11 @@
 using System.Threading;
 using System.Windows;
-using DataService = GateKeeper.DataService.Windows.APICalls;
 
 namespace GateKeeper.Setup.Windows
 {
+    // Inside the namespace, so that the alias is found before the namespace GateKeeper.DataService.
+    using DataService = GateKeeper.DataService.Windows.APICalls;
+
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>

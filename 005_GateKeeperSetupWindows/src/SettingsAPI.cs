@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 
+using GateKeeper.Common.LocalServerDto;
 using Newtonsoft.Json;
 
 namespace GateKeeper.Setup.Windows

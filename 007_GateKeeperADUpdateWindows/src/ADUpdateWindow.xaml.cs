@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using GateKeeper.Common;
+using GateKeeper.Common.LocalServerDto;
 using GateKeeper.DataService.Windows;
 using Timer = System.Timers.Timer;
 
@@ -37,120 +38,10 @@ namespace GateKeeper.ADUpdate.Windows
         }
 
         /// <summary>
-        /// Returns the stored directory credential for the signed-in user on this machine's joined
-        /// domain, or null after setting an error status. With no InputId it searches every
-        /// credential of type AD_S. With an InputId it checks only that one credential.
+        /// The search runs in ADCredentialFinder, which reports through this window's status text and inputs.
         /// </summary>
-        private async Task<Credential> FindMatchedCredential()
-        {
-            var domain = MachineDomainUtilities.JoinedDomain;
-
-            if (MachineDomainUtilities.LogonAuthority != LogonAuthority.Domain || string.IsNullOrEmpty(domain))
-            {
-                SetStatusText("This machine is not joined to an on-premise Active Directory domain.", true);
-                return null;
-            }
-
-            var normalizedJoinedDomain = MachineDomainUtilities.NormalizeDomain(domain);
-            var normalizedCurrentUserName = MachineDomainUtilities.NormalizeUsername(Environment.UserName);
-
-            if (string.IsNullOrEmpty(InputId))
-            {
-                SetStatusText("Checking for GateKeeper User...", false);
-                var userResult = await APICalls.GetUser();
-
-                if (!userResult.Succeeded)
-                {
-                    SetStatusText("GateKeeper User not connected. Please login with your GateKeeper token and try again.", true);
-                    return null;
-                }
-
-                SetStatusText("Checking for Active Directory credentials...", false);
-                var credentialsResult = await APICalls.GetCredentials();
-
-                if (credentialsResult.Succeeded)
-                {
-                    var adDirectoryCredentials = credentialsResult.Data.Where(x => x.Type == CredentialType.AD_S).ToList();
-
-                    if (adDirectoryCredentials.Count > 0)
-                    {
-                        // FirstOrDefault takes the first match in the order the API returns, so
-                        // duplicate matches resolve to the earliest one.
-                        var matchedCredential = adDirectoryCredentials.FirstOrDefault(credential =>
-                        {
-                            var normalizedCredentialDomain = MachineDomainUtilities.NormalizeDomain(credential.Domain);
-                            // A credential matches only if its domain and username are non-empty,
-                            // both equal the normalized machine domain and user name ignoring
-                            // case, and it has no parent credential. Username is compared raw
-                            // against the normalized current user name.
-                            return !string.IsNullOrEmpty(credential.Domain)
-                                && !string.IsNullOrEmpty(credential.Username) 
-                                && normalizedCredentialDomain.Equals(normalizedJoinedDomain, StringComparison.OrdinalIgnoreCase)
-                                && credential.Username.Equals(normalizedCurrentUserName, StringComparison.OrdinalIgnoreCase)
-                                && !credential.ParentCredentialId.HasValue;
-                        });
-
-                        if (matchedCredential != null)
-                        {
-                            EnableInputs();
-                            ShowInputs();
-                            SetStatusText("Would you like to change the password for this account?", false);
-                            return matchedCredential;
-                        }
-                        else
-                        {
-                            SetStatusText("Currently logged in account is NOT part of your GateKeeper profile. This password cannot be updated by you.", true);
-                            return null;
-                        }
-                    }
-                    else
-                    {
-                        SetStatusText("No Active Directory credentials found.", true);
-                        return null;
-                    }
-                }
-                else
-                {
-                    SetStatusText("Error fetching credentials.", true);
-                    return null;
-                }
-            }
-            else
-            {
-                var inputCredentialResult = await APICalls.GetCredential(InputId);
-                if (inputCredentialResult.Succeeded)
-                {
-                    var inputCredential = inputCredentialResult.Data;
-                    var normalizedCredentialDomain = MachineDomainUtilities.NormalizeDomain(inputCredential.Domain);
-                    var isMatched = !string.IsNullOrEmpty(inputCredential.Domain)
-                        && !string.IsNullOrEmpty(inputCredential.Username)
-                        && normalizedCredentialDomain.Equals(normalizedJoinedDomain, StringComparison.OrdinalIgnoreCase)
-                        && inputCredential.Username.Equals(normalizedCurrentUserName, StringComparison.OrdinalIgnoreCase)
-                        && !inputCredential.ParentCredentialId.HasValue;
-
-                    if (isMatched)
-                    {
-                        // ExpiryDays is inserted as given by the caller. It is only used in this
-                        // message.
-                        SetStatusText($"Your password is expiring in {ExpiryDays} days. Do you want to change it now?", false);
-                        EnableInputs();
-                        ShowInputs();
-
-                        return inputCredential;
-                    }
-                    else
-                    {
-                        SetStatusText("The provided credential does not match your Active Directory credentials.", true);
-                        return null;
-                    }
-                }
-                else
-                {
-                    SetStatusText("Error fetching credential.", true);
-                    return null;
-                }
-            }
-        }
+        private Task<Credential> FindMatchedCredential() =>
+            new ADCredentialFinder(InputId, ExpiryDays, SetStatusText, EnableInputs, ShowInputs).FindMatchedCredential();
 
         private async void ADUpdateWindow_Loaded(object sender, RoutedEventArgs e)
         {

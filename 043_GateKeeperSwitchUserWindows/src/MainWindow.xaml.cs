@@ -1,5 +1,5 @@
 using GateKeeper.DataService.Windows;
-using GateKeeper.DataService.Windows.Models;
+using GateKeeper.Common;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -96,7 +96,7 @@ namespace GateKeeper.SwitchUser.Windows
                             // ignored.
                             foreach (DecisionArrivedEvents eventt in eventList)
                             {
-                                if (eventt.Time > lastUnlockTime && eventt.Decision == GateKeeper.DataService.Windows.Models.Enums.DecisionType.Unlock)
+                                if (eventt.Time > lastUnlockTime && eventt.Decision == DecisionType.Unlock)
                                 {
                                     Log.Information("User came back into range");
                                     CloseWindow();

@@ -1,4 +1,3 @@
-using GateKeeper.AppDock.Windows.Models;
 using Newtonsoft.Json;
 using Serilog;
 using System;
@@ -10,6 +9,10 @@ using Credential = GateKeeper.AppDock.Windows.Models.Credential;
 
 namespace GateKeeper.AppDock.Windows.Services
 {
+    // Inside the namespace, so that the models are found before the older types of the same names (Settings,
+    // AppFilterType, AppLaunchMethod) in GateKeeper.AppDock.Windows.
+    using GateKeeper.AppDock.Windows.Models;
+
     /// <summary>
     /// Static client for the local service. Every call returns a Result and never throws, except
     /// where a null argument is dereferenced outside the try.
