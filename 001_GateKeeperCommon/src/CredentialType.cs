@@ -53,6 +53,12 @@ namespace GateKeeper.Common
         Website = Web,
         RemoteLocalWindows = WindowsLocal,
         RemoteWindows = RDP,
-        Password_With_OTP = Otp
+        Password_With_OTP = Otp,
+        // The add-ons' names (031 RDP, 046 Okta): a domain-joined account; a website password; a website password with
+        // its TOTP secret in Data, whose code the service gives as OTP.
+        DomainJoined = Domain,
+        Password = Web,
+        OktaCredential = Otp,
+        TOTP = Otp
     }
 }

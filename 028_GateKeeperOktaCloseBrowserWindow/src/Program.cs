@@ -10,6 +10,9 @@ using System.IO;
 
 namespace GateKeeper.OktaCloseBrowser.Windows
 {
+    // Inside the namespace, so that it is found before the namespace GateKeeper.AppManagement.
+    using AppManagement = GateKeeper.AppManagement.Windows.AppManagement;
+
     /// <summary>
     /// https://github.com/serilog/serilog-sinks-file
     /// https://raw.githubusercontent.com/serilog/serilog-sinks-file/master/sample/Sample.WithRollingPolicy/Program.cs

@@ -49,7 +49,12 @@ namespace GateKeeper.RDPClose.Windows {
 
             // The workstation locks one second later whether or not closing and killing succeeded.
             Thread.Sleep(1000);
-            LockWorkStation();
+            try {
+                LockWorkStation();
+            } catch (TypeLoadException ex) when (Type.GetType("Mono.Runtime") != null) {
+                // Mono has no user32 to lock the workstation: the failure is logged.
+                Log.Error("LockWorkStation: " + ex.Message);
+            }
         }
 
         private static bool ExecuteStopCommand() {

@@ -1,5 +1,6 @@
 using GateKeeper.Common;
 using GateKeeper.DataService.Windows;
+using GateKeeper.RDPLauncherCommon.Windows;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -90,7 +91,7 @@ namespace GateKeeper.RDPLauncher.Windows
 
         /// <summary>
         /// Matching works in both directions: "a.corp.com" and "corp.com" match each other, but
-        /// "xcorp.com" does not match "corp.com" because a dot must follow the shorter name.
+        /// "xcorp.com" does not match "corp.com" because a dot must come before the shorter name.
         /// </summary>
         private static bool IsDomainMatch(string credentialDomain, string domain)
         {
@@ -103,11 +104,11 @@ namespace GateKeeper.RDPLauncher.Windows
                 return true;
 
             // Check if credentialDomain is a subdomain of domain (e.g., "subdomain.example.com" matches "example.com")
-            if (credentialDomain.StartsWith(domain + "."))
+            if (credentialDomain.EndsWith("." + domain))
                 return true;
 
             // Check if domain is a subdomain of credentialDomain (e.g., "example.com" matches "subdomain.example.com")
-            if (domain.StartsWith(credentialDomain + "."))
+            if (domain.EndsWith("." + credentialDomain))
                 return true;
 
             // Ensure partial matches don't mistakenly pass
@@ -142,6 +143,25 @@ namespace GateKeeper.RDPLauncher.Windows
             bool ldapResult = await DomainPasswordValidation.LDAPValidationAsync(domain, username, password, server);
 
             return (dsResult || ldapResult);
+        }
+
+        /// <summary>
+        /// The command lines of a launch: cmdkey's, which stores the profile's credential for the server, and
+        /// mstsc's, which opens the server (through the gateway, if one is set) or the .rdp file.
+        /// </summary>
+        public static (string, string) RDPCommandLines()
+        {
+            string rdpFileLocation = GKRDPProfile.RDPLaunchSettings.RdpFileLocation;
+            string serverAddress = GKRDPProfile.RDPLaunchSettings.ServerAddress;
+            string gatewayAddress = GKRDPProfile.RDPLaunchSettings.GatewayHostname;
+            string userName = GKRDPProfile.RDPCredential.Domain + "\\" + GKRDPProfile.RDPCredential.Username;
+            string password = "\"" + GKRDPProfile.RDPCredential.Password + "\"";
+
+            string command1 = "/generic:TERMSRV/" + serverAddress + " /user:" + userName + " /pass:" + password;
+            string command2gatewayAddress = string.IsNullOrEmpty(gatewayAddress) ? "" : " /g:" + gatewayAddress;
+            string command2 = string.IsNullOrEmpty(rdpFileLocation) ? "/v:" + serverAddress + command2gatewayAddress : "\"" + rdpFileLocation + "\"";
+
+            return (command1, command2);
         }
 
         /// <summary>

@@ -239,15 +239,7 @@ namespace GateKeeper.RDPLauncher.Windows
 
             _processEventHandled = new TaskCompletionSource<bool>();
 
-            string rdpFileLocation = GKRDPProfile.RDPLaunchSettings.RdpFileLocation;
-            string serverAddress = GKRDPProfile.RDPLaunchSettings.ServerAddress;
-            string gatewayAddress = GKRDPProfile.RDPLaunchSettings.GatewayHostname;
-            string userName = GKRDPProfile.RDPCredential.Domain + "\\" + GKRDPProfile.RDPCredential.Username;
-            string password = "\"" + GKRDPProfile.RDPCredential.Password + "\"";
-
-            string command1 = "/generic:TERMSRV/" + serverAddress + " /user:" + userName + " /pass:" + password;
-            string command2gatewayAddress = string.IsNullOrEmpty(gatewayAddress) ? "" : " /g:" + gatewayAddress;
-            string command2 = string.IsNullOrEmpty(rdpFileLocation) ? "/v:" + serverAddress + command2gatewayAddress : "\"" + rdpFileLocation + "\"";
+            var (command1, command2) = ManageCredentials.RDPCommandLines();
 
             string arguments = command2;
 

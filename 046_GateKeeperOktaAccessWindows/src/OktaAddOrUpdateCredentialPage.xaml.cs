@@ -61,7 +61,7 @@ namespace GateKeeper.OktaAccess.Windows
                     };
                 }
 
-                _ = OktaResponseProvider.HandleOktaResult(result, true);
+                OktaResponseProvider.HandleOktaResult(result, true);
             }
             catch (OktaException ex)
             {

@@ -104,7 +104,7 @@ namespace GateKeeper.OktaAccess.Windows
                     GKOktaProfile.OktaCredential.Password = oktaPassword.Password;
                 }
 
-                _ = OktaResponseProvider.HandleOktaResult(result);
+                OktaResponseProvider.HandleOktaResult(result);
             }
             catch (OktaException ex)
             {

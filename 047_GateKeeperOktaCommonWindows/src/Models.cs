@@ -1,5 +1,6 @@
 using GateKeeper.Common;
 using System;
+using System.Collections.Generic;
 
 namespace GateKeeper.OktaCommon.Windows
 {
@@ -16,6 +17,8 @@ namespace GateKeeper.OktaCommon.Windows
         public string Application { get; set; }
         public string OktaURL { get; set; }
         public string RedirectURL { get; set; }
+        public string BrowserExecutable { get; set; }
+        public List<string> MfaPrefrenceOrder { get; set; } = new List<string>();
     }
 
     public class OktaErrorCause
