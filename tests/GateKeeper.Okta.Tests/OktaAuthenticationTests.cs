@@ -28,8 +28,11 @@ namespace GateKeeper.Okta.Tests
     }
 
     /// <summary>
-    /// 027's calls of the sign-in steps (GKOkta) against the Okta stand-in, through the SDK stand-in.
+    /// 027's calls of the sign-in steps (GKOkta) against the Okta stand-in, through the SDK stand-in. GKOkta keeps one
+    /// client for all callers (enrollment and activation use the last one made), so these take turns with the other
+    /// sign-ins of these tests, in the service's collection.
     /// </summary>
+    [Collection("service")]
     public class OktaAuthenticationTests : IClassFixture<OktaFixture>
     {
         private readonly string _url;
