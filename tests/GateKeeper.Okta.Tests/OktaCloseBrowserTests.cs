@@ -29,6 +29,8 @@ namespace GateKeeper.Okta.Tests
                 Assert.True(browser.WaitForExit(1000));
             }
 
+            Directory.Delete(folder, true);
+
             var lines = ConsoleProgram.LogSince(log, logStart);
             Assert.Contains("GateKeeper.OktaCloseBrowserAndClearCookies.Windows Launched. UserName: " + Environment.UserName, lines);
             Assert.Contains("GateKeeper.OktaCloseBrowserAndClearCookies.Windows Finished", lines);

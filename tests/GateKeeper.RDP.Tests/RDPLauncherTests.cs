@@ -100,6 +100,8 @@ namespace GateKeeper.RDP.Tests
                 Assert.True(client.WaitForExit(1000));
             }
 
+            Directory.Delete(folder, true);
+
             string lines;
             using (var file = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
