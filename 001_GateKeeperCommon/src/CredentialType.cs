@@ -55,6 +55,12 @@ namespace GateKeeper.Common
         RemoteWindows = RDP,
         Password_With_OTP = Otp,
         // 007's name for the domain (Active Directory) password credential whose password it changes.
-        AD_S = Domain
+        AD_S = Domain,
+        // The add-ons' names (031 RDP, 046 Okta): a domain-joined account; a website password; a website password with
+        // its TOTP secret in Data, whose code the service gives as OTP.
+        DomainJoined = Domain,
+        Password = Web,
+        OktaCredential = Otp,
+        TOTP = Otp
     }
 }
