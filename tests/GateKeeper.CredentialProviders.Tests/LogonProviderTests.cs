@@ -32,15 +32,48 @@ namespace GateKeeper.CredentialProviders.Tests
         private string Run(_CREDENTIAL_PROVIDER_USAGE_SCENARIO scenario, params string[] commands)
         {
             var output = new StringWriter();
-            new Stubs.LogonUI.LogonUI(new GKCP(), TextWriter.Synchronized(output)).Run(scenario, new StringReader(string.Join("\n", commands)));
-            _output.WriteLine(output.ToString());
+            Run(scenario, output, TextWriter.Synchronized(output), new StringReader(string.Join("\n", commands)));
             return output.ToString();
+        }
+
+        private void Run(_CREDENTIAL_PROVIDER_USAGE_SCENARIO scenario, StringWriter output, TextWriter synchronized, TextReader commands)
+        {
+            new Stubs.LogonUI.LogonUI(new GKCP(), synchronized).Run(scenario, commands);
+            _output.WriteLine(output.ToString());
+        }
+
+        /// <summary>
+        /// Sleeps in short steps until the host's output shows the text (30 s at most). The synchronized writer
+        /// locks itself while it writes.
+        /// </summary>
+        private sealed class SleepUntil : TextReader
+        {
+            private readonly StringWriter _shown;
+            private readonly TextWriter _writer;
+            private readonly string _text;
+            private readonly DateTime _end = DateTime.Now.AddSeconds(30);
+
+            public SleepUntil(StringWriter shown, TextWriter writer, string text)
+            {
+                _shown = shown;
+                _writer = writer;
+                _text = text;
+            }
+
+            public override string ReadLine()
+            {
+                lock (_writer)
+                    return _shown.ToString().Contains(_text) || DateTime.Now > _end ? null : "sleep 200";
+            }
         }
 
         [Fact]
         public void Logon_ShowsTheTile_DisconnectsTheUser_AndHoldsTheLogonUntilTheWindowHasCredentials()
         {
-            string shown = Run(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON, "sleep 1000");
+            var output = new StringWriter();
+            var synchronized = TextWriter.Synchronized(output);
+            Run(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON, output, synchronized, new SleepUntil(output, synchronized, "DisconnectUser completed::Result="));
+            string shown = output.ToString();
             Assert.Contains("page CredentialPage: 2 fields, credential 1 of 1, auto-logon 1", shown);
             Assert.Contains("[0] TILE_IMAGE \"GATEKEEPER LOGIN\" = \"(image)\"", shown);
             Assert.Contains("[1] COMMAND_LINK \"Launch GateKeeper Login\" = \"Launch GateKeeper Login\"", shown);
