@@ -21,8 +21,9 @@ namespace GateKeeper.Retail.Service
             get { return pairedKeyIdentity; }
             set
             {
-                pairedKeyIdentity = value;
+                // The salt first: whoever sees the key paired (IsKeyRegistered) finds its salt set.
                 Address = value?.Identity;
+                pairedKeyIdentity = value;
             }
         }
 

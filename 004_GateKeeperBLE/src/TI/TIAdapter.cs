@@ -585,7 +585,8 @@ namespace GateKeeper.BLE.TI
 
         /// <summary>
         /// Waits for the first vendor event whose opcode is in opcodes. Events taken off the queue
-        /// that do not match are discarded.
+        /// that do not match are discarded. Events already queued are read before waiting: a reply
+        /// queued behind the one that ended the previous wait has no signal left of its own.
         /// </summary>
         private HCIEvent WaitGAPResponse(int timeout, params HCIEvtOpCode[] opcodes)
         {
@@ -595,7 +596,7 @@ namespace GateKeeper.BLE.TI
 
             try
             {
-                while (inboundResetEvent.WaitOne(timeout))
+                while (!inboundEvents.IsEmpty || inboundResetEvent.WaitOne(timeout))
                 {
                     HCIEvent evt;
                     while (inboundEvents.TryDequeue(out evt))
