@@ -46,7 +46,8 @@ namespace GateKeeper.Common
 
                 while (true)
                 {
-                    var key = Console.ReadKey(true).Key;
+                    // With the output redirected Mono's ReadKey returns at once: read lines then, "1", "2" or an empty one for ENTER.
+                    var key = Console.IsOutputRedirected ? (ConsoleKey)((Console.ReadLine() ?? "").Trim() + "\r")[0] : Console.ReadKey(true).Key;
                     if (key == ConsoleKey.Enter)
                     {
                         break;

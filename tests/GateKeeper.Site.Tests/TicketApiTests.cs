@@ -95,7 +95,9 @@ namespace GateKeeper.Site.Tests
         public void StaffCardOpensOnlyItsLounges()
         {
             int lounge = site.AddLounge("Staff", false), other = site.AddLounge("Other", false);
-            site.Sql($"INSERT INTO StaffCard (StaffName, CardKey, SelectedLoungeIDs, Creation, LastUpdate, IsDeleted) VALUES ('Ann', '04A1B2C3', '{lounge}', '{SiteFixture.Time(DateTime.Now)}', '{SiteFixture.Time(DateTime.Now)}', 0);");
+            // The card is also given a lounge whose ID holds the other one's digits (other 3: lounge 31).
+            int wider = int.Parse(site.Sql($"INSERT INTO Lounge (Id, LoungeName, AllowGetInAndGetOut, Creation, LastUpdate, IsDeleted) VALUES ({other}1, 'Wider', 0, '{SiteFixture.Time(DateTime.Now)}', '{SiteFixture.Time(DateTime.Now)}', 0); SELECT last_insert_rowid();"));
+            site.Sql($"INSERT INTO StaffCard (StaffName, CardKey, SelectedLoungeIDs, Creation, LastUpdate, IsDeleted) VALUES ('Ann', '04A1B2C3', '{lounge},{wider}', '{SiteFixture.Time(DateTime.Now)}', '{SiteFixture.Time(DateTime.Now)}', 0);");
 
             Expect(HttpStatusCode.OK, "\"StaffName\":\"Ann\"", SiteFixture.PostJson("api/StaffCard", $"{{\"TagUid\":\"04A1B2C3\",\"LoungeId\":{lounge},\"DeviceLocationId\":{InSide}}}"));
             Expect(HttpStatusCode.NotFound, "", SiteFixture.PostJson("api/StaffCard", $"{{\"TagUid\":\"04A1B2C3\",\"LoungeId\":{other},\"DeviceLocationId\":{InSide}}}"));

@@ -20,8 +20,8 @@ namespace GateKeeper.Controllers.api
         {
             try
             {
-                var loungeStr = payload.LoungeId.ToString();
-                StaffCard staffCard = db.StaffCards.FirstOrDefault(x => x.IsDeleted == false && x.CardKey == payload.TagUid && x.SelectedLoungeIDs.Contains(loungeStr));
+                var loungeStr = "," + payload.LoungeId + ",";
+                StaffCard staffCard = db.StaffCards.FirstOrDefault(x => x.IsDeleted == false && x.CardKey == payload.TagUid && ("," + x.SelectedLoungeIDs + ",").Contains(loungeStr));
                 if (staffCard == null)
                 {
                     return NotFound();
