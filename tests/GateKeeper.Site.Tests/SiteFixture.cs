@@ -89,8 +89,8 @@ namespace GateKeeper.Site.Tests
 
         public static string Time(DateTime time) => time.ToString("yyyy-MM-dd HH:mm:ss");
 
-        public int AddLounge(string name, bool allowGetInAndGetOut) =>
-            int.Parse(Sql($"INSERT INTO Lounge (LoungeName, AllowGetInAndGetOut, Creation, LastUpdate, IsDeleted) VALUES ('{name}', {(allowGetInAndGetOut ? 1 : 0)}, '{Time(DateTime.Now)}', '{Time(DateTime.Now)}', 0); SELECT last_insert_rowid();"));
+        public int AddLounge(string name, bool allowGetInAndGetOut, int? id = null) =>
+            int.Parse(Sql($"INSERT INTO Lounge (Id, LoungeName, AllowGetInAndGetOut, Creation, LastUpdate, IsDeleted) VALUES ({(id?.ToString() ?? "NULL")}, '{name}', {(allowGetInAndGetOut ? 1 : 0)}, '{Time(DateTime.Now)}', '{Time(DateTime.Now)}', 0); SELECT last_insert_rowid();"));
 
         public int AddTicket(string number, int loungeId, int expireLimitInHours) =>
             int.Parse(Sql($"INSERT INTO Ticket (PassengerName, TicketNumber, AccesibleLoungeId, ExpireLimitInHours, Creation, LastUpdate, IsDeleted) VALUES ('DOE/JOHN', '{number}', {loungeId}, {expireLimitInHours}, '{Time(DateTime.Now)}', '{Time(DateTime.Now)}', 0); SELECT last_insert_rowid();"));

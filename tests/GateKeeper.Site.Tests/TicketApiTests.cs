@@ -96,7 +96,7 @@ namespace GateKeeper.Site.Tests
         {
             int lounge = site.AddLounge("Staff", false), other = site.AddLounge("Other", false);
             // The card is also given a lounge whose ID holds the other one's digits (other 3: lounge 31).
-            int wider = int.Parse(site.Sql($"INSERT INTO Lounge (Id, LoungeName, AllowGetInAndGetOut, Creation, LastUpdate, IsDeleted) VALUES ({other}1, 'Wider', 0, '{SiteFixture.Time(DateTime.Now)}', '{SiteFixture.Time(DateTime.Now)}', 0); SELECT last_insert_rowid();"));
+            int wider = site.AddLounge("Wider", false, other * 10 + 1);
             site.Sql($"INSERT INTO StaffCard (StaffName, CardKey, SelectedLoungeIDs, Creation, LastUpdate, IsDeleted) VALUES ('Ann', '04A1B2C3', '{lounge},{wider}', '{SiteFixture.Time(DateTime.Now)}', '{SiteFixture.Time(DateTime.Now)}', 0);");
 
             Expect(HttpStatusCode.OK, "\"StaffName\":\"Ann\"", SiteFixture.PostJson("api/StaffCard", $"{{\"TagUid\":\"04A1B2C3\",\"LoungeId\":{lounge},\"DeviceLocationId\":{InSide}}}"));
