@@ -274,12 +274,12 @@ namespace GateKeeper.Common
                     // Both models are normal curves with the same sigma, centred on near and far.
                     // Tiny values are floored so the chi-squared division and the later log stay
                     // finite.
-                    nearDistribution[i] = normalization1 * Math.Exp(-( rssiRange[i]- near) * ( rssiRange[i] - near) / (2) / (sigma1SQR));
+                    nearDistribution[i] = normalization1 * Math.Exp(-( rssiRange[i]- near) * ( rssiRange[i] - near) / (2.0) / (sigma1SQR));
                     if (nearDistribution[i] < 1e-64)
                     {
                         nearDistribution[i] = 1e-64;
                     }
-                    farDistribution[i] = normalization2 * Math.Exp(-( rssiRange[i] - far) * ( rssiRange[i] - far) / (2) / (sigma2SQR));
+                    farDistribution[i] = normalization2 * Math.Exp(-( rssiRange[i] - far) * ( rssiRange[i] - far) / (2.0) / (sigma2SQR));
                     if (farDistribution[i] < 1e-64)
                     {
                         farDistribution[i] = 1e-64;
@@ -298,7 +298,7 @@ namespace GateKeeper.Common
 
                 // The inner bins cover the half-open range (rssiRange[i], rssiRange[i+1]]. The
                 // edge bins are filled by the loop below.
-                for (int i = 1; i < rssiRangeLength - 1; ++i)
+                for (int i = 0; i < rssiRangeLength - 1; ++i)
                 {
                     for (int j = 0; j < rssiDataLength; ++j)
                     {
@@ -316,7 +316,7 @@ namespace GateKeeper.Common
                     {
                         n[0]++;
                     }
-                    if (rssiValues[i] >= rssiRange[rssiRangeLength - 1])
+                    if (rssiValues[i] > rssiRange[rssiRangeLength - 1])
                     {
                         n[rssiRangeLength - 1]++;
                     }
@@ -331,7 +331,7 @@ namespace GateKeeper.Common
                 for (int i = 0; i < rssiRangeLength; ++i)
                 {
                     // Every buffered value lands in at least one bin, so the sum is never zero. A
-                    // value at or beyond either edge counts in an end bin.
+                    // value at or below the lowest edge, or beyond the highest, counts in an end bin.
                     nDash[i] = n[i] / sum;
                 }
 
