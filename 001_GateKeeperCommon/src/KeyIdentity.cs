@@ -100,14 +100,14 @@ namespace GateKeeper.Common
         }
 
         /// <summary>
-        /// CanWrite is true, so the serializer will call WriteJson for KeyIdentity, and that call
-        /// always throws.
+        /// CanWrite is false, so the serializer uses its default writing for KeyIdentity and
+        /// never calls WriteJson, which always throws.
         /// </summary>
         public override bool CanWrite
         {
             get
             {
-                return true;
+                return false;
             }
         }
 
