@@ -19,6 +19,9 @@ namespace GateKeeper.Common {
     [DllImport("user32.dll", SetLastError = true)]
     private static extern IntPtr OpenInputDesktop(DesktopAccountFlags dwFlags, bool fInherit, DesktopDesiredAccess dwDesiredAccess);
 
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool CloseDesktop(IntPtr hDesktop);
+
     [DllImport("ole32.dll")]
     private static extern void CoTaskMemFree(IntPtr ptr);
 
@@ -319,7 +322,7 @@ namespace GateKeeper.Common {
     public static bool DisconnectSession() {
       foreach (WTS_SESSION_INFO session in ListSessions(Environment.MachineName)) {
         if (session.State == WTS_CONNECTSTATE_CLASS.WTSActive) {
-          if (!WTSDisconnectSession(IntPtr.Zero, session.SessionID, false)) {
+          if (WTSDisconnectSession(IntPtr.Zero, session.SessionID, false)) {
             return true;
           }
         }
@@ -372,7 +375,12 @@ namespace GateKeeper.Common {
     public static bool IsLocked() {
       DesktopAccountFlags dwFlags = DesktopAccountFlags.DF_ALLOWOTHERACCOUNTHOOK;
       DesktopDesiredAccess dwDesiredAccess = DesktopDesiredAccess.DESKTOP_CREATEMENU | DesktopDesiredAccess.DESKTOP_CREATEWINDOW | DesktopDesiredAccess.DESKTOP_ENUMERATE | DesktopDesiredAccess.DESKTOP_HOOKCONTROL | DesktopDesiredAccess.DESKTOP_READOBJECTS | DesktopDesiredAccess.DESKTOP_WRITEOBJECTS | DesktopDesiredAccess.DESKTOP_SWITCHDESKTOP;
-      return OpenInputDesktop(dwFlags, true, dwDesiredAccess) == IntPtr.Zero;
+      IntPtr hDesktop = OpenInputDesktop(dwFlags, true, dwDesiredAccess);
+      if (hDesktop == IntPtr.Zero) {
+        return true;
+      }
+      CloseDesktop(hDesktop);
+      return false;
     }
 
     /// <summary>
@@ -420,7 +428,7 @@ namespace GateKeeper.Common {
       LASTINPUTINFO info = new LASTINPUTINFO();
       info.cbSize = (uint)Marshal.SizeOf(info);
       if (GetLastInputInfo(ref info)) {
-        return TimeSpan.FromMilliseconds(Environment.TickCount - info.dwTime);
+        return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - info.dwTime));
       } else {
         return null;
       }
