@@ -35,11 +35,11 @@ namespace GateKeeper.Common
         const int RSSI_RANGE_LENGTH = 121;
         static int DATA_LENGTH = 10;
         /// <summary>
-        /// These statics are shared by all engine instances, so every key writes the same average
-        /// and counter.
+        /// The counter is static and shared by all engine instances, so every key writes the same
+        /// counter. The average is kept per instance.
         /// </summary>
         static int near_far_count = 0;
-        static double avgRSSI = 0;
+        double avgRSSI = 0;
 
         const int FAR_COUNT = 5; //Threshold for determining whether BLE key is far
         const int NEAR_COUNT = -5; //Threshold for determining whether BLE key is near
