@@ -209,8 +209,8 @@ namespace GateKeeper.Common
         /// <summary>
         /// Smart card and PKINIT results, relevant when logging on with a card certificate.
         /// </summary>
-        STATUS_SMARTCARD_LOGON_REQUIRED = 0xC0000380,
-        STATUS_PKINIT_FAILURE = 0xC0000381,
+        STATUS_SMARTCARD_LOGON_REQUIRED = 0xC00002FA,
+        STATUS_PKINIT_FAILURE = 0xC0000320,
         STATUS_DOWNGRADE_DETECTED = 0xC0000388,
         STATUS_LOGON_SESSION_COLLISION = 0xC0000105,
 
