@@ -95,6 +95,9 @@ namespace GateKeeper.AI
                     string name;
                     TcpClient client = tcp.AcceptTcpClient();
 
+                    new Thread(() => {
+                    try
+                    {
                     NetworkStream stream = client.GetStream();
                     writer = new BinaryWriter(stream);
                     reader = new BinaryReader(stream);
@@ -205,6 +208,12 @@ namespace GateKeeper.AI
 
                         t.Start();
                     }
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("Error in accept clients: " + e.ToString());
+                    }
+                    }).Start();
                 }
                 catch (SocketException)
                 {
