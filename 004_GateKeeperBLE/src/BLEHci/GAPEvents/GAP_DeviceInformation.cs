@@ -52,6 +52,10 @@ namespace GateKeeper.BLE.BLEHci.GAPEvents
                                 // A record cut off by the end of Data makes these reads throw
                                 // EndOfStreamException out of the constructor.
                                 byte dataFieldLen = dataReader.ReadByte();
+                                if (dataFieldLen == 0)
+                                {
+                                    continue;
+                                }
                                 GAP_AdTypes adType = (GAP_AdTypes)dataReader.ReadByte(); 
                                 switch (adType)
                                 {
