@@ -556,9 +556,9 @@ namespace GateKeeper.BLE.BLEHci
                         {
                             hcienough = true;
                         }
-                        // A prepare-write reply also ends the wait, so the list may stop after the
-                        // first prepared chunk rather than the final write reply.
-                        if (opcode == HCIEvtOpCode.ATT_PrepareWriteRsp)
+                        // The execute-write reply also ends the
+                        // wait, so the list runs through every prepared chunk to the final reply.
+                        if (opcode == HCIEvtOpCode.ATT_ExecuteWriteRsp)
                         {
                             hcienough = true;
                         }

@@ -82,6 +82,7 @@ namespace GateKeeper.BLE.TI
 		ATT_ReadRsp = 0x050B,
 		ATT_WriteRsp = 0x0513,
 		ATT_PrepareWriteRsp = 0x0517,
+		ATT_ExecuteWriteRsp = 0x0519,
 		ATT_HandleValueNotification = 0x051B,
 
 		GAP_DeviceInitDone = 0x0600,
