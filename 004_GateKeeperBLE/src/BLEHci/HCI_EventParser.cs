@@ -147,7 +147,8 @@ namespace GateKeeper.BLE.BLEHci
                 }
                 // On cancellation every queued byte is discarded, including a partial event.
                 if (cancellationToken.IsCancellationRequested)
-                    this.queue.Clear();
+                    lock (this.queueLock)
+                        this.queue.Clear();
             }
             catch (NullReferenceException)
             { }
