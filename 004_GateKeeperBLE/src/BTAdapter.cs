@@ -160,8 +160,10 @@ namespace GateKeeper.BLE
                             termReason = HCIExt_StatusCodes.HCI_ERR_REMOTE_USER_TERM_CONN,
                             connHandle = 0xffff,
                         };
-                        serial.SendCmd(cmd);
-                        cmd.GetRsp(parser);
+                        lock (serialLock) {
+                            serial.SendCmd(cmd);
+                            cmd.GetRsp(parser);
+                        }
                     }
                     catch (IOException e)
                     {
@@ -273,15 +275,18 @@ namespace GateKeeper.BLE
                     {
                         try
                         {
-                            if (serial._port.BytesToRead > 0)
+                            var s = serial;
+                            var p = parser;
+                            if (s == null || p == null) return;
+                            if (s._port.BytesToRead > 0)
                             {
                                 var buf = new Byte[512];
                                 // Only count bytes are passed on, so the parser never sees the
                                 // unused tail of the 512-byte buffer.
-                                var count = serial.Read(buf,0,buf.Length);
+                                var count = s.Read(buf,0,buf.Length);
                                 var data = new Byte[count];
                                 Array.Copy(buf, data, count);
-                                parser.EnqueueData(data);
+                                p.EnqueueData(data);
                             }
                         }
                         catch (IOException) { }                        
