@@ -75,8 +75,13 @@ namespace GateKeeper.BLE.DFU
         {
             adapter = bt;
 
-            // Dereferences connection before the null check below, so a null connection throws
-            // here.
+            if (connection == null)
+            {
+                log.Error("[APP] Unable to establish connection");
+                return;
+            }
+
+            // The address is kept to reconnect in DFU mode below.
             var address = connection.Address;
 
             //3 - get the connected device firmware version
@@ -250,12 +255,17 @@ namespace GateKeeper.BLE.DFU
                                 Array.Copy(fw, j, buffer, 0, buffer.Length);
 
                                 // Write without response is retried with no limit until the
-                                // adapter accepts it, so a lost link spins forever.
+                                // adapter accepts it, as long as the link stays up.
                                 while (true)
                                 {
                                     var ret = connection.WriteCharacteristicValue(dfu_packer_index, buffer, true);
                                     if (ret)
                                         break;
+                                    if (!connection.IsConnected)
+                                    {
+                                        log.Error("[DFU] Connection lost while writing application data");
+                                        return;
+                                    }
                                 }
                             }
                             // Any notification ends the wait, including packet receipt
