@@ -232,7 +232,7 @@ namespace GateKeeper.BLE.Devices
         public byte[] ReadChallangeResponse()
         {
             var values = Device.ReadCharacteristicValue(RESPONSE_UUID);
-            if (values.Length != 0)
+            if (values != null && values.Length != 0)
             {
                 return values[0].Data;
             }
