@@ -85,7 +85,10 @@ namespace GateKeeper.BLE.Serial
 
         public byte[] ReadExisting()
         {
-            return Encoding.ASCII.GetBytes(_port.ReadExisting());
+            var buffer = new byte[_port.BytesToRead];
+            var read = buffer.Length == 0 ? 0 : _port.Read(buffer, 0, buffer.Length);
+            if (read != buffer.Length) { Array.Resize(ref buffer, read); }
+            return buffer;
         }
 
         public int Read(byte[] buffer, int offset, int count)
