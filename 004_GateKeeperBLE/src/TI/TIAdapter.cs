@@ -830,9 +830,14 @@ namespace GateKeeper.BLE.TI
                         {
                             var result = new ATT_HandleValueNotification(evt.Data);
                             // Notifications for handles not in connected are dropped.
-                            if (connected.ContainsKey(result.ConnHandle))
+                            TIDevice device;
+                            lock (connected)
                             {
-                                connected[result.ConnHandle].PassNotification(result.Handle, result.Data);
+                                connected.TryGetValue(result.ConnHandle, out device);
+                            }
+                            if (device != null)
+                            {
+                                device.PassNotification(result.Handle, result.Data);
                             }
                         }
                         else
