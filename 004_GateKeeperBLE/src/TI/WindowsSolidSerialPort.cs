@@ -88,7 +88,10 @@ namespace GateKeeper.BLE.TI
 
         public byte[] ReadExisting()
         {
-            return Encoding.ASCII.GetBytes(_port.ReadExisting());
+            var buffer = new byte[_port.BytesToRead];
+            var read = _port.Read(buffer, 0, buffer.Length);
+            Array.Resize(ref buffer, read);
+            return buffer;
         }
 
         public int Read(byte[] buffer, int offset, int count)
