@@ -64,6 +64,8 @@ public partial class App : Application
 
         Log.Information("==========================================");
 
+        Log.CloseAndFlush();
+
         base.OnExit(e);
     }
 }
