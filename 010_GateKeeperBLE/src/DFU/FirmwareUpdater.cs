@@ -68,8 +68,12 @@ namespace GateKeeper.BLE.DFU
         public void Update(IBLEAdapter bt, IBLEDevice connection, DFUPackage package)
         {
             adapter = bt;
-            // Dereferences connection before the null check below, so a null connection throws
-            // here.
+            // The address is read from connection, so a null connection ends the update here as a
+            // failure that the caller sees.
+            if (connection == null)
+            {
+                throw new InvalidOperationException("Unable to connect to device");
+            }
             var targetAddress = connection.Address;
             OnReport(new FirmwareUpdaterProgressReport()
             {
@@ -248,12 +252,16 @@ namespace GateKeeper.BLE.DFU
                                 var data = new byte[Math.Min(maxappindex - i, 20)];
                                 Array.Copy(appimage, i, data, 0, data.Length);
                                 bool iswritten = false;
-                                // Write-without-response is retried until it succeeds, with no
-                                // limit on attempts.
+                                // Write-without-response is retried while the link stays up, with
+                                // no limit on attempts.
                                 do
                                 {
                                     iswritten = connection.WriteCharacteristicValue(dfu_context_uuid, data, true);
-                                } while (!iswritten);
+                                } while (!iswritten && connection.IsConnected);
+                                if (!iswritten)
+                                {
+                                    throw new InvalidOperationException("Connection lost while writing application data");
+                                }
                             }
                             // The flag was cleared before opcode 3, so this waits for the
                             // notification ending the transfer.
