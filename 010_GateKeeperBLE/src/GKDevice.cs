@@ -235,7 +235,7 @@ namespace GateKeeper.BLE
         public byte[] ReadChallangeResponse()
         {
             var res = Device.ReadCharacteristicValue(RESPONSE_UUID);
-            if (res.Length > 0)
+            if (res != null && res.Length > 0)
             {
                 return res[0].Data;
             }
