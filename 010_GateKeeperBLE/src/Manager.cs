@@ -267,6 +267,7 @@ namespace GateKeeper.BLE
                                 Serilog.Log.Information("Resetting adapter - no scans seen");
                                 ActiveAdapter.Close();
                                 ActiveAdapter.Open();
+                                lastScan = DateTime.Now;
                             }
 
                             if (ActiveAdapter.IsScanning)
