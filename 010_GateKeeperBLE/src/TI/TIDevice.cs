@@ -83,7 +83,7 @@ namespace GateKeeper.BLE.TI
 
 		public Dictionary<ushort, byte[]> DiscoverAllCharacteristics(ushort handle)
 		{
-			return TI.DiscoverAllCharactersitics(handle);
+			return TI.DiscoverAllCharactersitics(this.handle);
 		}
 
 		public ushort[] FindCharacteristicHandle(byte[] uuid)
