@@ -123,7 +123,10 @@ namespace GateKeeper.Client.Windows
             // rebuilt before Show because minimizing disposed the views.
             if (e.Button == MouseButtons.Left)
             {
-                RefreshMainContent();
+                if (WindowState == WindowState.Minimized)
+                {
+                    RefreshMainContent();
+                }
                 Show();
                 WindowState = WindowState.Normal;
             }
