@@ -76,7 +76,7 @@ namespace GateKeeper.Client.Windows.ViewModels
         {
             // Settings is replaced only when the received data differs, so identical payloads
             // raise no change notification.
-            if(!e.SettingsResult.Data.IsSameAs(Settings))
+            if(e.SettingsResult?.Data != null && !e.SettingsResult.Data.IsSameAs(Settings))
             {
                 Settings = e.SettingsResult.Data;
             }
