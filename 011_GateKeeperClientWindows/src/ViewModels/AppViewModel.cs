@@ -223,7 +223,10 @@ namespace GateKeeper.Client.Windows.ViewModels
         {
             // On .NET Framework, Process.Start with a URL string opens it with the default
             // handler.
-            Process.Start(ServerURL);
+            if (!string.IsNullOrEmpty(ServerURL) && ServerURL != "--")
+            {
+                Process.Start(ServerURL);
+            }
         }
 
     }
