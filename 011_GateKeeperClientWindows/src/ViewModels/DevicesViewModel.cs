@@ -160,6 +160,7 @@ namespace GateKeeper.Client.Windows.ViewModels
             {
                 Devices = e.DevicesResult.Data;
                 BuildObservableCollection();
+                AddTokenEnabled = ServerStatus && Settings != null && Settings.DeviceRegistrationEnabled && (Devices != null && Devices.Count > 0 && Settings.CanAddMultipleTokens);
             }
         }
 
