@@ -265,7 +265,7 @@ namespace GateKeeper.Client.Windows.ViewModels
         private void UpdateSecureKeyBtnVisibility()
         {
             Visibility temp = Visibility.Hidden;
-            if (DataProvider.Instance.User != null && Settings != null && Settings.AllowSecureKeyExchange && !User.Secured && User.DeviceType.ToLower() == "halberd")
+            if (DataProvider.Instance.User != null && User != null && Settings != null && Settings.AllowSecureKeyExchange && !User.Secured && User.DeviceType.ToLower() == "halberd")
             {
                 temp = Visibility.Visible;
             }
@@ -281,7 +281,7 @@ namespace GateKeeper.Client.Windows.ViewModels
         private void UpdateBackupLoginBtnVisibility()
         {
             Visibility temp = Visibility.Hidden;
-            if (DataProvider.Instance.User != null && Settings != null && !User.OTPVerified && Settings.AuthenticatorTypes.HasFlag(AuthenticatorType.OTPCode))
+            if (DataProvider.Instance.User != null && User != null && Settings != null && !User.OTPVerified && Settings.AuthenticatorTypes.HasFlag(AuthenticatorType.OTPCode))
             {
                 temp = Visibility.Visible;
             }
