@@ -57,6 +57,7 @@ namespace GateKeeper.Client.Windows.ViewModels
         public LoginViewModel()
         {
             Settings = dataProvider.Settings;
+            ShowAccessLockCountsLeft = (Settings == null || Settings.AccessLockCountsLeft < 0) ? false : true;
             dataProvider.OnSettingsDataReceived += Bgworker_SettingsDataReceived;
         }
 
