@@ -146,7 +146,7 @@ namespace GateKeeper.Client.Windows.ViewModels
 
         /// <summary>
         /// Hour and minute fields are filled before the settings event is attached. IsLoading is
-        /// set only here, and it stays true when no settings were cached yet.
+        /// first set here, and it stays true until settings are cached or received.
         /// </summary>
         public SettingsViewModel()
         {
@@ -199,6 +199,7 @@ namespace GateKeeper.Client.Windows.ViewModels
                 UpdateQuickReturnTimeoutFromSettings();
                 UpdatePinRequiredTimeoutFromSettings();
             }
+            IsLoading = Settings == null;
         }
 
         /// <summary>
