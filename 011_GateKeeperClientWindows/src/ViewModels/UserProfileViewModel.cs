@@ -95,7 +95,7 @@ namespace GateKeeper.Client.Windows.ViewModels
         {
             // Settings is replaced only when the content differs, which avoids needless change
             // notifications.
-            if (!Settings.IsSameAs(e.SettingsResult.Data))
+            if (e.SettingsResult.Data != null && !Settings.IsSameAs(e.SettingsResult.Data))
             {
                 Settings = e.SettingsResult.Data;
             }
