@@ -30,11 +30,11 @@ namespace GateKeeper.Client.Windows.Views
 
         private void btnCheckUpdate_Click(object sender, RoutedEventArgs e)
         {
-            // With UseShellExecute false the "runas" verb has no effect, and the file is resolved
+            // With UseShellExecute true the "runas" verb requests elevation, and the file is resolved
             // relative to the working directory.
             ProcessStartInfo info = new()
             {
-                UseShellExecute = false,
+                UseShellExecute = true,
                 FileName = "GKClientUpdater.exe",
                 Verb = "runas",
                 CreateNoWindow = false,
