@@ -103,7 +103,17 @@ namespace GateKeeper.Client.Windows.Views.Drawers
             }
 
             if (valid)
-                await ScanForToken();
+            {
+                try
+                {
+                    await ScanForToken();
+                }
+                catch (Exception ex)
+                {
+                    deviceViewModel.DeviceID = string.Empty;
+                    Growl.Warning(new GrowlInfoModel(ex.Message, GrowlToken));
+                }
+            }
 
             Loader.Visibility = Visibility.Hidden;
             FormGrid.IsEnabled = true;
