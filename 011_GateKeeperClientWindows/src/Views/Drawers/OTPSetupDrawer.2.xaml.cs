@@ -76,6 +76,9 @@ namespace GateKeeper.Client.Windows.Views.Drawers
         {
             string otpText = otpCode.Text;
 
+            if (otpSetup == null)
+                return;
+
             // Inputs stay disabled while the request runs to prevent duplicate submissions. Both
             // callbacks re-enable them and clear the code, so each attempt needs a freshly typed
             // code.
