@@ -61,6 +61,7 @@ namespace GateKeeper.Client.Windows.Views
 
         private void Close_Click(object sender, RoutedEventArgs e)
         {
+            ct.Cancel();
             EnrollmentDrawer.IsOpen = false;
         }
 
@@ -139,6 +140,7 @@ namespace GateKeeper.Client.Windows.Views
                 // The success message is sent to the "HomeView" growl because this drawer closes
                 // right after.
                 Growl.Success(new GrowlInfoModel(result.ErrorMessage, "HomeView"));
+                ct.Cancel();
                 EnrollmentDrawer.IsOpen = false;
             }
             else
