@@ -328,10 +328,11 @@ namespace GateKeeper.Client.Windows.Views
         private async Task ScanForCard()
         {
             _nfcDevice = new NFCDeviceInfoDto();
+            var token = ct.Token;
 
             // Cancellation is checked only here, so after a cancel the loop can still finish one
             // poll and one sleep before ending.
-            while (!ct.IsCancellationRequested)
+            while (!token.IsCancellationRequested)
             {
                 var findDevice = await APICalls.NearbyNFCDevice();
 
@@ -366,6 +367,9 @@ namespace GateKeeper.Client.Windows.Views
 
         public void Dispose()
         {
+            if (ct != null)
+                ct.Cancel();
+
             // The null check makes repeated calls harmless.
             if (_loginViewModel != null)
             {
