@@ -98,8 +98,11 @@ namespace GateKeeper.Client.Windows.Views.UserControls
         /// <param name="e"></param>
         private void Edit_Click(object sender, RoutedEventArgs e)
         {
+            var credential = this.PasswordsDataGrid.CurrentItem as Credential;
+            if (credential == null)
+                return;
             // build the api call
-            var apiCall = APICalls.DecryptCredential((this.PasswordsDataGrid.CurrentItem as Credential).ID);
+            var apiCall = APICalls.DecryptCredential(credential.ID);
             // run this task and continue on success or error
             apiCall.Await(
                 // on success
@@ -152,9 +155,11 @@ namespace GateKeeper.Client.Windows.Views.UserControls
         /// <param name="e"></param>
         private void Copy_Click(object sender, RoutedEventArgs e)
         {
-            // No null check: this throws NullReferenceException when no row is current or the item
-            // is not a Credential.
-            var apiCall = APICalls.DecryptCredential((this.PasswordsDataGrid.CurrentItem as Credential).ID);
+            // Nothing happens when no row is current or the item is not a Credential.
+            var credential = this.PasswordsDataGrid.CurrentItem as Credential;
+            if (credential == null)
+                return;
+            var apiCall = APICalls.DecryptCredential(credential.ID);
             apiCall.Await(
                 // on success
                 result =>
