@@ -83,9 +83,11 @@ namespace GateKeeper.ConnectUser.Windows
                         {
 
                             // Duplicates by UserID are dropped, so one user with several
-                            // credentials yields only the first. The list is not cleared first, so
-                            // entries from an earlier PIN in this window still count toward the
+                            // credentials yields only the first. The list is cleared first, so
+                            // entries from an earlier PIN in this window do not count toward the
                             // totals below.
+                            credentials.Clear();
+                            usersList.Items.Clear();
                             foreach (var credential in response.Credentials)
                             {
                                 if(credentials.Any(x => x.UserID == credential.UserID) == false)
@@ -159,8 +161,19 @@ namespace GateKeeper.ConnectUser.Windows
         {
             var index = usersList.SelectedIndex;
 
-            // An exception thrown here is not caught in this handler.
-            if (ConnectUserAPICalls.ConnectCredential(credentials[index]) == true)
+            // An exception thrown here is treated as a failed connect.
+            bool connected;
+            try
+            {
+                connected = ConnectUserAPICalls.ConnectCredential(credentials[index]) == true;
+            }
+            catch (Exception err)
+            {
+                Log.Error("Failed to connect credential: " + err.Message);
+                connected = false;
+            }
+
+            if (connected)
             {
                 Log.Information("User Connected: " + credentials[index].DisplayName);
                 Close();
