@@ -284,6 +284,8 @@ namespace GateKeeper.Core
                 if (devices == null || devices.Count == 0)
                     return Task.CompletedTask;
 
+                lock (_touchedTokens)
+                {
                 // Process each touching device token with suppression logic
                 foreach (var token in devices)
                 {
@@ -316,6 +318,7 @@ namespace GateKeeper.Core
                 // Set an explicit cap
                 if (_touchedTokens.Count > 100)
                     _touchedTokens.Clear();
+                }
 
                 return Task.CompletedTask;
             }
