@@ -68,7 +68,7 @@ namespace GateKeeper.Core
 
                 if (existing != null)
                 {
-                    existing.PasswordVerifier = verifier;
+                    existing.PasswordVerifier = ComputePasswordVerifier(existing.Username, existing.Domain, password) ?? verifier;
                     existing.LastSuccessfulLogonUtc = now;
                     existing.LastAccessUtc = now;
                     await DBAccessSecure.UpdateCachedLogonAsync(existing);
@@ -123,7 +123,7 @@ namespace GateKeeper.Core
                     return false;
                 }
 
-                var stored = ComputePasswordVerifier(username, domain, password);
+                var stored = ComputePasswordVerifier(existing.Username, existing.Domain, password);
                 if (stored == null)
                 {
                     LogHelper.Info($"ComputePasswordVerifier returned null");
