@@ -2395,7 +2395,7 @@ namespace GateKeeper.Core
 
             if (result == null) return Result<OtpViaHubResponse>.Fail("Failed to send OTP", HttpStatusCode.BadRequest, 0);
 
-            return Result<OtpViaHubResponse>.Success(new OtpViaHubResponse { Otp = result.Otp });
+            return Result<OtpViaHubResponse>.Success(new OtpViaHubResponse());
         }
 
 
