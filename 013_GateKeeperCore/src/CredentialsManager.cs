@@ -1512,7 +1512,7 @@ namespace GateKeeper.Core
         {
             if (Manager.Instance.CurrentSettings.RequirePassword == RequirePassword.Always)
             {
-                return false;
+                return true;
             }
             // if the screen is locked, we should require a password for all accounts
             if (Manager.Instance.CurrentSettings.RequirePassword == RequirePassword.ScreenLocked)
