@@ -665,7 +665,7 @@ namespace GateKeeper.Core.HTTPServer.Controllers
             }
             catch (Exception ex)
             {
-                return Ok();
+                return InternalServerError();
             }
 
             return Ok();
