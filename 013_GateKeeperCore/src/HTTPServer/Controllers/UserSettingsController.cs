@@ -670,6 +670,7 @@ namespace GateKeeper.Core.HTTPServer.Controllers
             catch (Exception ex)
             {
                 Log.Error(ex, "Error saving recovery credentials");
+                return InternalServerError();
             }
             return Ok(new { File = file });
         }
