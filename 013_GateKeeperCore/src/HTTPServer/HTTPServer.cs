@@ -34,7 +34,8 @@ namespace GateKeeper.Core.HTTPServer
 
     private void ServerEnded(Task task)
     {
-      Stop();
+      if (serverTask != null && serverTask.Id == Task.CurrentId)
+        Stop();
 
       Log.Information("UI server stopped");
 
@@ -61,10 +62,12 @@ namespace GateKeeper.Core.HTTPServer
       catch (System.Reflection.TargetInvocationException exp)
       {
         Log.Error(exp.InnerException.ToString());
+        throw;
       }
       catch (Exception exp)
       {
         Log.Error(exp, "Error starting UI server");
+        throw;
       }
 
       // Wait for serverDisposable not to be Disposed
