@@ -3,6 +3,7 @@ using GateKeeper.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Owin;
+using System;
 using System.Net;
 using System.Threading.Tasks;
 using System.Web.Http;
@@ -19,7 +20,8 @@ namespace GateKeeper.Core.HTTPServer
     {
       appBuilder.Use((context, next) =>
       {
-        if (!IsLoopbackAddress(context.Request.RemoteIpAddress))
+        var origin = context.Request.Headers.Get("Origin");
+        if (!IsLoopbackAddress(context.Request.RemoteIpAddress) || (origin != null && !IsLoopbackOrigin(origin)))
         {
           context.Response.StatusCode = 403;
           return Task.FromResult(0);
@@ -37,6 +39,14 @@ namespace GateKeeper.Core.HTTPServer
       if (address.IsIPv4MappedToIPv6)
         address = address.MapToIPv4();
       return IPAddress.IsLoopback(address);
+    }
+
+    private static bool IsLoopbackOrigin(string origin)
+    {
+      Uri uri;
+      if (!Uri.TryCreate(origin, UriKind.Absolute, out uri))
+        return false;
+      return uri.IsLoopback;
     }
 
     private static HttpConfiguration ConfigureWebApi()
