@@ -23,7 +23,7 @@ namespace GateKeeper.Core.LsaLogon
         private const int ERROR_SUCCESS = 0;
         private const int DS_FORCE_REDISCOVERY = 0x00000001;
         private const int DS_IP_REQUIRED = 512;
-        private const int DS_ONLY_LDAP_NEEDED = 0x00000080;
+        private const int DS_ONLY_LDAP_NEEDED = 0x00008000;
         private const int DS_RETURN_DNS_NAME = 0x40000000;
         private const int DS_BACKGROUND_ONLY = 0x00000100;
         /// <summary>
