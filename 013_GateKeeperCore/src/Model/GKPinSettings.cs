@@ -155,7 +155,7 @@ namespace GateKeeper.Core.Model
                 foreach (var w in words)
                 {
                     var dw = w.Trim().ToLower();
-                    if (pin.ToLower().Contains(dw))
+                    if (dw.Length > 0 && pin.ToLower().Contains(dw))
                     {
                         return false;
                     }
