@@ -108,6 +108,72 @@ namespace GateKeeper.Core.NPServer
         private static extern bool QueryFullProcessImageName(
             IntPtr hProcess, int flags, StringBuilder exeName, ref int size);
 
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_FILE_INFO
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WINTRUST_DATA
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WINTRUST_DATA pWVTData);
+
+        // Verifies the embedded Authenticode signature covers the file's own contents.
+        private static bool HasValidFileSignature(string path)
+        {
+            var fileInfo = new WINTRUST_FILE_INFO
+            {
+                cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)),
+                pcwszFilePath = path
+            };
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                try
+                {
+                    var data = new WINTRUST_DATA
+                    {
+                        cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA)),
+                        dwUIChoice = 2,          // WTD_UI_NONE
+                        fdwRevocationChecks = 0, // WTD_REVOKE_NONE
+                        dwUnionChoice = 1,       // WTD_CHOICE_FILE
+                        pFile = pFile
+                    };
+                    var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+                    return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+                }
+                finally
+                {
+                    Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
+
         // ── cache helpers ──
 
         private static string CacheKey(Process p) =>
@@ -297,6 +363,9 @@ namespace GateKeeper.Core.NPServer
 
             try
             {
+                if (!HasValidFileSignature(exePath))
+                    return false;
+
                 var callerCert = X509Certificate.CreateFromSignedFile(exePath);
                 var callerCert2 = new X509Certificate2(callerCert);
                 // The comparison is on a hash of the signer's public key, so a renewed certificate
@@ -333,9 +402,9 @@ namespace GateKeeper.Core.NPServer
                     Environment.GetFolderPath(Environment.SpecialFolder.Windows),
                     "System32");
 
-                // The separator is appended so that a sibling folder such as System32x does not
-                // pass the prefix test.
-                if (!exePath.StartsWith(systemDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+                // Only files directly in the system folder pass; subfolders and siblings such as
+                // System32x do not.
+                if (!string.Equals(Path.GetDirectoryName(exePath), systemDir, StringComparison.OrdinalIgnoreCase)
                     && !exePath.Equals(Path.Combine(systemDir, exeName), StringComparison.OrdinalIgnoreCase))
                     return false;
 
