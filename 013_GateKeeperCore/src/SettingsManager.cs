@@ -169,7 +169,7 @@ namespace GateKeeper.Core
         {
             if (!CurrentSettings.LoginMethodPolicy && CurrentSettings.LoginMethod != LoginMethod.Manual)
             {
-                CurrentSettings.LoginMethod = LoginMethod.Auto;
+                CurrentSettings.LoginMethod = LoginMethod.Manual;
             }
         }
 
