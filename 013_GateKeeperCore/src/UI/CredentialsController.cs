@@ -386,6 +386,7 @@ namespace GateKeeper.Core.UI
 			} catch (Exception e)
 			{
 				Console.WriteLine("Error in DeleteCredentialsInBulk: {0}", e.Message);
+				return InternalServerError();
 			}
 
 			return Ok();
