@@ -1026,8 +1026,11 @@ namespace GateKeeper.Core
             {
                 if (BLEManager!.KeyAllDecisions.TryGetValue(device.DeviceID, out var decision))
                 {
-                    if (decision.Item2 == DecisionType.Match && Guid.TryParse(device.DeviceID, out newDeviceID))
+                    if (decision.Item2 == DecisionType.Match)
+                    {
+                        newDeviceID = device.ID;
                         break;
+                    }
                 }
             }
 
