@@ -46,7 +46,7 @@ namespace GateKeeper.Core.WebServer.Controllers
             string computerName = null,
             string token = null)
         {
-            var result = await UserCredentialsManager.ReqHandler_UseCredential(id, userID, computerName, null);
+            var result = await UserCredentialsManager.ReqHandler_UseCredential(id, userID, computerName, token);
             if (result.Succeeded)
             {
                 return Ok();
