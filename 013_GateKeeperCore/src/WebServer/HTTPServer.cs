@@ -131,14 +131,17 @@ namespace GateKeeper.Core.WebServer
             catch (System.Reflection.TargetInvocationException tie)
             {
                 LogHelper.Error(tie.InnerException?.ToString());
+                throw;
             }
             catch (HttpListenerException hle)
             {
                 LogHelper.Error(hle, $"HttpListenerException starting server: ErrorCode={hle.ErrorCode}");
+                throw;
             }
             catch (Exception e)
             {
                 LogHelper.Error(e, "Error starting Web server");
+                throw;
             }
 
             try
