@@ -15,7 +15,7 @@ namespace GateKeeper.Core.WebServer
             var context = actionContext.Request.GetOwinContext();
             var clientCert = context?.Get<System.Security.Cryptography.X509Certificates.X509Certificate2>("ssl.ClientCertificate");
             var clientCertErrors = context?.Get<System.Exception>("ssl.ClientCertificateErrors");
-            if (clientCert != null && clientCertErrors == null && clientCert.Subject.Contains("CN=GateKeeper Client"))
+            if (clientCert != null && clientCertErrors == null && string.Equals(clientCert.Subject, "CN=GateKeeper Client", System.StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
