@@ -225,7 +225,7 @@ namespace GateKeeper.CredentialProvider.Remote
 
         public override void OnAdvise()
         {
-            for (int i = 0; i < listCredentialsControl.Count; i++)
+            for (int i = listCredentialsControl.Count - 1; i >= 0; i--)
             {
                 listCredentialsControl.Remove(i);
             }
@@ -251,7 +251,7 @@ namespace GateKeeper.CredentialProvider.Remote
 
         public override void OnUnadvise()
         {
-            for (int i = 0; i < listCredentialsControl.Count; i++)
+            for (int i = listCredentialsControl.Count - 1; i >= 0; i--)
             {
                 listCredentialsControl.Remove(i);
             }
