@@ -35,9 +35,11 @@ namespace GateKeeper.CredentialProvider.Remote
                 {
                     // Refresh runs before the first sleep, so the status line updates at once.
                     Refresh();
+                    if (Provider.ServiceState == CPGateKeeperServiceState.RUNNING || _cts.IsCancellationRequested)
+                        break;
 
                     System.Threading.Thread.Sleep(1000);
-                } while (Provider.ServiceState != CPGateKeeperServiceState.RUNNING && !_cts.IsCancellationRequested);
+                } while (!_cts.IsCancellationRequested);
                 // Marks the loop as finished after it exits.
                 _cts.Cancel();
             });
