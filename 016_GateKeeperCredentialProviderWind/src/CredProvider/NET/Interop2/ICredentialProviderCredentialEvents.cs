@@ -13,11 +13,23 @@ namespace CredProvider.NET.Interop2
 	{
 		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
 		[return: MarshalAs(UnmanagedType.Error)]
+		int SetFieldState([In] [MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] uint cpfs);
+
+		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+		[return: MarshalAs(UnmanagedType.Error)]
+		int SetFieldInteractiveState([In] [MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] uint cpfis);
+
+		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+		[return: MarshalAs(UnmanagedType.Error)]
 		int SetFieldString([In] [MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] [MarshalAs(UnmanagedType.LPWStr)] string psz);
 
 		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
 		[return: MarshalAs(UnmanagedType.Error)]
 		int SetFieldCheckbox([In] [MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] int bChecked, [In] [MarshalAs(UnmanagedType.LPWStr)] string pszLabel);
+
+		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+		[return: MarshalAs(UnmanagedType.Error)]
+		int SetFieldBitmap([In] [MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] System.IntPtr hbmp);
 
 		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
 		[return: MarshalAs(UnmanagedType.Error)]
@@ -34,5 +46,9 @@ namespace CredProvider.NET.Interop2
 		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
 		[return: MarshalAs(UnmanagedType.Error)]
 		int SetFieldSubmitButton([In] [MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] uint dwAdjacentTo);
+
+		[MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+		[return: MarshalAs(UnmanagedType.Error)]
+		int OnCreatingWindow(out System.IntPtr phwndOwner);
 	}
 }
