@@ -392,7 +392,7 @@ namespace GateKeeper.CredentialProvider.Windows
                         // The struct image is copied first. The string bytes are then appended
                         // right after it, at the offsets already written into temp.
                         PInvoke.CopyMemory(pNewChangePasswordRequest,
-                            pinnedStruct.AddrOfPinnedObject(), (uint)totalSize);
+                            pinnedStruct.AddrOfPinnedObject(), (uint)Marshal.SizeOf(typeof(PInvoke.KERB_CHANGEPASSWORD_REQUEST)));
 
                         // This restarts at the struct size so each string lands at the offset
                         // stored for it in temp.
@@ -520,7 +520,15 @@ namespace GateKeeper.CredentialProvider.Windows
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "GetSerialization failed");
+                pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_FINISHED;
+                pcpcs = default;
+                ppszOptionalStatusText = "Unknown error while logging in. Please contact your system administrator.";
+                pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
+                return HResultValues.S_OK;
+            }
             finally
             {
                 // The auto-logon flag is cleared on every path, so a later SetSelected only
