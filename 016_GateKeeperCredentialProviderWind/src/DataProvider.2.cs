@@ -32,6 +32,7 @@ namespace GateKeeper.CredentialProvider.Windows
         {
             SessionId = sessionId;
             // A cancelled token source cannot be reset, so each start gets a new one.
+            _cancellationToken?.Cancel();
             _cancellationToken = new CancellationTokenSource();
             StartClientStatusListener(500);
         }
@@ -46,9 +47,10 @@ namespace GateKeeper.CredentialProvider.Windows
 
         private void StartClientStatusListener(int interval = 1000)
         {
+            var token = _cancellationToken.Token;
             _ = Task.Run(async () =>
             {
-                while (!_cancellationToken.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -79,7 +81,7 @@ namespace GateKeeper.CredentialProvider.Windows
                     await Task.Delay(interval);
                 }
 
-            }, _cancellationToken.Token);
+            }, token);
         }
     }
 }
