@@ -37,6 +37,7 @@ namespace GateKeeper.CredentialProvider.Windows
             SessionId = sessionId;
             // A fresh token source allows the listeners to start again after
             // StopBackgroundListeners.
+            _cancellationToken?.Cancel();
             _cancellationToken = new CancellationTokenSource();
             StartClientStatusListener(500);
         }
@@ -56,9 +57,10 @@ namespace GateKeeper.CredentialProvider.Windows
 
         private void StartClientStatusListener(int interval = 1000)
         {
+            var token = _cancellationToken.Token;
             Task.Run(async () =>
             {
-                while (!_cancellationToken.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -95,7 +97,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
                     await Task.Delay(interval);
                 }
-            }, _cancellationToken.Token);
+            }, token);
         }
 
         private static readonly Lazy<DataProvider> lazy = new Lazy<DataProvider>(() => new DataProvider()); // Instance of DataProvider
