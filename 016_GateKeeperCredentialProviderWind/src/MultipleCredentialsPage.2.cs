@@ -62,7 +62,7 @@ namespace GateKeeper.CredentialProvider.Windows
         {
             if (listCredentialsControl != null)
             {
-                for (int i = listCredentialsControl.Count, j = 0; j < i; j++)
+                for (int j = listCredentialsControl.Count - 1; j >= 0; j--)
                 {
                     listCredentialsControl.Remove(j);
                 }
