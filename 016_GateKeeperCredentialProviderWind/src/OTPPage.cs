@@ -40,6 +40,7 @@ namespace GateKeeper.CredentialProvider.Windows
             // Set at creation and refreshed in OnAdvise, so the text follows LockoutText each time
             // the page is advised.
             lockoutTextControl = new SmallTextControl(this, LockoutText);
+            messageControl = new SmallTextControl(this, "");
             return new List<CredentialControl>
             {
                 IconControl,
@@ -50,7 +51,8 @@ namespace GateKeeper.CredentialProvider.Windows
                 new SubmitButtonControl(this, otpControl),
                 new SmallTextControl(this, "You have " + TimeoutSeconds + " seconds to enter OTP code."),
                 HomeControl,
-                lockoutTextControl
+                lockoutTextControl,
+                messageControl
             };
         }
 
