@@ -56,7 +56,7 @@ namespace GateKeeper.CredentialProvider.Windows
             KerbChangePasswordMessage = 7
         }
 
-        [DllImport("kernel32.dll", EntryPoint = "CopyMemory")]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void CopyMemory(IntPtr dest, IntPtr src, uint count);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Ansi)]
