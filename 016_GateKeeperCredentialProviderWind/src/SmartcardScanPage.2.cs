@@ -103,6 +103,7 @@ namespace GateKeeper.CredentialProvider.Windows
             }
 
             _cts = new CancellationTokenSource();
+            CancellationTokenSource cts = _cts;
 
             Task.Run(async () =>
             {
@@ -114,9 +115,14 @@ namespace GateKeeper.CredentialProvider.Windows
                     Pin = string.Empty
                 };
 
-                while (!_cts.IsCancellationRequested)
+                while (!cts.IsCancellationRequested)
                 {
-                    Result <CPFindCredentialsResponse> response = await APICalls.CPFindSmartCard(CPLoginDto, Provider.SessionId, _cts.Token);
+                    Result <CPFindCredentialsResponse> response = await APICalls.CPFindSmartCard(CPLoginDto, Provider.SessionId, cts.Token);
+
+                    if (cts.IsCancellationRequested)
+                    {
+                        return;
+                    }
 
                     if (response.Succeeded && response.Data != null)
                     {
