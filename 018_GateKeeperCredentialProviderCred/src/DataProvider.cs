@@ -40,6 +40,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
         {
             SessionId = sessionId;
             // A fresh source is made on each start so an earlier stop does not end the new loop.
+            _cancellationToken?.Cancel();
             _cancellationToken = new CancellationTokenSource();
             // Polls every 500 ms.
             StartClientStatusListener(500);
@@ -58,9 +59,10 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 
         private void StartClientStatusListener(int interval = 1000)
         {
+            var token = _cancellationToken.Token;
             _ = Task.Run(async () =>
             {
-                while (!_cancellationToken.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -95,7 +97,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 
                     await Task.Delay(interval);
                 }
-            }, _cancellationToken.Token);
+            }, token);
         }
         #endregion
     }
