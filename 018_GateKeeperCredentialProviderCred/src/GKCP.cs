@@ -445,11 +445,11 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 
         public int GetCredentialCount(out uint pdwCount, out uint pdwDefault, out int pbAutoLogonWithDefault)
         {
-            // Always one credential, at index 0, with auto-logon off. GetCredentialAt therefore
-            // ignores dwIndex.
+            // Always one credential, at index 0, with auto-logon only when TryLogin requested it.
+            // GetCredentialAt therefore ignores dwIndex.
             pdwCount = 1;
             pdwDefault = 0;
-            pbAutoLogonWithDefault = 0;
+            pbAutoLogonWithDefault = tryLogin ? 1 : 0;
             tryLogin = false;
 
             return HResultValues.S_OK;
