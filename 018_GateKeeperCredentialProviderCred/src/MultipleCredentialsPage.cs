@@ -75,7 +75,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 			if (listCredentialsControl is not null)
 			{
 				var count = listCredentialsControl.Count;
-				for (int i = 0; i < count; i++)
+				for (int i = count - 1; i >= 0; i--)
 				{
 					listCredentialsControl.Remove(i);
 				}
