@@ -8,9 +8,6 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
     {
         public UserNotConnectedPage(IGKCPContext context) : base(context)
         {
-            // The page subscribes at construction and unsubscribes only once a connected user is
-            // seen.
-            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
         }
 
         /// <summary>
@@ -26,6 +23,18 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
                 SetDefaultPageCredUI();
                 GoToHomePage();
             }    
+        }
+
+        public override void OnAdvise()
+        {
+            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
+            base.OnAdvise();
+        }
+
+        public override void OnUnadvise()
+        {
+            DataProvider.Instance.OnClientStatusReceived -= Instance_OnClientStatusReceived;
+            base.OnUnadvise();
         }
 
         public override IEnumerable<CredentialControl> GetControls()
@@ -57,12 +66,13 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
         }
 
         /// <summary>
-        /// Same check as the event handler, but the subscription stays in place if it succeeds.
+        /// Same check as the event handler, and the subscription is removed if it succeeds.
         /// </summary>
         private void Refresh()
         {
             if (DataProvider.Instance.ClientStatus.UserConnected)
             {
+                DataProvider.Instance.OnClientStatusReceived -= Instance_OnClientStatusReceived;
                 SetDefaultPageCredUI();
                 GoToHomePage();
             }
