@@ -127,9 +127,10 @@ namespace GateKeeper.CredentialProviderLogon.Windows
                 Bitmap logo = GenericHelper.GetLogo();
                 CPLogHelper.Info("GetLogo Called");
 
-                // CredSSPCandidate carries whatever an earlier SetSerialization left, or null on a
-                // first run; RdpHandlingMode starts Unspecified until SetSerialization sets
+                // CredSSPCandidate starts null until SetSerialization supplies one for this
+                // scenario; RdpHandlingMode starts Unspecified until SetSerialization sets
                 // Intercepted or Blocked.
+                _pendingCredSSPCandidate = null;
                 var appData = new GKCPData
                 {
                     OSArchitecture = _architecture,
