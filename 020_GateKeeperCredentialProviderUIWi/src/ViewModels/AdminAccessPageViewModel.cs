@@ -124,6 +124,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
         #region Methods
         private async void SubmitPasswordAsync()
         {
+            bool leftPage = false;
             try
             {
                 // Guards against a double click starting a second request before the first one has
@@ -145,6 +146,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 {
                     _root.ShowToastMessage(new ToastMessage("Admin access granted.", ToastType.Success, 2));
                     _root.ShowWindowsLoginPage();
+                    leftPage = true;
                 }
                 else
                 {
@@ -154,12 +156,20 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             catch (Exception ex)
             {
                 _root.ShowHomePage(new ToastMessage("Error validating admin access: " + ex.Message, ToastType.Error, 2));
+                leftPage = true;
             }
             finally
             {
-                // Runs on success, failure and error alike, which clears the password and restarts
-                // the timeout.
-                ResetPage();
+                // Always clears the password; the timeout restarts only when the user stays on this page.
+                if (leftPage)
+                {
+                    Password = string.Empty;
+                    IsSubmitting = false;
+                }
+                else
+                {
+                    ResetPage();
+                }
             }
         }
 
