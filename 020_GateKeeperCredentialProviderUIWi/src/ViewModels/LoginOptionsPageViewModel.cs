@@ -97,9 +97,10 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 if (_registerTokenEnabled != value)
                 {
                     _registerTokenEnabled = value;
-                    // Unlike the properties above, this does not invalidate its command, so the
-                    // button state relies on other requery triggers.
+                    // Like the properties above, this invalidates its command so the button
+                    // follows the flag.
                     OnPropertyChanged(nameof(RegisterTokenEnabled));
+                    RegisterTokenCommand.InvalidateCommand();
                 }
             }
         }
