@@ -17,6 +17,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
     {
         private LoginPages _currentPage;
         private LoginPages _homePage;
+        private bool _isFallingBackHome;
 
         public abstract GateKeeperLoginPageViewModel GateKeeperLoginPageViewModel { get; }
         public abstract ServiceNotRunningPageViewModel ServiceNotRunningPageViewModel { get; }
@@ -118,14 +119,23 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             catch (Exception ex)
             {
                 // On an unexpected failure the UI falls back to the home page, forced so it
-                // reinitializes even when it is current. A second failure is swallowed to stop
-                // endless recursion.
+                // reinitializes even when it is current. A failure during that fallback is logged
+                // and not retried, to stop endless recursion.
                 CPLogHelper.Error($"Exception in ChangePage: {ex}");
+                if (_isFallingBackHome)
+                {
+                    return;
+                }
+                _isFallingBackHome = true;
                 try
                 {
                     ChangePage(HomePage, force: true);
                 }
                 catch { }
+                finally
+                {
+                    _isFallingBackHome = false;
+                }
             }
         }
 
