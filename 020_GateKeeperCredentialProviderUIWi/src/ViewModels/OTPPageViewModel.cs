@@ -196,7 +196,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 var response = await APICalls.CPFindCredentialsWithOTP(payload, _root.SessionId);
 
                 // Only a successful response with data moves on; anything else sends the user home
-                // and restarts the timer.
+                // and clears the entered code.
                 if (response != null && response.Succeeded && response.Data != null)
                 {
                     await _root.RespondToFindCredentialsResponse(response.Data, isBLEBackground: false);
@@ -205,7 +205,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 {
                     CPLogHelper.Info($"Error in CPFindCredentialsWithOTP.");                    
                     _root.ShowHomePage(new ToastMessage("An error occurred while submitting the OTP. Please try again.", ToastType.Error, 2));
-                    ResetOtp();                    
+                    OTPCode = string.Empty;
                 }
             }
             catch (Exception ex)
