@@ -107,12 +107,13 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
         /// </summary>
         private async void SubmitPasswordAsync()
         {
+            if (IsSubmitting)
+            {
+                return;
+            }
+            var leftPage = false;
             try
             {                
-                if (IsSubmitting)
-                {
-                    return;
-                }
                 IsSubmitting = true;                
                 var payload = new CPAdminOrRecoveryCodeAccessDto
                 {
@@ -126,6 +127,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 if (response.Succeeded && response.Data.Success)
                 {
                     _root.ShowToastMessage(new ToastMessage("Recovery code access granted.", ToastType.Success, 2));
+                    leftPage = true;
                     _root.ShowWindowsLoginPage();
                 }
                 else
@@ -135,13 +137,17 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             }
             catch (Exception ex)
             {                
+                leftPage = true;
                 _root.ShowHomePage(new ToastMessage($"Error validating recovery code: {ex.Message}", ToastType.Error, 2));                
             }
             finally
             {
-                // Runs on every path, including after navigating away, clearing the code and
-                // restarting the 60-second timer.
-                ResetPage();
+                // Unless the user has left the page, clears the code and restarts the
+                // 60-second timer.
+                if (!leftPage)
+                {
+                    ResetPage();
+                }
             }
         }
 
