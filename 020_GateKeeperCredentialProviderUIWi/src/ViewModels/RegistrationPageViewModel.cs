@@ -431,9 +431,9 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
         {
             ShowHeader = false;
             Domain = MachineDomainUtilities.GetEnrollmentDomain();
-            // If logon is by a local account this selects "1", a domain account; otherwise "0", a
-            // local account.
-            AccountType = MachineDomainUtilities.LogonAuthority == LogonAuthority.LocalAccount ? "1" : "0";
+            // If logon is by a local account this selects "0", a local account; otherwise "1", a
+            // domain account.
+            AccountType = MachineDomainUtilities.LogonAuthority == LogonAuthority.LocalAccount ? "0" : "1";
             TokenType = "1";
             ShowCapsLockWarning = true;
 
