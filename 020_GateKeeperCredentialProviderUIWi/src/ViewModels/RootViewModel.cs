@@ -48,6 +48,7 @@ public class RootViewModel : NavigationViewModelBase
     private readonly System.Threading.Timer _capsLockTimer;
     private readonly ICredentialProviderBridge _bridge;
     private int _quickUnlockAttempted; // accessed via Interlocked
+    private static RootViewModel _subscribedInstance; // last instance attached to the shared DataProvider
 
     public CPClientStatus ClientStatus
     {
@@ -345,8 +346,12 @@ public class RootViewModel : NavigationViewModelBase
             // Removing before adding keeps the handler attached exactly once even if this instance
             // subscribes again; the provider is a shared singleton, so a second handler would
             // process every status twice.
+            // The handler of an earlier, discarded UI instance is detached so it stops processing statuses.
+            if (_subscribedInstance != null && _subscribedInstance != this)
+                dataProvider.OnClientStatusReceived -= _subscribedInstance.DataProvider_OnClientStatusReceived;
             dataProvider.OnClientStatusReceived -= DataProvider_OnClientStatusReceived;
             dataProvider.OnClientStatusReceived += DataProvider_OnClientStatusReceived;
+            _subscribedInstance = this;
             CPLogHelper.Info("DataProvider event handlers subscribed.");
         }
         catch (Exception ex)
