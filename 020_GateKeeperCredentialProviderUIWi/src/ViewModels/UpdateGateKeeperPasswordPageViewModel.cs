@@ -203,9 +203,17 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             }
             finally
             {
-                // Runs on success and on error. It clears the password, turns submitting off and
-                // restarts the 60-second countdown.
-                ResetPage();
+                // Runs on success and on error. It clears the password and turns submitting off;
+                // the countdown restarts only while this page is still shown.
+                if (_root.CurrentPageViewModel == this)
+                {
+                    ResetPage();
+                }
+                else
+                {
+                    Password = string.Empty;
+                    IsSubmitting = false;
+                }
             }
         }
 
