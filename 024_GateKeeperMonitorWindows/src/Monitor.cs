@@ -327,7 +327,7 @@ namespace GateKeeper.Monitor.Windows
         {
             try
             {
-                var systemDriveLetter = "C:\\Users\\" + Environment.UserName + "\\AppData\\Local";
+                var systemDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 var chromeCookiePath = Path.Combine(Path.Combine(systemDriveLetter, "Google\\Chrome\\User Data\\Default\\Network"), "Cookies");
                 //  Check File exists if yes -> delete the cookies
                 if (File.Exists(chromeCookiePath))
@@ -348,7 +348,7 @@ namespace GateKeeper.Monitor.Windows
         {
             try
             {
-                var systemDriveLetter = "C:\\Users\\" + Environment.UserName + "\\AppData\\Local";
+                var systemDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 var edgeCookiePath = Path.Combine(Path.Combine(systemDriveLetter, "Microsoft\\Edge\\User Data\\Default\\Network"), "Cookies");
                 //  Check File exists if yes -> delete the cookies
                 if (File.Exists(edgeCookiePath))
@@ -369,10 +369,9 @@ namespace GateKeeper.Monitor.Windows
         {
             try
             {
-                var userName = Environment.UserName;
-                var systemDriveLetter = "C:\\Users\\" + userName + "\\AppData\\Local";
+                var systemDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 var profilePath = Path.Combine(systemDriveLetter, "Mozilla\\Firefox\\Profiles");
-                var userDriveLetter = "C:\\Users\\" + userName + "\\AppData\\Roaming";
+                var userDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                 var userProfilePath = Path.Combine(userDriveLetter, "Mozilla\\Firefox\\Profiles");
                 var cookieList = Directory.GetDirectories(profilePath, "*.default*").ToList();
                 cookieList.AddRange(Directory.GetDirectories(userProfilePath, "*.default*").ToList());
