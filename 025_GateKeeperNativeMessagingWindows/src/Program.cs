@@ -318,23 +318,21 @@ namespace GateKeeper.NativeMessaging.Windows {
                 return null;
             }
 
-            var message = new StringBuilder();
-            var chunk = new char[4096];
-            using (var reader = new StreamReader(stdin)) {
-                // Stops at the declared length or at end of stream, whichever comes first. A short
-                // stream yields a truncated message.
-                while (message.Length < length && reader.Peek() >= 0) {
-                    // Reads are capped so that no more is taken than the declared length still
-                    // needs.
-                    var read = reader.Read(chunk, 0, Math.Min(chunk.Length, length - message.Length));
-                    if (read <= 0) {
-                        break;
-                    }
-                    message.Append(chunk, 0, read);
+            var message = new byte[length];
+            var total = 0;
+            // Stops at the declared length or at end of stream, whichever comes first. A short
+            // stream yields a truncated message.
+            while (total < length) {
+                // Reads are capped so that no more is taken than the declared length still
+                // needs.
+                var read = stdin.Read(message, total, length - total);
+                if (read <= 0) {
+                    break;
                 }
+                total += read;
             }
 
-            return JsonConvert.DeserializeObject<JObject>(message.ToString());
+            return JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(message, 0, total));
         }
 
         /// <summary>
