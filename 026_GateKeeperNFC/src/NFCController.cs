@@ -282,6 +282,9 @@ namespace GateKeeper.NFC
                 foreach (var readerName in newReaders)
                 {
                     LogHelper.Info($"NFCController::New reader detected: {readerName}");
+                    // A session left from before a context reset is cancelled before it is replaced.
+                    if (ReaderSessions.TryRemove(readerName, out var oldSession))
+                        oldSession.TokenSource?.Cancel();
                     var session = new ReaderSession
                     {
                         ReaderName = readerName,
