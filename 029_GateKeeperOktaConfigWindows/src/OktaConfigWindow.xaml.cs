@@ -43,12 +43,16 @@ public partial class OktaConfigWindow : System.Windows.Window
             oktaURL.Text = OktaLaunchSettings.OktaURL;
             redirectURL.Text = OktaLaunchSettings.RedirectURL;
         }
+        else
+            browser_SelectionChanged(browser, null);
     }
 
     private void browser_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // Matches the lower-cased executable name from the registry against the ComboBox string,
         // so "chrome" matches a path ending in chrome.exe.
+        if (application == null) return;
+
         var selected = Browsers.FirstOrDefault(x => x.App.ToLower() == (string)browser.SelectedValue);
 
         if (selected != null)
@@ -115,13 +119,12 @@ public partial class OktaConfigWindow : System.Windows.Window
 
     private static List<Browser> GetBrowsers()
     {
-        // Tries the 32-bit registry view first and falls back to the native one only when the
-        // first key is missing.
+        // Reads both the 32-bit and the native registry views, skipping whichever key is missing.
         var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Clients\StartMenuInternet");
-        key ??= Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\StartMenuInternet");
+        var nativeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Clients\StartMenuInternet");
 
-        // Throws when neither key exists, since key is then null.
-        var subKeys = key.GetSubKeyNames();
+        var subKeys = new[] { key, nativeKey }.Where(k => k != null)
+            .SelectMany(k => k.GetSubKeyNames().Select(n => (k, n))).ToArray();
         var browsers = new List<Browser>();
 
         for (var i = 0; i < subKeys.Length; i++)
@@ -129,7 +132,7 @@ public partial class OktaConfigWindow : System.Windows.Window
             {
                 var browser = new Browser();
 
-                var subKey = key.OpenSubKey(subKeys[i]);
+                var subKey = subKeys[i].k.OpenSubKey(subKeys[i].n);
                 browser.Name = (string)subKey.GetValue(null);
 
                 var subKey2 = subKey.OpenSubKey(@"shell\open\command");
