@@ -41,9 +41,8 @@ namespace GateKeeper.RDPLauncher.Windows
             else
             {
                 Log.Information($"GateKeeper.RDPLauncher.Windows Launched. UserName: {Environment.UserName}. ProcessId = {System.Diagnostics.Process.GetCurrentProcess().Id}");
-                // The relative path resolves against the working directory, not the executable's
-                // folder.
-                GKRDPProfile.RDPLaunchSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<RDPLauncherCommon.Windows.RDPLaunchSettings>(File.ReadAllText("settings.json"));
+                // The path resolves against the executable's folder, not the working directory.
+                GKRDPProfile.RDPLaunchSettings = Newtonsoft.Json.JsonConvert.DeserializeObject<RDPLauncherCommon.Windows.RDPLaunchSettings>(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json")));
                 // A null or empty timeout becomes "10".
                 if (string.IsNullOrEmpty(GKRDPProfile.RDPLaunchSettings.Timeout)) { GKRDPProfile.RDPLaunchSettings.Timeout = "10"; }
                 HandyControl.Controls.Notification.Show(new RDPWindow(), ShowAnimation.VerticalMove, true);
