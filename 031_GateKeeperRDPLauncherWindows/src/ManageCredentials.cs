@@ -139,7 +139,7 @@ namespace GateKeeper.RDPLauncher.Windows
         /// </summary>
         public static async Task<bool> ValidateDomainCredentialAsync(string domain, string username, string password, string server)
         {
-            bool dsResult = DomainPasswordValidation.DirectoryServicesValidation(domain, username, password, server);
+            bool dsResult = await Task.Run(() => DomainPasswordValidation.DirectoryServicesValidation(domain, username, password, server));
             bool ldapResult = await DomainPasswordValidation.LDAPValidationAsync(domain, username, password, server);
 
             return (dsResult || ldapResult);
