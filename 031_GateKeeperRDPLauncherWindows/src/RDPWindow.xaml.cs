@@ -224,7 +224,7 @@ namespace GateKeeper.RDPLauncher.Windows
 
                 try
                 {
-                    await Task.WhenAny(_processEventHandled.Task, Task.Delay(Math.Max(5000, int.Parse(GKRDPProfile.RDPLaunchSettings.Timeout) * 1000)));
+                    await Task.WhenAny(_processEventHandled.Task, Task.Delay(Math.Max(5000, (int.TryParse(GKRDPProfile.RDPLaunchSettings.Timeout, out int timeout) ? timeout : 0) * 1000)));
                 }
                 catch (TaskCanceledException)
                 {
