@@ -58,13 +58,13 @@ namespace GateKeeper.RDPLauncherConfig.Windows
             // write the rdp file
             if (rdpFileData != null)
             {
-                File.WriteAllLines("default.rdp", rdpFileData);
+                File.WriteAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "default.rdp"), rdpFileData);
             }
             else
             {
                 // With no RDP data loaded, save removes default.rdp and stores an empty
                 // RdpFileLocation. This is how Clear takes effect on disk.
-                File.Delete("default.rdp");
+                File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "default.rdp"));
             }
 
             // The settings object is built after the file step, so RdpFileLocation matches whether
