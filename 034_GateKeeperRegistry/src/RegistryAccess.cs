@@ -340,6 +340,10 @@ namespace GateKeeper.Registry
 		public static void WriteServerAddress(string address, string port)
 		{
 			string fullAddress = address + ":" + port;
+			if (!IsValidUrl(fullAddress))
+			{
+				fullAddress = "https://" + fullAddress;
+			}
 			try
 			{
 				using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
