@@ -1,5 +1,5 @@
-// Stand-in for the .NET Framework's System.ServiceProcess.ServiceInstaller, which is not served for .NET 10: only the
-// members that 035's ServiceManager calls. Uninstall stops the service and deletes it through the Service Control
+// Stand-in for the .NET Framework's System.ServiceProcess.ServiceInstaller (and the InstallContext it is given), which
+// are not served for .NET 10: only the members that 035's ServiceManager calls. Uninstall stops the service and deletes it through the Service Control
 // Manager (advapi32, Windows only).
 using System.Collections;
 using System.ComponentModel;
@@ -13,6 +13,9 @@ public class ServiceInstaller
     private const uint DELETE = 0x10000;
 
     public string ServiceName { get; set; }
+
+    /// <summary>The context that the installer logs to; this stand-in logs nothing.</summary>
+    public System.Configuration.Install.InstallContext Context { get; set; }
 
     /// <summary>
     /// Stops the service if it runs, then marks it for deletion; a failure throws Win32Exception.

@@ -272,6 +272,7 @@ public class ServiceManager
         List <ServiceToUninstall> response = new List<ServiceToUninstall>();
         response = serviceToUninstalls;
         var serviceInstaller = new System.ServiceProcess.ServiceInstaller();
+        serviceInstaller.Context = new System.Configuration.Install.InstallContext();
         foreach (var service in serviceToUninstalls)
         {
             try
