@@ -25,6 +25,7 @@ namespace GateKeeper.RemoteManagement.Windows.Commands
             bool bSuccess = false;
 
             var connOptions = new ConnectionOptions();
+            connOptions.EnablePrivileges = true;
 
             var scope = new ManagementScope("root\\CIMV2", connOptions);
 
@@ -71,6 +72,7 @@ namespace GateKeeper.RemoteManagement.Windows.Commands
             bool bSuccess = false;
 
             var connOptions = new ConnectionOptions();
+            connOptions.EnablePrivileges = true;
 
             var scope = new ManagementScope("root\\CIMV2", connOptions);
 
@@ -753,7 +755,7 @@ namespace GateKeeper.RemoteManagement.Windows.Commands
                     systemRAM.CommitLimit = WMIConverter.ConvertBytesToString(CommitLimit);
                     systemRAM.PagedPool = WMIConverter.ConvertBytesToString(PoolPagedBytes);
                     systemRAM.NonPagedPool = WMIConverter.ConvertBytesToString(PoolNonpagedBytes);
-                    systemRAM.Cached = WMIConverter.ConvertBytesToString(systemRAM.TotalBytes - InUseBytes - memory_bytes);
+                    systemRAM.Cached = WMIConverter.ConvertBytesToString(systemRAM.TotalBytes - InUseBytes - memory_bytes * 1024);
                     break;
                 }
             }
