@@ -33,10 +33,10 @@ public class WMIConverter
         }
         catch (Exception)
         {
-            // The fallback for input that is not yyyyMMdd parses with the current culture and can
-            // itself throw.
-            dateTime = DateTime.Parse(stringValue);
-            return dateTime.ToString("MM/dd/yyyy");
+            // The fallback for input that is not yyyyMMdd parses with the current culture and
+            // returns null when that also fails.
+            if (DateTime.TryParse(stringValue, out dateTime))
+                return dateTime.ToString("MM/dd/yyyy");
         }
 
         return null;
