@@ -21,7 +21,7 @@ namespace GateKeeper.Retail
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
-        private const string FEEDBACK_LOCATION = "http://vendor-site.example/php/f.php";
+        private const string FEEDBACK_LOCATION = "https://vendor-site.example/php/f.php";
 
         private static readonly string LOG_LOCATION = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GateKeeper", "logs");
         private static readonly string LOG_FILENAME = Path.Combine(LOG_LOCATION, "retail-log.txt");
