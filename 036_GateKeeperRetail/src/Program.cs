@@ -78,7 +78,7 @@ namespace GateKeeper.Retail
             // Fix log directory permissions...
             try
             {
-                DirectoryInfo logDirInfo = new DirectoryInfo(Program.LOG_FILENAME);
+                DirectoryInfo logDirInfo = new DirectoryInfo(Program.LOG_LOCATION);
                 System.Security.AccessControl.DirectorySecurity logDirSecurity = logDirInfo.GetAccessControl();
                 logDirSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
                     new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
