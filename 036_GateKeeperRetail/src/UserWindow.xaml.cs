@@ -20,6 +20,8 @@ namespace GateKeeper.Retail
 
         private State state;
 
+        private BTDevice device;
+
 		/// <summary>
 		/// Gets or sets a value indicating whether this instance is shown.
 		/// </summary>
@@ -63,6 +65,7 @@ namespace GateKeeper.Retail
         {
                     // Device events are wired here only when a device is already connected. Later
                     // connections are wired in BT_DeviceConnected.
+                    this.device = state.Device;
                     state.Device.Disconnected += this.Device_Disconnected;
                     state.Device.Polled += this.Device_Polled;
                     this.ReadBattery(state.Device);
@@ -224,6 +227,7 @@ namespace GateKeeper.Retail
 		/// <param name="e">The <see cref="BTDevice"/> instance containing the event data.</param>
         private void BT_DeviceConnected(object sender, BTDevice e)
         {
+            this.device = e;
             e.Disconnected += this.Device_Disconnected;
             e.Polled += this.Device_Polled;
             this.ReadBattery(e);
@@ -332,6 +336,9 @@ namespace GateKeeper.Retail
 		/// <param name="e">The <see cref="BTDevice"/> instance containing the event data.</param>
         private void Device_Disconnected(object sender, BTDevice e)
         {
+            e.Disconnected -= this.Device_Disconnected;
+            e.Polled -= this.Device_Polled;
+
             try
             {
                 this.Dispatcher.Invoke(() =>
@@ -357,6 +364,13 @@ namespace GateKeeper.Retail
             this.state.BT.DeviceConnected -= this.BT_DeviceConnected;
             this.state.BT.DongleDisconnected -= this.BT_DongleDisconnected;
             this.state.BT.DongleConnected -= this.BT_DongleConnected;
+
+            BTDevice current = this.device;
+            if (current != null)
+            {
+                current.Disconnected -= this.Device_Disconnected;
+                current.Polled -= this.Device_Polled;
+            }
 
             // We are no longer visible.
             Shown = false;
