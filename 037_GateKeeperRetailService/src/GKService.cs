@@ -34,6 +34,7 @@ namespace GateKeeper.Retail.Service
 
 		private ServiceChannel channel;
 		private ServiceHost host;
+		private bool suspended;
 
 		internal Tuple<DateTime, int> battery;
 		internal bool IsKeyRegistered { get { return (pairing == PairMode.None && state.Settings.PairedKeyIdentity != null); } }
@@ -262,8 +263,9 @@ namespace GateKeeper.Retail.Service
 			{
 				log.Info("OnPowerEvent (" + powerStatus.ToString() + ")");
 
-				if (powerStatus == PowerBroadcastStatus.Suspend)
+				if (powerStatus == PowerBroadcastStatus.Suspend && !suspended)
 				{
+					suspended = true;
 					host.Close(TimeSpan.FromSeconds(1));
 
 					tokenSource.Cancel();
@@ -271,8 +273,9 @@ namespace GateKeeper.Retail.Service
 					mainTask.Wait();
 					state.BT.Close();
 				}
-				else if (powerStatus == PowerBroadcastStatus.ResumeSuspend)
+				else if (powerStatus == PowerBroadcastStatus.ResumeSuspend && suspended)
 				{
+					suspended = false;
 					host = new ServiceHost(channel, new Uri("net.pipe://localhost/GKServiceChannel"));
 					host.AddServiceEndpoint(typeof(IGKServiceChannel), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), "");
 					host.Open();
@@ -660,6 +663,11 @@ namespace GateKeeper.Retail.Service
 													var accountId = BitConverter.ToUInt64(i.ManufacturerData, 4);
 													state.Settings.PairedKeyIdentity = new KeyIdentity(accountId.ToString());
 													tempAddress = accountId.ToString();
+												}
+												else
+												{
+													pairing = PairMode.Key;
+													continue;
 												}
 
 												state.Settings.Save();
