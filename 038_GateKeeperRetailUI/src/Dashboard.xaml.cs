@@ -35,6 +35,8 @@ namespace GateKeeper.Retail.UI
 
         IGKServiceChannel channel;
 
+        private bool pinPromptOpen;
+
         private Task mainTask;
         private CancellationTokenSource tokenSource;
         private CancellationToken ct;
@@ -301,9 +303,11 @@ namespace GateKeeper.Retail.UI
                         // matching toggle.
                         while (true)
                         {
+                            pinPromptOpen = true;
                             dialog = new PasswordDialog("Confirm PIN", "Confirm your PIN to enable automatic login.", DialogType.Info);
                             if (!dialog.ShowDialog().Value)
                             {
+                                pinPromptOpen = false;
                                 autoLoginRadioButton.IsChecked = false;
                                 if (channel.Login == LoginOption.PIN)
                                 {
@@ -326,6 +330,7 @@ namespace GateKeeper.Retail.UI
                         }
                         channel.PIN = dialog.Password;
                         channel.Login = LoginOption.Automatic;
+                        pinPromptOpen = false;
                     }
                 };
 
@@ -350,9 +355,11 @@ namespace GateKeeper.Retail.UI
                         // matching toggle.
                         while (true)
                         {
+                            pinPromptOpen = true;
                             dialog = new PasswordDialog("Confirm PIN", "Confirm your PIN to enable touch to login.", DialogType.Info);
                             if (!dialog.ShowDialog().Value)
                             {
+                                pinPromptOpen = false;
                                 touchLoginRadioButton.IsChecked = false;
                                 if (channel.Login == LoginOption.PIN)
                                 {
@@ -375,6 +382,7 @@ namespace GateKeeper.Retail.UI
                         }
                         channel.PIN = dialog.Password;
                         channel.Login = LoginOption.Touch;
+                        pinPromptOpen = false;
                     }
                 };
 
@@ -487,13 +495,16 @@ namespace GateKeeper.Retail.UI
                                         }
                                         GaugeValueLabel.Content = rssi;
                                         // These toggles are re-synced from the service on every
-                                        // poll. Assigning a changed value raises the Checked and
-                                        // Unchecked handlers above, and those handlers write back
-                                        // to the service.
-                                        autoLoginRadioButton.IsChecked = channel.Login == LoginOption.Automatic;
-                                        touchLoginRadioButton.IsChecked = channel.Login == LoginOption.Touch;
-                                        windowsLoginRadioButton.IsChecked = channel.Login == LoginOption.Windows;
-                                        pinLoginRadioButton.IsChecked = channel.Login == LoginOption.PIN;
+                                        // poll while no PIN prompt is open. Assigning a changed
+                                        // value raises the Checked and Unchecked handlers above,
+                                        // and those handlers write back to the service.
+                                        if (!pinPromptOpen)
+                                        {
+                                            autoLoginRadioButton.IsChecked = channel.Login == LoginOption.Automatic;
+                                            touchLoginRadioButton.IsChecked = channel.Login == LoginOption.Touch;
+                                            windowsLoginRadioButton.IsChecked = channel.Login == LoginOption.Windows;
+                                            pinLoginRadioButton.IsChecked = channel.Login == LoginOption.PIN;
+                                        }
                                         updateDecisionLabel(channel);
                                         updateBatteryLabel(channel);
                                         updateStatsLabel(channel);
@@ -626,7 +637,7 @@ namespace GateKeeper.Retail.UI
                 clickLogoutCheckbox.IsChecked = channel.ClickLogout;
                 lockSensitivityCheckBox.IsChecked = channel.LockSensitivityHigh;
 
-                int value = (int)((channel.LockDistance + 1) * (lockSlider.Maximum - lockSlider.Minimum));
+                double value = (channel.LockDistance * (lockSlider.Maximum - lockSlider.Minimum)) + lockSlider.Minimum;
                 lockSlider.Value = value;
 
 
