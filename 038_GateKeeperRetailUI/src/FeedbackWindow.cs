@@ -96,10 +96,9 @@ namespace GateKeeper.Retail.UI
         /// <returns>true if successful, or false otherwise</returns>
         private async Task<bool> UploadAsync(Uri destination, bool includeLog)
         {
-            // The upload is refused whenever the service log is missing, even when the user
-            // unticked "Include log file", so feedback cannot be sent from a machine without that
-            // file.
-            if (!File.Exists(LOG_FILENAME))
+            // The upload is refused when the user asked to include the service log but that file
+            // is missing.
+            if (includeLog && !File.Exists(LOG_FILENAME))
             {
                 log.Error("Log file not found: " + LOG_FILENAME);
                 return false;
@@ -132,9 +131,17 @@ namespace GateKeeper.Retail.UI
                     // is a near-empty deflate block rather than zero bytes.
                     if (includeLog && File.Exists(LOG_FILENAME))
                     {
-                        using (var uncompressStream = File.OpenRead(LOG_FILENAME))
+                        try
                         {
-                            uncompressStream.CopyTo(compressor);
+                            using (var uncompressStream = new FileStream(LOG_FILENAME, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                            {
+                                uncompressStream.CopyTo(compressor);
+                            }
+                        }
+                        catch (IOException e)
+                        {
+                            log.Error("Could not read log file: " + LOG_FILENAME, e);
+                            return false;
                         }
                     }
                     // Closing here, before ToArray, flushes the remaining compressed data; reading
