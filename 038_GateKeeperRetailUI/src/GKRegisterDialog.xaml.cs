@@ -32,7 +32,17 @@ namespace GateKeeper.Retail.UI
 
             this.cancelButton.Click += (sender, e) =>
             {
-                channel.Unpair();
+                try
+                {
+                    if (channel != null)
+                    {
+                        channel.Unpair();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    GKRegisterDialog.log.Error("Error in RegisterDialog", ex);
+                }
                 this.Close();
             };
 
