@@ -31,7 +31,14 @@ namespace GateKeeper.Retail.UI
 
             this.cancelButton.Click += (sender, e) =>
             {
-                channel.Unpair();
+                try
+                {
+                    channel.Unpair();
+                }
+                catch (Exception ex)
+                {
+                    PhoneRegisterDialog.log.Error("Error unpairing in RegisterDialog", ex);
+                }
                 this.Close();
             };
             
