@@ -16,18 +16,25 @@ namespace GateKeeper.Retail.UI
 
             new Thread(() =>
             {
-                // start the update
-                channel.UpdateFirmware = true;
-
-                // keep track of progress
-                while(channel.UpdateFirmware)
+                try
                 {
-                    this.Dispatcher.Invoke(() =>
-                    {
-                        this.progressBar.Value = channel.FirmwareUpdateProgress;
-                    });
+                    // start the update
+                    channel.UpdateFirmware = true;
 
-                    Thread.Sleep(100);
+                    // keep track of progress
+                    while(channel.UpdateFirmware)
+                    {
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            this.progressBar.Value = channel.FirmwareUpdateProgress;
+                        });
+
+                        Thread.Sleep(100);
+                    }
+                }
+                catch (System.Exception)
+                {
+                    // the service connection was lost; close the dialog below
                 }
 
                 this.Dispatcher.Invoke(() =>
