@@ -302,7 +302,7 @@ namespace GateKeeper.Retail.UI
         {
             // Cancelling the token ends the polling loop at its next check; the task is not
             // awaited.
-            tokenSource.Cancel();
+            tokenSource?.Cancel();
             Shown = false;
             base.OnClosing(e);
         }
