@@ -30,6 +30,7 @@ namespace GateKeeper.Service.Remote.API
         private const int PORT_END = 12200;
         private System.IDisposable serverDisposable;
         private Task serverTask;
+        private Task serverRunTask;
         private int port = PORT_BEGIN;
 
         public APIServer()
@@ -47,13 +48,17 @@ namespace GateKeeper.Service.Remote.API
             Serilog.Log.Information("Starting UI server...");
             // LongRunning gives the host loop its own thread, since StartServer blocks until it is
             // stopped.
-            serverTask = Task.Factory.StartNew(this.StartServer, TaskCreationOptions.LongRunning)
-                                     .ContinueWith(this.ServerEnded);
+            serverRunTask = Task.Factory.StartNew(this.StartServer, TaskCreationOptions.LongRunning);
+            serverTask = serverRunTask.ContinueWith(this.ServerEnded);
         }
 
         private const int ResetServerMillisecondsDelay = 30000;
         private void ServerEnded(Task task)
         {
+            if (task != this.serverRunTask)
+            {
+                return;
+            }
             this.Stop();
             Serilog.Log.Information("UI server stopped");
 
