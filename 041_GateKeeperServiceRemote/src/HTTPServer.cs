@@ -69,10 +69,12 @@ namespace GateKeeper.Service.Remote
             catch (TargetInvocationException ex)
             {
                 Log.Error(ex.InnerException.ToString());
+                throw;
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Error starting UI server");
+                throw;
             }
 
             // Keep the thread alive or the server will stop as well
