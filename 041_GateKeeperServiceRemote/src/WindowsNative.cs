@@ -227,6 +227,7 @@ namespace GateKeeper.Service.Remote
                 WTS_CLIENT_ADDRESS oClientAddres = new WTS_CLIENT_ADDRESS();
 
                 oClientAddres = (WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(buffer, oClientAddres.GetType());
+                WTSFreeMemory(buffer);
 
                 return IPAddress.Parse(oClientAddres.bAddress[2] + "." + oClientAddres.bAddress[3] + "." + oClientAddres.bAddress[4] + "." + oClientAddres.bAddress[5]);
             }
@@ -265,7 +266,7 @@ namespace GateKeeper.Service.Remote
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
                 // Walks the native array by adding the struct size to the address for each entry.
                 // Entry i sits at base + i * dataSize.
-                Int32 current = (int)ppSessionInfo;
+                IntPtr current = ppSessionInfo;
 
                 if (wtsOpenServerResult != 0)
                 {
@@ -288,21 +289,26 @@ namespace GateKeeper.Service.Remote
                             // reused for each result.
                             if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSIsRemoteSession, out isRemoteSessionPtr, out returnedValueCount))
                             {
+                                WTSFreeMemory(isRemoteSessionPtr);
                                 if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSUserName, out isRemoteSessionPtr, out returnedValueCount))
                                 {
                                     userName = Marshal.PtrToStringAnsi(isRemoteSessionPtr);
+                                    WTSFreeMemory(isRemoteSessionPtr);
 
                                     if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSDomainName, out isRemoteSessionPtr, out returnedValueCount))
                                     {
                                         domain = Marshal.PtrToStringAnsi(isRemoteSessionPtr);
+                                        WTSFreeMemory(isRemoteSessionPtr);
 
                                         if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSClientName, out isRemoteSessionPtr, out returnedValueCount))
                                         {
                                             machineName = Marshal.PtrToStringAnsi(isRemoteSessionPtr);
+                                            WTSFreeMemory(isRemoteSessionPtr);
 
                                             if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSClientAddress, out isRemoteSessionPtr, out returnedValueCount))
                                             {
                                                 oClientAddres = (WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(isRemoteSessionPtr, oClientAddres.GetType());
+                                                WTSFreeMemory(isRemoteSessionPtr);
 
                                                 ipAddress = oClientAddres.bAddress[2] + "." + oClientAddres.bAddress[3] + "." + oClientAddres.bAddress[4] + "." + oClientAddres.bAddress[5];
                                                 // The configured IP replaces the queried address in
@@ -366,7 +372,7 @@ namespace GateKeeper.Service.Remote
                 Int32 wtsOpenServerResult = WTSEnumerateSessions(wtsServer, 0, 1, ref ppSessionInfo, ref sessionCount);
 
                 Int32 dataSize = Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                Int32 current = (int)ppSessionInfo;
+                IntPtr current = ppSessionInfo;
 
                 if (wtsOpenServerResult != 0)
                 {
@@ -380,6 +386,7 @@ namespace GateKeeper.Service.Remote
                             IntPtr isRemoteSessionPtr = IntPtr.Zero;
                             if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSIsRemoteSession, out isRemoteSessionPtr, out returnedValueCount))
                             {
+                                WTSFreeMemory(isRemoteSessionPtr);
                                 // Every session is still enumerated, but only the requested id is
                                 // queried for an address.
                                 if (si.iSessionID == sessionID)
@@ -387,6 +394,7 @@ namespace GateKeeper.Service.Remote
                                     if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSClientAddress, out isRemoteSessionPtr, out returnedValueCount))
                                     {
                                         oClientAddres = (WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(isRemoteSessionPtr, oClientAddres.GetType());
+                                        WTSFreeMemory(isRemoteSessionPtr);
 
                                         ipAddress = oClientAddres.bAddress[2] + "." + oClientAddres.bAddress[3] + "." + oClientAddres.bAddress[4] + "." + oClientAddres.bAddress[5];
                                         return IPAddress.Parse(ipAddress);
@@ -433,7 +441,7 @@ namespace GateKeeper.Service.Remote
                 Int32 wtsOpenServerResult = WTSEnumerateSessions(wtsServer, 0, 1, ref ppSessionInfo, ref sessionCount);
 
                 Int32 dataSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(WTS_SESSION_INFO));
-                Int32 current = (int)ppSessionInfo;
+                IntPtr current = ppSessionInfo;
 
                 if (wtsOpenServerResult != 0)
                 {
@@ -449,6 +457,7 @@ namespace GateKeeper.Service.Remote
                             if (WTSQuerySessionInformation(wtsServer, si.iSessionID, WTS_INFO_CLASS.WTSUserName, out userNamePtr, out returnedValueCount))
                             {
                                 userName = Marshal.PtrToStringAnsi(userNamePtr);
+                                WTSFreeMemory(userNamePtr);
                             }
 
                             if (userName == username)
