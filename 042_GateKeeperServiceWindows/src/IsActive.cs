@@ -42,8 +42,12 @@ namespace GateKeeper.Service.Windows {
         }
 
         //Acquire a user token
-        if (!UnsafeNativeMethods.WTSQueryUserToken(sessionId, out token))
+        if (!UnsafeNativeMethods.WTSQueryUserToken(sessionId, out token)) {
+          luid.Attr = 0;
+          UnsafeNativeMethods.AdjustTokenPrivileges(hPreviousToken, false, ref luid, 0, IntPtr.Zero, IntPtr.Zero);
+          UnsafeNativeMethods.CloseHandle(hPreviousToken);
           return false;
+        }
 
         //Restore original privilege setting on the token
         luid.Attr = 0;
@@ -86,11 +90,11 @@ namespace GateKeeper.Service.Windows {
       bool active = false;
       if (uiAccess) {
         try {
-          // The helper gets at most 250 ms. The wait result is not checked before the exit code is
-          // read.
-          UnsafeNativeMethods.WaitForSingleObject(processInformation.hProcess, 250);
+          // The helper gets at most 250 ms. The exit code is read only if the helper has exited in
+          // that time.
+          var waitResult = UnsafeNativeMethods.WaitForSingleObject(processInformation.hProcess, 250);
           // Any nonzero exit code counts as active.
-          if (UnsafeNativeMethods.GetExitCodeProcess(processInformation.hProcess, out uint exitCode))
+          if (waitResult == 0 && UnsafeNativeMethods.GetExitCodeProcess(processInformation.hProcess, out uint exitCode))
             active = exitCode != 0;
         } catch (Exception) {
           return false;
