@@ -174,7 +174,7 @@ namespace GateKeeper.Core
                     registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
                     RegistryKey clientKey = registryKey.OpenSubKey(@"SOFTWARE\Untethered Labs\GateKeeper Client\Config", false);
                     if (clientKey != null) {
-                        enabled = (string)clientKey.GetValue("WinBluetooth");
+                        enabled = (string)clientKey.GetValue("WinBluetooth") ?? "False";
                         clientKey.Close();
                     }
                 }
@@ -188,7 +188,7 @@ namespace GateKeeper.Core
                 }
 
                 // Comparison ignores case, so "True" and "TRUE" both count. If the key exists but
-                // the value is missing, the cast yields null and this line throws.
+                // the value is missing, the value stays "False".
                 return enabled.ToLower() == "true";
             }
         }
