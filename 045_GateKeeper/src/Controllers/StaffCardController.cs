@@ -101,9 +101,9 @@ namespace GateKeeper.Controllers
                     cardInfo.UpdatedDate = DateTime.Now;
 
                     // SelectedIDArray and SelectedLoungeIDs are set together so both forms stay in
-                    // step; string.Join throws on a null array, which the general catch reports.
+                    // step; a null array is stored as an empty list.
                     cardInfo.SelectedIDArray = model.SelectedIDArray;
-                    cardInfo.SelectedLoungeIDs = string.Join(",", model.SelectedIDArray);
+                    cardInfo.SelectedLoungeIDs = string.Join(",", model.SelectedIDArray ?? new string[0]);
 
                     db.SaveChanges();
                     return Json(new d<bool, string>(true, "Staff Card updated successfully."));
@@ -161,7 +161,7 @@ namespace GateKeeper.Controllers
                         IsDeleted = false,
 
                         SelectedIDArray = model.SelectedIDArray,
-                        SelectedLoungeIDs = string.Join(",", model.SelectedIDArray)
+                        SelectedLoungeIDs = string.Join(",", model.SelectedIDArray ?? new string[0])
                     };
                     db.StaffCards.Add(StaffCard);
                     db.SaveChanges();
