@@ -49,8 +49,8 @@ namespace GateKeeper.OktaAccess.Windows
 
         /// <summary>
         /// Chooses the factor to show from the primary login result. A stored OTP with a TOTP
-        /// factor wins over the question; without a stored OTP the TOTP factor is never
-        /// preselected, and if neither branch matches no grid is shown.
+        /// factor wins over the question; without a stored OTP the TOTP factor is only
+        /// preselected when no question factor is enrolled, and if neither is enrolled no grid is shown.
         /// </summary>
         private async System.Threading.Tasks.Task Okta2FALogin()
         {
@@ -78,6 +78,11 @@ namespace GateKeeper.OktaAccess.Windows
 
                 if (!string.IsNullOrEmpty(GKOktaProfile.Answer))
                     await AutomaticQuestionSubmission();
+            }
+            else if (HasTOTPFactor)
+            {
+                GKOktaProfile.Factor = oktaFactors.FirstOrDefault(x => x.FactorType == FactorType.TokenSoftwareTotp);
+                ShowTOTPGrid();
             }
         }
 
