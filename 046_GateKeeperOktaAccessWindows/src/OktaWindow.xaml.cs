@@ -47,6 +47,11 @@ namespace GateKeeper.OktaAccess.Windows
 		{
 			_parentWindow = Window.GetWindow(this);
 
+			OktaResponseProvider.OnOktaResultReceived -= OnOktaResultReceived;
+			OktaResponseProvider.OnOktaResultReceived += OnOktaResultReceived;
+			OktaExceptionProvider.OnOktaExceptionReceived -= OnOktaExceptionReceived;
+			OktaExceptionProvider.OnOktaExceptionReceived += OnOktaExceptionReceived;
+
 			#region Setup Okta Launch Configurtion	
 			// Without launch settings, the application name or the URL, the window closes before
 			// any status is shown.
@@ -115,6 +120,9 @@ namespace GateKeeper.OktaAccess.Windows
 		/// </summary>
 		private void OktaWindow_Unloaded(object sender, RoutedEventArgs e)
 		{
+			OktaResponseProvider.OnOktaResultReceived -= OnOktaResultReceived;
+			OktaExceptionProvider.OnOktaExceptionReceived -= OnOktaExceptionReceived;
+
 			if (_oktaLoginPage != null)
 				_oktaLoginPage.OnStatusUpdated -= OnPageStatusUpdated;
 
@@ -404,9 +412,11 @@ namespace GateKeeper.OktaAccess.Windows
 						{
 							// The stored credential is fetched again so its ID can be used to
 							// decrypt it and update its meta with the answer.
-							GKOktaProfile.OktaCredential = await ManageCredentials.FetchOktaCredential();
+							var savedCredential = await ManageCredentials.FetchOktaCredential();
+							if (savedCredential != null)
+								GKOktaProfile.OktaCredential = savedCredential;
 
-							var associatedUserCredential = await ManageCredentials.DecryptOktaCredential(GKOktaProfile.OktaCredential.ID);
+							var associatedUserCredential = savedCredential == null ? null : await ManageCredentials.DecryptOktaCredential(GKOktaProfile.OktaCredential.ID);
 							if (associatedUserCredential != null)
 							{
 								GKOktaProfile.OktaCredential.Password = associatedUserCredential.Password;
@@ -458,12 +468,15 @@ namespace GateKeeper.OktaAccess.Windows
 			GKOktaProfile.LaunchUrl = $"{protocol}://{GKOktaProfile.OktaLaunchSettings.OktaURL}/login/sessionCookieRedirect?token={GKOktaProfile.SessionToken}&redirectUrl={protocol}://{GKOktaProfile.OktaLaunchSettings.RedirectURL}";
 			try
 			{
-				// The native process launch runs off the UI thread. If it throws, the catch branch
-				// below copies the link to the clipboard instead.
-				await Task.Run(() =>
+				// The native process launch runs off the UI thread. If it throws or reports failure,
+				// the catch branch below copies the link to the clipboard instead.
+				var launched = await Task.Run(() =>
 				{
 					return LaunchApplication(GKOktaProfile.OktaLaunchSettings.Application, GKOktaProfile.LaunchUrl);
 				});
+
+				if (!launched)
+					throw new InvalidOperationException("Application launch failed.");
 
 				// This pause keeps the success page on screen before the finally block closes the
 				// window.
