@@ -860,8 +860,11 @@ namespace GateKeeper.BLE.TI
 							var n = new ATT_HandleValueNotification(evt.Data);
 							
 							// Notifications for handles not in the cache are dropped.
-							if(connected.ContainsKey(n.ConnHandle))
-								connected[n.ConnHandle].PassNotification(n.Handle, n.Data);
+							TIDevice d;
+							lock (connected)
+								connected.TryGetValue(n.ConnHandle, out d);
+							if(d != null)
+								d.PassNotification(n.Handle, n.Data);
 						}
 						else
 						{
