@@ -229,6 +229,28 @@ namespace GateKeeper.AI.Tests
         }
 
         [Fact]
+        public void NetworkedClient_ConnectsWhileAnotherClientHasSentNothing()
+        {
+            var endpoint = new IPEndPoint(IPAddress.Loopback, FreePort());
+            using (var server = new AIServer())
+            using (var net = new AINetworkedClient("pc-1"))
+            using (var silent = new TcpClient())
+            {
+                server.Start(endpoint);
+                var clock = Stopwatch.StartNew();
+                while (!silent.Connected && clock.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    try { silent.Connect(endpoint); } catch (SocketException) { Thread.Sleep(50); }
+                }
+                Assert.True(silent.Connected);
+
+                Task<bool> connect = Task.Run(() => net.Connect(endpoint));
+                Assert.True(connect.Wait(TimeSpan.FromSeconds(10)), "timed out");
+                Assert.True(connect.Result);
+            }
+        }
+
+        [Fact]
         public void CombinedClient_FallsBackToSoloWhenNoServerAnswers()
         {
             using (var client = new AICombinedClient())
