@@ -62,5 +62,20 @@ namespace GateKeeper.BLE.Tests
             Assert.NotNull(device);
             device.Disconnect();
         }
+
+        [Fact]
+        public void DiscoveringAllCharacteristicsUsesTheDevicesOwnLink()
+        {
+            var device = f.Adapter.Connect(BTAddress.Parse(DongleFixture.Chain), 5000);
+            Assert.NotNull(device);
+            try
+            {
+                Assert.Equal(7, device.DiscoverAllCharacteristics(0xFFFF)?.Count);
+            }
+            finally
+            {
+                device.Disconnect();
+            }
+        }
     }
 }
