@@ -94,7 +94,7 @@ namespace GateKeeper.Client.Windows
         {
             m_notifyIcon = new NotifyIcon();
             m_notifyIcon.Text = "GateKeeper";
-            m_notifyIcon.Icon = new Icon("GKIcon.ico");
+            m_notifyIcon.Icon = new Icon(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GKIcon.ico"));
 
             m_notifyIcon.MouseClick += NotifyIcon_MouseClick;
             m_notifyIcon.Visible = true;
