@@ -130,7 +130,8 @@ namespace GateKeeper.Client.Windows
         {
             if (e.Button == MouseButtons.Left)
             {
-                RefreshMainContent();
+                if (WindowState == WindowState.Minimized)
+                    RefreshMainContent();
                 Show();
                 WindowState = WindowState.Normal;
             }
