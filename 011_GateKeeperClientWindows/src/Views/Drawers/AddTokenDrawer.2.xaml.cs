@@ -99,7 +99,15 @@ namespace GateKeeper.Client.Windows.Views.Drawers
 
             if (validated)
             {
-                await ScanForToken();
+                try
+                {
+                    await ScanForToken();
+                }
+                catch (Exception ex)
+                {
+                    deviceViewModel.DeviceID = string.Empty;
+                    Growl.Warning(new GrowlInfoModel(ex.Message, GrowlToken));
+                }
             }
 
             Loader.Visibility = Visibility.Hidden;
