@@ -147,7 +147,7 @@ namespace GateKeeper.Client.Windows.ViewModels
         {
             // AddTokenEnabled is recalculated even when settings are unchanged, because server
             // status or devices may have moved.
-            if (!Settings.IsSameAs(e.SettingsResult.Data))
+            if (e.SettingsResult.Data != null && !Settings.IsSameAs(e.SettingsResult.Data))
             {
                 Settings = e.SettingsResult.Data;
             }
