@@ -107,7 +107,7 @@ namespace GateKeeper.Client.Windows.ViewModels
 
         private void DataProvider_OnSettingsDataReceived(object sender, SettingsDataReceivedEventArgs e)
         {
-            if (!Settings.IsSameAs(e.SettingsResult.Data))
+            if (e.SettingsResult.Data != null && !Settings.IsSameAs(e.SettingsResult.Data))
             {
                 Settings = e.SettingsResult.Data;
             }
