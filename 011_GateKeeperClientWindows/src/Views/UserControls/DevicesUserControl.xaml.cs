@@ -43,9 +43,10 @@ namespace GateKeeper.Client.Windows.Views.UserControls
         /// <param name="e"></param>
         private void Edit_Click(object sender, RoutedEventArgs e)
         {
-            // No null check here: the drawer receives null when no row is current or the item is
-            // not a Device.
-            new Views.Drawers.EditPINDrawer(this.DevicesDataGrid.CurrentItem as Device);
+            // Nothing happens when no row is current or the item is not a Device.
+            var device = this.DevicesDataGrid.CurrentItem as Device;
+            if (device != null)
+                new Views.Drawers.EditPINDrawer(device);
         }
 
         /// <summary>
