@@ -96,6 +96,10 @@ namespace GateKeeper.Client.Tests
                 // The service pushes its settings every 5 seconds; the lock lasts 300 seconds by default.
                 ServiceFixture.Wait(() => !login.ShowLoginView, 20000);
                 Assert.True(login.ShowAccessLockCountsLeft);
+                // A login view opened now shows the counter from the settings the provider already holds.
+                var opened = new LoginViewModel();
+                opened.Dispose();
+                Assert.True(opened.ShowAccessLockCountsLeft);
                 TimeSpan first = login.AccessLockTimeLeft;
                 Assert.InRange(first.TotalSeconds, 250, 300);
                 ServiceFixture.Wait(() => login.AccessLockTimeLeft < first - TimeSpan.FromSeconds(3), 20000);
