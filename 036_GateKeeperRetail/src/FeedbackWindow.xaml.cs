@@ -58,7 +58,7 @@ namespace GateKeeper.Retail
 
         private async Task<bool> UploadAsync(Uri destination, bool includeLog)
         {
-            if (!File.Exists(LOG_FILENAME)) { log.Error("Log file not found: " + LOG_FILENAME); return false; }
+            if (includeLog && !File.Exists(LOG_FILENAME)) { log.Error("Log file not found: " + LOG_FILENAME); return false; }
 
             Uri postUrl = destination;
             WebClient client = new WebClient();
@@ -78,9 +78,17 @@ namespace GateKeeper.Retail
             {
                 if (includeLog && File.Exists(LOG_FILENAME))
                 {
-                    using (var logStream = File.OpenRead(LOG_FILENAME))
+                    try
                     {
-                        logStream.CopyTo(compressor);
+                        using (var logStream = new FileStream(LOG_FILENAME, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        {
+                            logStream.CopyTo(compressor);
+                        }
+                    }
+                    catch (IOException ex)
+                    {
+                        log.Error("Could not read log file: " + LOG_FILENAME, ex);
+                        return false;
                     }
                 }
                 compressor.Close();
