@@ -562,7 +562,7 @@ namespace GateKeeper.Retail.UI
 
         private async Task<bool> UploadFeedbackAsync(Uri destination, string email, string comments, bool includeLog)
         {
-            if (!File.Exists(LOG_FILENAME))
+            if (includeLog && !File.Exists(LOG_FILENAME))
             {
                 log.Error("Log file not found: " + LOG_FILENAME);
                 return false;
@@ -592,9 +592,17 @@ namespace GateKeeper.Retail.UI
             {
                 if (includeLog && File.Exists(LOG_FILENAME))
                 {
-                    using (FileStream logStream = File.OpenRead(LOG_FILENAME))
+                    try
                     {
-                        logStream.CopyTo(compressor);
+                        using (FileStream logStream = new FileStream(LOG_FILENAME, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        {
+                            logStream.CopyTo(compressor);
+                        }
+                    }
+                    catch (IOException ex)
+                    {
+                        log.Error("Could not read log file: " + LOG_FILENAME, ex);
+                        return false;
                     }
                 }
 
