@@ -845,7 +845,7 @@ namespace GateKeeper.Retail.UI
         {
             // Cancelling stops the poll loop, and Shown is cleared so callers can tell the window
             // is gone.
-            tokenSource.Cancel();
+            tokenSource?.Cancel();
             Shown = false;
             base.OnClosing(e);
         }
