@@ -17,6 +17,7 @@ namespace GateKeeper.Service.Remote
 
         private IDisposable serverDisposable;
         private Task serverTask;
+        private Task serverRunTask;
 
         public HTTPServer()
         {
@@ -31,12 +32,16 @@ namespace GateKeeper.Service.Remote
 
             Log.Information("Starting UI server...");
             // We manually restart the thread in the event of an exception via ServerEnded()
-            serverTask = Task.Factory.StartNew(StartServer, TaskCreationOptions.LongRunning)
-                    .ContinueWith(ServerEnded);
+            serverRunTask = Task.Factory.StartNew(StartServer, TaskCreationOptions.LongRunning);
+            serverTask = serverRunTask.ContinueWith(ServerEnded);
         }
 
         private void ServerEnded(Task task)
         {
+            if (task != serverRunTask)
+            {
+                return;
+            }
             Stop();
             Log.Information("UI server stopped");
 
