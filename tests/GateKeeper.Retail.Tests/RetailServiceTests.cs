@@ -107,6 +107,20 @@ namespace GateKeeper.Retail.Tests
         }
 
         [Fact]
+        public void PairingGoesOnPastAPhoneOfAnotherType()
+        {
+            var c = f.Channel;
+            c.Unpair();
+            // A close phone with the app's magic byte but type 02.
+            File.WriteAllText(f.Tokens, "C0:FF:EE:00:00:04 - -45 0D00170200550807060504030201\n");
+            Assert.Null(c.BeginPair(PairMode.Keyfob));
+            RetailServiceFixture.Wait(() => f.Log.GetEvents().Count(e => e.RenderedMessage.StartsWith("Scan: C0:FF:EE:00:00:04")) >= 2);
+            Assert.Equal(PairMode.Key, c.PairMode);
+            Assert.False(c.IsKeyRegistered);
+            c.Unpair();
+        }
+
+        [Fact]
         public void ContractSettingsReachTheServiceAndItsFile()
         {
             var c = f.Channel;
