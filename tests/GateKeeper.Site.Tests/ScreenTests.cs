@@ -65,5 +65,22 @@ namespace GateKeeper.Site.Tests
             }
             Assert.Equal($"ROE/JANE|{lounge}|2", site.Sql("SELECT PassengerName, AccesibleLoungeId, ExpireLimitInHours FROM Ticket WHERE TicketNumber = '0101XYZ9870007';"));
         }
+
+        [Fact]
+        public void StaffCardIsCreatedAndEditedWithNoLoungeSelected()
+        {
+            site.Sql("INSERT INTO [User] (Username, Password, IsAdmin, Creation, LastUpdate, IsDeleted) VALUES ('cards', 'cards', 0, '2024-01-01', '2024-01-01', 0);");
+            using (HttpClient client = SignIn("cards", "cards"))
+            {
+                var created = Post(client, "StaffCard/Create", "StaffCard/Index", new Dictionary<string, string> { ["StaffName"] = "Bob", ["CardKey"] = "04B0B0B0" });
+                Assert.Contains("Staff Card created successfully.", created.Content.ReadAsStringAsync().Result);
+                string id = site.Sql("SELECT Id FROM StaffCard WHERE CardKey = '04B0B0B0';");
+                site.Sql($"UPDATE StaffCard SET SelectedLoungeIDs = '7' WHERE Id = {id};");
+
+                var edited = Post(client, "StaffCard/Edit", "StaffCard/Index", new Dictionary<string, string> { ["Id"] = id, ["StaffName"] = "Bob", ["CardKey"] = "04B0B0B0" });
+                Assert.Contains("Staff Card updated successfully.", edited.Content.ReadAsStringAsync().Result);
+                Assert.Equal("", site.Sql($"SELECT SelectedLoungeIDs FROM StaffCard WHERE Id = {id};"));
+            }
+        }
     }
 }
