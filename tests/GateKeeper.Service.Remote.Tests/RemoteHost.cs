@@ -23,7 +23,7 @@ namespace GateKeeper.Service.Remote.Tests
         private readonly Process _process;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "gk-remote-" + Guid.NewGuid().ToString("N"));
 
-        public RemoteHost(string clientIP, int httpPort)
+        public RemoteHost(string clientIP, int httpPort, int startSeconds = 20)
         {
             string bin = Path.GetDirectoryName(typeof(RemoteHost).Assembly.Location);
             Directory.CreateDirectory(_dir);
@@ -39,7 +39,7 @@ namespace GateKeeper.Service.Remote.Tests
             Api = $"http://127.0.0.1:{httpPort}/api/v3";
 
             // Serving, with the one session followed
-            var end = DateTime.Now.AddSeconds(20);
+            var end = DateTime.Now.AddSeconds(startSeconds);
             while (!Get(Api + "/UserSettings/GetSessions").Contains("\"SessionID\""))
             {
                 Assert.True(DateTime.Now < end, "the remote service did not start");

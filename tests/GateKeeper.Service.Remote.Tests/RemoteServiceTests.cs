@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GateKeeper.Service.Remote.Tests
@@ -13,6 +15,19 @@ namespace GateKeeper.Service.Remote.Tests
             {
                 Assert.Equal(HttpStatusCode.Unauthorized, remote.GetUserToken("2468").StatusCode);
                 Assert.Equal(HttpStatusCode.NotFound, remote.FindCredentials("2468").StatusCode);
+            }
+        }
+
+        [Fact]
+        public void WithItsPortBusyAtStart_TheServerStartsAgainLater()
+        {
+            // The port is held until the service has tried it; the server's restart comes 30 seconds after its failure.
+            var busy = new TcpListener(IPAddress.Any, 12193);
+            busy.Start();
+            Task.Delay(10000).ContinueWith(t => busy.Stop());
+            // The host waits until the service serves.
+            using (new RemoteHost("127.0.0.1", 12193, 60))
+            {
             }
         }
     }
