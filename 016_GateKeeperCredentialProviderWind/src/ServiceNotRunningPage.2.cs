@@ -31,8 +31,10 @@ namespace GateKeeper.CredentialProvider.Windows
                 {
                     // Refresh runs before the first sleep, so the state shows at once.
                     Refresh();
+                    if (Provider.ServiceState == GateKeeper.Common.CPGateKeeperServiceState.AWAKE || _cts.IsCancellationRequested)
+                        break;
                     Thread.Sleep(1000);
-                } while (Provider.ServiceState != GateKeeper.Common.CPGateKeeperServiceState.AWAKE && !_cts.IsCancellationRequested);
+                } while (!_cts.IsCancellationRequested);
 
                 _cts.Cancel();
             });
