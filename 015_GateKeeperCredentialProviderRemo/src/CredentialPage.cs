@@ -532,8 +532,9 @@ namespace GateKeeper.CredentialProvider.Remote
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Error(ex, "GetSerialization failed");
             }
             finally
             {
