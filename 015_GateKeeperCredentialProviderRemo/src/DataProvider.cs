@@ -40,6 +40,7 @@ namespace GateKeeper.CredentialProvider.Remote
             SessionId = sessionId;
             // A new source is created on each start. StopBackgroundListeners cancels whichever
             // source was created last.
+            _cancellationToken?.Cancel();
             _cancellationToken = new CancellationTokenSource();
 
             StartClientStatusListener(2000);
@@ -61,9 +62,10 @@ namespace GateKeeper.CredentialProvider.Remote
 
         private void StartClientStatusListener(int interval = 2000)
         {
+            var token = _cancellationToken.Token;
             Task.Run(async () =>
             {
-                while (!_cancellationToken.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     try
                     {
@@ -98,7 +100,7 @@ namespace GateKeeper.CredentialProvider.Remote
                     // duration.
                     await Task.Delay(interval);
                 }
-            }, _cancellationToken.Token);
+            }, token);
         }
     }
 }
