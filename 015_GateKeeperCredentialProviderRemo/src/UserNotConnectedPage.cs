@@ -14,9 +14,6 @@ namespace GateKeeper.CredentialProvider.Remote
     {
         public UserNotConnectedPage(GKCP provider) : base(provider)
         {
-            // Subscribes to the shared singleton. The handler unsubscribes only once the user
-            // connects, so until then this page stays referenced by DataProvider.
-            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
         }
 
         /// <summary>
@@ -31,6 +28,18 @@ namespace GateKeeper.CredentialProvider.Remote
                 SetDefaultPageCredUIOrRemote();
                 GoToHomePage();
             }
+        }
+
+        public override void OnAdvise()
+        {
+            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
+            base.OnAdvise();
+        }
+
+        public override void OnUnadvise()
+        {
+            DataProvider.Instance.OnClientStatusReceived -= Instance_OnClientStatusReceived;
+            base.OnUnadvise();
         }
 
         public override IEnumerable<CredentialControl> GetControls()
