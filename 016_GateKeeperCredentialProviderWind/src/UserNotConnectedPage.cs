@@ -12,9 +12,6 @@ namespace GateKeeper.CredentialProvider.Windows
     {
         public UserNotConnectedPage(IGKCPContext context) : base(context)
         {
-            // Runs on the poller's background thread once per poll, so every 500 ms while the
-            // listeners run.
-            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
         }
 
         private void Instance_OnClientStatusReceived(object? sender, ClientStatusReceivedEventArgs e)
@@ -29,6 +26,20 @@ namespace GateKeeper.CredentialProvider.Windows
                 SetDefaultPageCredUI();
                 GoToHomePage();
             }
+        }
+
+        public override void OnAdvise()
+        {
+            // Runs on the poller's background thread once per poll, so every 500 ms while the
+            // listeners run.
+            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
+            base.OnAdvise();
+        }
+
+        public override void OnUnadvise()
+        {
+            DataProvider.Instance.OnClientStatusReceived -= Instance_OnClientStatusReceived;
+            base.OnUnadvise();
         }
 
         public override IEnumerable<CredentialControl> GetControls()
