@@ -9,9 +9,6 @@ namespace GateKeeper.CredentialProvider.Windows
     {
         public UserNotConnectedPage(GKCP provider) : base(provider)
         {
-            // The page listens to the shared poller from construction. Its handler runs on the
-            // poller's background task, not the UI thread.
-            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
         }
 
         private void Instance_OnClientStatusReceived(object sender, ClientStatusReceivedEventArgs e)
@@ -27,6 +24,20 @@ namespace GateKeeper.CredentialProvider.Windows
                 SetDefaultPageCredUI();
                 GoToHomePage();
             }
+        }
+
+        public override void OnAdvise()
+        {
+            // The page listens to the shared poller while advised. Its handler runs on the
+            // poller's background task, not the UI thread.
+            DataProvider.Instance.OnClientStatusReceived += Instance_OnClientStatusReceived;
+            base.OnAdvise();
+        }
+
+        public override void OnUnadvise()
+        {
+            DataProvider.Instance.OnClientStatusReceived -= Instance_OnClientStatusReceived;
+            base.OnUnadvise();
         }
 
         public override IEnumerable<CredentialControl> GetControls()
