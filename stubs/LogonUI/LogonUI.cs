@@ -296,6 +296,18 @@ namespace GateKeeper.Stubs.LogonUI
 
         public int SetFieldSubmitButton(ICredentialProviderCredential pcpc, uint dwFieldID, uint dwAdjacentTo) => SetFieldString(pcpc, dwFieldID, null);
 
+        public int SetFieldState(ICredentialProviderCredential pcpc, uint dwFieldID, uint cpfs) => SetFieldString(pcpc, dwFieldID, null);
+
+        public int SetFieldInteractiveState(ICredentialProviderCredential pcpc, uint dwFieldID, uint cpfis) => SetFieldString(pcpc, dwFieldID, null);
+
+        public int SetFieldBitmap(ICredentialProviderCredential pcpc, uint dwFieldID, IntPtr hbmp) => SetFieldString(pcpc, dwFieldID, null);
+
+        public int OnCreatingWindow(out IntPtr phwndOwner)
+        {
+            phwndOwner = IntPtr.Zero;
+            return 0;
+        }
+
         public void Emit(LogEvent logEvent)
         {
             string message = logEvent.RenderMessage();

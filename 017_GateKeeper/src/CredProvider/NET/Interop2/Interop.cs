@@ -16,6 +16,14 @@ using System.Security.Cryptography;
     [Guid("FA6FA76B-66B7-4B11-95F1-86171118E816")]
 	public interface ICredentialProviderCredentialEvents
     {
+        [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        int SetFieldState([In][MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] uint cpfs);
+
+        [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        int SetFieldInteractiveState([In][MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] uint cpfis);
+
 		/// <summary>
 		/// PreserveSig returns the HRESULT as an int and raises no exception on failure, so callers
 		/// must check the value.
@@ -27,6 +35,10 @@ using System.Security.Cryptography;
         [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.Error)]
         int SetFieldCheckbox([In][MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] int bChecked, [In][MarshalAs(UnmanagedType.LPWStr)] string pszLabel);
+
+        [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        int SetFieldBitmap([In][MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] IntPtr hbmp);
 
         [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.Error)]
@@ -43,6 +55,10 @@ using System.Security.Cryptography;
         [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
         [return: MarshalAs(UnmanagedType.Error)]
 		int SetFieldSubmitButton([In][MarshalAs(UnmanagedType.Interface)] ICredentialProviderCredential pcpc, [In] uint dwFieldID, [In] uint dwAdjacentTo);
+
+        [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        int OnCreatingWindow(out IntPtr phwndOwner);
 	}
 
     [ComImport]
