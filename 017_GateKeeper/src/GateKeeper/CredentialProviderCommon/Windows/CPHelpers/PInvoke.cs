@@ -28,10 +28,10 @@ namespace GateKeeper.CredentialProviderCommon.Windows.CPHelpers
         private static extern bool FreeLibrary(IntPtr hModule);
 
         /// <summary>
-        /// CopyMemory is bound by name to kernel32; if that export cannot be found, the failure
-        /// only appears on the first call.
+        /// CopyMemory is a macro, not a kernel32 export; the call binds to RtlMoveMemory, which
+        /// kernel32 exports.
         /// </summary>
-        [DllImport("kernel32.dll", EntryPoint = "CopyMemory")]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void CopyMemory(IntPtr dest, IntPtr src, uint count);
 
         [DllImport("secur32.dll", EntryPoint = "LsaConnectUntrusted")]
