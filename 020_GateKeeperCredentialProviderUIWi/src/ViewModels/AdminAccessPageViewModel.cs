@@ -124,13 +124,13 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
         #region Methods
         private async void SubmitPasswordAsync()
         {
+            // Guards against a double click starting a second request before the first one has
+            // finished.
+            if (IsSubmitting)
+                return;
             bool leftPage = false;
             try
             {
-                // Guards against a double click starting a second request before the first one has
-                // finished.
-                if (IsSubmitting)
-                    return;
                 IsSubmitting = true;
                 var adminAccessRequest = new CPAdminOrRecoveryCodeAccessDto
                 {
