@@ -168,12 +168,11 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
 
         private async Task SubmitUpdateGKPasswordAsync( object obj)
         {
+            // Ignores repeat clicks while a submission is running.
+            if (IsSubmitting)
+                return;
             try
             {
-                // Ignores repeat clicks while a submission is running.
-                if (IsSubmitting)
-                    return;
-
                 if(string.IsNullOrEmpty(Password) || string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Domain))
                 {
                     _root.ShowHomePage(new ToastMessage("Please fill in all fields.", ToastType.Error, 2));
