@@ -132,10 +132,10 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
         #region Logics
         private async void SubmitChangeADPasswordAsync(object obj)
         {
+            if (IsSubmitting)
+                return;
             try
             {
-                if (IsSubmitting)
-                    return;
                 // Checked again at submit time because the command can be invoked without going
                 // through the enabled state.
                 if (string.IsNullOrEmpty(NewPassword) || NewPassword != ConfirmPassword)
@@ -164,8 +164,17 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             finally
             {
                 // Both password fields are always cleared after an attempt, so no password is kept
-                // on the page.
-                ResetPage();
+                // on the page; the countdown restarts only while this page is still shown.
+                if (_root.CurrentPageViewModel == this)
+                {
+                    ResetPage();
+                }
+                else
+                {
+                    NewPassword = string.Empty;
+                    ConfirmPassword = string.Empty;
+                    IsSubmitting = false;
+                }
             }
         }
 
