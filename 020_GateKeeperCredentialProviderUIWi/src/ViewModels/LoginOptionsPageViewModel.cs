@@ -113,6 +113,7 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 {
                     _registerPhoneAppEnabled = value;
                     OnPropertyChanged(nameof(RegisterPhoneAppEnabled));
+                    RegisterPhoneAppCommand.InvalidateCommand();
                 }
             }
         }
