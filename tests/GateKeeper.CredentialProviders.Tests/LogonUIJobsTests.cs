@@ -44,9 +44,12 @@ namespace GateKeeper.CredentialProviders.Tests
         }
 
         private string Run(ICredentialProvider provider, _CREDENTIAL_PROVIDER_USAGE_SCENARIO scenario, params string[] commands)
+            => Run(provider, scenario, new StringReader(string.Join("\n", commands)));
+
+        private string Run(ICredentialProvider provider, _CREDENTIAL_PROVIDER_USAGE_SCENARIO scenario, TextReader commands)
         {
             var output = new StringWriter();
-            bool ok = new Stubs.LogonUI.LogonUI(provider, TextWriter.Synchronized(output)).Run(scenario, new StringReader(string.Join("\n", commands)));
+            bool ok = new Stubs.LogonUI.LogonUI(provider, TextWriter.Synchronized(output)).Run(scenario, commands);
             _output.WriteLine(output.ToString());
             Assert.True(ok, "a command failed");
             return output.ToString();
@@ -71,6 +74,41 @@ namespace GateKeeper.CredentialProviders.Tests
             Assert.Contains("[2] SMALL_TEXT \"SmallTextControl\" = \"Alice\"", shown);
             Assert.Contains("ResponseCode=LoginAllowed", shown);
             Assert.Contains("Exception in GetSerialization: System.DllNotFoundException: credui.dll", shown);
+        }
+
+        /// <summary>
+        /// The host reads the script; the comment line "# connect" connects alice there.
+        /// </summary>
+        private sealed class ConnectAt : StringReader
+        {
+            public ConnectAt(params string[] commands) : base(string.Join("\n", commands)) { }
+
+            public override string ReadLine()
+            {
+                string line = base.ReadLine();
+                if (line == "# connect")
+                    ConnectAlice();
+                return line;
+            }
+        }
+
+        [Fact]
+        public void CredUI_Otp_ShowsTheConnectedUser()
+        {
+            ConnectAlice(otp: true);
+            // The provider keeps the last status in static fields: it starts from no service, so the first poll chooses the page.
+            string shown = Run(new CredentialProvider.Windows.GKCP { ServiceState = GateKeeperServiceState.NotRunning }, _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI, "wait OTP CODE");
+            Assert.Contains("SMALL_TEXT \"SmallTextControl\" = \"Alice\"", shown);
+        }
+
+        [Fact]
+        public void CredUI_UserNotConnected_LeftForTheSignInOptions_StaysThereWhenTheUserConnects()
+        {
+            ServiceFixture.Call<object>("CPDisconnectUser");
+            string shown = Run(new CredentialProviderCredUI.Windows.GKCP { ServiceState = GateKeeperServiceState.NotRunning }, _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI,
+                new ConnectAt("wait GATEKEEPER USER IS NOT CONNECTED", "click Sign-in options", "wait CHOOSE LOGIN OPTION", "# connect", "sleep 1500", "show"));
+            Assert.Contains("page LoginOptionsPage", shown);
+            Assert.DoesNotContain("page GateKeeperLoginPage", shown);
         }
 
         [Fact]
