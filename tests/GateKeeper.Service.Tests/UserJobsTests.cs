@@ -128,6 +128,22 @@ namespace GateKeeper.Service.Tests
         }
 
         [Fact]
+        public void SwitchUser_ConnectsTheNearbyUserWhoHoldsTheSameCredential()
+        {
+            // Carol's token is near and she holds Alice's Windows credential, as a shared kiosk account.
+            var carol = new GKUser { Name = "Carol", Email = "carol@example.com" };
+            carol.Devices.Add(new GKDevice { Type = DeviceType.GateKeeper, DeviceID = "C0:FF:EE:00:00:03", PINHash = CommonUtilities.ComputeHash("3579"), PINExpireTime = DateTime.MaxValue });
+            carol.Credentials.Add(new GKCredential { Type = CredentialType.Windows, Domain = ".", Username = "alice", Password = Users.Alice.Credentials[0].Password });
+            Assert.True(Manager.Instance.DBAccessSecure.AddUserAsync(carol).Result);
+            ServiceFixture.SetRssi(carol.Devices[0].DeviceID, -45);
+
+            Users.Connect();
+            ServiceFixture.Wait(() => ServiceFixture.Call<List<NearbyUser>>("NearbyUsers").Data?.Any(u => u.ID == carol.ID) == true, 20000);
+            Assert.True(Users.Call("SwitchUser", new { UserID = carol.ID }).Succeeded);
+            Assert.Equal((carol.ID, carol.Devices[0].ID), (Manager.Instance.CurrentUser.UserID, Manager.Instance.CurrentUser.DeviceID));
+        }
+
+        [Fact]
         public void NearbyDevices_WaitsForTheHub()
         {
             // The registration list marks each token as registered or not from the hub's answer.
