@@ -92,6 +92,11 @@ namespace GateKeeper.Hub.Tests
             Assert.NotNull(HubFixture.LocalUser(new Guid("c3c3c3c3-0000-4000-8000-000000000003")));
 
             Assert.False(ServiceFixture.Call<CPFindUserByEmailResponse>("CPFindUserByEmail", new { email = "nobody@example.com" }).Succeeded);
+
+            // The hub mails the one-time code to the user; the logon screen that asked gets no code back.
+            var otp = ServiceFixture.Call<OtpViaHubResponse>("CPRequestOtpViaHub", payload: new CPRequestOtpViaHubDto { UserID = HubFixture.Alice, Method = (int)OtpMethod.Email });
+            Assert.True(otp.Succeeded, otp.ErrorMessage);
+            Assert.Null(otp.Data.Otp);
         }
 
         [Fact]
