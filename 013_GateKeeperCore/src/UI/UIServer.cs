@@ -53,7 +53,8 @@ namespace GateKeeper.Core.UI
         /// <param name="task">The terminating task</param>
         private void ServerEnded(Task task)
         {
-            Stop();
+            if (serverTask != null && serverTask.Id == Task.CurrentId)
+                Stop();
             Log.Information("UI server stopped");
 
             if (task.Status == TaskStatus.Faulted)
