@@ -211,7 +211,7 @@ namespace GateKeeper.AppManagement.Windows
         {
             try
             {
-                string FullPath = Path.Combine(Path.Combine(@"C:\Users\" + Environment.UserName + @"\AppData\Local", @"Google\Chrome\User Data\Default\Network"), "Cookies");
+                string FullPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Google\Chrome\User Data\Default\Network"), "Cookies");
                 if (File.Exists(FullPath))
                 {
                     // The file is deleted and then recreated empty, so the browser finds an empty
@@ -229,7 +229,7 @@ namespace GateKeeper.AppManagement.Windows
         {
             try
             {
-                string FullPath = Path.Combine(Path.Combine(@"C:\Users\" + Environment.UserName + @"\AppData\Local", @"Microsoft\Edge\User Data\Default\Network"), "Cookies");
+                string FullPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Microsoft\Edge\User Data\Default\Network"), "Cookies");
                 if (File.Exists(FullPath))
                 {
                     File.Delete(FullPath);
@@ -245,8 +245,8 @@ namespace GateKeeper.AppManagement.Windows
         {
             try
             {
-                string LocalPath = Path.Combine(@"C:\Users\" + Environment.UserName + @"\AppData\Local", @"Mozilla\Firefox\Profiles");
-                string RoamingPath = Path.Combine(@"C:\Users\" + Environment.UserName + @"\AppData\Roaming", @"Mozilla\Firefox\Profiles");
+                string LocalPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Mozilla\Firefox\Profiles");
+                string RoamingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Mozilla\Firefox\Profiles");
 
                 // If either Profiles folder is missing, this throws and no Firefox profile is
                 // cleared. Only folders matching *.default* are covered.
