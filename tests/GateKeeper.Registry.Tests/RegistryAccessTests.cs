@@ -129,6 +129,14 @@ namespace GateKeeper.Registry.Tests
         }
 
         [Fact]
+        public void ServerAddressWrittenAsIpAndPortIsReadBack()
+        {
+            Config().Dispose();
+            RegistryAccess.WriteServerAddress("192.168.1.20", "3015");
+            Assert.Equal("https://192.168.1.20:3015", RegistryAccess.GetServerAddress());
+        }
+
+        [Fact]
         public void PipeTrustPolicyIsOffOnlyForFalseStringOrZeroDword()
         {
             Assert.True(RegistryAccess.PipeTrustPolicy());
