@@ -161,6 +161,31 @@ namespace GateKeeper.DataService.Tests
             }
         }
 
+        [Fact]
+        public void NativeMessagingHostAnswersTwoFramesSentTogether()
+        {
+            using (var host = Start("GateKeeper.NativeMessaging.Windows.exe"))
+            {
+                // Both frames arrive before the first answer; the first holds non-ASCII text, so its byte length exceeds its characters.
+                var stdin = host.StandardInput.BaseStream;
+                foreach (var pin in new[] { "0000é", "0000" })
+                {
+                    var bytes = Encoding.UTF8.GetBytes(new JObject { ["text"] = "verify-pin", ["query"] = new JObject { ["pin"] = pin }.ToString() }.ToString());
+                    stdin.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
+                    stdin.Write(bytes, 0, bytes.Length);
+                }
+                host.StandardInput.Close();
+
+                var stdout = host.StandardOutput.BaseStream;
+                for (int i = 0; i < 2; i++)
+                {
+                    var answer = ReadExactly(stdout, BitConverter.ToInt32(ReadExactly(stdout, 4), 0));
+                    Assert.Equal("Incorrect PIN or OTP Code", JObject.Parse(JObject.Parse(Encoding.UTF8.GetString(answer))["data"].Value<string>())["errorMessage"].Value<string>());
+                }
+                Assert.True(host.WaitForExit(10000));
+            }
+        }
+
         private static string LogSince(string path, long offset)
         {
             if (!File.Exists(path))
