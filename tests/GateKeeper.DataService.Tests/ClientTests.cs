@@ -229,6 +229,45 @@ namespace GateKeeper.DataService.Tests
             }
         }
 
+        [Fact]
+        public void MonitorClearsTheBrowserCookiesOfTheUsersOwnProfileOnUnlock()
+        {
+            // A browser app in monitor.json; the user's profile folders (XDG_DATA_HOME under Mono) hold its cookie store.
+            string folder = Path.Combine(ServiceFixture.Dir, "monitor-cookies"), profile = Path.Combine(folder, "profile");
+            string app = Path.Combine(folder, "chrome.sh"), started = Path.Combine(folder, "started");
+            string cookies = Path.Combine(profile, "Google", "Chrome", "User Data", "Default", "Network", "Cookies");
+            Directory.CreateDirectory(Path.GetDirectoryName(cookies));
+            File.WriteAllText(cookies, "session=old-user");
+            File.WriteAllText(app, "#!/bin/sh\ntouch \"$1\"\n");
+            Process.Start("chmod", "+x " + app).WaitForExit();
+            File.WriteAllText(Path.Combine(folder, "monitor.json"), new JObject { ["Apps"] = new JArray(new JObject { ["Name"] = app, ["Arguments"] = started }) }.ToString());
+
+            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GateKeeper", "monitorlog-" + Environment.UserName + ".txt");
+            long logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
+            Assert.True(APICalls.CPDisconnectUser().Result.Succeeded);
+            string xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", profile);
+            Process monitor;
+            try { monitor = Start("GateKeeper.Monitor.Windows.exe", folder); }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg); }
+            using (monitor)
+            {
+                try
+                {
+                    // After connecting, it reads the current user (none) before the unlock.
+                    ServiceFixture.Wait(() => LogSince(log, logStart).Contains("Connected Local API"), 15000);
+                    System.Threading.Thread.Sleep(1000);
+                    Unlock();
+                    ServiceFixture.Wait(() => File.Exists(started), 15000);
+                    Assert.Equal(0, new FileInfo(cookies).Length);
+                }
+                finally
+                {
+                    monitor.Kill();
+                }
+            }
+        }
+
         private static string Last(string title, List<LockUnlockEvents> events)
         {
             var last = events.OrderByDescending(e => e.Time).FirstOrDefault();
