@@ -93,7 +93,7 @@ namespace GateKeeper.Controllers
             {
                 // On failure the response has a different shape from the list, so callers must
                 // tell the two apart.
-                return Json(new d<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
+                return Json(new SuccessError<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -158,7 +158,7 @@ namespace GateKeeper.Controllers
             }
             catch (Exception err)
             {
-                return Json(new d<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
+                return Json(new SuccessError<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -194,7 +194,7 @@ namespace GateKeeper.Controllers
             }
             catch (Exception err)
             {
-                return Json(new d<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
+                return Json(new SuccessError<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
             }
         }
 

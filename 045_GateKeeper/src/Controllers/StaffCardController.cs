@@ -49,7 +49,7 @@ namespace GateKeeper.Controllers
             }
             catch (Exception err)
             {
-                return Json(new d<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
+                return Json(new SuccessError<bool, string>(false, err.GetBaseException().Message), JsonRequestBehavior.AllowGet);
             }
         }
 
@@ -59,7 +59,7 @@ namespace GateKeeper.Controllers
             StaffCard cardInfo = db.StaffCards.Find(id);
             if (cardInfo == null)
             {
-                return Json(new d<bool, string>(false, "Staff card not found."), JsonRequestBehavior.AllowGet);
+                return Json(new SuccessError<bool, string>(false, "Staff card not found."), JsonRequestBehavior.AllowGet);
             }
             if (!string.IsNullOrEmpty(cardInfo.SelectedLoungeIDs))
             {
@@ -68,7 +68,7 @@ namespace GateKeeper.Controllers
                 cardInfo.SelectedIDArray = cardInfo.SelectedLoungeIDs.Split(',');
             }
 
-            return Json(new g<bool, StaffCard>(true, cardInfo), JsonRequestBehavior.AllowGet);
+            return Json(new SuccessItem<bool, StaffCard>(true, cardInfo), JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost]
@@ -82,7 +82,7 @@ namespace GateKeeper.Controllers
                     StaffCard cardInfo = db.StaffCards.Find(model.Id);
                     if (cardInfo == null)
                     {
-                        return Json(new d<bool, string>(false, "Staff Card not found."));
+                        return Json(new SuccessError<bool, string>(false, "Staff Card not found."));
                     }
 
                     // CardKey must stay unique across all cards, including deleted ones, apart
@@ -90,7 +90,7 @@ namespace GateKeeper.Controllers
                     var card = db.StaffCards.Where(u => u.CardKey == model.CardKey && u.Id != model.Id).FirstOrDefault();
                     if (card != null)
                     {
-                        return Json(new d<bool, string>(false, "Staff Card already exists with another id."));
+                        return Json(new SuccessError<bool, string>(false, "Staff Card already exists with another id."));
                     }
 
                     cardInfo.StaffName = model.StaffName;
@@ -106,12 +106,12 @@ namespace GateKeeper.Controllers
                     cardInfo.SelectedLoungeIDs = string.Join(",", model.SelectedIDArray ?? new string[0]);
 
                     db.SaveChanges();
-                    return Json(new d<bool, string>(true, "Staff Card updated successfully."));
+                    return Json(new SuccessError<bool, string>(true, "Staff Card updated successfully."));
                 }
                 // Validation failures come back as a field-to-messages map rather than a single
                 // string.
                 var errors = ModelState.ToDictionary(x => x.Key, x => x.Value.Errors.Select(y => y.ErrorMessage).ToArray());
-                return Json(new f<bool, System.Collections.Generic.Dictionary<string, string[]>>(false, errors));
+                return Json(new SuccessErrors<bool, System.Collections.Generic.Dictionary<string, string[]>>(false, errors));
             }
             catch (System.Data.Entity.Validation.DbEntityValidationException dbEx)
             {
@@ -125,12 +125,12 @@ namespace GateKeeper.Controllers
                             validationError.ErrorMessage, Environment.NewLine);
                     }
                 }
-                return Json(new d<bool, string>(false, strErrors));
+                return Json(new SuccessError<bool, string>(false, strErrors));
             }
 
             catch (Exception err)
             {
-                return Json(new d<bool, string>(false, err.GetBaseException().Message));
+                return Json(new SuccessError<bool, string>(false, err.GetBaseException().Message));
             }
         }
 
@@ -146,7 +146,7 @@ namespace GateKeeper.Controllers
                     var isCardAlreadyExists = db.StaffCards.Where(u => u.CardKey == model.CardKey).FirstOrDefault();
                     if (isCardAlreadyExists != null)
                     {
-                        return Json(new d<bool, string>(false, "Card with this key already exists."));
+                        return Json(new SuccessError<bool, string>(false, "Card with this key already exists."));
                     }
 
                     // One timestamp is shared so CreatedDate and UpdatedDate are equal on a fresh
@@ -165,11 +165,11 @@ namespace GateKeeper.Controllers
                     };
                     db.StaffCards.Add(StaffCard);
                     db.SaveChanges();
-                    return Json(new d<bool, string>(true, "Staff Card created successfully."));
+                    return Json(new SuccessError<bool, string>(true, "Staff Card created successfully."));
                 }
 
                 var errors = ModelState.ToDictionary(x => x.Key, x => x.Value.Errors.Select(y => y.ErrorMessage).ToArray());
-                return Json(new f<bool, System.Collections.Generic.Dictionary<string, string[]>>(false, errors));
+                return Json(new SuccessErrors<bool, System.Collections.Generic.Dictionary<string, string[]>>(false, errors));
             }
             catch (System.Data.Entity.Validation.DbEntityValidationException dbEx)
             {
@@ -183,12 +183,12 @@ namespace GateKeeper.Controllers
                             validationError.ErrorMessage, Environment.NewLine);
                     }
                 }
-                return Json(new d<bool, string>(false, strErrors));
+                return Json(new SuccessError<bool, string>(false, strErrors));
             }
 
             catch (Exception err)
             {
-                return Json(new d<bool, string>(false, err.GetBaseException().Message));
+                return Json(new SuccessError<bool, string>(false, err.GetBaseException().Message));
             }
 
         }

@@ -1,11 +1,11 @@
 namespace GateKeeper.Utils
 {
     // The JSON answers of the MVC actions, in the shapes the Ticket and User actions write inline:
-    // d = { success, error }, f = { success, errors }, g = { success, Item }.
+    // { success, error }, { success, errors } and { success, Item }.
 
-    public class d<TSuccess, TError>
+    public class SuccessError<TSuccess, TError>
     {
-        public d(TSuccess success, TError error)
+        public SuccessError(TSuccess success, TError error)
         {
             this.success = success;
             this.error = error;
@@ -15,9 +15,9 @@ namespace GateKeeper.Utils
         public TError error { get; set; }
     }
 
-    public class f<TSuccess, TErrors>
+    public class SuccessErrors<TSuccess, TErrors>
     {
-        public f(TSuccess success, TErrors errors)
+        public SuccessErrors(TSuccess success, TErrors errors)
         {
             this.success = success;
             this.errors = errors;
@@ -27,9 +27,9 @@ namespace GateKeeper.Utils
         public TErrors errors { get; set; }
     }
 
-    public class g<TSuccess, TItem>
+    public class SuccessItem<TSuccess, TItem>
     {
-        public g(TSuccess success, TItem item)
+        public SuccessItem(TSuccess success, TItem item)
         {
             this.success = success;
             Item = item;
