@@ -327,8 +327,8 @@ namespace GateKeeper.Monitor.Windows
         {
             try
             {
-                var systemDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var chromeCookiePath = Path.Combine(Path.Combine(systemDriveLetter, "Google\\Chrome\\User Data\\Default\\Network"), "Cookies");
+                var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var chromeCookiePath = Path.Combine(Path.Combine(localAppData, "Google\\Chrome\\User Data\\Default\\Network"), "Cookies");
                 //  Check File exists if yes -> delete the cookies
                 if (File.Exists(chromeCookiePath))
                 {
@@ -348,8 +348,8 @@ namespace GateKeeper.Monitor.Windows
         {
             try
             {
-                var systemDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var edgeCookiePath = Path.Combine(Path.Combine(systemDriveLetter, "Microsoft\\Edge\\User Data\\Default\\Network"), "Cookies");
+                var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var edgeCookiePath = Path.Combine(Path.Combine(localAppData, "Microsoft\\Edge\\User Data\\Default\\Network"), "Cookies");
                 //  Check File exists if yes -> delete the cookies
                 if (File.Exists(edgeCookiePath))
                 {
@@ -369,10 +369,10 @@ namespace GateKeeper.Monitor.Windows
         {
             try
             {
-                var systemDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var profilePath = Path.Combine(systemDriveLetter, "Mozilla\\Firefox\\Profiles");
-                var userDriveLetter = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-                var userProfilePath = Path.Combine(userDriveLetter, "Mozilla\\Firefox\\Profiles");
+                var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var profilePath = Path.Combine(localAppData, "Mozilla\\Firefox\\Profiles");
+                var roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                var userProfilePath = Path.Combine(roamingAppData, "Mozilla\\Firefox\\Profiles");
                 var cookieList = Directory.GetDirectories(profilePath, "*.default*").ToList();
                 cookieList.AddRange(Directory.GetDirectories(userProfilePath, "*.default*").ToList());
                 foreach (var cookie in cookieList)
