@@ -296,8 +296,8 @@ namespace GateKeeper.Common
 
                 double[] rssiValues = distribution.Values;
 
-                // The inner bins cover the half-open range (rssiRange[i], rssiRange[i+1]]. The
-                // edge bins are filled by the loop below.
+                // Bin i covers the half-open range (rssiRange[i], rssiRange[i+1]]. The loop below
+                // adds the values outside the range to the end bins.
                 for (int i = 0; i < rssiRangeLength - 1; ++i)
                 {
                     for (int j = 0; j < rssiDataLength; ++j)
