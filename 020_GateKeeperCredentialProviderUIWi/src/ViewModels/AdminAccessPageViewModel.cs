@@ -128,7 +128,6 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             // finished.
             if (IsSubmitting)
                 return;
-            bool leftPage = false;
             try
             {
                 IsSubmitting = true;
@@ -146,7 +145,6 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 {
                     _root.ShowToastMessage(new ToastMessage("Admin access granted.", ToastType.Success, 2));
                     _root.ShowWindowsLoginPage();
-                    leftPage = true;
                 }
                 else
                 {
@@ -156,19 +154,18 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             catch (Exception ex)
             {
                 _root.ShowHomePage(new ToastMessage("Error validating admin access: " + ex.Message, ToastType.Error, 2));
-                leftPage = true;
             }
             finally
             {
                 // Always clears the password; the timeout restarts only when the user stays on this page.
-                if (leftPage)
+                if (_root.CurrentPageViewModel == this)
                 {
-                    Password = string.Empty;
-                    IsSubmitting = false;
+                    ResetPage();
                 }
                 else
                 {
-                    ResetPage();
+                    Password = string.Empty;
+                    IsSubmitting = false;
                 }
             }
         }

@@ -111,7 +111,6 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             {
                 return;
             }
-            var leftPage = false;
             try
             {                
                 IsSubmitting = true;                
@@ -127,7 +126,6 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
                 if (response.Succeeded && response.Data.Success)
                 {
                     _root.ShowToastMessage(new ToastMessage("Recovery code access granted.", ToastType.Success, 2));
-                    leftPage = true;
                     _root.ShowWindowsLoginPage();
                 }
                 else
@@ -137,14 +135,13 @@ namespace GateKeeper.CredentialProviderUI.Windows.ViewModels
             }
             catch (Exception ex)
             {                
-                leftPage = true;
                 _root.ShowHomePage(new ToastMessage($"Error validating recovery code: {ex.Message}", ToastType.Error, 2));                
             }
             finally
             {
                 // Unless the user has left the page, clears the code and restarts the
                 // 60-second timer.
-                if (!leftPage)
+                if (_root.CurrentPageViewModel == this)
                 {
                     ResetPage();
                 }
