@@ -104,7 +104,7 @@ namespace GateKeeper.Client.Windows.ViewModels
             // registered device, and multiple tokens allowed, so with no devices it stays false.
             // The same rule is repeated in the service and settings handlers and must be kept
             // identical.
-            AddTokenEnabled = ServerStatus && Settings !=null && Settings.DeviceRegistrationEnabled && (Devices != null && Devices.Count > 0 && Settings.CanAddMultipleTokens);
+            UpdateAddTokenEnabled();
 
             // The view is built before subscribing, so it shows the provider's current devices
             // first.
@@ -129,7 +129,7 @@ namespace GateKeeper.Client.Windows.ViewModels
             {
                 ServerStatus = DataProvider.Instance.ClientStatus.ServerStatus == GateKeeper.Common.ServerStatus.Connected;
             }
-            AddTokenEnabled = ServerStatus && Settings != null && Settings.DeviceRegistrationEnabled && (Devices != null && Devices.Count > 0 && Settings.CanAddMultipleTokens);
+            UpdateAddTokenEnabled();
         }
 
         public IAsyncRelayCommand SearchCommand
@@ -151,7 +151,7 @@ namespace GateKeeper.Client.Windows.ViewModels
             {
                 Settings = e.SettingsResult.Data;
             }
-            AddTokenEnabled = ServerStatus && Settings != null && Settings.DeviceRegistrationEnabled && (Devices != null && Devices.Count > 0 && Settings.CanAddMultipleTokens);
+            UpdateAddTokenEnabled();
         }
 
         private void Bgworker_OnDevicesDataReceived(object sender, DevicesDataReceivedEventArgs e)
@@ -160,8 +160,13 @@ namespace GateKeeper.Client.Windows.ViewModels
             {
                 Devices = e.DevicesResult.Data;
                 BuildObservableCollection();
-                AddTokenEnabled = ServerStatus && Settings != null && Settings.DeviceRegistrationEnabled && (Devices != null && Devices.Count > 0 && Settings.CanAddMultipleTokens);
+                UpdateAddTokenEnabled();
             }
+        }
+
+        private void UpdateAddTokenEnabled()
+        {
+            AddTokenEnabled = ServerStatus && Settings != null && Settings.DeviceRegistrationEnabled && (Devices != null && Devices.Count > 0 && Settings.CanAddMultipleTokens);
         }
 
         private void BuildObservableCollection()
