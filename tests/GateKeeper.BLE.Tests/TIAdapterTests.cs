@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Ports;
 using GateKeeper.BLE.TI;
 using GateKeeper.Stubs.Dongle;
 using Xunit;
@@ -50,6 +52,19 @@ namespace GateKeeper.BLE.Tests
             {
                 Assert.False(adapter.Open(new List<string> { broken.PortName }));
                 Assert.False(adapter.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void PortClosedThenDisposedByItsUsingBlockClosesQuietly()
+        {
+            var file = Path.Combine(f.Dir, "none.txt");
+            File.WriteAllText(file, "");
+            using (var dongle = new Dongle(file))
+            {
+                var config = new SerialPortConfig(dongle.PortName, 57600, 8, StopBits.One, Parity.None, false, false);
+                using (var port = (IDisposable)Activator.CreateInstance(typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort"), config))
+                    port.GetType().GetMethod("Close").Invoke(port, null);
             }
         }
 

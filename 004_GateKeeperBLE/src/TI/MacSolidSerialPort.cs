@@ -70,10 +70,11 @@ namespace GateKeeper.BLE.TI
             port.Close();
 
             // Setting the flag and interrupting the thread stops the loop. Join then blocks until
-            // the reader thread has really exited.
+            // the reader thread has really exited. A second call (Dispose after Close) finds no
+            // thread left.
             threadShouldStop = true;
-            readThread.Interrupt();
-            readThread.Join();
+            readThread?.Interrupt();
+            readThread?.Join();
             readThread = null;
         }
 

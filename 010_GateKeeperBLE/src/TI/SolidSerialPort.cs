@@ -80,11 +80,11 @@ namespace GateKeeper.BLE.TI
             // back to the stop check.
             port.Close ();
 
-            // Shut down read thread
+            // Shut down read thread; a second call (Dispose after Close) finds no thread left.
             threadShouldStop = true;
-            readThread.Interrupt ();
+            readThread?.Interrupt ();
             // Once Join returns, nothing more is enqueued or raised.
-            readThread.Join ();
+            readThread?.Join ();
             readThread = null;
         }
 
