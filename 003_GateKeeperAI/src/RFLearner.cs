@@ -108,14 +108,15 @@ namespace GateKeeper.AI
 				{
 					training.Add(newComputer.ID, new Queue<ComputerSampleData>());
 				}
-				// Add buffers for the new computer to ComputerSampleData of stored samples
+				// Add buffers for the new computer to ComputerSampleData of stored samples; it has
+				// no sensors yet, so they are empty until AddSensor fills them
 				foreach (var kv in training)
 				{
 					foreach (ComputerSampleData csd in kv.Value)
 					{
 						if (!csd.ComputerSamples.ContainsKey(newComputer.ID))
 						{
-							csd.ComputerSamples.Add(newComputer.ID, Computer.EMPTY_BUFFER.GetSamplesList());
+							csd.ComputerSamples.Add(newComputer.ID, new List<double>());
 						}
 					}
 				}
@@ -160,6 +161,17 @@ namespace GateKeeper.AI
 			{
 				if (computers.ContainsKey(computerID) && computers[computerID].AddSensor(name))
 				{
+					// Stored samples get the new sensor's buffer as never seen, at its place among
+					// the computer's sensors, so they keep the layout of new samples
+					List<double> empty = Computer.EMPTY_BUFFER.GetSamplesList();
+					int at = new List<string>(computers[computerID].Sensors.Keys).IndexOf(name) * empty.Count;
+					foreach (var kv in training)
+					{
+						foreach (ComputerSampleData csd in kv.Value)
+						{
+							csd.ComputerSamples[computerID].InsertRange(at, empty);
+						}
+					}
 					Train();
 					return true;
 				}
@@ -171,8 +183,18 @@ namespace GateKeeper.AI
 		{
 			lock (this)
 			{
+				// The sensor's buffer leaves the stored samples with it
+				int count = Computer.EMPTY_BUFFER.GetSamplesList().Count;
+				int at = computers.ContainsKey(computerID) ? new List<string>(computers[computerID].Sensors.Keys).IndexOf(name) * count : -1;
 				if (computers.ContainsKey(computerID) && computers[computerID].RemoveSensor(name))
 				{
+					foreach (var kv in training)
+					{
+						foreach (ComputerSampleData csd in kv.Value)
+						{
+							csd.ComputerSamples[computerID].RemoveRange(at, count);
+						}
+					}
 					Train();
 					return true;
 				}
@@ -492,7 +514,8 @@ namespace GateKeeper.AI
                 {
                     if (features == 0)  // computers.Count shouldn't be 0
                     {
-                        // This is the same for all computers
+                        // This is the same for all rows: sensor and computer changes keep
+                        // stored samples in the current layout
                         foreach (var kv2 in csd.ComputerSamples)
                         {
                             features += kv2.Value.Count;

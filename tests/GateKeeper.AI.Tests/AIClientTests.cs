@@ -134,6 +134,22 @@ namespace GateKeeper.AI.Tests
         }
 
         [Fact]
+        public void SoloClient_KeepsLearningAfterASensorIsAdded()
+        {
+            using (var client = new AISoloClient())
+            {
+                TrainNearAndFar(client);
+                client.AddSensor("second");
+                client.DepositTraining(Near, DecisionType.Unlock);
+                client.DepositTraining(Far, DecisionType.Lock);
+                client.Train();
+
+                Assert.True(client.GetUnlockProbability(Near).Value > 0.8);
+                Assert.True(client.GetUnlockProbability(Far).Value < 0.2);
+            }
+        }
+
+        [Fact]
         public void SoloClient_KeepsTheLastButtonStatePerKey()
         {
             using (var client = new AISoloClient())
