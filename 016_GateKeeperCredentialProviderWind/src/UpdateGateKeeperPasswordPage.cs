@@ -87,9 +87,10 @@ namespace GateKeeper.CredentialProvider.Windows
         public override StatusInfo OnLoginResult(LoginResult result)
         {
             CPLogHelper.Info($"{result}::CredentialChanged::{Context.ChangedCredential}");
-            // The API is called only when OnLogin marked the credential as changed. The flag is
-            // then reset, so a later result does not send the same update again.
-            if (Context.ChangedCredential)
+            // The API is called only when OnLogin marked the credential as changed and Windows
+            // accepted it. The flag is then reset, so a later result does not send the same update
+            // again.
+            if (Context.ChangedCredential && result == LoginResult.Success)
             {
                 CPLogHelper.Info($"Updating credential {Context.ChosenCredential.DisplayName}::{Context.ChosenCredential.Credential.UserName}");
                 // This blocks until the update finishes, and the returned value is discarded.
@@ -139,7 +140,7 @@ namespace GateKeeper.CredentialProvider.Windows
 
             var credential = new NetworkCredential(username, passwordControl.Text, domain);
             // The chosen credential is replaced here, but it is sent to the API only in
-            // OnLoginResult, when ChangedCredential is set.
+            // OnLoginResult, when ChangedCredential is set and the logon succeeded.
             Context.ChosenCredential.Credential = credential;
             Context.ChangedCredential = true;
 

@@ -13,7 +13,7 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 {
 	/// <summary>
 	/// Page for replacing the stored password of the chosen credential. The new credential is sent
-	/// to the service only from OnLoginResult, after Windows reports back.
+	/// to the service only from OnLoginResult, once Windows reports that it accepted it.
 	/// </summary>
 	[ClassInterface(ClassInterfaceType.None)]
 	public sealed class UpdateGateKeeperPasswordPage : CredentialPage
@@ -73,8 +73,8 @@ namespace GateKeeper.CredentialProviderCredUI.Windows
 			CPLogHelper.Info($"{result}::CredentialChanged::{Context.ChangedCredential}");
 			
 			// Only OnLogin on this page sets ChangedCredential, so the service is updated only for
-			// a credential this page produced.
-			if (Context.ChangedCredential)
+			// a credential this page produced, and only once Windows has accepted it.
+			if (Context.ChangedCredential && result == LoginResult.Success)
 			{
 				CPLogHelper.Info($"Updating credential {Context.ChosenCredential.DisplayName}::{Context.ChosenCredential.Credential.UserName}");
 				var response = AsyncHelper.RunSync(() => UpdateCredential(Context.ChosenCredential.CredentialID, Context.ChosenCredential.Credential));

@@ -76,6 +76,18 @@ namespace GateKeeper.CredentialProviders.Tests
             Assert.Contains("Exception in GetSerialization: System.DllNotFoundException: credui.dll", shown);
         }
 
+        [Fact]
+        public void CredUI_UpdatePage_ARejectedPasswordIsNotStored()
+        {
+            ConnectAlice();
+            string shown = Run(new CredentialProviderCredUI.Windows.GKCP(), _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CREDUI,
+                "wait GATEKEEPER PIN", "set GATEKEEPER PIN=" + Pin, "submit", "result C000006D",
+                "wait WINDOWS PASSWORD", "set WINDOWS PASSWORD=Wrong-pw", "submit", "result C000006D");
+            // Windows refused the new password: the page keeps it from the service.
+            Assert.Contains("PasswordChangeRequired::CredentialChanged::True", shown);
+            Assert.DoesNotContain("Updating credential", shown);
+        }
+
         /// <summary>
         /// The host reads the script; the comment line "# connect" connects alice there.
         /// </summary>
