@@ -428,6 +428,11 @@ namespace GateKeeper.CredentialProvider.Remote
 
                     PInvoke.CopyMemory(authBuffer + iterationOffset, request.NewPassword.buffer, request.NewPassword.Length);
                     /* The blob has been completed and we're ready to send it to LSA! */
+                    // The strings now live in the blob, so their own buffers are freed.
+                    request.DomainName.Dispose();
+                    request.AccountName.Dispose();
+                    request.OldPassword.Dispose();
+                    request.NewPassword.Dispose();
 
                     /* Ask LSA for the logon package number */
                     RetrieveNegotiateAuthPackage(out uint authPackage);

@@ -412,7 +412,13 @@ namespace GateKeeper.CredentialProvider.Windows
 
                         PInvoke.CopyMemory(pNewChangePasswordRequest + ptempLocation,
                             request.NewPassword.buffer, request.NewPassword.Length);
-
+                        // The struct and the strings now live in the blob, so the pin and the
+                        // strings' own buffers are released.
+                        pinnedStruct.Free();
+                        request.DomainName.Dispose();
+                        request.AccountName.Dispose();
+                        request.OldPassword.Dispose();
+                        request.NewPassword.Dispose();
 
                         // The serialization is tagged with the Negotiate package id. The value is
                         // read from LSA each time and is not cached.

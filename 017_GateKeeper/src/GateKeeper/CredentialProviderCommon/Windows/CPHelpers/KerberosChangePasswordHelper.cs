@@ -73,6 +73,12 @@ namespace GateKeeper.CredentialProviderCommon.Windows.CPHelpers
                 packedSize = size;
 
                 PinnedKClone.Free();
+                // The strings now live in the block, so their own buffers (passwords among them)
+                // are freed.
+                request.DomainName.Dispose();
+                request.AccountName.Dispose();
+                request.OldPassword.Dispose();
+                request.NewPassword.Dispose();
 
                 return true;
             }
