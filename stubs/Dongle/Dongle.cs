@@ -16,7 +16,7 @@ namespace GateKeeper.Stubs.Dongle
 {
     /// <summary>
     /// One advertised token, as a line of the tokens file:
-    /// address name|- rssi manufacturer-data-hex|- [uuid=hex] [serial=..] [firmware=..] [battery=n] [connect=no]
+    /// address name|- rssi manufacturer-data-hex|- [uuid=hex] [serial=..] [firmware=..] [battery=n] [connect=no] [dfu=mute]
     /// The manufacturer data includes the two company id bytes; uuid is the 32-bit service UUID list.
     /// </summary>
     public class Token
@@ -30,6 +30,8 @@ namespace GateKeeper.Stubs.Dongle
         public string Firmware = "";
         public byte Battery = 100;
         public bool Answers = true;
+        /// <summary>False (dfu=mute): the bootloader takes the control point's writes but never answers them.</summary>
+        public bool DfuAnswers = true;
 
         // Runtime state, kept while the file is re-read.
         public bool Dfu;
@@ -357,7 +359,7 @@ namespace GateKeeper.Stubs.Dongle
                 if (pendingNotification != null)
                 {
                     Thread.Sleep(2);
-                    if (t.Notify)
+                    if (t.Notify && t.DfuAnswers)
                         Send(Vendor(0x051B, Cat(new byte[] { 0 }, U16(conn), new[] { (byte)(pendingNotification.Length + 2) }, U16(0x10), pendingNotification)));
                     pendingNotification = null;
                 }
@@ -445,6 +447,7 @@ namespace GateKeeper.Stubs.Dongle
                         case "firmware": t.Firmware = kv[1]; break;
                         case "battery": t.Battery = byte.Parse(kv[1], CultureInfo.InvariantCulture); break;
                         case "connect": t.Answers = kv[1] != "no"; break;
+                        case "dfu": t.DfuAnswers = kv[1] != "mute"; break;
                     }
                 }
             }

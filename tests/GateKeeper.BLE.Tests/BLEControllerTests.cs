@@ -126,5 +126,29 @@ namespace GateKeeper.BLE.Tests
             // The package embedded in the assembly is not in the tree.
             Assert.False(f.Controller.UpdateFirmware(DongleFixture.Badge));
         }
+
+        [Fact]
+        public async Task FirmwareUpdateEndsWhenTheBootloaderDoesNotAnswer()
+        {
+            var file = Path.Combine(f.Dir, "mute.txt");
+            File.WriteAllText(file, DongleFixture.Badge + " GKBadge -45 0D0000FC00000F01000000000001 firmware=1.4.8 dfu=mute\n");
+            var zip = Path.Combine(f.Dir, "mute.zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                using (var s = archive.CreateEntry("application.dat").Open())
+                    s.Write(new byte[] { 1, 0, 2, 0, 3, 0, 0, 0, 1, 0, 0xFE, 0xFF }.Concat(Enumerable.Repeat((byte)0x5A, 32)).ToArray(), 0, 44);
+                using (var s = archive.CreateEntry("application.bin").Open())
+                    s.Write(new byte[20], 0, 20);
+            }
+
+            using (var dongle = new Stubs.Dongle.Dongle(file))
+            using (var adapter = new TI.TIAdapter())
+            {
+                Assert.True(adapter.Open(new System.Collections.Generic.List<string> { dongle.PortName }));
+                var update = Task.Run(() => new FirmwareUpdater().Update(adapter, BTAddress.Parse(DongleFixture.Badge), DFUPackageProcessor.ProcessFile(zip)));
+                Assert.Same(update, await Task.WhenAny(update, Task.Delay(60000)));
+                await Assert.ThrowsAsync<TimeoutException>(() => update);
+            }
+        }
     }
 }

@@ -188,7 +188,7 @@ namespace GateKeeper.BLE.DFU
                 // The size record goes to the packet characteristic after START_DFU. The device
                 // replies on the control point.
                 connection.WriteCharacteristicValue(dfu_packer_index, packageLength);
-                // Blocks with no timeout until some notification arrives.
+                // Waits up to 8 s for some notification to arrive.
                 WaitForNotification();
 
                 if (_notification != null)
@@ -306,7 +306,8 @@ namespace GateKeeper.BLE.DFU
 
         /// <summary>
         /// Pairs with Monitor.Pulse in the handler. The loop guards against spurious wakeups, and
-        /// the flag covers a pulse sent before waiting.
+        /// the flag covers a pulse sent before waiting. No reply within 8 s (a connect's wait
+        /// period) leaves no notification, so the checks after the wait end the update.
         /// </summary>
         private void WaitForNotification()
         {
@@ -314,7 +315,13 @@ namespace GateKeeper.BLE.DFU
             lock (_locker)
             {
                 while (!_receivedNotification)
-                    Monitor.Wait(_locker);
+                {
+                    if (!Monitor.Wait(_locker, 8000))
+                    {
+                        _notification = null;
+                        return;
+                    }
+                }
             }
         }
 

@@ -160,7 +160,7 @@ namespace GateKeeper.BLE.DFU
                 ushort dfu_context_uuid = 0x0D; // handle of 0x000E, +1 for gatt conv 
 
                 // Notifications must be on before start, or the control point replies are lost and
-                // WaitForNotification blocks.
+                // WaitForNotification times out.
                 if (!EnableCPNotifications(connection, dfu_cp_uuid))
                 {
                     Log.Error("[DFU] Couldn't enable control point notification");
@@ -186,7 +186,7 @@ namespace GateKeeper.BLE.DFU
                 // the wait.
                 _receivedNotification = false;
                 connection.WriteCharacteristicValue(dfu_context_uuid, appdata);
-                // Blocks with no timeout; if the device never answers, this thread hangs.
+                // If the device never answers, the wait times out and the update throws.
                 WaitForNotification();
                 if (_notification != null)
                 {
@@ -304,7 +304,8 @@ namespace GateKeeper.BLE.DFU
 		object _locker = new object();
 		/// <summary>
 		/// Monitor.Wait releases the lock while waiting and rechecks the flag, which tolerates
-		/// spurious wakeups.
+		/// spurious wakeups. No reply within 8 s (a connect's wait period) means the device is not
+		/// answering or the link is gone, and throws as a lost link does.
 		/// </summary>
 		void WaitForNotification()
 		{
@@ -312,7 +313,8 @@ namespace GateKeeper.BLE.DFU
 			{
 				while (!_receivedNotification)
 				{
-					System.Threading.Monitor.Wait(_locker);
+					if (!System.Threading.Monitor.Wait(_locker, 8000))
+						throw new TimeoutException("No answer from the device's control point");
 				}
 			}
 		}
