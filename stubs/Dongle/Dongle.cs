@@ -16,7 +16,7 @@ namespace GateKeeper.Stubs.Dongle
 {
     /// <summary>
     /// One advertised token, as a line of the tokens file:
-    /// address name|- rssi manufacturer-data-hex|- [uuid=hex] [serial=..] [firmware=..] [battery=n] [connect=no] [dfu=mute]
+    /// address name|- rssi manufacturer-data-hex|- [uuid=hex] [serial=..] [firmware=..] [battery=n] [connect=no] [dfu=mute|invalid]
     /// The manufacturer data includes the two company id bytes; uuid is the 32-bit service UUID list.
     /// </summary>
     public class Token
@@ -32,6 +32,8 @@ namespace GateKeeper.Stubs.Dongle
         public bool Answers = true;
         /// <summary>False (dfu=mute): the bootloader takes the control point's writes but never answers them.</summary>
         public bool DfuAnswers = true;
+        /// <summary>False (dfu=invalid): the bootloader answers the image's validation with an error.</summary>
+        public bool DfuValidates = true;
 
         // Runtime state, kept while the file is re-read.
         public bool Dfu;
@@ -377,7 +379,7 @@ namespace GateKeeper.Stubs.Dongle
                 case 1: t.DfuStage = 1; t.Received = 0; t.Init.Clear(); break;
                 case 2: if (v.Length > 1 && v[1] == 0) t.DfuStage = 2; else pendingNotification = new byte[] { 0x10, 2, 1 }; break;
                 case 3: t.DfuStage = 3; break;
-                case 4: pendingNotification = new byte[] { 0x10, 4, (byte)(t.Received == t.AppSize ? 1 : 5) }; break;
+                case 4: pendingNotification = new byte[] { 0x10, 4, (byte)(t.Received == t.AppSize && t.DfuValidates ? 1 : 5) }; break;
                 case 5:
                     Events.Add("dfu " + t.Id + " " + t.Received);
                     t.Dfu = false;
@@ -447,7 +449,7 @@ namespace GateKeeper.Stubs.Dongle
                         case "firmware": t.Firmware = kv[1]; break;
                         case "battery": t.Battery = byte.Parse(kv[1], CultureInfo.InvariantCulture); break;
                         case "connect": t.Answers = kv[1] != "no"; break;
-                        case "dfu": t.DfuAnswers = kv[1] != "mute"; break;
+                        case "dfu": t.DfuAnswers = kv[1] != "mute"; t.DfuValidates = kv[1] != "invalid"; break;
                     }
                 }
             }

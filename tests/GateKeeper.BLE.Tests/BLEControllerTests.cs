@@ -127,12 +127,14 @@ namespace GateKeeper.BLE.Tests
             Assert.False(f.Controller.UpdateFirmware(DongleFixture.Badge));
         }
 
-        [Fact]
-        public async Task FirmwareUpdateEndsWhenTheBootloaderDoesNotAnswer()
+        [Theory]
+        [InlineData("mute", typeof(TimeoutException))]
+        [InlineData("invalid", typeof(InvalidOperationException))]
+        public async Task FirmwareUpdateFailsWhenTheBootloaderDoesNotAnswerOrRejectsTheImage(string dfu, Type error)
         {
-            var file = Path.Combine(f.Dir, "mute.txt");
-            File.WriteAllText(file, DongleFixture.Badge + " GKBadge -45 0D0000FC00000F01000000000001 firmware=1.4.8 dfu=mute\n");
-            var zip = Path.Combine(f.Dir, "mute.zip");
+            var file = Path.Combine(f.Dir, dfu + ".txt");
+            File.WriteAllText(file, DongleFixture.Badge + " GKBadge -45 0D0000FC00000F01000000000001 firmware=1.4.8 dfu=" + dfu + "\n");
+            var zip = Path.Combine(f.Dir, dfu + ".zip");
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
                 using (var s = archive.CreateEntry("application.dat").Open())
@@ -147,7 +149,7 @@ namespace GateKeeper.BLE.Tests
                 Assert.True(adapter.Open(new System.Collections.Generic.List<string> { dongle.PortName }));
                 var update = Task.Run(() => new FirmwareUpdater().Update(adapter, BTAddress.Parse(DongleFixture.Badge), DFUPackageProcessor.ProcessFile(zip)));
                 Assert.Same(update, await Task.WhenAny(update, Task.Delay(60000)));
-                await Assert.ThrowsAsync<TimeoutException>(() => update);
+                await Assert.ThrowsAsync(error, () => update);
             }
         }
     }

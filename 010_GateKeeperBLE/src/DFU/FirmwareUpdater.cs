@@ -146,11 +146,11 @@ namespace GateKeeper.BLE.DFU
 			if (connection == null || !connection.IsConnected)
 			{
                 Log.Error("[APP] Unable to establish connection in DFU Mode.");
-                return; // error state
+                throw new InvalidOperationException("Unable to establish connection in DFU Mode");
             }
 
             // The bootloader advertises this GAP device name; any other name ends the update
-            // silently.
+            // with an error.
             if (GetDeviceNameInDFUMode(connection) == "DfuTarg")
             {
                 Log.Information("[DFU] Successfully reconnected in bootloader mode");
@@ -164,13 +164,13 @@ namespace GateKeeper.BLE.DFU
                 if (!EnableCPNotifications(connection, dfu_cp_uuid))
                 {
                     Log.Error("[DFU] Couldn't enable control point notification");
-                    return;
+                    throw new InvalidOperationException("Couldn't enable control point notification");
                 }
 
                 if (!WriteStartDFU(connection, dfu_cp_uuid))
                 {
                     Log.Error("[DFU] Couldn't start application dfu");
-                    return;
+                    throw new InvalidOperationException("Couldn't start application dfu");
                 }
                 Log.Warning("[DFU] Started application DFU");
                 // Subscribed only now, so the responses to start DFU and the size record are what
@@ -289,14 +289,22 @@ namespace GateKeeper.BLE.DFU
                                     });
 
                                 }
+                                else
+                                    throw new InvalidOperationException("Firmware validation failed");
                             }
+                            else
+                                throw new InvalidOperationException("Application data rejected");
                         }
+                        else
+                            throw new InvalidOperationException("Init packet rejected");
                     }
                     else
                         throw new Exception();
 
                 }
 			}
+			else
+				throw new InvalidOperationException("Device did not reconnect as the bootloader");
 		}
 
 		DFUControlPointNotification _notification;
