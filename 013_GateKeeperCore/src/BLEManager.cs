@@ -455,11 +455,15 @@ namespace GateKeeper.Core
                         if (device == null)
                         {
                             // For an unknown device the database is only queried again after 120
-                            // seconds. Between 10 and 120 seconds, the null device keeps the
-                            // answer at true.
+                            // seconds. Between 10 and 120 seconds, the entry and its time are kept
+                            // and the answer stays true.
                             if ((now - time).TotalSeconds > 120) // Only look for a device every 2 minutes
                             {
                                 device = AsyncHelper.RunSync(() => this.DBAccessSecure.GetDeviceAsync(x => x.DeviceID == scan.DeviceID, false));
+                            }
+                            else
+                            {
+                                return valid;
                             }
                         }
                         var valid2 = device?.ValidateOTP(scan.OTP, scan.Count) ?? true;

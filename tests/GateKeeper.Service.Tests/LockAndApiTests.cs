@@ -2,7 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using GateKeeper.API;
+using GateKeeper.BLE;
 using GateKeeper.Common;
 using GateKeeper.Common.LocalServerDto;
 using GateKeeper.Core;
@@ -89,6 +92,24 @@ namespace GateKeeper.Service.Tests
             string lines = ServiceFixture.LogSince(logStart);
             Assert.Contains("Locking via Proximity Lock, LockMethod: " + Common.LockMethod.Windows + ", Button/Forced: False", lines);
             Assert.Contains("LaunchApplications::LaunchLockWorkstation", lines);
+        }
+
+        [Fact]
+        public void KeyUnknownAtItsFirstScan_IsLookedUpAfterTwoMinutes_ThoughItsScansGoOn()
+        {
+            // Dave's key was first scanned 115 s ago, before it was enrolled; its OTP here is wrong.
+            const string key = "C0:FF:EE:00:00:07";
+            var dave = new GKUser { Name = "Dave", Email = "dave@example.com" };
+            dave.Devices.Add(new GKDevice { Type = DeviceType.GateKeeper, DeviceID = key, SecureKey = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray(), FirmwareVersion = 151 });
+            Assert.True(Manager.Instance.DBAccessSecure.AddUserAsync(dave).Result);
+            var checkedKeys = (ConcurrentDictionary<string, (DateTime, bool, GKDevice)>)typeof(BLEManager).GetField("OtpValidatedDevices", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Manager.Instance.BLEManager);
+            checkedKeys[key] = (DateTime.Now.AddSeconds(-115), true, null);
+            var validate = typeof(BLEManager).GetMethod("ValidateScanForOTP", BindingFlags.Instance | BindingFlags.NonPublic);
+            Func<bool> scan = () => (bool)validate.Invoke(Manager.Instance.BLEManager, new object[] { new GKScanData { DeviceID = key, Count = 0x0102, OTP = 12345 } });
+
+            Assert.True(scan());
+            Thread.Sleep(6000);
+            Assert.False(scan());
         }
 
         [Fact]
