@@ -1514,7 +1514,7 @@ namespace GateKeeper.Core
         internal bool UpdateFirmware()
         {
             var currentUser = this.CurrentUser;
-            if (currentUser == null)
+            if (currentUser == null || !this.CurrentSettings.AllowFirmwareUpdate || currentUser.DeviceType != GateKeeper.Common.DeviceType.GateKeeper || currentUser.FirmwareVersion <= 147 || currentUser.FirmwareVersion >= TARGET_FIRMWARE_VERSION)
             {
                 return false;
             }

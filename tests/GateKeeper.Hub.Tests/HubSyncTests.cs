@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using GateKeeper.Common;
 using GateKeeper.Common.LocalServerDto;
 using GateKeeper.Core;
@@ -62,6 +63,28 @@ namespace GateKeeper.Hub.Tests
             Assert.True(_fixture.Hub.DeleteCredential(MailCredential));
             HubFixture.Step("SyncComputer");
             Assert.DoesNotContain(HubFixture.LocalUser(HubFixture.Alice).Credentials, x => x.ID == MailCredential);
+        }
+
+        [Fact]
+        public void FirmwareUpdateNotDueForTheKey_KeepsItsSecureKeyHereAndOnTheHub()
+        {
+            // Updates are off unless the hub allows them, and Alice's token is no GateKeeper key: nothing is flashed.
+            Assert.True(HubFixture.ConnectAlice().Succeeded);
+            var device = Manager.Instance.DBAccessSecure.GetDeviceAsync(x => x.DeviceID == ServiceFixture.Chain).Result;
+            var key = device.SecureKey;
+            device.SecureKey = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+            Assert.True(Manager.Instance.DBAccessSecure.UpdateDeviceAsync(device).Result);
+            try
+            {
+                Assert.False((bool)typeof(BLEManager).GetMethod("UpdateFirmware", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Manager.Instance.BLEManager, null));
+                Assert.Equal(device.SecureKey, Manager.Instance.DBAccessSecure.GetDeviceAsync(x => x.DeviceID == ServiceFixture.Chain).Result.SecureKey);
+                Assert.Empty(_fixture.Hub.Calls("PutDevice"));
+            }
+            finally
+            {
+                device.SecureKey = key;
+                Manager.Instance.DBAccessSecure.UpdateDeviceAsync(device).Wait();
+            }
         }
 
         [Fact]
