@@ -703,7 +703,7 @@ namespace GateKeeper.Core
 			return Result.Fail($"Unable to create credentials", HttpStatusCode.ServiceUnavailable);
 		}
 
-		internal Task<Result<List<UpdateCredentialDto>>> ReqHandler_ExportCredentialsInBulk(string pin, string token = null)
+		internal Task<Result<List<UpdateCredentialDto>>> ReqHandler_ExportCredentialsInBulk(string pin, string token = null, List<Guid> ids = null)
 		{
 			try
 			{
@@ -728,6 +728,7 @@ namespace GateKeeper.Core
 
 				return Task.FromResult(Result<List<UpdateCredentialDto>>.Success(credsFromDb
 					.ToList()
+					.Where(i => ids == null || ids.Count == 0 || ids.Contains(i.ID))
 					.Select(i => new UpdateCredentialDto
 					{
 						Type = i.Type,

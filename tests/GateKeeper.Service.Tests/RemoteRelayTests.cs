@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using GateKeeper.Common;
+using GateKeeper.Common.LocalServerDto;
 using GateKeeper.Service.Remote.Tests;
 using Newtonsoft.Json;
 using Xunit;
@@ -39,6 +42,32 @@ namespace GateKeeper.Service.Tests
                 var found = JsonConvert.DeserializeObject<CPFindCredentialsResponse>(remote.FindCredentials(Users.Pin).Content.ReadAsStringAsync().Result);
                 var credential = found.Credentials.Single();
                 Assert.Equal(("Alice", "alice", "Alice-pw"), (credential.DisplayName, credential.Credential.UserName, credential.Credential.Password));
+            }
+        }
+
+        [Fact]
+        public void BulkExportThroughTheRemoteHost_GivesOnlyTheSelectedCredentials()
+        {
+            var alice = Users.Connect();
+            var web = new Credential { ID = Guid.NewGuid(), Type = CredentialType.Web, Username = "alice@web", Domain = "web.example" };
+            alice.Credentials.Add(web);
+            try
+            {
+                using (var remote = new RemoteHost("127.0.0.1", 12197))
+                {
+                    HttpResponseMessage answer = null;
+                    ServiceFixture.Wait(() => (answer = remote.GetUserToken(Users.Pin)).StatusCode == HttpStatusCode.OK, 10000);
+                    var token = JsonConvert.DeserializeObject<Guid>(answer.Content.ReadAsStringAsync().Result);
+
+                    var selected = new StringContent(JsonConvert.SerializeObject(new { Ids = new[] { alice.Credentials[0].ID } }), Encoding.UTF8, "application/json");
+                    var export = RemoteHost.Http.PostAsync($"{remote.Api}/Credentials/ExportCredentialsInBulk?pin={Users.Pin}&token={token}", selected).Result;
+                    var exported = JsonConvert.DeserializeObject<List<UpdateCredentialDto>>(export.Content.ReadAsStringAsync().Result).Single();
+                    Assert.Equal(("alice", "Alice-pw"), (exported.Username, exported.Password));
+                }
+            }
+            finally
+            {
+                alice.Credentials.Remove(web);
             }
         }
     }

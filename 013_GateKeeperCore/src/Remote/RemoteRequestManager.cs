@@ -267,12 +267,13 @@ namespace GateKeeper.Core.Remote
                         {
                             return response;
                         }
-                        // Arg0 is a JSON object here. A missing "Pin" or "Ids" key gives null
-                        // through the null-conditional, not an exception.
+                        // Arg0 is a JSON object here, its keys in either case, the ids wrapped as
+                        // a GuidList. A missing "Pin" or "Ids" key gives null through the
+                        // null-conditional, not an exception; no ids exports every credential.
                         JObject jObject = JsonConvert.DeserializeObject<JObject>(dto.Arg0);
-                        var pin = jObject["Pin"]?.Value<string>();
-                        var credentialsIds = jObject["Ids"]?.ToObject<List<string>>();
-                        var result = await _context.UserCredentialsManager.ReqHandler_ExportCredentialsInBulk(pin, token);
+                        var pin = jObject.GetValue("Pin", StringComparison.OrdinalIgnoreCase)?.Value<string>();
+                        var credentialsIds = jObject.GetValue("Ids", StringComparison.OrdinalIgnoreCase)?.ToObject<GuidList>()?.Ids;
+                        var result = await _context.UserCredentialsManager.ReqHandler_ExportCredentialsInBulk(pin, token, credentialsIds);
                         return ToHttpResponse(result);
                     }
                 case "ShareCredential":
