@@ -46,7 +46,7 @@ namespace GateKeeper.Service.Tests
         }
 
         [Fact]
-        public void BulkExportThroughTheRemoteHost_GivesOnlyTheSelectedCredentials()
+        public void BulkExportAndShareThroughTheRemoteHost_ReachTheSelectedCredentials()
         {
             var alice = Users.Connect();
             var web = new Credential { ID = Guid.NewGuid(), Type = CredentialType.Web, Username = "alice@web", Domain = "web.example" };
@@ -63,6 +63,11 @@ namespace GateKeeper.Service.Tests
                     var export = RemoteHost.Http.PostAsync($"{remote.Api}/Credentials/ExportCredentialsInBulk?pin={Users.Pin}&token={token}", selected).Result;
                     var exported = JsonConvert.DeserializeObject<List<UpdateCredentialDto>>(export.Content.ReadAsStringAsync().Result).Single();
                     Assert.Equal(("alice", "Alice-pw"), (exported.Username, exported.Password));
+
+                    // A share's credential and users arrive too; with no hub here, the hub's part answers 503.
+                    var users = new StringContent(JsonConvert.SerializeObject(new { Ids = new[] { Guid.NewGuid() } }), Encoding.UTF8, "application/json");
+                    var share = RemoteHost.Http.PostAsync($"{remote.Api}/Credentials/ShareCredential?id={web.ID}&token={token}", users).Result;
+                    Assert.Equal(HttpStatusCode.ServiceUnavailable, share.StatusCode);
                 }
             }
             finally

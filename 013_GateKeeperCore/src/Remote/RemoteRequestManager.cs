@@ -283,12 +283,12 @@ namespace GateKeeper.Core.Remote
                         {
                             return response;
                         }
-                        // Expects an object with "Id" and "UserIdList". The credential id is
-                        // checked as a Guid here, so a malformed or absent id gets a 400 before
-                        // the manager is called.
+                        // Expects an object with "Id" and "UserIdList", its keys in either case.
+                        // The credential id is checked as a Guid here, so a malformed or absent
+                        // id gets a 400 before the manager is called.
                         JObject jObject = JsonConvert.DeserializeObject<JObject>(dto.Arg0);
-                        var credentialId = jObject["Id"]?.Value<string>();
-                        var idList = jObject["UserIdList"]?.ToObject<GuidListDto>();
+                        var credentialId = jObject.GetValue("Id", StringComparison.OrdinalIgnoreCase)?.Value<string>();
+                        var idList = jObject.GetValue("UserIdList", StringComparison.OrdinalIgnoreCase)?.ToObject<GuidListDto>();
 
                         if (!Guid.TryParse(credentialId, out Guid guidCredentialId))
                         {
