@@ -1514,7 +1514,10 @@ namespace GateKeeper.Core
         internal bool UpdateFirmware()
         {
             var currentUser = this.CurrentUser;
-            if (currentUser == null || !this.CurrentSettings.AllowFirmwareUpdate || currentUser.DeviceType != GateKeeper.Common.DeviceType.GateKeeper || currentUser.FirmwareVersion <= 147 || currentUser.FirmwareVersion >= TARGET_FIRMWARE_VERSION)
+            // Only GateKeeper keys with firmware from 148 up to 152 are updated; the secure key is
+            // reset below only when the update is due.
+            bool updateDue = this.CurrentSettings.AllowFirmwareUpdate && currentUser != null && currentUser.DeviceType == GateKeeper.Common.DeviceType.GateKeeper && currentUser.FirmwareVersion > 147 && currentUser.FirmwareVersion < TARGET_FIRMWARE_VERSION;
+            if (!updateDue)
             {
                 return false;
             }
@@ -1567,9 +1570,8 @@ namespace GateKeeper.Core
                     LogHelper.Info("Secure key reset");
                 }
 
-                // Only GateKeeper keys with firmware from 148 up to 152 are updated. Up to 10
-                // attempts are made, with proximity locking paused during the flash.
-                if (this.CurrentSettings.AllowFirmwareUpdate && currentUser != null && currentUser.DeviceType == GateKeeper.Common.DeviceType.GateKeeper && currentUser.FirmwareVersion > 147 && currentUser.FirmwareVersion < TARGET_FIRMWARE_VERSION)
+                // Up to 10 attempts are made, with proximity locking paused during the flash.
+                if (updateDue)
                 {
                     LogHelper.Info("Updating firmware...");
                     this.NotificationsManager.DepositInfoMessage("Updating device firmware...");
