@@ -179,14 +179,23 @@ namespace GateKeeper.DRAROTIX.Windows
 					if (!IsStarted)
 						return;
 					pipeThread.Interrupt();
+					// Mono: the interrupt ends the wait for a client, and the thread still uses the pipe
+					// until it ends, so the pipe is closed after that
+					if (Type.GetType("Mono.Runtime") == null)
+					{
+						if (pipe != null)
+							pipe.Dispose();
+						pipe = null;
+						using (NamedPipeClientStream stream = new NamedPipeClientStream(NAMED_PIPE_NAME))
+							stream.Connect(10000);
+					}
+					// An interrupt can be missed as the thread enters its wait (seen under Mono), so it is
+					// sent again until the thread ends
+					while (!pipeThread.Join(1000))
+						pipeThread.Interrupt();
 					if (pipe != null)
 						pipe.Dispose();
 					pipe = null;
-					// Mono: the interrupt ends the wait for a client, and no client could reach it any more
-					if (Type.GetType("Mono.Runtime") == null)
-						using (NamedPipeClientStream stream = new NamedPipeClientStream(NAMED_PIPE_NAME))
-							stream.Connect(10000);
-					pipeThread.Join();
 					pipeThread = null;
 				}
 			}
