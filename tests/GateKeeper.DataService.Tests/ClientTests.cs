@@ -182,7 +182,8 @@ namespace GateKeeper.DataService.Tests
                     var answer = ReadExactly(stdout, BitConverter.ToInt32(ReadExactly(stdout, 4), 0));
                     Assert.Equal("Incorrect PIN or OTP Code", JObject.Parse(JObject.Parse(Encoding.UTF8.GetString(answer))["data"].Value<string>())["errorMessage"].Value<string>());
                 }
-                Assert.True(host.WaitForExit(10000));
+                // No wait for the exit here: ending on the closed input is the case above, and a Mono process that
+                // ends right after its last thread-pool task may take up to a minute to shut down.
             }
         }
 
