@@ -157,7 +157,7 @@ namespace GateKeeper.DataService.Tests
                 Assert.Equal(APICalls.VerifyPin(Pin).Result.Data, token["data"].Value<string>());
 
                 host.StandardInput.Close();
-                Assert.True(host.WaitForExit(10000));
+                Assert.True(host.WaitForExit(90000));
             }
         }
 
@@ -182,8 +182,8 @@ namespace GateKeeper.DataService.Tests
                     var answer = ReadExactly(stdout, BitConverter.ToInt32(ReadExactly(stdout, 4), 0));
                     Assert.Equal("Incorrect PIN or OTP Code", JObject.Parse(JObject.Parse(Encoding.UTF8.GetString(answer))["data"].Value<string>())["errorMessage"].Value<string>());
                 }
-                // No wait for the exit here: ending on the closed input is the case above, and a Mono process that
-                // ends right after its last thread-pool task may take up to a minute to shut down.
+                // No wait for the exit here: ending on the closed input is the case above, and under Mono a process
+                // whose last thread-pool task has just ended may take up to a minute to shut down.
             }
         }
 

@@ -24,7 +24,8 @@ namespace GateKeeper.Okta.Tests
             using (var browser = Process.Start(Path.Combine(folder, "msedge"), "60"))
             using (var program = ConsoleProgram.Run("GateKeeper.OktaCloseBrowser.Windows.exe", folder))
             {
-                Assert.True(program.WaitForExit(30000));
+                // Under Mono a process whose last thread-pool task has just ended may take up to a minute to shut down.
+                Assert.True(program.WaitForExit(90000));
                 Assert.Equal(0, program.ExitCode);
                 Assert.True(browser.WaitForExit(1000));
             }
