@@ -551,12 +551,12 @@ namespace GateKeeper.Core
                 totalBytesRead += bytesRead;
             }
 
-            return System.Text.Encoding.ASCII.GetString(messageBytes);
+            return System.Text.Encoding.UTF8.GetString(messageBytes);
         }
         
         private void Send(NetworkStream stream, string value)
         {
-            byte[] bytes = System.Text.Encoding.ASCII.GetBytes(value);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value);
             
             // Send message length first (4 bytes)
             byte[] lengthBytes = BitConverter.GetBytes(bytes.Length);

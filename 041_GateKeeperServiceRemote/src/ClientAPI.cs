@@ -90,7 +90,7 @@ namespace GateKeeper.Service.Remote
                 nwStream.ReadTimeout = 10000;
                 nwStream.WriteTimeout = 10000;
 
-                byte[] bytesToSend = ASCIIEncoding.ASCII.GetBytes(dto);
+                byte[] bytesToSend = Encoding.UTF8.GetBytes(dto);
                 nwStream.Write(BitConverter.GetBytes(bytesToSend.Length), 0, 4);
                 System.Threading.Thread.Sleep(100);
                 nwStream.Flush();
@@ -128,7 +128,7 @@ namespace GateKeeper.Service.Remote
                     }
 
                     nwStream.Flush();
-                    return Encoding.ASCII.GetString(bytesToRead);
+                    return Encoding.UTF8.GetString(bytesToRead);
                 }
                 catch (Exception ex)
                 {

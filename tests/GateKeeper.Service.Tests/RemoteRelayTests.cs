@@ -42,6 +42,11 @@ namespace GateKeeper.Service.Tests
                 var found = JsonConvert.DeserializeObject<CPFindCredentialsResponse>(remote.FindCredentials(Users.Pin).Content.ReadAsStringAsync().Result);
                 var credential = found.Credentials.Single();
                 Assert.Equal(("Alice", "alice", "Alice-pw"), (credential.DisplayName, credential.Credential.UserName, credential.Credential.Password));
+
+                // Text outside ASCII crosses the relay both ways intact.
+                var filter = new StringContent(JsonConvert.SerializeObject(new { Value = "café.exe", Type = 0 }), Encoding.UTF8, "application/json");
+                Assert.Equal(HttpStatusCode.OK, RemoteHost.Http.PutAsync($"{remote.Api}/Applications/AddAppFilter?token={token}", filter).Result.StatusCode);
+                Assert.Contains("\"café.exe\"", RemoteHost.Http.GetStringAsync($"{remote.Api}/Applications/GetAppFilter?token={token}").Result);
             }
         }
 

@@ -108,7 +108,7 @@ namespace GateKeeper.Service.Remote.API
                 NetworkStream nwStream = client.GetStream();
                 nwStream.ReadTimeout = 10000; //10 seconds
                 nwStream.WriteTimeout = 10000; //10 seconds
-                byte[] bytesToSend = Encoding.ASCII.GetBytes(dto);
+                byte[] bytesToSend = Encoding.UTF8.GetBytes(dto);
 
                 nwStream.Write(BitConverter.GetBytes(bytesToSend.Length), 0, 4);
                 Thread.Sleep(100);
@@ -151,7 +151,7 @@ namespace GateKeeper.Service.Remote.API
 
                     nwStream.Flush();
 
-                    string retVal = Encoding.ASCII.GetString(bytesToRead);
+                    string retVal = Encoding.UTF8.GetString(bytesToRead);
                     return retVal;
                 }
                 catch (Exception)
