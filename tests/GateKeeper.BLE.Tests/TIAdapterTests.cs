@@ -66,6 +66,27 @@ namespace GateKeeper.BLE.Tests
                 using (var port = (IDisposable)Activator.CreateInstance(typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort"), config))
                     port.GetType().GetMethod("Close").Invoke(port, null);
             }
+            // The unopened port that the adapter keeps after a fault disposes quietly too.
+            using ((IDisposable)Activator.CreateInstance(typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort")))
+            {
+            }
+        }
+
+        [Fact]
+        public void UnpluggedDongleEndsThePortsReadingAndQueuesNothing()
+        {
+            var file = Path.Combine(f.Dir, "none.txt");
+            File.WriteAllText(file, "");
+            var dongle = new Dongle(file);
+            var config = new SerialPortConfig(dongle.PortName, 57600, 8, StopBits.One, Parity.None, false, false);
+            var type = typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort");
+            using (var port = (IDisposable)Activator.CreateInstance(type, config))
+            {
+                dongle.Dispose();
+                var reader = (System.Threading.Thread)type.GetField("readThread", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(port);
+                Assert.True(reader.Join(5000));
+                Assert.Equal(0, type.GetProperty("BytesToRead").GetValue(port));
+            }
         }
 
         [Fact]

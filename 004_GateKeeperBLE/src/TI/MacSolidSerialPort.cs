@@ -39,13 +39,17 @@ namespace GateKeeper.BLE.TI
 
             readThread = new Thread(() =>
             {
-                // Read timeouts and errors from a closed port fall into the general catch, and the
-                // loop keeps spinning until threadShouldStop is set or the thread is interrupted.
+                // A read timeout only rechecks threadShouldStop. The end of the stream or a read
+                // error (the device unplugged, the port closed) ends the thread, as every further
+                // read would fail at once.
                 while (!threadShouldStop)
                 {
                     try
                     {
-                        byte b = (byte)port.ReadByte();
+                        int read = port.ReadByte();
+                        if (read < 0)
+                            break;
+                        byte b = (byte)read;
                         bytesToRead.Enqueue(b);
 
                         // Raised once for every byte, always with null event args, so handlers
@@ -56,9 +60,13 @@ namespace GateKeeper.BLE.TI
                     {
                         break;
                     }
-                    catch (Exception)
+                    catch (TimeoutException)
                     {
                         // Do nothing
+                    }
+                    catch (Exception)
+                    {
+                        break;
                     }
                 }
             });
@@ -67,7 +75,7 @@ namespace GateKeeper.BLE.TI
 
         public void Close()
         {
-            port.Close();
+            port?.Close();
 
             // Setting the flag and interrupting the thread stops the loop. Join then blocks until
             // the reader thread has really exited. A second call (Dispose after Close) finds no

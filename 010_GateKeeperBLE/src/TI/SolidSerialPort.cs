@@ -30,8 +30,9 @@ namespace GateKeeper.BLE.TI
                 throw new ArgumentNullException("portConfig");
             }
 
-            // The one-second read timeout makes an idle ReadByte throw. The catch-all swallows
-            // that, so the loop rechecks threadShouldStop at least once a second.
+            // The one-second read timeout makes an idle ReadByte throw, so the loop rechecks
+            // threadShouldStop at least once a second. The end of the stream or a read error (the
+            // device unplugged, the port closed) ends the thread.
             port = new SerialPort (
                     portConfig.Name, portConfig.BaudRate,
                     portConfig.Parity, portConfig.DataBits, portConfig.StopBits)
@@ -53,7 +54,10 @@ namespace GateKeeper.BLE.TI
                 {
                     try
                     {
-                        var input = (byte)port.ReadByte();
+                        var read = port.ReadByte();
+                        if (read < 0)
+                            break;
+                        var input = (byte)read;
 
                         bytesToRead.Enqueue(input);
 
@@ -65,8 +69,12 @@ namespace GateKeeper.BLE.TI
                         // We want this so break out and terminate thread
                         break;
                     }
+                    catch (TimeoutException)
+                    {
+                    }
                     catch (Exception)
                     {
+                        break;
                     }
                 }
             });
@@ -78,7 +86,7 @@ namespace GateKeeper.BLE.TI
         {
             // Closing the port first ends a blocked ReadByte with an exception, so the thread gets
             // back to the stop check.
-            port.Close ();
+            port?.Close ();
 
             // Shut down read thread; a second call (Dispose after Close) finds no thread left.
             threadShouldStop = true;
