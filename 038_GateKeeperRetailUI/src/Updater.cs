@@ -19,7 +19,7 @@ namespace GateKeeper.Retail.UI
             string localVersion = Updater.GetAssemblyVersion(assemblyToCheck, 3);
             Updater.log.Info("Updater started, current assembly version: " + assemblyToCheck);
 
-            const string softwareChannel = "stable";
+            string softwareChannel = Settings.Load().SoftwareChannel;
             string baseDownloadURL = "https://downloads.example/software/retail/" + softwareChannel + "/";
 
             try
