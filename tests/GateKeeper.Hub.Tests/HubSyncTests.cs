@@ -88,6 +88,14 @@ namespace GateKeeper.Hub.Tests
         }
 
         [Fact]
+        public void SettingTheHubSendsAsNoPolicy_LeavesTheComputersValue()
+        {
+            // hub.json sends ShowConnectUser off, as no policy: the computer keeps its own value (on by default).
+            HubFixture.Step("SyncComputer");
+            Assert.Equal((true, false), (Manager.Instance.CurrentSettings.ShowConnectUser, Manager.Instance.CurrentSettings.ShowConnectUserPolicy));
+        }
+
+        [Fact]
         public void HeartbeatLogsAndScansReachHub()
         {
             Assert.True(HubFixture.ConnectAlice().Succeeded);

@@ -1410,9 +1410,7 @@ namespace GateKeeper.Core.HubAccess
                             }
                             break;
                         case SettingDefEnum.ShowConnectUser:
-                            // The policy flag is written into ShowConnectUser itself; when the
-                            // setting is a policy it is then overwritten by the parsed value.
-                            CurrentSettings.ShowConnectUser = setting.IsPolicy;
+                            CurrentSettings.ShowConnectUserPolicy = setting.IsPolicy;
                             if (setting.IsPolicy)
                             {
                                 CurrentSettings.ShowConnectUser = int.Parse(setting.SettingValue) != 0;
