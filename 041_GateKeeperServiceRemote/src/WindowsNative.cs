@@ -18,8 +18,8 @@ namespace GateKeeper.Service.Remote
         private struct WTS_CLIENT_ADDRESS
         {
             /// <summary>
-            /// Address family of the client connection. The dotted-quad readers below take the
-            /// bytes as IPv4 without checking this value.
+            /// Address family of the client connection. The dotted-quad readers below read the
+            /// bytes only for IPv4 (AF_INET, 2).
             /// </summary>
             public int iAddressFamily;
 
@@ -229,9 +229,14 @@ namespace GateKeeper.Service.Remote
                 oClientAddres = (WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(buffer, oClientAddres.GetType());
                 WTSFreeMemory(buffer);
 
+                // Only an IPv4 client (AF_INET) has its address in bytes 2 to 5.
+                if (oClientAddres.iAddressFamily != 2)
+                {
+                    return null;
+                }
                 return IPAddress.Parse(oClientAddres.bAddress[2] + "." + oClientAddres.bAddress[3] + "." + oClientAddres.bAddress[4] + "." + oClientAddres.bAddress[5]);
             }
-            // Null means the address query itself failed.
+            // Null means the address query itself failed, or the client is not on IPv4.
             return null;
         }
 
@@ -313,12 +318,14 @@ namespace GateKeeper.Service.Remote
                                                 ipAddress = oClientAddres.bAddress[2] + "." + oClientAddres.bAddress[3] + "." + oClientAddres.bAddress[4] + "." + oClientAddres.bAddress[5];
                                                 // The configured IP replaces the queried address in
                                                 // the result, but the address query still has to
-                                                // succeed for the session to be yielded.
+                                                // succeed for the session to be yielded. Without
+                                                // it, only an IPv4 client's session is yielded.
                                                 if(GKRemoteService.Instance.ClientIPFromAppSettings!=null)
                                                 {
                                                     yield return new SessionInfo(si.iSessionID, GKRemoteService.Instance.ClientIPFromAppSettings, userName, domain, machineName);
                                                 }
-                                                else{
+                                                else if (oClientAddres.iAddressFamily == 2)
+                                                {
                                                 yield return new SessionInfo(si.iSessionID, IPAddress.Parse(ipAddress), userName, domain, machineName);
                                                 }
                                             }
