@@ -19,7 +19,7 @@ namespace GateKeeper.Service.Remote
         {
             /// <summary>
             /// Address family of the client connection. The dotted-quad readers below read the
-            /// bytes only for IPv4 (AF_INET, 2).
+            /// bytes only for IPv4 (AF_INET, AddressFamily.InterNetwork).
             /// </summary>
             public int iAddressFamily;
 
@@ -230,7 +230,7 @@ namespace GateKeeper.Service.Remote
                 WTSFreeMemory(buffer);
 
                 // Only an IPv4 client (AF_INET) has its address in bytes 2 to 5.
-                if (oClientAddres.iAddressFamily != 2)
+                if (oClientAddres.iAddressFamily != (int)System.Net.Sockets.AddressFamily.InterNetwork)
                 {
                     return null;
                 }
@@ -324,7 +324,7 @@ namespace GateKeeper.Service.Remote
                                                 {
                                                     yield return new SessionInfo(si.iSessionID, GKRemoteService.Instance.ClientIPFromAppSettings, userName, domain, machineName);
                                                 }
-                                                else if (oClientAddres.iAddressFamily == 2)
+                                                else if (oClientAddres.iAddressFamily == (int)System.Net.Sockets.AddressFamily.InterNetwork)
                                                 {
                                                 yield return new SessionInfo(si.iSessionID, IPAddress.Parse(ipAddress), userName, domain, machineName);
                                                 }

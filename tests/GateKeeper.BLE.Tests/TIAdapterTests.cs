@@ -14,6 +14,7 @@ namespace GateKeeper.BLE.Tests
     [Collection("dongle")]
     public class TIAdapterTests
     {
+        static readonly Type MacSolidSerialPort = typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort");
         readonly DongleFixture f;
 
         public TIAdapterTests(DongleFixture fixture)
@@ -63,11 +64,11 @@ namespace GateKeeper.BLE.Tests
             using (var dongle = new Dongle(file))
             {
                 var config = new SerialPortConfig(dongle.PortName, 57600, 8, StopBits.One, Parity.None, false, false);
-                using (var port = (IDisposable)Activator.CreateInstance(typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort"), config))
+                using (var port = (IDisposable)Activator.CreateInstance(MacSolidSerialPort, config))
                     port.GetType().GetMethod("Close").Invoke(port, null);
             }
             // The unopened port that the adapter keeps after a fault disposes quietly too.
-            using ((IDisposable)Activator.CreateInstance(typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort")))
+            using ((IDisposable)Activator.CreateInstance(MacSolidSerialPort))
             {
             }
         }
@@ -79,13 +80,12 @@ namespace GateKeeper.BLE.Tests
             File.WriteAllText(file, "");
             var dongle = new Dongle(file);
             var config = new SerialPortConfig(dongle.PortName, 57600, 8, StopBits.One, Parity.None, false, false);
-            var type = typeof(TIAdapter).Assembly.GetType("GateKeeper.BLE.TI.MacSolidSerialPort");
-            using (var port = (IDisposable)Activator.CreateInstance(type, config))
+            using (var port = (IDisposable)Activator.CreateInstance(MacSolidSerialPort, config))
             {
                 dongle.Dispose();
-                var reader = (System.Threading.Thread)type.GetField("readThread", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(port);
+                var reader = (System.Threading.Thread)MacSolidSerialPort.GetField("readThread", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(port);
                 Assert.True(reader.Join(5000));
-                Assert.Equal(0, type.GetProperty("BytesToRead").GetValue(port));
+                Assert.Equal(0, MacSolidSerialPort.GetProperty("BytesToRead").GetValue(port));
             }
         }
 
